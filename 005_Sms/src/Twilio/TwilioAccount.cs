@@ -1,0 +1,8 @@
+namespace Sms.Twilio;
+
+/// <summary>A Twilio account.</summary>
+public sealed record TwilioAccount(
+	string Sid,
+	string FriendlyName,
+	string Status,
+	string Type);

@@ -1,0 +1,19 @@
+using System.Security.Principal;
+
+namespace Reg.Native;
+
+public static class Elevation
+{
+    /// <summary>
+    /// Computed once per process, because rights do not change while it runs and the lookup costs a
+    /// token query.
+    /// </summary>
+    static readonly Lazy<bool> Once = new(() =>
+    {
+        using var identity = WindowsIdentity.GetCurrent();
+        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+    });
+
+    /// <summary>Whether the process runs with administrator rights (whether HKEY_LOCAL_MACHINE is writable).</summary>
+    public static bool IsAdministrator => Once.Value;
+}
