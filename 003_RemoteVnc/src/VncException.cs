@@ -6,10 +6,10 @@ namespace Remote.Vnc;
 /// </summary>
 public sealed class VncException : Exception
 {
-    public VncException(VncErrorKind kind, string message, Exception? inner = null, string? serverReason = null) : base(message, inner)
+    public VncException(VncErrorKind kind, string message, Exception? inner = null, string? reason = null) : base(message, inner)
     {
         Kind = kind;
-        ServerReason = serverReason;
+        ServerReason = reason;
     }
 
     public VncErrorKind Kind { get; }

@@ -1211,6 +1211,27 @@ public sealed partial class TerminalEmulator
         _pendingWrap = false;
     }
 
+    private void SaveCursor()
+    {
+        var saved = new SavedCursor
+        {
+            Valid = true,
+            Row = _row,
+            Column = _column,
+            PendingWrap = _pendingWrap,
+            OriginMode = _originMode,
+            Flags = _flags,
+            Foreground = _foreground,
+            Background = _background,
+            G0 = _charsets[0],
+            G1 = _charsets[1],
+            G2 = _charsets[2],
+            G3 = _charsets[3],
+            Gl = _gl,
+        };
+        if (_alternateActive) _savedAlternate = saved; else _savedPrimary = saved;
+    }
+
     private void RestoreCursor()
     {
         var saved = _alternateActive ? _savedAlternate : _savedPrimary;

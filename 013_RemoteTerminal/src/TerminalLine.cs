@@ -82,19 +82,19 @@ public sealed class TerminalLine
     public override string ToString()
     {
         var text = new StringBuilder();
-        AppendText(text, 0, _length, trimBlanks: true);
+        AppendText(text, 0, _length, trimTrailingBlanks: true);
         return text.ToString();
     }
 
     internal Cell[] Cells => _cells;
 
-    internal void AppendText(StringBuilder text, int from, int to, bool trimBlanks)
+    internal void AppendText(StringBuilder text, int from, int to, bool trimTrailingBlanks)
     {
         from = Math.Max(from, 0);
         to = Math.Min(to, _cells.Length);
 
         // A trailing blank that still carries combining marks is content.
-        while (to > from && (trimBlanks ? _cells[to - 1].IsBlank && !HasMarks(to - 1) : _cells[to - 1].Rune == 0 && (_cells[to - 1].Flags & CellFlags.WideTail) == 0))
+        while (to > from && (trimTrailingBlanks ? _cells[to - 1].IsBlank && !HasMarks(to - 1) : _cells[to - 1].Rune == 0 && (_cells[to - 1].Flags & CellFlags.WideTail) == 0))
         {
             to--;
         }
@@ -120,10 +120,10 @@ public sealed class TerminalLine
     /// Positions are the line index shifted left by 32 combined with the column, long so that a
     /// single value orders by line and then by column.
     /// </summary>
-    internal void AppendSearchText(StringBuilder text, List<long> positions, int lineIndex, bool trimBlanks)
+    internal void AppendSearchText(StringBuilder text, List<long> positions, int lineIndex, bool trimTrailingBlanks)
     {
         int start = text.Length;
-        AppendText(text, 0, _length, trimBlanks);
+        AppendText(text, 0, _length, trimTrailingBlanks);
 
         int column = 0;
         for (int index = start; index < text.Length;)
