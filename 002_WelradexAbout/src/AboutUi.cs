@@ -72,6 +72,9 @@ public static partial class AboutUi
 
     internal static void TitleBar(Form form)
     {
+        // dwmapi is Windows's own; elsewhere the title bar is the window manager's.
+        if (!OperatingSystem.IsWindows())
+            return;
         int dark = Colors.Dark ? 1 : 0;
 
         // Attribute 20 is DWMWA_USE_IMMERSIVE_DARK_MODE, so 1 draws a dark title bar and 0 a light
@@ -114,6 +117,38 @@ public static partial class AboutUi
         button.FlatAppearance.BorderColor = p.Border;
 
         return button;
+    }
+
+    /// <summary>A button sized to its text, at least 80 wide; a <paramref name="right"/> one keeps to the window's right edge.</summary>
+    internal static Button Button(string text, bool right = false)
+    {
+        var button = NewButton(text, Math.Max(80, TextRenderer.MeasureText(text, BaseFont).Width + 24));
+        if (right)
+            button.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        return button;
+    }
+
+    /// <summary>A muted label of several lines, for what a window has to say.</summary>
+    internal static Label Note() => new() { Font = BaseFont, ForeColor = Colors.Muted, BackColor = Color.Transparent, AutoSize = false };
+
+    /// <summary>Dresses a window as every About window is: a fixed dialog in the palette, with the app's icon and a title bar to match.</summary>
+    internal static void Fit(Form form)
+    {
+        var p = Colors;
+        form.Font = BaseFont;
+        form.BackColor = p.Window;
+        form.ForeColor = p.Text;
+        form.FormBorderStyle = FormBorderStyle.FixedDialog;
+        form.MaximizeBox = form.MinimizeBox = false;
+        form.ShowInTaskbar = false;
+        form.StartPosition = FormStartPosition.CenterParent;
+        form.ShowIcon = Icon is not null;
+        if (Icon is not null)
+            form.Icon = Icon;
+        if (form.IsHandleCreated)
+            TitleBar(form);
+        else
+            form.HandleCreated += (_, _) => TitleBar(form);
     }
 
     /// <summary>

@@ -42,9 +42,14 @@ public sealed class ActivationWindow : AboutForm
             _result.Text = result;
     }
 
-    public ActivationWindow(ProductInfo product, AboutDocument agreement, ActivateLicense activate)
+    public ActivationWindow(ProductInfo product, string keyPrefix, AboutDocument agreement, bool accepted,
+        ActivateLicense activate, bool first)
     {
         _product = product;
+        _key.PlaceholderText = keyPrefix;
+        _accept.Checked = accepted;
+        // The first-run window stands before the program: not activating now ends it.
+        Text = (first ? "Welcome to " : "Activate ") + product.FullName;
         _activate = activate;                    // pqc-allow: a delegate, not a key
         ClientSize = new Size(440, 374);
         AboutUi.Fit(this);
@@ -67,8 +72,8 @@ public sealed class ActivationWindow : AboutForm
 
         var pasted = new Label
         {
-            Text = "You bought it? The key came with the e-mail, and you already typed the address "
-                + $"are in the \"License key\" box, then press Go.",
+            Text = "You bought it? The key came with the e-mail, and you already typed the address: "
+                + $"put the key in the \"License key\" box, then press Go.",
             Location = new Point(16, 92),
             Size = new Size(408, 34),
             ForeColor = AboutUi.Colors.Muted,
@@ -108,7 +113,7 @@ public sealed class ActivationWindow : AboutForm
         _result.Size = new Size(408, 48);
 
         Place(_go, 74 - 12, 340);
-        var later = Place(AboutUi.Button("Later"), 160 - 12, 340);
+        var later = Place(AboutUi.Button(first ? "Quit" : "Later"), 160 - 12, 340);
 
         Controls.Add(notice);
         Controls.Add(pasted);
@@ -127,8 +132,9 @@ public sealed class ActivationWindow : AboutForm
         // exception escaping it would reach the message loop.
         _go.Click += async (_, _) => await GoAsync();
         var portal = _product.Url + "/license";
-        Place(AboutUi.Button("Get a license online", right: true), 322, 340)
-            .Click += (_, _) => AboutUi.Open(portal);
+        var online = Place(AboutUi.Button("Get a license online", right: true), 322, 340);
+        online.Click += (_, _) => AboutUi.Open(portal);
+        Controls.Add(online);
 
         AcceptButton = _go;
         CancelButton = later;
