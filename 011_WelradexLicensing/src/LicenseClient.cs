@@ -10,6 +10,9 @@ namespace Welradex.Licensing;
 public sealed class LicenseException(string code, string message) : Exception(message)
 {
     public string Code { get; } = code;
+
+    /// <summary>Whether the license server answered: a refusal, not a server that could not be reached.</summary>
+    public bool Answered => Code != "network";
 }
 
 /// <summary>

@@ -23,7 +23,7 @@ internal readonly struct Args
         return null;
     }
 
-    public string? OptString(string name, int maxLength, bool multiline = false)
+    public string? OptString(string name, int maxLength, bool multiline = false, bool required = false)
     {
         if (Get(name) is not { } v) return null;
         if (v.ValueKind != JsonValueKind.String) throw ApiException.BadRequest($"{name} must be text.");
@@ -36,7 +36,10 @@ internal readonly struct Args
         return text.Length == 0 ? null : text;
     }
 
-    public string String(string name, int maxLength, bool multiline = false) => OptString(name, maxLength, multiline) ?? throw ApiException.BadRequest($"{name} is required.");
+    // Text that is required throws when it is missing; allowEmpty reads it as "", and required: false as null.
+    public string String(string name, int maxLength, bool multiline = false, bool required = true, bool allowEmpty = false) =>
+        OptString(name, maxLength, multiline)
+        ?? (allowEmpty ? "" : required ? throw ApiException.BadRequest($"{name} is required.") : null!);
 
     // A login password is kept as typed: trimming or cleaning it would silently break them.
     public string? Password(string name)
@@ -80,7 +83,7 @@ internal readonly struct Args
         };
     }
 
-    public bool Bool(string name, bool fallback) => OptBool(name) ?? fallback;
+    public bool Bool(string name, bool fallback = false) => OptBool(name) ?? fallback;
 
     public string Choice(string name, string fallback, params string[] choices)
     {

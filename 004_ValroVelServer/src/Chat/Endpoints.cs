@@ -141,6 +141,48 @@ internal sealed class Endpoints
     }
 
     /// <summary>
+    /// Answers one request: the address's share of requests first (429 past it), then the route
+    /// (404 for none), then the handler that route has. An <see cref="ApiException"/> a handler
+    /// throws before it answered goes back as <c>{"ok":false,"error":{code,message}}</c>.
+    /// </summary>
+    public async Task HandleAsync(HttpContext context)
+    {
+        HttpRequest request = context.Request;
+        if (!Volatile.Read(ref _requests).TryTake(request.RateKey))
+        {
+            await context.ErrorAsync(429, "rate_limited", "Too many requests from this address: wait a minute.",
+                [new KeyValuePair<string, string>("Retry-After", "60")]);
+            return;
+        }
+
+        string? path = Route(request);
+        try
+        {
+            Task handling = path switch
+            {
+                null => context.TextAsync(404, "Not found."),
+                "" => VisitorSocketAsync(context),
+                "/agent" => AgentSocketAsync(context),
+                "/valrovel.js" => ScriptAsync(context),
+                "/widget/config" => WidgetConfigAsync(context),
+                "/widget/flags.png" => FlagsAsync(context),
+                "/health" => HealthAsync(context),
+                "/twilio/sms" or "/twilio/status" => TwilioAsync(context, path),
+                _ when path.StartsWith("/assets/", StringComparison.Ordinal) => AssetAsync(context, path["/assets/".Length..]),
+                _ when path.StartsWith("/files/", StringComparison.Ordinal) => FileAsync(context, path["/files/".Length..]),
+                _ when path.StartsWith("/api/", StringComparison.Ordinal) => ApiAsync(context, path["/api/".Length..]),
+                _ when path.StartsWith(WebDashboard.Folder, StringComparison.Ordinal) => DashboardAsync(context, path),
+                _ => context.TextAsync(404, "Not found."),
+            };
+            await handling;
+        }
+        catch (ApiException exception) when (!context.Responded)
+        {
+            await context.ErrorAsync(exception.HttpStatus, exception.Code, exception.Message);
+        }
+    }
+
+    /// <summary>
     /// What the web listener takes over from the one on its own port: the agent's
     /// address, its API and attachments, the dashboard and its preview, and /health.
     /// </summary>

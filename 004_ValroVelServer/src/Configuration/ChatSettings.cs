@@ -1,7 +1,6 @@
 using ValroVel.Server.Storage;
 using ValroVel.Server.Support;
 using Welradex.Settings;
-using ServerConfig = ValroVel.Server.Configuration.Config;
 
 namespace ValroVel.Server.Configuration;
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using ValroVel.Server.Net;
 using ValroVel.Server.Storage;
+using ValroVel.Server.Support;
 using Welradex.Licensing;
 
 namespace ValroVel.Server.Configuration;

@@ -56,6 +56,35 @@ internal sealed class ChatLegacyMigration(
         return path;
     }
 
+    /// <summary>
+    /// Moves an installation on the old names onto the current ones: its service is stopped and its
+    /// unit removed, its directories moved, the valrovel.* files in them renamed, and the file names
+    /// in chat.conf and settings.db rewritten. Returns what was done, a line each.
+    /// </summary>
+    public IReadOnlyList<string> Migrate()
+    {
+        var steps = new List<string>();
+        var unit = Under("/etc/systemd/system/valrovel.service");
+        if (File.Exists(unit))
+        {
+            run("systemctl", ["disable", "--now", "valrovel"]);
+            File.Delete(unit);
+            steps.Add("stopped and removed the valrovel service");
+        }
+        foreach (var (old, current) in Directories)
+        {
+            MoveDirectory(old, current, steps);
+            RenameLegacyFiles(Under(current), current, steps);
+        }
+        var conf = Under("/etc/welradex/chat/chat.conf");
+        if (File.Exists(conf) && Rewrite(conf))
+            steps.Add("updated the file names in /etc/welradex/chat/chat.conf");
+        var settings = Under("/etc/welradex/chat/settings.db");
+        if (File.Exists(settings) && new ValroVel.Server.Configuration.ChatSettings(settings).Rewrite(Replace))
+            steps.Add("updated the file names in /etc/welradex/chat/settings.db");
+        return steps;
+    }
+
     // On Windows the directory stays where it is: the valrovel.* files in it, in
     // data and in logs get their current names, and the file names in chat.conf
     // and settings.db are updated.

@@ -147,7 +147,7 @@ internal static class ChatShell
             case "check":
             {
                 // Loads the settings as a running server would, and reports them.
-                var config = ServerConfig.Load(configPath, checkTls: true);
+                var config = ServerConfig.Load(configPath, true);
                 foreach (var warning in config.Warnings)
                 {
                     output.WriteLine("warning: " + warning);
@@ -217,7 +217,7 @@ internal static class ChatShell
         try
         {
             // The file is looked for beside the database named by the loaded settings.
-            var directory = Path.GetDirectoryName(ServerConfig.Load(configPath, checkTls: false).DatabasePath)!;
+            var directory = Path.GetDirectoryName(ServerConfig.Load(configPath, false).DatabasePath)!;
             var path = Path.Combine(directory, "dashboard-settings.json");
             // A missing file, anything but a JSON object, or an empty object adds nothing.
             if (!File.Exists(path) || System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path)) is not System.Text.Json.Nodes.JsonObject values || values.Count == 0)
@@ -245,7 +245,7 @@ internal static class ChatShell
     // reload state kept beside the database.
     public static int Reload(string configPath, TextWriter output, TextWriter error)
     {
-        var config = ServerConfig.Load(configPath, checkTls: true);
+        var config = ServerConfig.Load(configPath, true);
         var state = Path.Combine(Path.GetDirectoryName(config.DatabasePath)!, "reload.state");
         // The settings read are those of the file the loader actually used (SourcePath), not
         // necessarily configPath.

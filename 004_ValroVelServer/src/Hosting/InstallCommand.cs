@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using Welradex.Licensing;
 using ValroVel.Server.Configuration;
@@ -308,7 +307,7 @@ internal static class InstallCommand
             process!.WaitForExit();
             return process.ExitCode;
         }
-        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             Console.Error.WriteLine(
                 $"chat: {binary} could not be run: {ex.Message}. Run \"{binary} --install --refresh\" to install it.");
@@ -355,7 +354,7 @@ internal sealed class InstallHost
     public Func<string, Welradex.Licensing.SelfUpdater> Updater { get; init; } = UpdateCommand.Updater;
 
     public Func<Welradex.Licensing.SelfUpdater, Task<int>> Update { get; init; } =
-        static updater => UpdateCommand.RunAsync(updater, daemon: false);
+        static updater => UpdateCommand.RunAsync(updater, false, true, null);
 
     /// <summary>
     /// Runs another binary with this build's leftover sub-command, and gives its exit back: see

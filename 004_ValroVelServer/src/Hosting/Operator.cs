@@ -8,4 +8,4 @@ namespace ValroVel.Server.Hosting;
 /// A true result means consent was given; an out parameter must always be assigned, so how is set
 /// on every return.
 /// </summary>
-internal delegate bool AgreementConsent(string directory, List<string> arguments, out string how);
+internal delegate bool AgreementConsent(string directory, List<string> arguments, out string? how);

@@ -211,7 +211,7 @@ internal static class SettingsCommand
     {
         try
         {
-            return ([], ServerConfig.FromValues(values, source, directory, checkFiles: true).Warnings);
+            return ([], ServerConfig.FromValues(values, source, directory, true).Warnings);
         }
         catch (FormatException exception)
         {

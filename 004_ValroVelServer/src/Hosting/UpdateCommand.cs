@@ -4,6 +4,7 @@ using Welradex.Licensing;
 using ValroVel.Server.Configuration;
 using ValroVel.Server.Licensing;
 using ValroVel.Server.Storage;
+using ValroVel.Server.Support;
 
 namespace ValroVel.Server.Hosting;
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using ValroVel.Server.Licensing;
 
 namespace ValroVel.Server.Hosting;
 

@@ -45,7 +45,7 @@ internal static class ChatLicensing
     {
         // payload stays null on every failure path, and reason then comes from LicenseBlob.
         payload = null;
-        if (!LicenseBlob.TryVerify(blobJson, Product, expectUpgrade: false, machineFingerprint, now,
+        if (!LicenseBlob.TryVerify(blobJson, Product, false, machineFingerprint, now,
                 out SignedLicense? license, out reason))
             return false;
 

@@ -377,7 +377,7 @@ internal sealed class HttpServer
             var (request, leftover) = await ReadHeadAsync(stream, socketAddress, stopping);
             if (request is null) return;
             request.OnAgentListener = agents;
-            request.ResolveClient(config.TrustedProxies, viaHttps: tls is not null, cloudflare: config.Cloudflare);
+            request.ResolveClient(config.TrustedProxies, socketIsTls: tls is not null, cloudflare: config.Cloudflare);
             var http = new HttpContext(request, stream, leftover);
 
             if (fromProxy)

@@ -31,7 +31,7 @@ internal sealed class IpAllowList
     /// Comma-separated entries; "*" among them means everyone. No entries at all means
     /// everyone, or nobody when emptyMeansAnyone is false.
     /// </summary>
-    public static IpAllowList Parse(string? text, bool emptyMeansAnyone)
+    public static IpAllowList Parse(string? text, bool emptyMeansAnyone = false)
     {
         // Commas, spaces and semicolons all separate entries, and empty pieces are dropped.
         var parts = (text ?? "").Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

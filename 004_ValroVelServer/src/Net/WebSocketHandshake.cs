@@ -26,14 +26,14 @@ internal static class WebSocketHandshake
                                     || !HasToken(request.Header("Connection"), "upgrade"))
         {
             await context.ErrorAsync(426, "upgrade_required", "This endpoint speaks WebSocket.",
-                new KeyValuePair<string, string>("Upgrade", "websocket"));
+                [new KeyValuePair<string, string>("Upgrade", "websocket")]);
             return null;
         }
         if (request.Header("Sec-WebSocket-Version") != "13")
         {
             // Version 13 is what every client implements; the header tells the client which one to use.
             await context.ErrorAsync(426, "upgrade_required", "WebSocket version 13 is required.",
-                new KeyValuePair<string, string>("Sec-WebSocket-Version", "13"));
+                [new KeyValuePair<string, string>("Sec-WebSocket-Version", "13")]);
             return null;
         }
 

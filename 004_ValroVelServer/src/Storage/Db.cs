@@ -1,4 +1,3 @@
-using ValroVel.Shared;
 
 namespace ValroVel.Server.Storage;
 

@@ -226,7 +226,7 @@ internal sealed class Store : IDisposable
     /// The username column compares without case, so any casing finds the account. UNIQUE keeps it
     /// to at most one row.
     /// </summary>
-    public (Agent Agent, string PasswordHash)? GetAgentCredentials(string username)
+    public (Agent Agent, string Hash)? GetAgentCredentials(string username)
     {
         var rows = _db.Query(
             $"SELECT {AgentColumns}, password_hash FROM agents WHERE username = @username",
@@ -243,7 +243,7 @@ internal sealed class Store : IDisposable
     /// 'agent' or 'admin' under the CHECK constraint. The row is read back so the caller gets the
     /// stored defaults.
     /// </summary>
-    public Agent CreateAgent(string username, string displayName, string passwordHash, string role, bool receivesNew)
+    public Agent CreateAgent(string username, string displayName, string passwordHash, string role, bool receivesNew = true)
     {
         var id = _db.Insert(
             """
@@ -925,7 +925,7 @@ internal sealed class Store : IDisposable
     #region Activity
 
     public void InsertActivity(long visitorId, long? conversationId, string eventType, string? pageUrl,
-        string? pageTitle, string? referrer)
+        string? pageTitle, string? referrer = null)
     {
         // The event is attached to the newest open visit of this visitor. With no visit open, the
         // subquery yields NULL and the event is stored without a visit.
@@ -1179,7 +1179,7 @@ internal sealed class Store : IDisposable
     public DesignVersion? GetPublishedDesign() =>
         _db.QuerySingle($"{DesignSelect} WHERE d.status = 'published'", MapDesign);
 
-    public DesignVersion InsertDesign(string config, string css, string? note, long? createdBy, bool publish)
+    public DesignVersion InsertDesign(string config, string css, string? note, long? createdBy = null, bool publish = true)
     {
         return _db.Transaction(() =>
         {
@@ -1334,7 +1334,7 @@ internal sealed class Store : IDisposable
     /// <summary>
     /// agentId is null for actions taken without a signed-in agent.
     /// </summary>
-    public void Audit(long? agentId, string action, string? detail, string? ip)
+    public void Audit(long? agentId, string action, string? detail, string? ip = null)
     {
         _db.Execute(
             "INSERT INTO audit_log (agent_id, action, detail, ip, timestamp) VALUES (@agent, @action, @detail, @ip, @ts)",
