@@ -28,6 +28,16 @@ public static class RefusingLicenseServer
         return listener;
     }
 
+    /// <summary>Starts on a port that is free now; returns the listener and its base URL.</summary>
+    public static (HttpListener Listener, string Url) StartOnFreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return (Start(port), $"http://127.0.0.1:{port}");
+    }
+
     private static void Refuse(HttpListenerContext context)
     {
         var path = context.Request.Url?.AbsolutePath ?? "";

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -15,12 +14,7 @@ public sealed class RefusingServerFixture : IDisposable
 
     public RefusingServerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener = RefusingLicenseServer.Start(port);
-        LicenseClient.TestServer = $"http://127.0.0.1:{port}";
+        (_listener, LicenseClient.TestServer) = RefusingLicenseServer.StartOnFreePort();
     }
 
     public void Dispose() => _listener.Close();
