@@ -4,6 +4,9 @@
   var script = document.currentScript;
   if (!script || window.__valrovel) return;
   window.__valrovel = true;
+  // In the dashboard's preview the widget is quoted into the page: it shows the design it is handed, with a
+  // made-up conversation, and connects nowhere.
+  var preview = script.hasAttribute('data-preview');
   var base = script.src.replace(/\/valrovel\.js(\?.*)?$/, '');
   var tokenKey = 'valrovel.token';
   var socket = null, online = false, open = false, conversation = null, config = null, texts = {};
@@ -262,6 +265,15 @@
   }
 
   function start() {
+    if (preview) {
+      window.valrovelPreview = function (published) {
+        online = true;
+        apply(published);
+        [{ id: 1, sender: 'agent', body: texts.greeting }, { id: 2, sender: 'visitor', body: 'Hello!' }].forEach(show);
+        panel.hidden = false;
+      };
+      return;
+    }
     load().then(function () { connect(false); });
   }
   if (document.body) start();

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Stubs.LicenseServer;
 
 namespace Server.Tests;
@@ -47,6 +48,30 @@ internal sealed class Chat : IAsyncDisposable
         var error = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
         return (process.ExitCode, await output, await error);
+    }
+
+    /// <summary>
+    /// POST /api/{action} with a JSON body (and the bearer token when given); the whole answer, after its
+    /// status was checked.
+    /// </summary>
+    public async Task<JsonNode> ApiAsync(string action, object body, HttpStatusCode expected = HttpStatusCode.OK, string? token = null)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, Base + "/api/" + action)
+        {
+            Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json"),
+        };
+        if (token is not null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        using var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(expected == response.StatusCode, $"{action}: {(int)response.StatusCode} {text}");
+        return JsonNode.Parse(text)!;
+    }
+
+    /// <summary>An administrator made from the command line, signed in: the token.</summary>
+    public async Task<string> AdminAsync(string username = "ada", string password = "correct horse battery")
+    {
+        await RunWithInputAsync(password + "\n", "--add-agent", username, "--admin", "--password-stdin");
+        return (await ApiAsync("login", new { username, password }))["data"]!["token"]!.GetValue<string>();
     }
 
     /// <summary>Runs the server and waits until /health answers.</summary>

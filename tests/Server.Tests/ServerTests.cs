@@ -8,14 +8,6 @@ namespace Server.Tests;
 /// <summary>The server run as a process, behind the licence gate: a data folder a past activation left.</summary>
 public class ServerTests
 {
-    private static async Task<JsonNode> ApiAsync(Chat chat, string action, object body, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        using var response = await chat.Http.PostAsync(chat.Base + "/api/" + action,
-            new StringContent(JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(body))!.ToJsonString(), Encoding.UTF8, "application/json"));
-        Assert.Equal(expected, response.StatusCode);
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
-    }
-
     [Fact]
     public async Task ServesHealthTheWidgetAndItsConfig()
     {
@@ -70,15 +62,15 @@ public class ServerTests
     {
         await using var chat = await Chat.CreateAsync();
         await chat.StartServerAsync();
-        Assert.True((await ApiAsync(chat, "setup.get", new { }))["data"]!["open"]!.GetValue<bool>());
+        Assert.True((await chat.ApiAsync("setup.get", new { }))["data"]!["open"]!.GetValue<bool>());
 
         var code = File.ReadAllText(Path.Combine(chat.Folder, "setup-code")).Trim();
         Assert.Contains(code, (await chat.RunAsync("--server-status")).Output);
 
-        var wrong = await ApiAsync(chat, "setup", new { code = "wrong", username = "ada", password = "correct horse battery" }, HttpStatusCode.Forbidden);
+        var wrong = await chat.ApiAsync("setup", new { code = "wrong", username = "ada", password = "correct horse battery" }, HttpStatusCode.Forbidden);
         Assert.Equal("forbidden", wrong["error"]!["code"]!.GetValue<string>());
-        await ApiAsync(chat, "setup", new { code, username = "ada", password = "correct horse battery" });
-        Assert.False((await ApiAsync(chat, "setup.get", new { }))["data"]!["open"]!.GetValue<bool>());
+        await chat.ApiAsync("setup", new { code, username = "ada", password = "correct horse battery" });
+        Assert.False((await chat.ApiAsync("setup.get", new { }))["data"]!["open"]!.GetValue<bool>());
         Assert.False(JsonNode.Parse(await chat.Http.GetStringAsync(chat.Base + "/health"))!["setup"]!.GetValue<bool>());
         Assert.Contains("ada", (await chat.RunAsync("--list-agents")).Output);
     }
