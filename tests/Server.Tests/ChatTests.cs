@@ -167,4 +167,129 @@ public class ChatTests
         Assert.Contains("config.set", audit);
         Assert.Contains("login", audit);
     }
+
+    [Fact]
+    public async Task DesignsAreSavedPreviewedPublishedAndDeletedAndUploadsServed()
+    {
+        await using var chat = await Chat.CreateAsync();
+        await chat.StartServerAsync();
+        var token = await chat.AdminAsync();
+        async Task<JsonNode> Api(string action, object body, HttpStatusCode status = HttpStatusCode.OK) => (await chat.ApiAsync(action, body, status, token))["data"]!;
+
+        // A PNG, uploaded under the name the design's asset fields take.
+        var png = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3 };
+        var asset = (await Api("asset.upload", new { name = "0a1b2c3d.png", data = Convert.ToBase64String(png) }))["asset"]!;
+        var file = asset["fileName"]!.GetValue<string>();
+        Assert.Equal(png, await chat.Http.GetByteArrayAsync(chat.Base + "/assets/" + file));
+        Assert.Equal(HttpStatusCode.NotFound, (await chat.Http.GetAsync(chat.Base + "/assets/99-0a1b2c3d.png")).StatusCode);
+        await chat.ApiAsync("asset.upload", new { name = "x.png", data = "bm90IGFuIGltYWdl" }, HttpStatusCode.BadRequest, token);
+
+        var config = (await Api("design.default", new { }))["config"]!.AsObject();
+        config["header"]!["title"] = "Ask us";
+        config["header"]!["logo"] = file;
+        config["colors"]!["primary"] = "#ff0000";
+        // What is saved keeps the colour; what the free licence shows is the built-in one.
+        var preview = await Api("design.preview", new { config });
+        Assert.Equal("#ff0000", preview["config"]!["colors"]!["primary"]!.GetValue<string>());
+        Assert.Contains("--lc-primary:#2563eb", preview["css"]!.GetValue<string>());
+        var problems = await chat.ApiAsync("design.preview", new { config = new { width = 5 } }, token: token);
+        Assert.NotEmpty(problems["data"]!["problems"]!.AsArray());
+
+        var draft = (await Api("design.save", new { config, note = "draft" }))["design"]!;
+        Assert.Equal(2, (await Api("design.list", new { }))["designs"]!.AsArray().Count);
+        await Api("design.publish", new { id = Id(draft) });
+        var published = JsonNode.Parse(await chat.Http.GetStringAsync(chat.Base + "/widget/config"))!;
+        Assert.Equal("Ask us", published["config"]!["header"]!["title"]!.GetValue<string>());
+        // On the free licence the logo and the colours are the built-in design's, whatever was saved.
+        Assert.Equal("", published["config"]!["header"]!["logo"]!.GetValue<string>());
+        Assert.Contains("--lc-primary:#2563eb", published["css"]!.GetValue<string>());
+        Assert.Equal(file, (await Api("design.get", new { }))["design"]!["config"]!["header"]!["logo"]!.GetValue<string>());
+
+        await chat.ApiAsync("design.delete", new { id = Id(draft) }, HttpStatusCode.Conflict, token);
+        var first = (await Api("design.list", new { }))["designs"]!.AsArray().First(d => Id(d) != Id(draft));
+        await Api("design.delete", new { id = Id(first) });
+        Assert.Single((await Api("design.list", new { }))["designs"]!.AsArray());
+        Assert.Single((await Api("asset.list", new { }))["assets"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task LicenceAndUpdateActionsAnswerFromTheRefusingServerAndWithoutAKey()
+    {
+        await using var chat = await Chat.CreateAsync();
+        await chat.StartServerAsync();
+        var token = await chat.AdminAsync();
+
+        var license = (await chat.ApiAsync("license.get", new { }, token: token))["data"]!;
+        Assert.Contains("free", license.ToJsonString());
+        var refused = await chat.ApiAsync("license.activate", new { email = "you@example.com", key = "CHA-AAAAA-BBBBB", accept = true }, HttpStatusCode.Conflict, token);
+        Assert.Equal("license_refused", refused["error"]!["code"]!.GetValue<string>());
+        Assert.Equal("license_not_found", refused["error"]!["details"]!["code"]!.GetValue<string>());
+        Assert.Contains("No license has that key and e-mail address.", refused["error"]!["message"]!.GetValue<string>());
+
+        var update = (await chat.ApiAsync("update.check", new { }, token: token))["data"]!["update"]!;
+        Assert.Contains("no license to ask for updates with", update["problem"]!.GetValue<string>());
+        Assert.Null(update["available"]);
+        Assert.Equal(update["problem"]!.GetValue<string>(), (await chat.ApiAsync("update.get", new { }, token: token))["data"]!["update"]!["problem"]!.GetValue<string>());
+
+        var network = (await chat.ApiAsync("network.get", new { }, token: token))["data"]!;
+        Assert.Equal("127.0.0.1", network["address"]!.GetValue<string>());
+        Assert.False(network["https"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task AttachmentsAndTheDashboardAreServed()
+    {
+        await using var chat = await Chat.CreateAsync();
+        await chat.StartServerAsync();
+        var token = await chat.AdminAsync();
+        await using var agent = await AgentAsync(chat, token);
+        var (visitor, conversation) = await VisitorWritesAsync(chat, "Kari", "kari@example.com", "Here is a picture");
+        await using var _ = visitor;
+        long attachment;
+        using (var store = ValroVel.Server.Storage.Store.Open(Path.Combine(chat.Folder, "chat.db")))
+            attachment = store.InsertAttachment(conversation, "picture.png", "image/png", [1, 2, 3]);
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, chat.Base + "/files/" + attachment);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        using var file = await chat.Http.SendAsync(request);
+        Assert.Equal(new byte[] { 1, 2, 3 }, await file.Content.ReadAsByteArrayAsync());
+        Assert.Contains("sandbox", file.Headers.GetValues("Content-Security-Policy").Single());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await chat.Http.GetAsync(chat.Base + "/files/" + attachment)).StatusCode);
+
+        // The page names its files by their hashes, and they are served under those names.
+        var page = await chat.Http.GetStringAsync(chat.Base + "/dashboard/");
+        var script = System.Text.RegularExpressions.Regex.Match(page, "\"assets/app\\.js\\?v=([0-9a-f]{12})\"");
+        Assert.True(script.Success, page);
+        using var app = await chat.Http.GetAsync(chat.Base + "/dashboard/assets/app.js?v=" + script.Groups[1].Value);
+        Assert.Contains("immutable", app.Headers.CacheControl!.ToString());
+        Assert.Contains("conversations.list", await app.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Found, (await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).GetAsync(chat.Base + "/dashboard")).StatusCode);
+
+        // The preview is one response: its stylesheet, its script and the widget are in it.
+        var preview = await chat.Http.GetStringAsync(chat.Base + "/dashboard/preview");
+        Assert.DoesNotContain("src=\"assets/", preview);
+        Assert.DoesNotContain("href=\"assets/preview.css", preview);
+        Assert.Contains("valrovelPreview", preview);
+        Assert.Contains("data-flags=\"data:image/png;base64,", preview);
+    }
+
+    [Fact]
+    public async Task TheWidgetsSitesAndTheAgentsAddressesAreEnforced()
+    {
+        await using var chat = await Chat.CreateAsync();
+        await chat.RunAsync("--settings", "set", "widget.allowed_origins", "https://shop.example");
+        await chat.RunAsync("--settings", "set", "agents.allow", "10.9.9.9");
+        await chat.StartServerAsync();
+
+        await Assert.ThrowsAsync<System.Net.WebSockets.WebSocketException>(() => VisitorAsync(chat, "https://elsewhere.example"));
+        await using var allowed = await VisitorAsync(chat, "https://shop.example");
+        await allowed.SendAsync(new { type = "hello" });
+        Assert.NotNull(await allowed.ReceiveAsync("welcome"));
+
+        // From 127.0.0.1, which agents.allow leaves out: no API, no dashboard, no agent socket.
+        var refused = await chat.ApiAsync("setup.get", new { }, HttpStatusCode.Forbidden);
+        Assert.Equal("forbidden", refused["error"]!["code"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await chat.Http.GetAsync(chat.Base + "/dashboard/")).StatusCode);
+        await Assert.ThrowsAsync<System.Net.WebSockets.WebSocketException>(() => Peer.ConnectAsync(chat.Base + "/agent"));
+    }
 }
