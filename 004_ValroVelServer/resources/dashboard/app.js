@@ -3,7 +3,7 @@
 (function () {
   'use strict';
   var $ = function (id) { return document.getElementById(id); };
-  var token = null, socket = null, me = null, current = null, conversations = {}, agents = [];
+  var token = null, socket = null, me = null, current = null, conversations = {}, agents = [], shown = {};
   var pending = {}, nextRid = 1, typingTimer = null, typingOn = false;
   try { token = window.localStorage.getItem('chat.token'); } catch (e) { /* no storage */ }
 
@@ -152,6 +152,7 @@
       conversations[id] = data.conversation;
       $('messages').textContent = '';
       $('typing').textContent = '';
+      shown = {};
       data.messages.slice().reverse().sort(function (a, b) { return a.id - b.id; }).forEach(addMessage);
       showHead(current);
       renderList();
@@ -189,6 +190,9 @@
   }
 
   function addMessage(m) {
+    // The reply to a send and the broadcast of it are the same message.
+    if (shown[m.id]) return;
+    shown[m.id] = true;
     var box = $('messages');
     var empty = box.querySelector('.empty');
     if (empty) empty.remove();
