@@ -58,7 +58,7 @@ public static class SmsLicensing
     /// Why a license is not in force, in words for the person reading it.
     /// Reasons without a wording here are returned as they are.
     /// </summary>
-    public static string Explain(AppLicense license)
+    public static string Explain(this AppLicense license)
     {
         // An "updates_ended" reason with no UpdatesUntil date skips the first case and falls
         // through to the raw code.

@@ -206,7 +206,7 @@ public sealed class SmsUpdates : IDisposable
       }
 
       UpdateNotice notice = await InstallAsync(cancellationToken).ConfigureAwait(false);
-      // A notice is raised only for Installed and Refused. None and Failed stay quiet on an
+      // A notice is raised only for Installed and Refused. Nothing and Failed stay quiet on an
       // automatic look.
       if (notice.Step is UpdateStep.Installed or UpdateStep.Refused)
       {
@@ -295,7 +295,7 @@ public sealed class SmsUpdates : IDisposable
             _log?.Invoke("the update was not installed: " + result.Message);
          }
 
-         return new UpdateNotice(result.Failed ? UpdateStep.Failed : UpdateStep.None, result.Manifest?.Version, result.Message);
+         return new UpdateNotice(result.Failed ? UpdateStep.Failed : UpdateStep.Nothing, result.Manifest?.Version, result.Message);
       }
       finally
       {
