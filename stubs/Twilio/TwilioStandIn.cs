@@ -306,11 +306,17 @@ public sealed partial class TwilioStandIn : IAsyncDisposable
                 message.Reported = status;
                 try
                 {
-                    using var form = new FormUrlEncodedContent(new Dictionary<string, string>
+                    var fields = new Dictionary<string, string>
                     {
                         ["MessageSid"] = message.Sid, ["MessageStatus"] = status, ["AccountSid"] = _account, ["From"] = message.From, ["To"] = message.To,
-                    });
-                    await _http.PostAsync(message.StatusCallback, form, _stopping.Token);
+                    };
+                    using var request = new HttpRequestMessage(HttpMethod.Post, message.StatusCallback) { Content = new FormUrlEncodedContent(fields) };
+                    // Signed as Twilio signs its webhooks: HMAC-SHA1 under the auth token of the address and the
+                    // fields in name order.
+                    var signed = message.StatusCallback + string.Concat(fields.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + f.Value));
+                    request.Headers.Add("X-Twilio-Signature", Convert.ToBase64String(
+                        System.Security.Cryptography.HMACSHA1.HashData(Encoding.UTF8.GetBytes(_token), Encoding.UTF8.GetBytes(signed))));
+                    using var _ = await _http.SendAsync(request, _stopping.Token);
                 }
                 catch (Exception e) when (e is HttpRequestException or OperationCanceledException)
                 {

@@ -12,8 +12,9 @@ namespace Server.Tests;
 /// </summary>
 internal sealed class Chat : IAsyncDisposable
 {
-    private static readonly (HttpListener Listener, string Url) LicenseServer = RefusingLicenseServer.StartOnFreePort();
-    private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "chat.dll");
+    internal static readonly (HttpListener Listener, string Url) LicenseServer = RefusingLicenseServer.StartOnFreePort();
+    /// <summary>The program as it is installed: the executable named chat.</summary>
+    private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "chat");
     private Process? _server;
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("chat-").FullName;
@@ -97,8 +98,7 @@ internal sealed class Chat : IAsyncDisposable
 
     private ProcessStartInfo Start(string[] arguments)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        start.ArgumentList.Add(Program);
+        var start = new ProcessStartInfo(Program) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         start.ArgumentList.Add("--config");
         start.ArgumentList.Add(Settings);
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
@@ -106,7 +106,7 @@ internal sealed class Chat : IAsyncDisposable
         return start;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -99,6 +99,14 @@ internal sealed class SmsGateway
             return;
         }
         var count = int.TryParse(form.GetValueOrDefault("NumMedia"), NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? Math.Min(n, 10) : 0;
+        var body = form.GetValueOrDefault("Body") ?? "";
+        // A text from an agent's phone answers the chats relayed to it, and never becomes a visitor's.
+        var (handled, answer) = await _hub.Locked(() => _hub.RelayFromAgent(from, body, sid, count > 0));
+        if (handled)
+        {
+            await TwimlAsync(context, answer);
+            return;
+        }
         var media = new List<(string Name, string ContentType, byte[] Data)>();
         var rejected = 0;
         for (var i = 0; i < count; i++)
@@ -112,15 +120,15 @@ internal sealed class SmsGateway
             }
             media.Add(($"picture-{i + 1}{Extension(type)}", type, data));
         }
-        var body = form.GetValueOrDefault("Body") ?? "";
         await _hub.Locked(() => _hub.SmsReceived(from, body, sid, media, rejected));
-
-        var reply = rejected > 0 && Config.SmsMediaRejectReply is { } words
-            ? "<Message>" + System.Security.SecurityElement.Escape(words) + "</Message>"
-            : "";
-        await context.RespondAsync(200, "application/xml; charset=utf-8",
-            Encoding.UTF8.GetBytes($"<?xml version=\"1.0\" encoding=\"UTF-8\"?><Response>{reply}</Response>"));
+        await TwimlAsync(context, rejected > 0 ? Config.SmsMediaRejectReply : null);
     }
+
+    /// <summary>Twilio's answer to a text: the reply to text back, if there is one.</summary>
+    private static Task TwimlAsync(HttpContext context, string? reply) =>
+        context.RespondAsync(200, "application/xml; charset=utf-8", Encoding.UTF8.GetBytes(
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Response>"
+            + (reply is null ? "" : "<Message>" + System.Security.SecurityElement.Escape(reply) + "</Message>") + "</Response>"));
 
     /// <summary>What became of a text this server sent.</summary>
     public async Task HandleStatusAsync(HttpContext context)
