@@ -95,29 +95,28 @@ public sealed class SmsTests : IAsyncLifetime
         return JsonNode.Parse(await (await _http.SendAsync(request)).Content.ReadAsStringAsync())!;
     }
 
-    private static async Task Until(Func<bool> done)
+    private static async Task UntilAsync(Func<Task<bool>> done)
     {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
+        for (var i = 0; i < 100 && !await done(); i++) await Task.Delay(100);
+        Assert.True(await done());
     }
 
     [Fact]
     public async Task ATextComesInAsAConversationAndTheAnswerGoesOutAndIsDelivered()
     {
         // A signed text with two pictures: one small enough to keep, one past twilio.media_max_bytes.
-        using var post = new HttpClient();
-        string Picture(int size)
+        async Task<string> PictureAsync(int size)
         {
-            var inbound = post.PostAsync(_twilio.Url + "stub/inbound", new FormUrlEncodedContent(new Dictionary<string, string>
-                { ["From"] = Visitor, ["Body"] = "picture", ["MediaBase64"] = Convert.ToBase64String(new byte[size]) })).Result;
-            var message = JsonNode.Parse(inbound.Content.ReadAsStringAsync().Result)!["sid"]!.GetValue<string>();
-            var media = TwilioAsync($"2010-04-01/Accounts/{AccountSid}/Messages/{message}/Media.json").Result["media_list"]![0]!["uri"]!.GetValue<string>();
+            using var inbound = await _http.PostAsync(_twilio.Url + "stub/inbound", new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["From"] = Visitor, ["Body"] = "picture", ["MediaBase64"] = Convert.ToBase64String(new byte[size]) }));
+            var message = JsonNode.Parse(await inbound.Content.ReadAsStringAsync())!["sid"]!.GetValue<string>();
+            var media = (await TwilioAsync($"2010-04-01/Accounts/{AccountSid}/Messages/{message}/Media.json"))["media_list"]![0]!["uri"]!.GetValue<string>();
             return _twilio.Url + media.TrimStart('/').Replace(".json", "");
         }
         var form = new Dictionary<string, string>
         {
             ["From"] = Visitor, ["To"] = From, ["Body"] = "Do you ship to London?", ["MessageSid"] = "SMinbound1", ["NumMedia"] = "2",
-            ["MediaUrl0"] = Picture(100), ["MediaContentType0"] = "image/png", ["MediaUrl1"] = Picture(5000), ["MediaContentType1"] = "image/png",
+            ["MediaUrl0"] = await PictureAsync(100), ["MediaContentType0"] = "image/png", ["MediaUrl1"] = await PictureAsync(5000), ["MediaContentType1"] = "image/png",
         };
         Assert.Equal(HttpStatusCode.Forbidden, (await WebhookAsync(form, "bm90IGl0")).StatusCode);
         using var answer = await WebhookAsync(form);
@@ -137,14 +136,14 @@ public sealed class SmsTests : IAsyncLifetime
         // The answer goes to the visitor's phone and comes back delivered through the status callback.
         var reply = _store.InsertMessage(conversation.Id, "agent", null, "Ada", "text", "Yes, we do.", delivery: "queued");
         _gateway.Enqueue(reply.Id, conversation.Id, Visitor, "Yes, we do.");
-        await Until(() => _store.GetMessage(reply.Id)!.Delivery == "delivered");
+        await UntilAsync(() => Task.FromResult(_store.GetMessage(reply.Id)!.Delivery == "delivered"));
         var sent = (await TwilioAsync($"2010-04-01/Accounts/{AccountSid}/Messages.json?To={Uri.EscapeDataString(Visitor)}"))["messages"]!.AsArray();
         Assert.Contains(sent, m => m!["body"]!.GetValue<string>() == "Yes, we do." && m["from"]!.GetValue<string>() == From);
         Assert.Equal(_store.GetMessage(reply.Id)!.ExternalId, sent.First(m => m!["body"]!.GetValue<string>() == "Yes, we do.")!["sid"]!.GetValue<string>());
 
         // A chat relayed to an agent's phone.
         _gateway.EnqueueToAgent(conversation.Id, "+15550109999", "New SMS #1 from " + Visitor);
-        await Until(() => TwilioAsync("2010-04-01/Accounts/" + AccountSid + "/Messages.json?To=%2B15550109999").Result["messages"]!.AsArray().Count == 1);
+        await UntilAsync(async () => (await TwilioAsync("2010-04-01/Accounts/" + AccountSid + "/Messages.json?To=%2B15550109999"))["messages"]!.AsArray().Count == 1);
     }
 
     [Fact]
@@ -163,7 +162,7 @@ public sealed class SmsTests : IAsyncLifetime
         var usage = await _gateway.UsageAsync(30, refresh: false);
         Assert.Equal("0", usage["records"]![0]!["count"]!.GetValue<string>());
         _gateway.EnqueueToAgent(1, "+15550109999", "hello");
-        await Until(() => TwilioAsync("2010-04-01/Accounts/" + AccountSid + "/Messages.json").Result["messages"]!.AsArray().Count == 1);
+        await UntilAsync(async () => (await TwilioAsync("2010-04-01/Accounts/" + AccountSid + "/Messages.json"))["messages"]!.AsArray().Count == 1);
         // Kept for an hour, unless asked again.
         Assert.Equal("0", (await _gateway.UsageAsync(30, refresh: false))["records"]![0]!["count"]!.GetValue<string>());
         Assert.Equal("1", (await _gateway.UsageAsync(30, refresh: true))["records"]![0]!["count"]!.GetValue<string>());
