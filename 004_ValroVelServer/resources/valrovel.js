@@ -9,7 +9,7 @@
   var preview = script.hasAttribute('data-preview');
   var base = script.src.replace(/\/valrovel\.js(\?.*)?$/, '');
   var tokenKey = 'valrovel.token';
-  var socket = null, online = false, open = false, conversation = null, config = null, texts = {};
+  var socket = null, online = false, open = false, embedded = false, conversation = null, config = null, texts = {};
   var shown = {}, pending = {}, nextRid = 1, typingTimer = null, typingSent = false, lastAgent = 0;
 
   function h(tag, attrs) {
@@ -79,9 +79,9 @@
       el.style[position[1]] = 'var(--lc-offset-x)';
     });
     panel.style[position[0]] = 'calc(var(--lc-offset-y) + var(--lc-launcher-size) + 12px)';
+    embedded = !!embed;
     if (embed) {
       embed.appendChild(host);
-      launcher.hidden = true;
       toggle(true);
     } else if (!host.parentNode) {
       document.body.appendChild(host);
@@ -143,7 +143,7 @@
     email.required = away && offline.email === 'required';
     name.required = away && offline.name === 'required';
     form.hidden = away && offline.mode !== 'form';
-    launcher.hidden = launcher.hidden || (away && offline.mode === 'hide' && !open);
+    launcher.hidden = embedded || (away && offline.mode === 'hide' && !open);
   }
 
   function toggle(state) {

@@ -128,7 +128,7 @@ public sealed partial class TwilioStandIn : IAsyncDisposable
     {
         const string Accounts = "/2010-04-01/Accounts/{account}";
         _app.MapGet(Accounts + ".json", (HttpContext c, string account) =>
-            Refusal(c, account.Replace(".json", "")) ?? Results.Json(new { sid = _account, friendly_name = "Stand-in account", status = "active", type = "Full" }));
+            Refusal(c, account) ?? Results.Json(new { sid = _account, friendly_name = "Stand-in account", status = "active", type = "Full" }));
 
         _app.MapGet(Accounts + "/IncomingPhoneNumbers.json", (HttpContext c, string account) => Refusal(c, account) ?? Results.Json(new
         {

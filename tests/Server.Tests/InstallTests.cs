@@ -93,8 +93,8 @@ public class InstallTests
 
         var refresh = await chat.RunAsync("--license-status", "--refresh");
         Assert.Equal(1, refresh.Code);
-        Assert.Contains("the license server no longer licenses this server", refresh.Output);
-        Assert.Contains("This machine has no activation on the license server.", refresh.Output);
+        Assert.Contains("the license server no longer licenses this server", refresh.Error);
+        Assert.Contains("This machine has no activation on the license server.", refresh.Error);
         Assert.False(File.Exists(LicenseFile.PathIn(chat.Folder)));
 
         Activated();

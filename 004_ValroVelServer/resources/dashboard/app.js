@@ -153,7 +153,7 @@
       $('messages').textContent = '';
       $('typing').textContent = '';
       shown = {};
-      data.messages.slice().reverse().sort(function (a, b) { return a.id - b.id; }).forEach(addMessage);
+      data.messages.slice().sort(function (a, b) { return a.id - b.id; }).forEach(addMessage);
       showHead(current);
       renderList();
       if (data.messages.length) markRead(Math.max.apply(null, data.messages.map(function (m) { return m.id; })));

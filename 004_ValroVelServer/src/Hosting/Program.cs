@@ -49,6 +49,8 @@ internal static class Program
 
         var command = arguments.Count > 0 ? arguments[0] : null;
         var rest = arguments.Skip(1).ToList();
+        // A command's answer is its output; what it logs on the way goes to standard error.
+        if (command is not null) Log.Configure(null, "text", "warn", stderrToo: true);
         try
         {
             return command switch
