@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -91,8 +90,8 @@ public static class LicenseBlob
 
         if (root.ValueKind != JsonValueKind.Object
             || Number(root, "license_id") is not { } licenseId
-            || Text(root, "product") is not { } signedProduct
-            || Time(root, "expiry") is not { } expiry)
+            || Release.Text(root, "product") is not { } signedProduct
+            || Release.Time(root, "expiry") is not { } expiry)
         {
             reason = "unreadable";
             return false;
@@ -103,7 +102,7 @@ public static class LicenseBlob
             reason = "wrong_product";
             return false;
         }
-        var fingerprint = Text(root, "machine_fingerprint");
+        var fingerprint = Release.Text(root, "machine_fingerprint");
         if (fingerprint != machineFingerprint)
         {
             reason = "wrong_machine";
@@ -119,29 +118,20 @@ public static class LicenseBlob
             licenseId,
             Number(root, "activation_id") ?? 0,
             signedProduct,
-            Text(root, "tier") ?? "",
+            Release.Text(root, "tier") ?? "",
             (int)(Number(root, "seats") ?? 1),
             expiry,
-            Time(root, "license_expires_at"),
+            Release.Time(root, "license_expires_at"),
             root.TryGetProperty("features", out var features) ? features : default,
-            Time(root, "issued_at") ?? DateTimeOffset.MinValue,
+            Release.Time(root, "issued_at") ?? DateTimeOffset.MinValue,
             fingerprint,
             root);
         reason = "";
         return true;
     }
 
-    private static string? Text(JsonElement root, string name) =>
-        root.TryGetProperty(name, out var field) && field.ValueKind == JsonValueKind.String ? field.GetString() : null;
-
     private static long? Number(JsonElement root, string name) =>
         root.TryGetProperty(name, out var field) && field.ValueKind == JsonValueKind.Number && field.TryGetInt64(out var value)
             ? value
-            : null;
-
-    private static DateTimeOffset? Time(JsonElement root, string name) =>
-        Text(root, name) is { } text && DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at)
-            ? at
             : null;
 }

@@ -165,12 +165,12 @@ public static class Release
         return informational.Split('+')[0];
     }
 
-    private static string? Text(JsonElement root, string name) =>
+    internal static string? Text(JsonElement root, string name) =>
         root.TryGetProperty(name, out var field) && field.ValueKind == JsonValueKind.String
             ? field.GetString()
             : null;
 
-    private static DateTimeOffset? Time(JsonElement root, string name) =>
+    internal static DateTimeOffset? Time(JsonElement root, string name) =>
         Text(root, name) is { } text
             && DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at)

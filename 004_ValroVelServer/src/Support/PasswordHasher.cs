@@ -17,7 +17,11 @@ public static class PasswordHasher
 
     /// <summary>A valid hash of nothing anyone types, checked against when there is no such agent, so a
     /// wrong name takes as long as a wrong password.</summary>
-    public static string Decoy { get; } = Hash(Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)));
+    public static string Decoy => LazyDecoy.Value;
+
+    // Made on the first failed sign-in, not with the class: a command that only hashes one password
+    // pays for one.
+    private static readonly Lazy<string> LazyDecoy = new(() => Hash(Convert.ToBase64String(RandomNumberGenerator.GetBytes(24))));
 
     public static string Hash(string password)
     {
