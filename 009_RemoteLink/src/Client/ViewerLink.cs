@@ -68,7 +68,7 @@ public sealed class ViewerLink : IAsyncDisposable
 	/// </summary>
 	public static async Task<GatewaySignIn> SignInAsync(
 		GatewayAddress gateway, CertificatePolicy policy,
-		string user, string password, string? totp, string client,
+		string user, string password, string? otp, string client,
 		CancellationToken cancel)
 	{
 		// The handler and client are disposed when sign-in returns, so no connection outlives this
@@ -83,7 +83,7 @@ public sealed class ViewerLink : IAsyncDisposable
 		using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
 		http.DefaultRequestHeaders.UserAgent.ParseAdd("Remote-Link/1");
 		using var body = new StringContent(JsonSerializer.Serialize(
-			new { user, password, totp, client }), System.Text.Encoding.UTF8, "application/json");
+			new { user, password, totp = otp, client }), System.Text.Encoding.UTF8, "application/json");
 		using var response = await http.PostAsync(gateway.Http("api/v1/signin"), body, cancel);
 		using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancel));
 		// Ok is relied on to turn an error reply into an exception; the token and username are
