@@ -96,9 +96,7 @@ public sealed class LinkGatewayStandIn : IAsyncDisposable
         await using var standIn = await StartAsync(user, password,
             int.Parse(Option("--port") ?? GatewayAddress.DefaultPort.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
         Console.WriteLine($"Link gateway stand-in on {standIn.Url} for {user}; a host enrolls with {standIn.EnrollCode} (Ctrl-C ends it)");
-        var done = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-        await done.Task;
+        await standIn._app.WaitForShutdownAsync();
     }
 
     private static string Digits() => RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000).ToString(CultureInfo.InvariantCulture);
