@@ -111,3 +111,47 @@ public static class FileKinds
     public static FileKind Of(CodeLanguage language)
         => ByLanguage.TryGetValue(language, out var kind) ? kind : FileKind.File;
 }
+
+/// <summary>
+/// The kind of a file, for its icon and how it opens. File is no particular kind; the rest follow it without
+/// gaps, since the app numbers its icons by them.
+/// </summary>
+public enum FileKind
+{
+    File,
+    Image,
+    Archive,
+    Pdf,
+    Key,
+    Binary,
+    Media,
+    Document,
+    TypeScript,
+    Text,
+    Shell,
+    Php,
+    Config,
+    Json,
+    Xml,
+    Html,
+    Css,
+    JavaScript,
+    Python,
+    Perl,
+    Ruby,
+    Lua,
+    Sql,
+    Docker,
+    Make,
+    Markdown,
+    Diff,
+    PowerShell,
+    Batch,
+    C,
+    CSharp,
+    Java,
+    Go,
+    Rust,
+    // The app's own: a database file it opens itself.
+    Database,
+}

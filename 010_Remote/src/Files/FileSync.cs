@@ -250,3 +250,26 @@ public static class FileSync
     /// <summary>Things that mean a place could not be looked at, and so the walk should say so about it and carry on with the rest - short of the connection going, which means there is nothing left to carry on with.</summary>
     private static bool Unreadable(Exception ex) => ex is IOException or UnauthorizedAccessException || (ex is SshException and not SshDisconnectedException);
 }
+
+/// <summary>What a sync plan would do with one name.</summary>
+public enum SyncKind
+{
+    /// <summary>Not at the far end yet.</summary>
+    New,
+    /// <summary>There, but of another size or older.</summary>
+    Changed,
+    /// <summary>There and newer than this end's: written only when asked.</summary>
+    NewerThere,
+    /// <summary>A link, to be made as a link.</summary>
+    Link,
+    /// <summary>Cannot be written: something of the other sort has the name there.</summary>
+    Blocked,
+}
+
+/// <summary>What to do about a link: copy what it points at, make it as a link, or leave it out.</summary>
+public enum LinkChoice
+{
+    Follow,
+    Link,
+    Skip,
+}

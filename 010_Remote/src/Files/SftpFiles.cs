@@ -100,7 +100,7 @@ public sealed class SftpFiles : IRemoteFiles
 
 	/// <inheritdoc />
 	public Task RenameAsync(string from, string to, CancellationToken cancellationToken) =>
-		this.client.RenameAsync(from, to, overwrite: false, cancellationToken);
+		this.client.RenameAsync(from, to, replace: false, cancellationToken);
 
 	/// <inheritdoc />
 	public Task SetModeAsync(string path, uint mode, CancellationToken cancellationToken) =>

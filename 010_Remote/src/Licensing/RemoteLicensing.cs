@@ -38,7 +38,7 @@ public static class RemoteLicensing
     public const string FingerprintVersion = "remote-fp-v1";
 
     /// <summary>The wording every Welradex product's license file shares.</summary>
-    public static readonly LicenseFileFormat FileFormat = new(magic: "RLIC1", scope: "remote-license-v1");
+    public static readonly LicenseFileFormat FileFormat = new("RLIC1", "remote-license-v1");
 
     /// <summary>This build's version, what update assurance is measured against.</summary>
     public static string Version { get; } = Release.VersionOf(typeof(RemoteLicensing).Assembly);
@@ -58,6 +58,7 @@ public static class RemoteLicensing
     /// license portal shows a computer by.</summary>
     public static ActivationDetails Details(string? machineName) => new(
         string.IsNullOrEmpty(machineName) ? Environment.MachineName : machineName,
+        Note: null,
         Edition: ActivationDetails.ThisEdition,
         Version: Version);
 

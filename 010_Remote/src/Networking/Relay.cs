@@ -8,14 +8,14 @@ namespace Remote.Networking;
 /// </summary>
 /// <param name="Content">The bytes that were transferred.</param>
 /// <param name="Item">The path the relay stored the file at.</param>
-/// <param name="Through">The address of the relay that carried it.</param>
-public sealed record RemoteRead(byte[] Content, FileItem Item, string Through);
+/// <param name="Through">The account it was read as through sudo; null when read as the signed-in user.</param>
+public sealed record RemoteRead(byte[] Content, FileItem Item, string? Through = null);
 
 /// <summary>
 /// One file handed to <index>another device</index> through a relay, stored where the other side
 /// will find it.
 /// </summary>
 /// <param name="Item">Where the file was stored on the other side.</param>
-/// <param name="Through">The address of the relay used.</param>
-/// <param name="Restored">One of our own files coming back to us.</param>
-public sealed record RemoteSaved(FileItem Item, string Through, bool Restored);
+/// <param name="Through">The account it was written as through sudo; null when written as the signed-in user.</param>
+/// <param name="Restored">Whether the owner or mode the file had was put back after writing it.</param>
+public sealed record RemoteSaved(FileItem Item, string? Through = null, bool Restored = false);

@@ -242,4 +242,9 @@ public sealed partial record SessionProfile
             Macs = Intersect(Macs, defaults.Macs, supported.Macs),
         }).WithCompression(Compression);
     }
+
+    // No list of the user's keeps the defaults; a list keeps its own order and only the names
+    // both the defaults and the library have.
+    private static IReadOnlyList<string> Intersect(List<string>? chosen, IReadOnlyList<string> defaults, IReadOnlyList<string> supported) =>
+        chosen is null or [] ? defaults : [.. chosen.Where(name => defaults.Contains(name) && supported.Contains(name))];
 }

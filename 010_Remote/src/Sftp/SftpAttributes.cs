@@ -63,4 +63,19 @@ public sealed record SftpAttributes
 
         return result;
     }
+
+    /// <summary>Writes the fields that are set, each behind its flag, in the order <see cref="Read"/> takes them.</summary>
+    internal void Write(Ssh.SshWriter writer)
+    {
+        bool owner = UserId is not null || GroupId is not null;
+        bool times = Accessed is not null || Modified is not null;
+        writer.UInt32((Size is null ? 0u : 1u) | (owner ? 2u : 0u) | (Mode is null ? 0u : 4u) | (times ? 8u : 0u));
+        if (Size is { } size) writer.UInt64((ulong)size);
+        // The protocol sets both ids or both times together; the one not given is taken from the other.
+        if (owner) writer.UInt32(UserId ?? GroupId!.Value).UInt32(GroupId ?? UserId!.Value);
+        if (Mode is { } mode) writer.UInt32(mode);
+        if (times)
+            writer.UInt32((uint)(Accessed ?? Modified)!.Value.ToUnixTimeSeconds())
+                .UInt32((uint)(Modified ?? Accessed)!.Value.ToUnixTimeSeconds());
+    }
 }

@@ -465,7 +465,7 @@ public sealed class SftpClient : IAsyncDisposable
       // After the read loop has ended nothing can answer, so new requests fail immediately.
       if (_failure != null)
       {
-        throw new SshDisconnectedException(_failure.Message, innerException: _failure);
+        throw new SshDisconnectedException(_failure.Message, inner: _failure);
       }
 
       id = _nextId++;
@@ -559,7 +559,7 @@ public sealed class SftpClient : IAsyncDisposable
 
     foreach (var waiter in waiting)
     {
-      waiter.TrySetException(new SshDisconnectedException(ending.Message, innerException: ending));
+      waiter.TrySetException(new SshDisconnectedException(ending.Message, inner: ending));
     }
   }
 

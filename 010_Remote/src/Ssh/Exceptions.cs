@@ -13,3 +13,14 @@ public sealed class SshDisconnectedException(string message, uint? reasonCode = 
 	/// <summary>The numeric disconnect reason, when the farewell gave one.</summary>
 	public uint? ReasonCode { get; } = reasonCode;
 }
+
+/// <summary>The two sides have no algorithm of one kind in common.</summary>
+public sealed class SshNegotiationException(string what, string[] serverOffers)
+	: SshException($"The server and this program have no {what} in common. The server offers: {(serverOffers.Length == 0 ? "nothing" : string.Join(", ", serverOffers))}.")
+{
+	/// <summary>What could not be agreed: "cipher", "MAC" and so on.</summary>
+	public string What { get; } = what;
+
+	/// <summary>The server's own list for it.</summary>
+	public IReadOnlyList<string> ServerOffers { get; } = serverOffers;
+}

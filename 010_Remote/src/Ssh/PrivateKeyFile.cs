@@ -16,7 +16,7 @@ public static class PrivateKeyFile
   private const string OpenSshMagic = "openssh-key-v1\0";
 
   /// <summary>Loads a key file. <paramref name="passphrase"/> may be null when the file is not protected.</summary>
-  public static SshPrivateKey Load(string path, string? passphrase)
+  public static SshPrivateKey Load(string path, string? passphrase = null)
   {
     string text;
     try
@@ -716,7 +716,7 @@ public static class PrivateKeyFile
     // and uses HMAC-SHA-1; format 3 (unencrypted) uses HMAC-SHA-256 with an empty key.
     var mac = formatVersion == 2
       ? HMACSHA1.HashData(SHA1.HashData([.. "putty-private-key-file-mac-key"u8.ToArray(), .. pass]), macInput)
-      : HMACSHA256.HashData([], macInput);
+      : HMACSHA256.HashData(Array.Empty<byte>(), macInput);
     // FixedTimeEquals returns false when lengths differ, so a missing Private-MAC header fails the
     // check instead of passing.
     if (!CryptographicOperations.FixedTimeEquals(mac,

@@ -5,6 +5,14 @@ using System.Text;
 
 namespace Remote.Ssh;
 
+/// <summary>The kind of proxy a connection goes through, if any.</summary>
+public enum ProxyKind
+{
+    None,
+    Socks5,
+    Http,
+}
+
 /// <summary>
 /// A way through a firewall proxy instead of reaching the server directly: the kind of proxy,
 /// its <c>Host</c> and <c>Port</c>, and an optional user name and password to sign in with.

@@ -606,6 +606,36 @@ public sealed class ZmodemLink
         }
     }
 
+    /// <summary>Sends <paramref name="files"/> to the receiver waiting on the other side (the server's rz), one after the other, then ends the session: ZFIN, the receiver's ZFIN, and "OO".</summary>
+    public async Task SendAsync(IReadOnlyList<ZmodemFile> files, Action<ZmodemProgress>? progress, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var ready = await ReadyAsync(cancellationToken).ConfigureAwait(false);
+            for (int index = 0; index < files.Count; index++)
+                ready = await SendFileAsync(files, index, ready, progress, cancellationToken).ConfigureAwait(false);
+            // The receiver answers ZFIN with its own; without an answer ZFIN is sent again, five
+            // times at most, and the session is ended all the same.
+            for (int attempt = 0; attempt < 5; attempt++)
+            {
+                await SendHexAsync(new Header(ZFIN, 0, 0, 0, 0), cancellationToken).ConfigureAwait(false);
+                Header? header;
+                do header = await HeaderAsync(Timeout, cancellationToken).ConfigureAwait(false);
+                while (header is { Type: not ZFIN });
+                if (header is not null)
+                    break;
+            }
+            await write("OO"u8.ToArray(), cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or IOException or UnauthorizedAccessException)
+        {
+            // As when receiving: the other side is told to stop unless it ended the transfer itself.
+            if (exception is not ZmodemException { CancelledByOtherSide: true })
+                await AbortAsync(CancellationToken.None).ConfigureAwait(false);
+            throw exception is UnauthorizedAccessException ? new ZmodemException(exception.Message, cancelledByOtherSide: false) : exception;
+        }
+    }
+
     /// <summary>What the receiver said while data was going out: a position to resend from, <see cref="NoMore"/> to skip the file, or -1.</summary>
     async Task<long> InterruptedAsync(ZmodemFile file, CancellationToken cancellationToken)
     {

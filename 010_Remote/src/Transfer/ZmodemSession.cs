@@ -34,3 +34,11 @@ public sealed class ZmodemException : IOException
 
     public bool CancelledByOtherSide { get; }
 }
+
+/// <summary>How one file of a batch ended: moved whole, passed over by the receiver (as rz does with a file it has), or failed.</summary>
+public enum ZmodemOutcome
+{
+    Done,
+    Skipped,
+    Failed,
+}
