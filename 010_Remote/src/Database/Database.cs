@@ -17,7 +17,7 @@ public static class DatabaseConnector
     };
 
     /// <summary>Drains every result of the script and sums what it changed.</summary>
-    public static async Task<long> RunAsync(this IDatabaseConnection connection, string sql, CancellationToken cancellationToken)
+    public static async Task<long> RunAsync(this IDatabaseConnection connection, string sql, CancellationToken cancellationToken = default)
     {
         long affected = 0;
         await using DbReader results = await connection.ExecuteAsync(sql, cancellationToken).ConfigureAwait(false);
@@ -33,7 +33,7 @@ public static class DatabaseConnector
     }
 
     /// <summary>Collects the first result's rows; the rest of the script runs but is not kept.</summary>
-    public static async Task<List<object?[]>> RowsAsync(this IDatabaseConnection connection, string sql, CancellationToken cancellationToken)
+    public static async Task<List<object?[]>> RowsAsync(this IDatabaseConnection connection, string sql, CancellationToken cancellationToken = default)
     {
         List<object?[]> rows = new();
         // Disposing the reader ends the script after the first set; its other results are not read

@@ -42,6 +42,35 @@ public sealed class MySqlActivity
 
 	private MySqlSample? _before;
 
+	/// <summary>One look at the server over <paramref name="connection"/>: its counts, set against the look before,
+	/// and what each connection is doing. The settings are read once; the memory count is not asked again once the
+	/// server has shown it keeps none.</summary>
+	public async Task<MySqlLook> LookAsync(IDatabaseConnection connection, CancellationToken cancellationToken)
+	{
+		_variables ??= Pairs(await connection.RowsAsync(VariablesSql, cancellationToken).ConfigureAwait(false));
+		var counts = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+		foreach (var (name, value) in Pairs(await connection.RowsAsync(StatusSql, cancellationToken).ConfigureAwait(false)))
+			if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count)) counts[name] = count;
+		long? memory = null;
+		if (_countsMemory != false)
+		{
+			try
+			{
+				var rows = await connection.RowsAsync(MemorySql, cancellationToken).ConfigureAwait(false);
+				memory = rows is [[var sum, ..], ..] && long.TryParse(Text(sum).Split('.')[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var used) && used > 0 ? used : null;
+			}
+			catch (DatabaseException refused) when (!refused.ConnectionLost) { }
+			_countsMemory = memory is not null;
+		}
+		// MariaDB counts its memory itself where performance_schema does not.
+		if (memory is null && counts.TryGetValue("Memory_used", out var own) && own > 0) memory = own;
+		var now = new MySqlSample(DateTime.UtcNow, counts, _variables, memory);
+		var processes = Processes(await connection.RowsAsync(ProcessesSql, cancellationToken).ConfigureAwait(false));
+		var look = new MySqlLook(now, _before!, processes);
+		_before = now;
+		return look;
+	}
+
 	/// <summary>The first value for each name, with names compared without regard to case.</summary>
 	private static Dictionary<string, string> Pairs(List<object?[]> rows) => rows.Where(row => row.Length >= 2)
 		.GroupBy(row => Text(row[0]), StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key,

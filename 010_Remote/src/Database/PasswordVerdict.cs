@@ -7,8 +7,8 @@ public sealed record PasswordVerdict(double Bits, PasswordStrength Strength, str
 	public string Word => Strength switch
 	{
 		PasswordStrength.None => "",
-		PasswordStrength.VeryWeak => "Very weak",
-		PasswordStrength.Weak => "Weak",
+		PasswordStrength.Weak => "Very weak",
+		PasswordStrength.Poor => "Weak",
 		PasswordStrength.Fair => "Fair",
 		PasswordStrength.Strong => "Strong",
 		_ => "Very strong",

@@ -857,7 +857,7 @@ namespace Remote.Database
 			{
 				// aliases is null for WHERE kept whole after moved ON conditions, but Condition is
 				// only reached with a set there; None is passed from ON.
-				if ( _kind == DatabaseKind.MySqlFamily && Json( from, to, aliases! ) is { } document )
+				if ( _kind == DatabaseKind.MySql && Json( from, to, aliases! ) is { } document )
 					return document;
 
 				// The condition's operators outside any bracket: the sheet says a condition with just one.

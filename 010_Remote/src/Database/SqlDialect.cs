@@ -61,8 +61,8 @@ public abstract class SqlDialect
     /// <summary>The stored procedures, functions and triggers of one database, as name and kind; null where the server keeps none.</summary>
     public virtual string? RoutinesSql(string database) => null;
 
-    /// <summary>The SQL that reads the source of a stored routine, and the number of columns a row must allow for.</summary>
-    public virtual (string Sql, int Columns)? RoutineSourceSql(RoutineEntry routine) => null;
+    /// <summary>The SQL that reads the source of a stored routine, and the index of the column the source is in.</summary>
+    public virtual (string Sql, int Column)? RoutineSourceSql(RoutineEntry routine) => null;
 
     /// <summary>
     /// Decimals outside the long range and doubles of 9e18 or more in size fall through to parsing,

@@ -55,7 +55,7 @@ internal sealed class SqlServerDialect : SqlDialect
     }
 
     /// <summary>Returns the statement for a routine's definition.</summary>
-    public override (string Sql, int Line)? RoutineSourceSql(RoutineEntry routine) =>
+    public override (string Sql, int Column)? RoutineSourceSql(RoutineEntry routine) =>
         ($"SELECT m.definition FROM {(routine.Path.Database.Length > 0 ? Quote(routine.Path.Database) + "." : "")}sys.sql_modules m WHERE m.object_id = OBJECT_ID({Text(Table(routine.Path))})", 0);
 
     /// <summary>Returns the query turned into one page.</summary>

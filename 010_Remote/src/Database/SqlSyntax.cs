@@ -529,7 +529,7 @@ public static class SqlSyntax
 		statements.AddRange (Split (text, kind).Select (statement => text[statement.Start..statement.End]));
 
 		// The list is wrapped so that callers get only the read-only view.
-		return new TheList<string> (statements);
+		return new System.Collections.ObjectModel.ReadOnlyCollection<string> (statements);
 	}
 
 	/// <summary>Every statement of <paramref name="text"/> with where it begins and where what is said of it ends.</summary>
@@ -585,7 +585,7 @@ public static class SqlSyntax
 	/// keystroke, so it is offered even where nothing is typed yet.
 	/// </para>
 	/// </remarks>
-	public static Remote.Scripting.Completions? Complete(string text, int caret, bool asked, DatabaseKind kind, ISqlCatalog? catalog)
+	public static Remote.Scripting.Completions? Complete(string text, int caret, bool asked, DatabaseKind kind, ISqlCatalog? catalog = null)
 	{
 		caret = Math.Clamp (caret, 0, text.Length);
 
@@ -719,7 +719,7 @@ public static class SqlSyntax
 		}
 
 		return new Remote.Scripting.Completions (start, caret - start,
-			new TheList<Remote.Scripting.Completion> ([.. matching.Take (Most).Select (choice => new Remote.Scripting.Completion (choice.Name, insert (choice), choice.Form, choice.Says))]));
+			new System.Collections.ObjectModel.ReadOnlyCollection<Remote.Scripting.Completion> ([.. matching.Take (Most).Select (choice => new Remote.Scripting.Completion (choice.Name, insert (choice), choice.Form, choice.Says))]));
 	}
 
 	/// <summary>The names of a path before the '<c>.</c>' at <paramref name="dot"/>, first to last.</summary>
@@ -1017,10 +1017,10 @@ public static class SqlSyntax
 		var functions = place is Place.Table || (place is Place.Anything && !afterAs);
 
 		// The dialect's keywords, and its functions where a value or a table may stand.
-		choices.AddRange (words.Offered.Where (word => functions || !word.Word)
-			.Select (word => word.Word
-				? new Choice (Sort.Function, word.Name, "function", "")
-				: new Choice (Sort.Keyword, word.Name, "keyword", "")));
+		choices.AddRange (words.Offered.Where (word => functions || !word.Function)
+			.Select (word => word.Function
+				? new Choice (Sort.Function, word.Word, "function", "")
+				: new Choice (Sort.Keyword, word.Word, "keyword", "")));
 
 		return choices;
 	}

@@ -32,6 +32,94 @@ public static class TableCopy
         }
     }
 
+    /// <summary>Copies one table from one connection into <paramref name="into"/> on another: its columns as the target
+    /// writes them, then its rows and its indexes, as the options say. What the target cannot keep as it was is noted.</summary>
+    /// <remarks>
+    /// Where the target can undo a CREATE, the whole table is made in one transaction, so one that fails or is cancelled
+    /// leaves the target as it was. Elsewhere (MySQL) a table that replaces another is built beside it under a name of
+    /// its own and only then put in its place, and one made new is dropped again when the copy fails.
+    /// </remarks>
+    public static async Task<CopyResult> CopyAsync(IDatabaseConnection from, TablePath table, IDatabaseConnection to, TablePath into,
+        CopyOptions options, IProgress<CopyProgress>? progress, CancellationToken cancellationToken)
+    {
+        SqlDialect read = SqlDialect.For(from.Kind), write = SqlDialect.For(to.Kind);
+        List<string> notes = [];
+        bool there = await ExistsAsync(to, into, cancellationToken).ConfigureAwait(false);
+        if (there && options.WhenThere == WhenThere.Stop) throw new DatabaseException($"There is a table {into} already.");
+        if (there && options.WhenThere == WhenThere.Leave)
+        {
+            notes.Add($"{into} is there already, and was left as it is");
+            return new CopyResult(0, notes);
+        }
+
+        progress?.Report(new CopyProgress("reading how it is made", 0, 0));
+        TableDefinition shape = Fit(await read.DescribeAsync(from, table, cancellationToken).ConfigureAwait(false), read, write, notes);
+        long total = 0;
+        if (options.Rows && (await DatabaseConnector.RowsAsync(from, read.Count(table), cancellationToken).ConfigureAwait(false)) is [[var counted, ..], ..])
+            total = Convert.ToInt64(counted, CultureInfo.InvariantCulture);
+
+        bool create = !there || options.WhenThere == WhenThere.Replace;
+        bool undoable = write.DdlInTransaction;
+        // Where a CREATE cannot be undone, a table that replaces another is built beside it first.
+        TablePath building = create && there && !undoable ? into with { Name = Shorten(into.Name) + "_copying" } : into;
+        if (create && from.Kind == to.Kind)
+        {
+            HashSet<string> keyed = new(shape.PrimaryKey.Concat(shape.Indexes.SelectMany(index => index.Columns)), StringComparer.OrdinalIgnoreCase);
+            foreach (ColumnDefinition column in shape.Columns.Where(column => column.NativeType.Length > 0 && !Same(column.NativeType, write.TypeOf(column, keyed.Contains(column.Name)))))
+                notes.Add($"{column.Name} is {write.TypeOf(column, keyed.Contains(column.Name))} there, where it was {column.NativeType}");
+        }
+
+        long rows = 0;
+        bool made = false;
+        try
+        {
+            if (undoable) await RunAsync(to, write.Begin, cancellationToken).ConfigureAwait(false);
+            if (create)
+            {
+                progress?.Report(new CopyProgress("making the table", 0, total));
+                if (there && undoable) await RunAsync(to, write.Drop(into), cancellationToken).ConfigureAwait(false);
+                await RunAsync(to, write.CreateTable(building, shape), cancellationToken).ConfigureAwait(false);
+                made = true;
+            }
+            // Without transactional DDL the rows still go in one transaction of their own.
+            if (!undoable) await RunAsync(to, write.Begin, cancellationToken).ConfigureAwait(false);
+            if (write.BeforeRows(building, shape) is { } before) await RunAsync(to, before, cancellationToken).ConfigureAwait(false);
+            if (options.Rows)
+            {
+                List<ColumnDefinition> columns = [.. shape.Columns];
+                string insert = "INSERT INTO " + write.Table(building) + " (" + string.Join(", ", columns.Select(column => write.Quote(column.Name))) + ") VALUES ";
+                rows = await RowsAsync(from, read.SelectAll(table, columns.Select(column => column.Name)), to, insert, write, columns,
+                    done => progress?.Report(new CopyProgress("copying rows", done, total)), cancellationToken).ConfigureAwait(false);
+            }
+            if (write.AfterRows(building, shape) is { } after) await RunAsync(to, after, cancellationToken).ConfigureAwait(false);
+            if (!undoable) await RunAsync(to, "COMMIT", cancellationToken).ConfigureAwait(false);
+            if (building != into)
+            {
+                await RunAsync(to, write.Drop(into), cancellationToken).ConfigureAwait(false);
+                await RunAsync(to, write.Rename(building, into.Name), cancellationToken).ConfigureAwait(false);
+            }
+            if (create && options.Indexes)
+            {
+                progress?.Report(new CopyProgress("adding its indexes", rows, total));
+                foreach (string index in write.CreateIndexes(into, shape))
+                    await IndexAsync(to, write, index, notes, cancellationToken).ConfigureAwait(false);
+            }
+            if (undoable) await RunAsync(to, "COMMIT", cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception failed) when (failed is not DatabaseException { ConnectionLost: true })
+        {
+            // Undone without the caller's token, so a cancelled copy still leaves the target as it was.
+            try
+            {
+                await DatabaseConnector.RunAsync(to, "ROLLBACK", CancellationToken.None).ConfigureAwait(false);
+                if (made && !undoable) await DatabaseConnector.RunAsync(to, write.Drop(building), CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception clean) when (clean is DatabaseException or IOException or InvalidOperationException) { }
+            throw;
+        }
+        return new CopyResult(rows, notes);
+    }
+
     /// <summary>Whether a table of this name is already there on a connection.</summary>
     public static async Task<bool> ExistsAsync(IDatabaseConnection connection, TablePath table, CancellationToken cancellationToken)
     {

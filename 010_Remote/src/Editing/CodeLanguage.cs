@@ -143,7 +143,7 @@ namespace Remote.Editing {
 
         /// Chooses the language by name, extension and then content, because
         /// configuration files on a server often have no extension at all.
-        public static CodeLanguage Detect(string path, string text)
+        public static CodeLanguage Detect(string path, string text = "")
         {
             // Backslashes are turned into slashes so that Windows paths split on the same
             // separator and match the directory tests below.

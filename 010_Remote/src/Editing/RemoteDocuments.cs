@@ -1,4 +1,5 @@
 using System.Text;
+using Remote.Networking;
 
 namespace Remote.Editing;
 

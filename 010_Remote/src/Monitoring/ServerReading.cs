@@ -104,7 +104,7 @@ public static class ServerReading
             UserId = user,
             ReadsJournal = user == 0 || groups.Any(group => group is "systemd-journal" or "adm" or "wheel"),
             Users = names,
-            Addresses = new EquatableArray<string>(Words(First(parts, "addresses")).ToArray())
+            Addresses = new EquatableList<string>(Words(First(parts, "addresses")).ToArray())
         };
     }
 

@@ -5,6 +5,13 @@ namespace Remote.Database.MySql;
 /// </summary>
 public sealed class MySqlException : DatabaseException
 {
+    public MySqlException(int number, string? sqlState, string message, bool connectionLost)
+        : base(message, number.ToString(System.Globalization.CultureInfo.InvariantCulture), connectionLost)
+    {
+        Number = number;
+        SqlState = sqlState;
+    }
+
     /// <summary>The server's code for the trouble.</summary>
     /// <remarks>The people who run MySQL will recognize these.</remarks>
     public int Number { get; }

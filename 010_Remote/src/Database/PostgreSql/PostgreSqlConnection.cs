@@ -147,7 +147,7 @@ public sealed class PostgreSqlConnection : IDatabaseConnection
         if (answer == (byte)'N')
         {
             // Going on without TLS only where the account allows it and the caller does not insist.
-            if (target.Tls != DatabaseTls.Sometimes || mustBeSecured)
+            if (target.Tls != DatabaseTls.Prefer || mustBeSecured)
                 throw PostgreSqlLine.Lost("The server does not offer TLS, and this connection is set not to go without it.");
             return (stream, "");
         }
@@ -475,7 +475,7 @@ public sealed class PostgreSqlConnection : IDatabaseConnection
             return error.ToException(sql, connectionLost: true);
         }
         try { await DrainAsync(cancellationToken).ConfigureAwait(false); }
-        catch (DatabaseException e) when (e.ConnectionLost) { return error.ToException(sql, connectionLost: true, cause: e); }
+        catch (DatabaseException e) when (e.ConnectionLost) { return error.ToException(sql, connectionLost: true, inner: e); }
         return error.ToException(sql);
     }
 

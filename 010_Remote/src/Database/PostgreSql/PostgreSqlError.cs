@@ -45,7 +45,7 @@ internal sealed record PostgreSqlError(string Severity, string Code, string Mess
     }
 
     // The exception that goes to the code: the message, with whatever detail, hint and place the server gave.
-    public DatabaseException ToException(string? sql, bool connectionLost, Exception? inner = null)
+    public DatabaseException ToException(string? sql = null, bool connectionLost = false, Exception? inner = null)
     {
         var text = new StringBuilder(Message);
         if (!string.IsNullOrEmpty(Detail)) text.Append("\nDetail: ").Append(Detail);

@@ -513,7 +513,7 @@ public sealed class SqlServerConnection : IDatabaseConnection, IAsyncDisposable
 						await _line.SkipAsync(2, cancellationToken).ConfigureAwait(false);
 						var nameLength = await _line.ReadByteAsync(cancellationToken).ConfigureAwait(false);
 						await _line.SkipAsync(2 * nameLength + 7, cancellationToken).ConfigureAwait(false);   // name; status, user type, flags, type
-						await (await TdsColumn.ReadAsync(_line, _collation, nullable: false, cancellationToken)
+						await (await TdsColumn.ReadAsync(_line, _collation, ofResult: false, cancellationToken)
 							.ConfigureAwait(false)).ReadValueAsync(_line, keep: false, cancellationToken).ConfigureAwait(false);
 						break;
 
@@ -556,7 +556,7 @@ public sealed class SqlServerConnection : IDatabaseConnection, IAsyncDisposable
 			//  for reading from a query.
 			await _line.SkipAsync(6, cancellationToken).ConfigureAwait(false);
 
-			columns[column] = await TdsColumn.ReadAsync(_line, _collation, nullable: true, cancellationToken).ConfigureAwait(false);
+			columns[column] = await TdsColumn.ReadAsync(_line, _collation, ofResult: true, cancellationToken).ConfigureAwait(false);
 
 			var nameLength = await _line.ReadByteAsync(cancellationToken).ConfigureAwait(false);
 			columns[column].Name = System.Text.Encoding.Unicode.GetString((await _line.ReadAsync(2 * nameLength, cancellationToken).ConfigureAwait(false)).Span);
@@ -681,8 +681,12 @@ public sealed class SqlServerConnection : IDatabaseConnection, IAsyncDisposable
 	internal void ForgetErrors() => _errors.Clear();
 
 	// Reads a token's body from the front.
-	ref struct TdsSpan(ReadOnlySpan<byte> bytes)
+	ref struct TdsSpan
 	{
+		ReadOnlySpan<byte> bytes;
+
+		public TdsSpan(ReadOnlySpan<byte> body) => bytes = body;
+
 		public ReadOnlySpan<byte> Bytes(int count)
 		{
 			if (count > bytes.Length) throw new InvalidDataException("a token shorter than what it holds");

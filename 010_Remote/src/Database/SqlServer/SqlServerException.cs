@@ -5,6 +5,16 @@ namespace Remote.Database.SqlServer;
 /// </summary>
 public sealed class SqlServerException : DatabaseException
 {
+    public SqlServerException(string message, int number, int state, int severity, string procedure, int line)
+        : base(message, number.ToString(System.Globalization.CultureInfo.InvariantCulture))
+    {
+        Number = number;
+        State = state;
+        Severity = severity;
+        Procedure = procedure;
+        Line = line;
+    }
+
     /// <summary>
     /// Gets the SQL Server error number.
     /// </summary>

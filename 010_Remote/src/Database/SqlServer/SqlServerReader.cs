@@ -58,7 +58,7 @@ internal sealed class SqlServerReader : DbReader
         // starts at a new result.
         while (_rows)
         {
-            switch (await _connection.StepAsync(parkAtRows: false, cancellationToken).ConfigureAwait(false))
+            switch (await _connection.StepAsync(keepRows: false, cancellationToken).ConfigureAwait(false))
             {
                 case TdsStep.Done:
                     _rows = false;
@@ -85,7 +85,7 @@ internal sealed class SqlServerReader : DbReader
 
         while (!_columnsWaiting)
         {
-            TdsStep step = await _connection.StepAsync(parkAtRows: false, cancellationToken).ConfigureAwait(false);
+            TdsStep step = await _connection.StepAsync(keepRows: false, cancellationToken).ConfigureAwait(false);
 
             if (step == TdsStep.Columns)
             {

@@ -19,10 +19,13 @@ public sealed partial class SqliteConnection : IDatabaseConnection
 
     static SqliteConnection()
     {
-        // On macOS the system's own SQLite stands in for winsqlite3.dll.
+        // On macOS and Linux the system's own SQLite stands in for winsqlite3.dll.
         if(OperatingSystem.IsMacOS())
             NativeLibrary.SetDllImportResolver(typeof(SqliteConnection).Assembly, static (name, _, _) =>
                 name is Library ? NativeLibrary.Load("/usr/lib/libsqlite3.dylib") : 0);
+        else if(OperatingSystem.IsLinux())
+            NativeLibrary.SetDllImportResolver(typeof(SqliteConnection).Assembly, static (name, _, _) =>
+                name is Library ? NativeLibrary.Load("libsqlite3.so.0") : 0);
     }
 
     private SqliteConnection(nint database)
@@ -121,7 +124,7 @@ public sealed partial class SqliteConnection : IDatabaseConnection
                 // Only reached when the library cannot be loaded or lacks an entry point, so the
                 // message speaks of the library rather than the file.
                 throw new DatabaseException("This Windows has no SQLite of its own (winsqlite3.dll), "
-                    + "which SQLite files are opened with.", innerException: exception);
+                    + "which SQLite files are opened with.", inner: exception);
             }
             catch(Exception exception) when(exception is ArgumentException or NotSupportedException
                 or PathTooLongException)
@@ -129,7 +132,7 @@ public sealed partial class SqliteConnection : IDatabaseConnection
                 // Path.GetFullPath rejects some names with these exceptions; they are reported
                 // against the name as it was given.
                 throw new DatabaseException(target.Database + ": " + exception.Message,
-                    innerException: exception);
+                    inner: exception);
             }
         }, cancellationToken);
 
