@@ -68,6 +68,28 @@ public class SshTests
     }
 
     [Fact]
+    public async Task AnAgentSignsWithTheKeysItHolds()
+    {
+        var socket = Path.Combine(Directory.CreateTempSubdirectory().FullName, "agent");
+        using var agent = System.Diagnostics.Process.Start("ssh-agent", $"-D -a {socket}")!;
+        var was = Environment.GetEnvironmentVariable("SSH_AUTH_SOCK");
+        try
+        {
+            await Until(() => File.Exists(socket));
+            SshServer.Run("sh", $"-c \"SSH_AUTH_SOCK={socket} ssh-add {Server.KeyPath}\"");
+            Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", socket);
+            await using var session = Server.Session(Server.Profile() with { AuthType = AuthenticationType.Agent, Password = null });
+            await session.ConnectAsync(80, 24, Limit, shell: false);
+            Assert.True(session.IsConnected);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", was);
+            agent.Kill();
+        }
+    }
+
+    [Fact]
     public async Task ATerminalShellFeedsTheEmulator()
     {
         var screen = new TerminalEmulator(80, 24);

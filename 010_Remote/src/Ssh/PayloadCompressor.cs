@@ -27,7 +27,8 @@ internal sealed class PayloadCompressor : IDisposable
 /// <summary><c>zlib@openssh.com</c>, receiving side: the one zlib stream the other side keeps, fed a packet at a time.</summary>
 internal sealed class PayloadDecompressor : IDisposable
 {
-    private readonly Feed _input = new();
+    // Holds the current packet; reading past it gives nothing rather than waiting.
+    private readonly MemoryStream _input = new();
     private readonly ZLibStream _zlib;
     private readonly byte[] _buffer = new byte[16 * 1024];
 
@@ -35,7 +36,9 @@ internal sealed class PayloadDecompressor : IDisposable
 
     public byte[] Decompress(byte[] packet)
     {
-        _input.Set(packet);
+        _input.SetLength(0);
+        _input.Write(packet);
+        _input.Position = 0;
         using var output = new MemoryStream();
         int read;
         // Every packet ends on a sync flush, so all of its bytes inflate from what was fed.
@@ -49,31 +52,4 @@ internal sealed class PayloadDecompressor : IDisposable
     }
 
     public void Dispose() => _zlib.Dispose();
-
-    /// <summary>The bytes of the current packet; reading past them gives nothing rather than waiting.</summary>
-    private sealed class Feed : Stream
-    {
-        private byte[] _data = [];
-        private int _at;
-
-        public void Set(byte[] data) => (_data, _at) = (data, 0);
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            int take = Math.Min(count, _data.Length - _at);
-            Array.Copy(_data, _at, buffer, offset, take);
-            _at += take;
-            return take;
-        }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-    }
 }
