@@ -33,7 +33,7 @@ public static class RemoteDocuments
     public static async Task<RemoteRead> ReadAsync(Files.IRemoteFiles files, string path, long largest,
                                      Func<CancellationToken, Task<Files.IRemoteFiles>>? elevate,
                                      Func<string, Task<bool>>? mayElevate,
-                                     CancellationToken cancellationToken)
+                                     CancellationToken cancellationToken = default)
     {
         try
             {
@@ -183,7 +183,7 @@ public static class RemoteDocuments
     /// before.</summary>
     public static async Task<RemoteSaved> SaveAsync(Files.IRemoteFiles files, string path, byte[] content,
                                       Func<CancellationToken, Task<Files.IRemoteFiles>>? elevate,
-                                      CancellationToken cancellationToken)
+                                      CancellationToken cancellationToken = default)
     {
         try
             {
@@ -295,7 +295,7 @@ public static class RemoteDocuments
             }
     }
 
-    public static async Task<Files.FileItem?> TryStatAsync(Files.IRemoteFiles files, string path, CancellationToken cancellationToken)
+    public static async Task<Files.FileItem?> TryStatAsync(Files.IRemoteFiles files, string path, CancellationToken cancellationToken = default)
     {
         try
             {
