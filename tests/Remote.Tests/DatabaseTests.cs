@@ -243,6 +243,22 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     }
 
     [Theory]
+    [InlineData(DatabaseKind.MySql)]
+    [InlineData(DatabaseKind.PostgreSql)]
+    public async Task Runs_scripts_whose_statements_fail_or_answer_past_one_packet(DatabaseKind kind)
+    {
+        await using IDatabaseConnection connection = await OpenAsync(kind);
+        Assert.Equal(4, await connection.RunAsync("CREATE TEMPORARY TABLE twice (a int); INSERT INTO twice VALUES (1), (2); SELECT * FROM twice; UPDATE twice SET a = a + 1"));
+        // A statement refused halfway through a script ends it; the line stays usable.
+        await Assert.ThrowsAnyAsync<DatabaseException>(() => connection.RunAsync("SELECT 1; SELECT * FROM nowhere_at_all; SELECT 3"));
+        Assert.Single(await connection.RowsAsync("SELECT 1; SELECT 2"));
+        // A row of 20 MB: MySQL sends it in two packets.
+        object?[] row = (await connection.RowsAsync(kind == DatabaseKind.MySql ? "SELECT REPEAT('z', 10000000), REPEAT('w', 10000000)" : "SELECT repeat('z', 10000000), repeat('w', 10000000)"))[0];
+        Assert.Equal((10_000_000, 'w'), (((string)row[1]!).Length, ((string)row[1]!)[^1]));
+        Assert.Equal(2L, Convert.ToInt64((await connection.RowsAsync("SELECT 2"))[0][0]));
+    }
+
+    [Theory]
     [InlineData(DatabaseKind.MySql, "SELECT SLEEP(30)")]
     [InlineData(DatabaseKind.PostgreSql, "SELECT pg_sleep(30)")]
     [InlineData(DatabaseKind.Sqlite, "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n) SELECT COUNT(*) FROM n")]
