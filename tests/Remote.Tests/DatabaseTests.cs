@@ -258,6 +258,24 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
         Assert.Equal(2L, Convert.ToInt64((await connection.RowsAsync("SELECT 2"))[0][0]));
     }
 
+    [Fact]
+    public async Task Looks_at_what_a_mariadb_server_is_doing()
+    {
+        await using IDatabaseConnection connection = await OpenAsync(DatabaseKind.MySql);
+        await using IDatabaseConnection busy = await OpenAsync(DatabaseKind.MySql);
+        Task<long> sleeping = busy.RunAsync("SELECT SLEEP(2)");
+        await Task.Delay(300);
+        MySqlActivity activity = new();
+        MySqlLook first = await activity.LookAsync(connection, default);
+        Assert.Null(first.Before);
+        MySqlLook look = await activity.LookAsync(connection, default);
+        Assert.Same(first.Now, look.Before);
+        Assert.True(look.Now["Questions"] > first.Now["Questions"]);
+        Assert.Contains(look.Processes, process => process.Busy && process.Statement == "SELECT SLEEP(2)" && process.User == Servers.User);
+        Assert.StartsWith("MariaDB 10.", MySqlActivity.Summary(look, null, "Not read here.", DateTime.Now).Title);
+        await sleeping;
+    }
+
     [Theory]
     [InlineData(DatabaseKind.MySql, "SELECT SLEEP(30)")]
     [InlineData(DatabaseKind.PostgreSql, "SELECT pg_sleep(30)")]
