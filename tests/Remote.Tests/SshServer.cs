@@ -94,8 +94,9 @@ public sealed class SshServer : IDisposable
     /// <summary>The test user, its password and sudo with it; made once, again only where missing.</summary>
     private static bool MakeUser()
     {
-        if (Run("id", "-u " + User, check: false) != 0)
-            Run("useradd", $"-m -s /bin/bash {User}");
+        // Another test run on this machine may make it at the same moment.
+        if (Run("id", "-u " + User, check: false) != 0 && Run("useradd", $"-m -s /bin/bash {User}", check: false) != 0)
+            Run("id", "-u " + User);
         Run("sh", $"-c \"echo '{User}:{Password}' | chpasswd\"");
         File.WriteAllText("/etc/sudoers.d/" + User, $"{User} ALL=(ALL) ALL\n");
         File.SetUnixFileMode("/etc/sudoers.d/" + User, UnixFileMode.UserRead | UnixFileMode.GroupRead);
