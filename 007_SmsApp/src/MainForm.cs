@@ -1750,7 +1750,7 @@ internal sealed class MainForm : Form
     {
         if (IsDisposed || StartAgain) return;
 
-        if (notice.Step == UpdateStep.NotReplaced)
+        if (notice.Step == UpdateStep.Refused)
         {
             ShowUpdate("", $"Version {notice.Version} is available", () =>
                 Dialogs.Warn(this, NotReplaced(notice.Message)));
@@ -1759,14 +1759,14 @@ internal sealed class MainForm : Form
 
         // A restart happens by itself only when Updates allows it for what is open now. Otherwise
         // the note waits for a restart by hand.
-        if (notice.Step == UpdateStep.Restart && _services.Updates.MayRelaunch(OpenNow()))
+        if (notice.Step == UpdateStep.Installed && _services.Updates.MayRelaunch(OpenNow()))
         {
             _services.Log($"nothing is open: starting again on version {notice.Version}");
             Relaunch();
             return;
         }
 
-        if (notice.Step == UpdateStep.Restart)
+        if (notice.Step == UpdateStep.Installed)
             ShowWaiting(notice.Version);
     }
 
@@ -1881,14 +1881,14 @@ internal sealed class MainForm : Form
         UpdateNotice result = await updates.InstallAsync();
         if (IsDisposed) return "";
 
-        if (result.Step == UpdateStep.NotReplaced)
+        if (result.Step == UpdateStep.Refused)
         {
             Dialogs.Warn(owner, NotReplaced(result.Message));
             return $"Version {version} could not be put in place.";
         }
         // A step other than Restart or NotReplaced is reported: Failed as an exception, anything
         // else as a sentence.
-        if (result.Step != UpdateStep.Restart)
+        if (result.Step != UpdateStep.Installed)
             return result.Step == UpdateStep.Failed ? throw new InvalidOperationException(Sentence(result.Message)) : Sentence(result.Message);
 
         ShowWaiting(result.Version);

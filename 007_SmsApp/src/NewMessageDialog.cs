@@ -47,7 +47,7 @@ internal sealed class NewMessageDialog : AppForm
                 ? _to.Text.Trim().Length == 0 ? "" : "Not a phone number yet"
                 : Countries.Of(number) is { } country ? $"{PhoneNumber.Display(number)}, {country.Name}" : PhoneNumber.Display(number);
         };
-        Ui.OkCancel(this, "Write").ok.Click += (_, _) =>
+        Ui.OkCancel(this, "Write").Ok.Click += (_, _) =>
         {
             if (To is null || From is null)
             {

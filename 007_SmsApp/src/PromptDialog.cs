@@ -7,7 +7,7 @@ internal sealed class PromptDialog : AppForm
 {
     private readonly TextBox _value;
 
-    public PromptDialog(string title, string label, string value, string note = "")
+    public PromptDialog(string title, string label, string value = "", string note = "")
     {
         // The form is 40 pixels taller when there is a note, to fit the 40-pixel note box under
         // the text box.

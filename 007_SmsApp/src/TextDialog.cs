@@ -5,7 +5,7 @@ internal sealed class TextDialog : AppForm
 {
     public TextDialog(string title, string text)
     {
-        Ui.BeginInit(this, title, 720, 560, maximize: false);
+        Ui.BeginInit(this, title, 720, 560, dialog: false);
         MinimizeBox = false;
         ShowInTaskbar = false;
         // Line endings are made uniform first so a lone "\n" and an existing "\r\n" both end up as

@@ -35,7 +35,7 @@ public sealed record SavedAccount
     /// <summary>
     /// Where received pictures are kept.
     /// </summary>
-    public MediaPlace Pictures { get; init; }
+    public MediaPlace? Pictures { get; init; }
 
     /// <summary>Whether there is anything here worth signing with.</summary>
     public bool Complete => TwilioCredentials.IsAccountSid(AccountSid) && Secret.Length > 0;
