@@ -60,7 +60,7 @@ internal sealed class Card : Panel
     {
         var colors = AboutUi.Colors;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using var outline = Banner.Rounded(new Rectangle(0, 0, Width - 1, Height - 1), (int)(8 * DeviceDpi / 96f));
+        using var outline = Banner.Rounded(new Rectangle(0, 0, Width - 1, Height - 1), (int)(8 * e.Graphics.DpiX / 96f));
         using var fill = new SolidBrush(colors.Surface);
         using var border = new Pen(colors.Border);
         e.Graphics.FillPath(fill, outline);
@@ -90,7 +90,7 @@ internal sealed class Banner : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (var gradient = new LinearGradientBrush(ClientRectangle, _product.From, _product.To, LinearGradientMode.Horizontal))
             g.FillRectangle(gradient, ClientRectangle);
-        var dpi = DeviceDpi / 96f;
+        var dpi = g.DpiX / 96f;
         var size = (int)(56 * dpi);
         var left = (int)(20 * dpi);
         g.DrawImage(_product.Mark, new Rectangle(left, (Height - size) / 2, size, size));

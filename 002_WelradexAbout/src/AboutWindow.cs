@@ -404,7 +404,7 @@ internal sealed class ProductTile : Control {
     g.Clear(colors.Window);
     // Sizes are given at 96 DPI and scaled; at 144 DPI the factor is 1.5 and the mark is 54
     // pixels.
-    var dpi = DeviceDpi / 96f;
+    var dpi = g.DpiX / 96f;
     // The rounded background marks both hover and keyboard focus, as the tile draws no other focus
     // cue.
     if (_hover || Focused) {

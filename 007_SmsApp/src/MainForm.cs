@@ -544,7 +544,7 @@ internal sealed class MainForm : Form
         _split.SplitterMoved += (_, _) =>
         {
             if (WindowState != FormWindowState.Minimized)
-                _services.Save(_services.Settings with { ListWidth = (int)Math.Round(_split.SplitterDistance * 96f / DeviceDpi) });
+                _services.Save(_services.Settings with { ListWidth = (int)Math.Round(_split.SplitterDistance * 96f / CurrentAutoScaleDimensions.Width) });
         };
     }
 

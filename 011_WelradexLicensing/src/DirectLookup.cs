@@ -146,7 +146,9 @@ internal sealed class DirectLookup
         if (resolver is null)
         {
             throw new HttpRequestException(
+#if !NETFRAMEWORK
                 HttpRequestError.NameResolutionError,
+#endif
                 $"{failure.Message}; {string.Join(", ", resolvers.Select(r => r.Address))} were asked directly too, and none answered",
                 failure);
         }
@@ -345,7 +347,7 @@ internal sealed class DirectLookup
             // an address.
             if (recordType == type && recordClass == 1 && length == (type == TypeA ? 4 : 16))
             {
-                found.Add(new IPAddress(message.Slice(p, length)));
+                found.Add(new IPAddress(message.Slice(p, length).ToArray()));
             }
 
             p += length;

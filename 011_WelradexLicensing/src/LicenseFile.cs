@@ -52,7 +52,7 @@ public static class LicenseFile
         // The temp file sits beside the target, so the final move stays on one volume and readers
         // see either the old file or the new one, never a partial write.
         string temporary = path + ".tmp";
-        using (var file = new FileStream(temporary, new FileStreamOptions
+        using (var file = File.Open(temporary, new FileStreamOptions
         {
             Mode = FileMode.Create,
             Access = FileAccess.Write,

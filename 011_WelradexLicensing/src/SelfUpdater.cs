@@ -300,7 +300,7 @@ public sealed class SelfUpdater
 		ends.CancelAfter(stallAfter);
 		try
 		{
-			await using Stream body = await response.Content.ReadAsStreamAsync(ends.Token).ConfigureAwait(false);
+			using Stream body = await response.Content.ReadAsStreamAsync(ends.Token).ConfigureAwait(false);
 			while (true)
 			{
 				// With the buffer full, one more byte is read to tell a body of exactly the
@@ -374,7 +374,7 @@ public sealed class SelfUpdater
 		}
 		// The staged file is fully written and closed before any rename, so the program's name
 		// only ever points at a whole binary.
-		using (FileStream staging = new(staged, options))
+		using (FileStream staging = File.Open(staged, options))
 		{
 			staging.Write(binary);
 		}

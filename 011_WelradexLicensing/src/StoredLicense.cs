@@ -28,7 +28,7 @@ public sealed record StoredLicense(
     {
         if (downloadKey is null)
             return this;
-        var extra = new Dictionary<string, JsonNode?>(Extra ?? new Dictionary<string, JsonNode?>(), StringComparer.Ordinal)
+        var extra = new Dictionary<string, JsonNode?>(Extra?.ToDictionary(p => p.Key, p => p.Value) ?? new Dictionary<string, JsonNode?>(), StringComparer.Ordinal)
         {
             [DownloadKeyMember] = downloadKey,
         };
