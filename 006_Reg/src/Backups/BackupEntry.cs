@@ -14,5 +14,5 @@ public sealed record KeyWasAbsent(RegPath Key) : BackupEntry(Key);
 /// <summary>The key as it was - its subkeys and their values included.</summary>
 public sealed record KeyWas(KeySnapshot Snapshot) : BackupEntry(Snapshot.Key);
 
-/// <summary>One value of a key, as it was.</summary>
-public sealed record ValueWas(RegPath Key, string Name, RegValue Value) : BackupEntry(Key);
+/// <summary>One value of a key, as it was. A null Value means the value did not exist and is deleted on restore.</summary>
+public sealed record ValueWas(RegPath Key, string Name, RegValue? Value) : BackupEntry(Key);

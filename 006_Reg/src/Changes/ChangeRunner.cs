@@ -92,14 +92,14 @@ public sealed class ChangeRunner
                 using (RegKey key = RegKey.Create(s.Key)) key.SetValue(s.Value);
                 break;
             case DeleteValue v:
-                using (RegKey? key = RegKey.Open(v.Key, writable: true))
+                using (RegKey? key = RegKey.Open(v.Key, write: true))
                 {
                     if (key is null) break;             // the key has gone - the value with it
                     key.DeleteValue(v.Name);
                 }
                 break;
             case DeleteAllValues a:
-                using (RegKey? key = RegKey.Open(a.Key, writable: true))
+                using (RegKey? key = RegKey.Open(a.Key, write: true))
                 {
                     // The null-forgiving operator holds because the empty sequence stands in
                     // whenever the key is null, so the body never runs with no key.
@@ -110,7 +110,7 @@ public sealed class ChangeRunner
                 RegKey.Rename(r.Key, r.NewName);
                 break;
             case RenameValue r:
-                using (RegKey key = RegKey.Open(r.Key, writable: true) ?? throw RegistryException.From(2, "Renaming a value of", r.Key))
+                using (RegKey key = RegKey.Open(r.Key, write: true) ?? throw RegistryException.From(2, "Renaming a value of", r.Key))
                 {
                     RegValue value = key.GetValue(r.Name)
                         ?? throw new RegistryException($"{r.Key} has no value \"{(r.Name.Length == 0 ? "(Default)" : r.Name)}\" to rename.", 2, r.Key.ToString());

@@ -356,14 +356,14 @@ public static partial class Explainer
             if (hint.Flags)
             {
                 // A set of bits: every named bit that is set, by its word.
-                List<string> reading = meanings.Where(m => m.Value != 0 && (n & m.Value) == m.Value).Select(m => m.Word).ToList();
+                List<string> reading = meanings.Where(m => m.Value != 0 && (n & m.Value) == m.Value).Select(m => m.Meaning).ToList();
                 if (reading.Count > 0) return string.Join(", ", reading);
                 return n == 0 ? "None" : null;     // Bits the catalog was never told: nothing guessed.
             }
 
             if (hint.AtLeast)                      // A ladder: each rung names itself and everything below it.
-                return meanings.Where(m => n >= m.Value).Select(m => m.Word).LastOrDefault();
-            if (meanings.FirstOrDefault(m => m.Value == n) is { Word: { } word }) return word;
+                return meanings.Where(m => n >= m.Value).Select(m => m.Meaning).LastOrDefault();
+            if (meanings.FirstOrDefault(m => m.Value == n) is { Meaning: { } word }) return word;
         }
 
         string path = string.Join('\\', parts);

@@ -97,7 +97,7 @@ public sealed class ExportNode
         for (ExportNode? a = Parent; a is not null; a = a.Parent)
             a.State = a.Children!.All(c => c.State == Check.On)
                 ? Check.On
-                : a.Children.All(c => c.State == Check.Off) ? Check.Off : Check.Indeterminate;
+                : a.Children.All(c => c.State == Check.Off) ? Check.Off : Check.Partly;
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public static class Exporter
                             // The subtree as it is now, moved to where the renamed key will live:
                             // a rename carries the subkeys with it.
                             StringWriter before = new();
-                            RegFile.WriteTree(before, rename.Key, delete: false);
+                            RegFile.WriteTree(before, rename.Key, deleteFirst: false);
                             string source = "[" + rename.Key;
                             string target = "[" + parent.Child(rename.NewName);
                             // Only header lines for the key itself or its descendants are

@@ -179,6 +179,39 @@ public sealed class LicenseManager
         }
     }
 
+    /// <summary>
+    /// Gives the activation back: the server is told first, so its seat is freed; with
+    /// <paramref name="force"/> the license here is forgotten even when the server cannot be told.
+    /// The record that a license was held goes too, so the next start asks for one again.
+    /// </summary>
+    public async Task<AppLicense> DeactivateAsync(bool force = false)
+    {
+        await _busy.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            var license = AppLicense.Load(Directory, _identity, _clock(), null);
+            if (license.Stored is { } stored)
+            {
+                using var client = RegistryLicensing.Client();
+                try
+                {
+                    await client.DeactivateAsync(stored.ActivationId, stored.ActivationSecret, license.Fingerprint).ConfigureAwait(false);
+                }
+                catch (Exception e) when (force && e is LicenseException or TaskCanceledException)
+                {
+                    _log($"the license server could not free the activation ({e.Message}); its seat stays used until it is deactivated from the account");
+                }
+            }
+            AppLicense.Remove(Directory);
+            LicenseRecord.Forget(Directory);
+            return Replace();
+        }
+        finally
+        {
+            _busy.Release();
+        }
+    }
+
     /// <summary>When this computer last checked, and when the next check is due.</summary>
     public LicenseCheckState CheckState => LicenseCheckState.Read(Directory);
 

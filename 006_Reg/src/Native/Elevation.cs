@@ -10,8 +10,13 @@ public static class Elevation
     /// </summary>
     static readonly Lazy<bool> Once = new(() =>
     {
-        using var identity = WindowsIdentity.GetCurrent();
-        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+        try
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+        // .NET has no Windows identity off Windows: there, the administrator is root.
+        catch (PlatformNotSupportedException) { return Environment.IsPrivilegedProcess; }
     });
 
     /// <summary>Whether the process runs with administrator rights (whether HKEY_LOCAL_MACHINE is writable).</summary>

@@ -9,8 +9,13 @@ public static class Hives
     /// </summary>
     static readonly Lazy<string> UserSid = new(() =>
     {
-        using var identity = WindowsIdentity.GetCurrent();
-        return identity.User?.Value ?? "";
+        try
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            return identity.User?.Value ?? "";
+        }
+        // .NET has no Windows identity off Windows.
+        catch (PlatformNotSupportedException) { return ""; }
     });
 
     /// <summary>The SID of the current user's pool.</summary>

@@ -10,24 +10,6 @@ using Reg.Native;
 namespace Reg.Searching;
 
 /// <summary>
-/// What to look for and where.
-/// </summary>
-public sealed record SearchQuery(
-    string Text,
-    bool MatchCase = false,
-    bool Data = false,
-    bool Whole = false,
-    bool KeyNames = true,
-    bool ValueNames = true,
-    bool Regex = false,
-    IReadOnlyList<RegPath>? Under = null);
-
-public enum HitKind { Key, ValueName, Data }
-
-/// <summary>One match. Key paths are short (HKCU\...).</summary>
-public sealed record SearchHit(RegPath Key, HitKind Kind, string? ValueName, RegType? Type, string Data);
-
-/// <summary>
 /// Searches key names, value names and value data across the HKCU, HKLM
 /// and HKU trees (symbolic links are not followed). Walks on
 /// <see cref="Work"/> worker tasks that share one queue.
@@ -85,7 +67,7 @@ public sealed class RegistrySearch
     /// <summary>Walks on <see cref="Work"/> workers; the search is done when every
     /// queued key has been searched. Cancel stops it; whatever the waiter later
     /// reads from <see cref="Hits"/> is what was matched so far.</summary>
-    public Task RunAsync(CancellationToken cancel) => Task.Run(() =>
+    public Task RunAsync(CancellationToken cancel = default) => Task.Run(() =>
     {
         // symbolic links are never followed: the two hive roots are walked
         // directly, and the USERS tree contributes its top-level members

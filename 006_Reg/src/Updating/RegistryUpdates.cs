@@ -306,7 +306,7 @@ public sealed class RegistryUpdates : IDisposable
                 {
                     _log?.Invoke("the update was not installed: " + result.Message);
                 }
-                return new UpdateNotice(result.Failed ? UpdateStep.Failed : UpdateStep.NotInstalled, result.Manifest?.Version, result.Message);
+                return new UpdateNotice(result.Failed ? UpdateStep.Failed : UpdateStep.Nothing, result.Manifest?.Version, result.Message);
             }
             finally
             {
