@@ -7,6 +7,7 @@ using Reg.Exporting;
 namespace Reg.App;
 
 // One item for CheckTree to show: its text and icon, its check, and its children once they are loaded.
+/// <summary>One node in the export dialog's tree: filling it is where the cost is, and it comes last.</summary>
 internal interface ICheckItem
 {
 	string Text { get; }
@@ -15,6 +16,9 @@ internal interface ICheckItem
 	Check State { get; }
 	IReadOnlyList<ICheckItem>? Children { get; }	// null while not yet known, read once a key has been opened
 	bool MayHaveChildren { get; }	// whether it could - a plus for an item that has not been read yet
+	/// <summary>
+	/// Does the costly work of finding children; until then MayHaveChildren stands in for Children.
+	/// </summary>
 	void Load();			// fills Children in - a key may cost a registry read, which is why this happens only when its node opens
 	void Set(bool on);		// on checks everything under it as well, off clears it
 }
@@ -111,7 +115,7 @@ internal sealed class CheckTree : NotedTree
 	{
 		var item = ItemOf(node);
 		// A partly checked item goes to all, not to none.
-		item.Set(item.State != Check.All);	// all goes to none and anything else to all, the usual three-way move
+		item.Set(item.State != Check.On);	// all goes to none and anything else to all, the usual three-way move
 		Refresh(node);
 		Checked?.Invoke();
 	}

@@ -26,8 +26,8 @@ internal static class Dialogs
     public static void Error(IWin32Window? owner, string text) =>
         Show(owner, text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-    public static bool Confirm(IWin32Window? owner, string text, bool warning = false) =>
-        Show(owner, text, MessageBoxButtons.YesNo, warning ? MessageBoxIcon.Warning : MessageBoxIcon.Question) ==
+    public static bool Confirm(IWin32Window? owner, string text, bool destructive = false) =>
+        Show(owner, text, MessageBoxButtons.YesNo, destructive ? MessageBoxIcon.Warning : MessageBoxIcon.Question) ==
         DialogResult.Yes;
 
     /// <returns>Yes, No, or Cancel.</returns>

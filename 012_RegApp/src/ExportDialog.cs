@@ -113,14 +113,14 @@ internal sealed class ExportDialog : AppForm
 		var (keys, values) = _root.Counted();
 		// The root's state stands for the whole export: None means nothing is checked, All adds
 		// the note that all of it is checked.
-		_count.Text = _root.State == Check.None
+		_count.Text = _root.State == Check.Off
 			? "Nothing is checked."
-			: $"{keys:N0} {(keys == 1 ? "key" : "keys")} whole, {values:N0} {(values == 1 ? "value" : "values")} on their own" + (_root.State == Check.All ? " (all of it)" : "");
+			: $"{keys:N0} {(keys == 1 ? "key" : "keys")} whole, {values:N0} {(values == 1 ? "value" : "values")} on their own" + (_root.State == Check.On ? " (all of it)" : "");
 	}
 
 	private string? Build()
 	{
-		if (_root is null || _root.State == Check.None)
+		if (_root is null || _root.State == Check.Off)
 		{
 			Dialogs.Info(this, "Nothing is checked to export.");
 			return null;

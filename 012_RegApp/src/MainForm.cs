@@ -257,7 +257,7 @@ internal sealed partial class MainForm : AppForm
         {
             // Looking for updates is stopped before the timers and the updater are disposed, so
             // that no notice arrives on a closed window.
-            _updates.Look(on: false);
+            _updates.Look(automatic: false);
             _updateNoteGoes.Dispose();
             _licenseCheck.Dispose();
             _updates.Dispose();
@@ -311,12 +311,12 @@ internal sealed partial class MainForm : AppForm
         // restart, are dropped.
         if (IsDisposed || StartAgain) return;
         // The update could not replace the program, so the link only explains what to do instead.
-        if (notice.Step == UpdateStep.StartupTask)
+        if (notice.Step == UpdateStep.Refused)
         {
             ShowUpdate("", "Version " + notice.Version + " is available");
             _updateChoice = () => Dialogs.Warn(this, NotReplaced(notice.Message));
         }
-        else if (notice.Step == UpdateStep.Ready && _updates.MayRelaunch(OpenNow()))
+        else if (notice.Step == UpdateStep.Installed && _updates.MayRelaunch(OpenNow()))
         {
             // There is nothing unsaved, no window of this program is open, and none of it is in use
             Program.Log(_directory, "nothing is open: starting again on version " + notice.Version);
@@ -324,7 +324,7 @@ internal sealed partial class MainForm : AppForm
             // nothing is open.
             Relaunch();
         }
-        else if (notice.Step == UpdateStep.Ready)
+        else if (notice.Step == UpdateStep.Installed)
             ShowWaiting(notice.Version);
     }
 
@@ -423,12 +423,12 @@ internal sealed partial class MainForm : AppForm
         if (IsDisposed) return "";
         // The update was downloaded but could not be put in place: the reason is shown as a
         // warning, not thrown.
-        if (outcome.Step == UpdateStep.StartupTask)
+        if (outcome.Step == UpdateStep.Refused)
         {
             Dialogs.Warn(owner, NotReplaced(outcome.Message));
             return "Version " + version + " could not be put in place.";
         }
-        if (outcome.Step != UpdateStep.Ready)
+        if (outcome.Step != UpdateStep.Installed)
         {
             if (outcome.Step == UpdateStep.Failed) throw new InvalidOperationException(Sentence(outcome.Message));
             return Sentence(outcome.Message);
@@ -545,7 +545,7 @@ internal sealed partial class MainForm : AppForm
     private void Begin()
     {
         // An unreadable last key falls back to the root of HKEY_CURRENT_USER.
-        var start = StartAt ?? (RegPath.TryParse(_settings.LastKey, out var last) ? last : new RegPath(Hive.User, ""));
+        var start = StartAt ?? (RegPath.TryParse(_settings.LastKey, out var last) ? last : new RegPath(Hive.CurrentUser, ""));
         // A missing start key is reported only when it came from the command line, not when it is
         // the remembered last key.
         GoTo(start, open: false, tell: StartAt is not null);
@@ -814,7 +814,7 @@ internal sealed partial class MainForm : AppForm
                 Part("Means: ", bold); Part(meaning + "\n", color: meaning.StartsWith('⚠') ? Ui.Bad : Ui.Text);
             }
             // Multi-strings show at most 50 lines, followed by "..." when there are more.
-            if (value.Type == RegType.MultiSz)
+            if (value.Type == RegType.MultiString)
                 Part(string.Join("\n", value.Strings.Take(50).Select(s => "  " + s)) + (value.Strings.Length > 50 ? "\n  ..." : "") + "\n", color: null, font: Ui.Mono);
             else if (value.IsText && value.Text.Contains('\n')) Part(value.Text + "\n", font: Ui.Mono);
             Part("\n");
@@ -904,7 +904,7 @@ internal sealed partial class MainForm : AppForm
     private void NewValue(RegType type)
     {
         if (_tree.SelectedPath is not { } key) return;
-        using var dialog = new ValueDialog(key, type: type, isNew: true);
+        using var dialog = new ValueDialog(key, null, newType: type);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Result() is not { } value) return;
         // An empty default value does not count as an existing value, so making the default value
         // is not questioned.
@@ -1018,7 +1018,7 @@ internal sealed partial class MainForm : AppForm
 
     private void Export(RegPath? path)
     {
-        using var dialog = new ExportDialog(path ?? new RegPath(Hive.User, ""), _settings.ExportDeleteFirst);
+        using var dialog = new ExportDialog(path ?? new RegPath(Hive.CurrentUser, ""), _settings.ExportDeleteFirst);
         var chosen = dialog.ShowDialog(this);
         // The delete-first choice is remembered even when the dialog is cancelled.
         _settings = _settings with { ExportDeleteFirst = dialog.DeleteFirst };
@@ -1040,7 +1040,7 @@ internal sealed partial class MainForm : AppForm
         {
             using var writer = new StringWriter();
             RegFile.WriteHeader(writer);
-            RegFile.WriteTree(writer, path, includeHive: false);
+            RegFile.WriteTree(writer, path, deleteFirst: false);
             text = writer.ToString();
         }
         catch (RegistryException error) { Dialogs.Error(this, error.Message); return; }
@@ -1296,35 +1296,7 @@ internal sealed partial class MainForm : AppForm
         FillFavorites();
 
         var help = new ToolStripMenuItem("&Help");
-        help.DropDownItems.Add(Item("The &command line", 0, () => Dialogs.Info(this,
-            "registry.exe [--data DIR] [KEY | FILE]   start the program, at the key or with the script file open\n\n" +
-            "registry.exe [--data DIR] COMMAND\n\n" +
-            "  --run FILE [--yes]                run a script (.reg, reg commands, PowerShell's registry commands),\n" +
-            "                                    after backing up everything it changes (--yes: without asking)\n" +
-            "  --check FILE                      read a script and list what it would change, changing nothing\n" +
-            "  --export KEY --out FILE           export the key with everything in it as a .reg file\n" +
-            "  --search TEXT [--under KEY] [--keys] [--values] [--data] [--case] [--whole] [--regex]\n" +
-            "                                    search the registry (everywhere, or under KEY); --keys, --values\n" +
-            "                                    and --data choose what is looked at (all three when none is given)\n" +
-            "  --backups                         list the backups, the newest first\n" +
-            "  --restore BACKUP [--yes]          put back what a backup keeps (its file, or its number in --backups)\n" +
-            "  --explain KEY                     what the key is, and what its values mean\n\n" +
-            "  --activate --email ADDRESS --license-key KEY [--name COMPUTER] [--accept-license]\n" +
-            "                                    activate the (free) license on this computer: the program and\n" +
-            "                                    the commands above run once it is, and it brings updates\n" +
-            "  --deactivate [--force]            give the license back, so it can go on another computer\n" +
-            "  --license-status [--refresh] [--json]\n" +
-            "                                    the license of this computer\n" +
-            "  --fingerprint                     this computer's fingerprint, as the license server knows it\n" +
-            "  --license-agreement [--third-party]\n" +
-            "                                    the license agreement (or the third-party notices)\n" +
-            "  --accept-license                  accept the license agreement\n" +
-            "  -u, --update [--check]            install the latest build (--check: only say whether there is one);\n" +
-            "                                    updates come with the license: of an activated copy\n" +
-            "  -v, --version     -h, --help\n\n" +
-            "  --data DIR                        the data folder, in place of %LOCALAPPDATA%\\Welradex\\Registry\n\n" +
-            "Exit codes: 0 done, 1 failed, 2 wrong use (--update --check: a newer build is there), 5 no license\n" +
-            "was ever activated on this computer: activate one first (the free license is enough).")));
+        help.DropDownItems.Add(Item("The &command line", 0, () => Dialogs.Info(this, CommandLine.Help)));
         help.DropDownItems.Add(Item("Open the &data folder", 0, () =>
         {
             Directory.CreateDirectory(_directory);
@@ -1360,9 +1332,9 @@ internal sealed partial class MainForm : AppForm
         items.Add(new ToolStripSeparator());
         foreach (var (text, type) in new[]
         {
-            ("&String value (REG_SZ)", RegType.Sz), ("&Expandable string value (REG_EXPAND_SZ)", RegType.ExpandSz),
-            ("&Multi-string value (REG_MULTI_SZ)", RegType.MultiSz), ("&DWORD (32-bit) value", RegType.Dword),
-            ("&QWORD (64-bit) value", RegType.Qword), ("&Binary value", RegType.Binary)
+            ("&String value (REG_SZ)", RegType.String), ("&Expandable string value (REG_EXPAND_SZ)", RegType.ExpandString),
+            ("&Multi-string value (REG_MULTI_SZ)", RegType.MultiString), ("&DWORD (32-bit) value", RegType.DWord),
+            ("&QWORD (64-bit) value", RegType.QWord), ("&Binary value", RegType.Binary)
         })
         {
             // A copy of the loop variable for the lambda.
@@ -1475,7 +1447,7 @@ internal sealed partial class MainForm : AppForm
         _valueMenu.Items.Add(new ToolStripMenuItem("Delete", null, (_, _) => DeleteValues()));
         _valueMenu.Items.Add(new ToolStripSeparator());
         _valueMenu.Items.Add(new ToolStripMenuItem("Copy the name", null, (_, _) => CopyText(_values.Selected?.Name)));
-        _valueMenu.Items.Add(new ToolStripMenuItem("Copy the data", null, (_, _) => CopyText(_values.Selected is { } v ? v.IsText ? v.Text : v.Type == RegType.MultiSz ? string.Join("\r\n", v.Strings) : v.Display : null)));
+        _valueMenu.Items.Add(new ToolStripMenuItem("Copy the data", null, (_, _) => CopyText(_values.Selected is { } v ? v.IsText ? v.Text : v.Type == RegType.MultiString ? string.Join("\r\n", v.Strings) : v.Display : null)));
         _valueMenu.Items.Add(new ToolStripMenuItem("Copy as .reg", null, (_, _) => CopyValues("reg")));
         _valueMenu.Items.Add(new ToolStripMenuItem("Copy as reg add", null, (_, _) => CopyValues("cmd")));
         _valueMenu.Items.Add(new ToolStripMenuItem("Copy as PowerShell", null, (_, _) => CopyValues("ps")));

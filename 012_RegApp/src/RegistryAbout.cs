@@ -83,21 +83,21 @@ internal sealed class RegistryAbout : IAboutHost
         // neither the license counts as perpetual. It is unset when there is no signed payload.
         AboutLicense about = new(
             current.Licensed,
-            LicenseTier: current.Valid ? current.Entitlements.TierName : "Free",
-            Scope: "Welradex Registry on this computer",
-            Licensee: payload?.Licensee,
-            ActivationKey: null,
-            Ends: payload is null
+            Edition: current.Valid ? current.Entitlements.TierName : "Free",
+            For: "Welradex Registry on this computer",
+            LicensedTo: payload?.Licensee,
+            Key: null,
+            Term: payload is null
                 ? null
                 : payload.LicenseExpiresAt is { } ends
                     ? $"Ends {Day(ends)}"
                     : payload.UpdatesUntil is { } until
                         ? $"Yours to keep; updates until {Day(until)}"
                         : "Free, with updates while the license is in good standing",
-            LicenseLines: ["Everything Registry does"],
-            Checked: check?.LastSuccess,
-            CheckDue: check?.Due,
-            problem);
+            Covers: ["Everything Registry does"],
+            LastChecked: check?.LastSuccess,
+            NextCheck: check?.Due,
+            Note: problem);
 
         // Shown sees the finished record and may replace any part of it, including the problem.
         return Shown is not null ? Shown(about) : about;
@@ -180,9 +180,9 @@ internal sealed class RegistryAbout : IAboutHost
                 try
                 {
                     await license.ActivateAsync(email, key,
-                        fingerprint: null,
-                        clientName: System.Environment.UserName,
-                        clientKind: "window",
+                        machineName: null,
+                        acceptedBy: System.Environment.UserName,
+                        acceptedHow: "window",
                         cancel);
                 }
                 catch (LicenseException ex)

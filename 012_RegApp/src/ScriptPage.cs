@@ -51,16 +51,13 @@ sealed class ScriptPage : UserControl
         _editor = new ScriptEditor
         {
             Font = Ui.Mono,
-            WordWrap = false,
-            ScrollBars = RichTextBoxScrollBars.Both,
-            AcceptsTab = true,
             AllowDrop = true,
             Dock = DockStyle.Fill,
             BackColor = Ui.Surface,
             ForeColor = Ui.Text,
             BorderStyle = BorderStyle.None,
         };
-        _editor.TextChanged += (_, _) => Parse();
+        _editor.Changed += Parse;
         _editor.DragEnter += Dragged;
         _editor.DragDrop += Dropped;
 
@@ -167,7 +164,7 @@ sealed class ScriptPage : UserControl
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
-    public void Show(string text, string? file, string title)
+    public void Show(string text, string? file = null, string title = "")
     {
         // Line endings are made "\n" so the text matches what the editor holds; Save turns them
         // back into "\r\n".

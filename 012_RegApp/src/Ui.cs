@@ -64,6 +64,19 @@ public static Color Window => Dark ? Color.FromArgb(30, 31, 34) : SystemColors.W
 public static Color Text => Dark ? Color.FromArgb(232, 234, 237) : SystemColors.WindowText;
 public static Color ErrorLine => Dark ? Color.FromArgb(74, 34, 34) : Color.FromArgb(253, 226, 226);
 public static Color WarningLine => Dark ? Color.FromArgb(69, 58, 26) : Color.FromArgb(254, 243, 199);
+/// <summary>Behind lists and tables.</summary>
+public static Color Table => Window;
+/// <summary>Behind a page's tool bar.</summary>
+public static Color Bar => Surface;
+
+/// <summary>The base font in the given style, made bold: what a tool bar's main button is written in.</summary>
+public static Font Sized(FontStyle style) => new Font(BaseFont, style | FontStyle.Bold);
+
+/// <summary>A tool bar button of text alone.</summary>
+public static ToolStripItem ToolButton(string text, EventHandler click) =>
+ new ToolStripButton(text, null, click) { DisplayStyle = ToolStripItemDisplayStyle.Text };
+
+public static ToolStripSeparator Separate() => new ToolStripSeparator();
 
 /// <summary>
 /// Hex and Dword share one colour in each mode. Unlisted kinds fall back to the ordinary text
@@ -73,35 +86,35 @@ public static Color Syntax(Scripts.TokenKind kind) => Dark ? kind switch
 {
  Scripts.TokenKind.Comment => Color.FromArgb(106, 153, 85),
  Scripts.TokenKind.Header => Color.FromArgb(197, 134, 192),
- Scripts.TokenKind.KeyPath => Color.FromArgb(79, 193, 255),
- Scripts.TokenKind.TreeLine => Color.FromArgb(244, 113, 113),
+ Scripts.TokenKind.Key => Color.FromArgb(79, 193, 255),
+ Scripts.TokenKind.DeleteMark => Color.FromArgb(244, 113, 113),
  Scripts.TokenKind.ValueName => Color.FromArgb(156, 220, 254),
  Scripts.TokenKind.String => Color.FromArgb(206, 145, 120),
  Scripts.TokenKind.Hex => Color.FromArgb(181, 206, 168),
- Scripts.TokenKind.Dword => Color.FromArgb(181, 206, 168),
- Scripts.TokenKind.Qword => Color.FromArgb(78, 201, 176),
- Scripts.TokenKind.Boolean => Color.FromArgb(154, 160, 166),
- Scripts.TokenKind.Delete => Color.FromArgb(220, 220, 170),
- Scripts.TokenKind.Line => Color.FromArgb(197, 134, 192),
- Scripts.TokenKind.RegCommand => Color.FromArgb(156, 220, 254),
- Scripts.TokenKind.Flag => Color.FromArgb(128, 128, 128),
+ Scripts.TokenKind.Number => Color.FromArgb(181, 206, 168),
+ Scripts.TokenKind.TypeTag => Color.FromArgb(78, 201, 176),
+ Scripts.TokenKind.Ignored => Color.FromArgb(154, 160, 166),
+ Scripts.TokenKind.Variable => Color.FromArgb(220, 220, 170),
+ Scripts.TokenKind.Operator => Color.FromArgb(197, 134, 192),
+ Scripts.TokenKind.Command => Color.FromArgb(156, 220, 254),
+ Scripts.TokenKind.Switch => Color.FromArgb(128, 128, 128),
  _ => Text,
 } : kind switch
 {
  Scripts.TokenKind.Comment => Color.FromArgb(0, 128, 0),
  Scripts.TokenKind.Header => Color.FromArgb(128, 0, 128),
- Scripts.TokenKind.KeyPath => Color.FromArgb(0, 80, 160),
- Scripts.TokenKind.TreeLine => Color.FromArgb(192, 28, 28),
+ Scripts.TokenKind.Key => Color.FromArgb(0, 80, 160),
+ Scripts.TokenKind.DeleteMark => Color.FromArgb(192, 28, 28),
  Scripts.TokenKind.ValueName => Color.FromArgb(0, 16, 128),
  Scripts.TokenKind.String => Color.FromArgb(163, 21, 21),
  Scripts.TokenKind.Hex => Color.FromArgb(9, 134, 88),
- Scripts.TokenKind.Dword => Color.FromArgb(9, 134, 88),
- Scripts.TokenKind.Qword => Color.FromArgb(38, 127, 153),
- Scripts.TokenKind.Boolean => Color.FromArgb(107, 114, 128),
- Scripts.TokenKind.Delete => Color.FromArgb(121, 94, 38),
- Scripts.TokenKind.Line => Color.FromArgb(175, 0, 219),
- Scripts.TokenKind.RegCommand => Color.FromArgb(0, 16, 128),
- Scripts.TokenKind.Flag => Color.FromArgb(144, 144, 144),
+ Scripts.TokenKind.Number => Color.FromArgb(9, 134, 88),
+ Scripts.TokenKind.TypeTag => Color.FromArgb(38, 127, 153),
+ Scripts.TokenKind.Ignored => Color.FromArgb(107, 114, 128),
+ Scripts.TokenKind.Variable => Color.FromArgb(121, 94, 38),
+ Scripts.TokenKind.Operator => Color.FromArgb(175, 0, 219),
+ Scripts.TokenKind.Command => Color.FromArgb(0, 16, 128),
+ Scripts.TokenKind.Switch => Color.FromArgb(144, 144, 144),
  _ => Text,
 };
 
