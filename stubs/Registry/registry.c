@@ -324,6 +324,11 @@ static int resolve(HKEY key, Open *o) {
     o->key = walk(hives[o->hive].root, o->path, 0, &made, NULL);
     return o->key ? OK : KEY_DELETED;
 }
+/* The key a handle stands for, where the handle was opened with the right to read it so. */
+static int reading(HKEY key, Open *o, DWORD right) {
+    int e = resolve(key, o);
+    return e ? e : o->access & (right | MAXIMUM_ALLOWED) ? OK : DENIED;
+}
 static HKEY new_handle(int hive, WCHAR *path, DWORD access) {
     Handle *h = malloc(sizeof *h);
     h->hive = hive; h->path = path; h->access = access;
@@ -438,9 +443,8 @@ EXPORT LONG RegQueryInfoKeyW(HKEY key, WCHAR *class, DWORD *classLength, DWORD *
                              DWORD *maxSubKeyLength, DWORD *maxClassLength, DWORD *values, DWORD *maxValueNameLength,
                              DWORD *maxValueLength, DWORD *securityLength, int64_t *lastWritten) {
     ENTER; Open o; (void)reserved;
-    int e = resolve(key, &o);
+    int e = reading(key, &o, QUERY_VALUE);
     if (e) LEAVE(e);
-    if (!(o.access & (QUERY_VALUE | MAXIMUM_ALLOWED))) LEAVE(DENIED);
     Key *k = o.key;
     if (class && (e = give_name(k->class, class, classLength))) { *classLength = wlen(k->class); LEAVE(e); }
     if (!class && classLength) *classLength = wlen(k->class);
@@ -467,9 +471,8 @@ EXPORT LONG RegQueryInfoKeyW(HKEY key, WCHAR *class, DWORD *classLength, DWORD *
 EXPORT LONG RegEnumKeyExW(HKEY key, DWORD index, WCHAR *name, DWORD *nameLength, DWORD *reserved, WCHAR *class,
                           DWORD *classLength, int64_t *lastWritten) {
     ENTER; Open o; (void)reserved;
-    int e = resolve(key, &o);
+    int e = reading(key, &o, ENUMERATE_SUB_KEYS);
     if (e) LEAVE(e);
-    if (!(o.access & (ENUMERATE_SUB_KEYS | MAXIMUM_ALLOWED))) LEAVE(DENIED);
     if (index >= o.key->nsubs) LEAVE(NO_MORE_ITEMS);
     Key *sub = o.key->subs[index];
     if ((e = give_name(sub->name, name, nameLength))) LEAVE(e);
@@ -481,9 +484,8 @@ EXPORT LONG RegEnumKeyExW(HKEY key, DWORD index, WCHAR *name, DWORD *nameLength,
 EXPORT LONG RegEnumValueW(HKEY key, DWORD index, WCHAR *name, DWORD *nameLength, DWORD *reserved, DWORD *type,
                           uint8_t *data, DWORD *dataLength) {
     ENTER; Open o; (void)reserved;
-    int e = resolve(key, &o);
+    int e = reading(key, &o, QUERY_VALUE);
     if (e) LEAVE(e);
-    if (!(o.access & (QUERY_VALUE | MAXIMUM_ALLOWED))) LEAVE(DENIED);
     if (index >= o.key->nvalues) LEAVE(NO_MORE_ITEMS);
     Value *v = &o.key->values[index];
     if ((e = give_name(v->name, name, nameLength))) LEAVE(e);
@@ -493,9 +495,8 @@ EXPORT LONG RegEnumValueW(HKEY key, DWORD index, WCHAR *name, DWORD *nameLength,
 
 EXPORT LONG RegQueryValueExW(HKEY key, const WCHAR *name, DWORD *reserved, DWORD *type, uint8_t *data, DWORD *dataLength) {
     ENTER; Open o; (void)reserved;
-    int e = resolve(key, &o);
+    int e = reading(key, &o, QUERY_VALUE);
     if (e) LEAVE(e);
-    if (!(o.access & (QUERY_VALUE | MAXIMUM_ALLOWED))) LEAVE(DENIED);
     Value *v = value(o.key, name);
     if (!v) LEAVE(NOT_FOUND);
     if (type) *type = v->type;
