@@ -8,7 +8,7 @@ namespace Remote.App;
 /// <summary>
 /// Base for a session view hosted in the main panel.
 /// </summary>
-internal abstract class SessionView : UserControl
+internal abstract class SessionView : UserControl, IStripPage
 {
     protected SessionView(AppServices services, SessionProfile profile)
     {
@@ -51,4 +51,10 @@ internal abstract class SessionView : UserControl
     protected void SetNote(string note) { Note = note; Changed?.Invoke(); }
     protected void SetDetail(string detail) { Detail = detail; Changed?.Invoke(); }
     public void Rename(string title) { Title = title; Changed?.Invoke(); }
+
+    // As a tab of the window's strip: never marked nor fixed, with where it goes for its tooltip.
+    bool IStripPage.Marked => false;
+    PageMark IStripPage.Mark => PageMark.Remote;
+    bool IStripPage.Fixed => false;
+    string IStripPage.Tip => Profile.Target;
 }

@@ -9,16 +9,17 @@ using Remote.Sessions;
 namespace Remote.App;
 
 /// <summary>
-/// The session strip across the top of the window: a tab per open session with the protocol
-/// dot, its name and a close glyph, plus a new-session button. It hosts no session itself —
-/// choosing a tab raises <see cref="SelectionChanged"/>.
+/// A strip of pages across the top of a view: a tab per page with its dot, its picture, its name
+/// and a close glyph, plus a new-page button. It hosts no page itself — choosing a tab raises
+/// <see cref="SelectionChanged"/>. The window's strip of sessions is one (<see cref="TabStrip"/>), and
+/// so are the pages of a database, the terminals of a session and the files of an editor.
 /// </summary>
-internal sealed class TabStrip : Control
+internal class PageStrip<T> : Control where T : class, IStripPage
 {
     /// <summary>The fixed height of the strip.</summary>
     private const int TabHeight = 28;
 
-    public TabStrip()
+    public PageStrip()
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer |
             ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
@@ -32,25 +33,25 @@ internal sealed class TabStrip : Control
     protected override void SetBoundsCore(int x, int y, int width, int height,
         BoundsSpecified specified) => base.SetBoundsCore(x, y, width, Ui.Px(TabHeight), specified);
 
-    private readonly List<SessionView> _tabs = new();
+    private readonly List<T> _tabs = new();
 
-    /// <summary>Every open tab, in strip order.</summary>
-    public IReadOnlyList<SessionView> Tabs => _tabs;
+    /// <summary>Every open page, in strip order.</summary>
+    public IReadOnlyList<T> Pages => _tabs;
 
-    /// <summary>The selected tab, or <see langword="null"/> when no tab is open.</summary>
-    public SessionView? Selected { get; private set; }
+    /// <summary>The selected page, or <see langword="null"/> when no page is open.</summary>
+    public T? Selected { get; private set; }
 
     /// <summary>The selected tab changed.</summary>
     public event Action? SelectionChanged;
 
     /// <summary>The close glyph was clicked on a tab.</summary>
-    public event Action<SessionView>? CloseRequested;
+    public event Action<T>? CloseRequested;
 
-    /// <summary>The new-session button was clicked.</summary>
+    /// <summary>The new-page button was clicked.</summary>
     public event Action? NewRequested;
 
-    /// <summary>A tab was right-clicked, to raise the session menu.</summary>
-    public event Action<SessionView, Point>? MenuRequested;
+    /// <summary>A tab was right-clicked, to raise the page's menu.</summary>
+    public event Action<T, Point>? MenuRequested;
 
     /// <summary>The inline name editor while a tab is being renamed; <see langword="null"/> otherwise.</summary>
     internal TextBox? NameBox => Controls.OfType<TextBox>().FirstOrDefault();
@@ -62,7 +63,7 @@ internal sealed class TabStrip : Control
     internal void EndNaming(bool keep) => _endNaming?.Invoke(keep);
 
     /// <summary>Right-clicks a tab, raising its menu.</summary>
-    internal void RightClick(SessionView view)
+    internal void RightClick(T view)
     {
         var i = _tabs.IndexOf(view);
         if (i >= 0)
@@ -75,11 +76,12 @@ internal sealed class TabStrip : Control
     }
 
     /// <summary>
-    /// Renames a tab in place: an inline editor opens over its name, it's committed on Enter or
-    /// focus loss, abandoned on Escape, and <paramref name="named"/> runs with the new name only
-    /// when the tab still exists and the name is non-empty.
+    /// Renames a tab in place: an inline editor opens over its name, starting with
+    /// <paramref name="name"/>, it's committed on Enter or focus loss, abandoned on Escape, and
+    /// <paramref name="named"/> runs with the new name only when the tab still exists and the name is
+    /// non-empty.
     /// </summary>
-    public void Rename(SessionView view, Action<string> named)
+    public void Rename(T view, string name, Action<string> named)
     {
         // A rename already open on another tab is committed before this one starts, so only one
         // editor exists at a time.
@@ -87,7 +89,7 @@ internal sealed class TabStrip : Control
         var i = _tabs.IndexOf(view);
         if (i < 0) return;
         var r = TabBounds(i);
-        var box = new TextBox { Text = view.Title, Font = Ui.BaseFont, BorderStyle = BorderStyle.FixedSingle };
+        var box = new TextBox { Text = name, Font = Ui.BaseFont, BorderStyle = BorderStyle.FixedSingle };
         box.Bounds = new Rectangle(r.Left + Ui.Px(40), Math.Max(0, (Height - box.PreferredHeight) / 2),
             Math.Max(Ui.Px(34), r.Width - Ui.Px(64)), box.PreferredHeight);
         _endNaming = keep =>
@@ -95,14 +97,14 @@ internal sealed class TabStrip : Control
             // Cleared first so the LostFocus raised by removing the box finds nothing to invoke
             // and the rename can't end twice.
             _endNaming = null;
-            var name = box.Text.Trim();
+            var typed = box.Text.Trim();
             Controls.Remove(box);
             // Disposal is posted rather than done here because this may run inside the box's own
             // KeyDown or LostFocus handler.
             Ui.Post(this, box.Dispose);
             // The name is read and the box removed before the callback, and the tab is checked
             // again, because the tab may have closed while the editor was open.
-            if (keep && name.Length > 0 && _tabs.Contains(view)) named(name);
+            if (keep && typed.Length > 0 && _tabs.Contains(view)) named(typed);
         };
         box.KeyDown += (_, e) =>
         {
@@ -121,7 +123,7 @@ internal sealed class TabStrip : Control
     }
 
     /// <summary>Adds a freshly opened tab and selects it.</summary>
-    public void Add(SessionView view)
+    public void Add(T view)
     {
         _tabs.Add(view);
         // Any change to the session repaints the strip so the state dot and title stay current;
@@ -134,7 +136,7 @@ internal sealed class TabStrip : Control
     /// Drops a closed tab. When it was selected, its neighbour takes over, or no tab at all
     /// when it was the last one.
     /// </summary>
-    public void Remove(SessionView view)
+    public void Remove(T view)
     {
         var i = _tabs.IndexOf(view);
         if (i < 0) return;
@@ -156,7 +158,7 @@ internal sealed class TabStrip : Control
     }
 
     /// <summary>Selects a tab, raising <see cref="SelectionChanged"/> when it changed.</summary>
-    public void Select(SessionView? view)
+    public void Select(T? view)
     {
         if (Selected == view) return;
         Selected = view;
@@ -201,23 +203,21 @@ internal sealed class TabStrip : Control
             {
                 using var fill = new SolidBrush(SystemColors.Window);
                 g.FillRectangle(fill, b);
-                using var top = new SolidBrush(Ui.Accent);
+                using var top = new SolidBrush(Edge(view.Mark));
                 g.FillRectangle(top, b.Left, 0, b.Width, Ui.Px(2));
             }
             g.DrawLine(divider, b.Right - 1, Ui.Px(6), b.Right - 1, Height - Ui.Px(6));
 
-            // The session dot reads the live state of its terminal: connecting, attached or dropped.
-            using (var pip = new SolidBrush(view.State switch
-            {
-                SessionState.Ready => Ui.Good,
-                SessionState.Closed => Ui.Bad,
-                _ => Ui.Busy,
-            })) g.FillEllipse(pip, b.Left + Ui.Px(10), Height / 2 - Ui.Px(4), Ui.Px(8), Ui.Px(8));
-            g.DrawImage(Kind(view.Profile.Protocol), b.Left + Ui.Px(23), (Height - Ui.Px(16)) / 2);
+            if (Dot(view) is { } dot)
+                using (var pip = new SolidBrush(dot)) g.FillEllipse(pip, b.Left + Ui.Px(10), Height / 2 - Ui.Px(4), Ui.Px(8), Ui.Px(8));
+            if (Picture(view) is { } picture)
+                g.DrawImage(picture, b.Left + Ui.Px(23), (Height - Ui.Px(16)) / 2, Ui.Px(16), Ui.Px(16));
             var nameRect = new Rectangle(b.Left + Ui.Px(42), 0, Math.Max(0, b.Width - Ui.Px(66)), Height);
             TextRenderer.DrawText(g, view.Title, Ui.BaseFont, nameRect, active ? SystemColors.WindowText : Ui.Muted,
                 TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 
+            // A fixed page is never closed, so it has no close glyph.
+            if (view.Fixed) continue;
             var cb = CloseBox(i);
             using var x = new Pen(i == _hoverClose ? Ui.Bad : Ui.Muted, 1.5f);
             var m = Ui.Px(4);
@@ -233,17 +233,24 @@ internal sealed class TabStrip : Control
         g.DrawLine(divider, 0, Height - 1, Width, Height - 1);
     }
 
-    private readonly Dictionary<SessionProtocol, Bitmap> _kinds = [];
+    /// <summary>The dot before a page's name: on while the page is the one being worked on.</summary>
+    protected virtual Color? Dot(T page) => page.Marked ? Ui.Accent : null;
 
-    /// <summary>
-    /// Glyphs are built once per protocol and kept for the life of the strip rather than rebuilt on
-    /// every paint.
-    /// </summary>
-    private Bitmap Kind(SessionProtocol protocol) =>
-        _kinds.TryGetValue(protocol, out var bitmap) ? bitmap : _kinds[protocol] = Glyphs.Of(protocol, Ui.Px(16));
+    /// <summary>The picture before a page's name, where it has one.</summary>
+    protected virtual Image? Picture(T page) => page.Picture;
+
+    /// <summary>The colour of the edge over the page in front, by the kind of page it is.</summary>
+    private static Color Edge(PageMark mark) => mark switch
+    {
+        PageMark.Sheet or PageMark.Local => Ui.Good,
+        PageMark.Lines or PageMark.Prompt => Ui.Muted,
+        PageMark.Design or PageMark.Joined or PageMark.Diagram => Ui.Busy,
+        _ => Ui.Accent,
+    };
 
     private int _dragging = -1;
     private int _hoverClose = -1;
+    private readonly ToolTip _tips = new();
 
     private int IndexAt(Point point)
     {
@@ -265,8 +272,9 @@ internal sealed class TabStrip : Control
             if (PlusBox.Contains(e.Location)) NewRequested?.Invoke();
             return;
         }
-        // A middle click anywhere on a tab closes it, as does a left click inside its close glyph.
-        if (e.Button == MouseButtons.Middle || (e.Button == MouseButtons.Left && CloseBox(i).Contains(e.Location)))
+        // A middle click anywhere on a tab closes it, as does a left click inside its close glyph;
+        // a fixed page is never closed.
+        if (!_tabs[i].Fixed && (e.Button == MouseButtons.Middle || (e.Button == MouseButtons.Left && CloseBox(i).Contains(e.Location))))
             CloseRequested?.Invoke(_tabs[i]);
         else if (e.Button == MouseButtons.Left)
         {
@@ -287,9 +295,12 @@ internal sealed class TabStrip : Control
             _hoverClose = hover;
             Invalidate();
         }
+        // The tooltip is the page's own, and follows the pointer from tab to tab.
+        var tip = i >= 0 ? _tabs[i].Tip ?? "" : "";
+        if (_tips.GetToolTip(this) != tip) _tips.SetToolTip(this, tip);
 
-        // Dragging a tab across its neighbours reorders the strip live.
-        if (_dragging >= 0 && e.Button == MouseButtons.Left && i >= 0 && i != _dragging)
+        // Dragging a tab across its neighbours reorders the strip live; a fixed page keeps its place.
+        if (_dragging >= 0 && e.Button == MouseButtons.Left && i >= 0 && i != _dragging && !_tabs[i].Fixed && !_tabs[_dragging].Fixed)
         {
             (_tabs[i], _tabs[_dragging]) = (_tabs[_dragging], _tabs[i]);
             // The dragged tab now lives at the index it moved to, so further moves keep swapping
@@ -314,4 +325,40 @@ internal sealed class TabStrip : Control
         _hoverClose = -1;
         Invalidate();
     }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _tips.Dispose();
+        base.Dispose(disposing);
+    }
+}
+
+/// <summary>
+/// The session strip across the top of the window: a tab per open session with its state's dot and
+/// its protocol's picture.
+/// </summary>
+internal sealed class TabStrip : PageStrip<SessionView>
+{
+    /// <summary>Every open tab, in strip order.</summary>
+    public IReadOnlyList<SessionView> Tabs => Pages;
+
+    /// <summary>Renames a session's tab in place, starting from the name it has.</summary>
+    public void Rename(SessionView view, Action<string> named) => Rename(view, view.Title, named);
+
+    /// <summary>The session dot reads the live state of its connection: connecting, attached or dropped.</summary>
+    protected override Color? Dot(SessionView view) => view.State switch
+    {
+        SessionState.Connected => Ui.Good,
+        SessionState.Disconnected => Ui.Bad,
+        _ => Ui.Busy,
+    };
+
+    private readonly Dictionary<SessionProtocol, Bitmap> _kinds = [];
+
+    /// <summary>
+    /// Glyphs are built once per protocol and kept for the life of the strip rather than rebuilt on
+    /// every paint.
+    /// </summary>
+    protected override Image? Picture(SessionView view) =>
+        _kinds.TryGetValue(view.Profile.Protocol, out var bitmap) ? bitmap : _kinds[view.Profile.Protocol] = Glyphs.Of(view.Profile.Protocol, Ui.Px(16));
 }
