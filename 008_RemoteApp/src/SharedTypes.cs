@@ -86,5 +86,14 @@ namespace Remote.App
         Prompt = 7,
     }
 
+    /// <summary>
+    /// Pictures of the sessions tree's image list (<see cref="Glyphs.Sessions"/>) named where the
+    /// code asks for them by what they are.
+    /// </summary>
+    internal enum SessionTreeImages
+    {
+        Note = Glyphs.NoteMarkIndex,
+    }
+
     #endregion
 }

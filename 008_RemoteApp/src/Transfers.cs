@@ -390,3 +390,17 @@ sealed class TransferItem
         At = record.At
     };
 }
+
+/// <summary>A transfer as the history of transfers keeps it between runs.</summary>
+sealed record TransferRecord
+{
+    public bool Upload { get; init; }
+    public string Local { get; init; } = "";
+    public string Remote { get; init; } = "";
+    public long Size { get; init; }
+    public long Done { get; init; }
+    public string State { get; init; } = "";
+    public string Error { get; init; } = "";
+    public string User { get; init; } = "";
+    public DateTimeOffset At { get; init; }
+}
