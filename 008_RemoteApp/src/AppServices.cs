@@ -108,7 +108,7 @@ internal sealed class AppServices : IDisposable
     internal static bool ShowRemoteHostAnyway { get; set; }
 
     /// <summary>Whether this session is shown: a remote host only where <see cref="RemoteHostShown"/>.</summary>
-    public bool Shows(SessionProfile session) => session.Protocol != SessionProtocol.RemoteHost || RemoteHostShown;
+    public bool Shows(SessionProfile session) => session.Protocol != SessionProtocol.Link || RemoteHostShown;
 
     /// <summary>The key of this computer in the link — made on first use and kept, protected, in the data
     /// directory.</summary>

@@ -18,8 +18,8 @@ sealed class ConnectionKindDialog : Form
         (SessionProtocol.Ssh, "A terminal on the server, and its files"),
         (SessionProtocol.Rdp, "A Windows desktop"),
         (SessionProtocol.Vnc, "A VNC server's desktop"),
-        (SessionProtocol.RemoteApp, "Via a Gateway, or direct"),
-        (SessionProtocol.File, "Files of a server, or of this computer"),
+        (SessionProtocol.Link, "Via a Gateway, or direct"),
+        (SessionProtocol.Editor, "Files of a server, or of this computer"),
     };
 
     static readonly (SessionProtocol Kind, string What)[] Databases =
@@ -40,9 +40,9 @@ sealed class ConnectionKindDialog : Form
         Controls.Add(Ui.NewLabel("What do you want to connect to?", x: 14, y: 12));
 
         var licensed = services.License.Entitlements;
-        // Only the remote kinds carry the paid-licence note, and RemoteApp is offered only when
+        // Only the remote kinds carry the paid-licence note, and Remote Host (Link) is offered only when
         // RemoteHostShown is set.
-        var y = Group("A remote computer", Remote.Where(kind => kind.Kind != SessionProtocol.RemoteApp || services.RemoteHostShown).ToArray(), 40, kind => licensed.Allows(kind) ? "" : " (paid license)", chosen);
+        var y = Group("A remote computer", Remote.Where(kind => kind.Kind != SessionProtocol.Link || services.RemoteHostShown).ToArray(), 40, kind => licensed.Allows(kind) ? "" : " (paid license)", chosen);
 
         // The databases begin 12 pixels below where the remote group says it ends.
         Group("A database", Databases, y + 12, _ => "", chosen);
@@ -60,7 +60,7 @@ sealed class ConnectionKindDialog : Form
 
         // A kind the same as the copied one is offered as another of the same; any other kind is
         // offered as the editor of the server's files, or as a terminal on the editor's server.
-        var offered = kinds.Select(kind => (kind, kind == copied.Protocol ? kind == SessionProtocol.File ? "Another editor like this one" : "Another session like this one" : kind == SessionProtocol.File ? "The editor of this server's files" : "A terminal on the editor's server")).ToArray();
+        var offered = kinds.Select(kind => (kind, kind == copied.Protocol ? kind == SessionProtocol.Editor ? "Another editor like this one" : "Another session like this one" : kind == SessionProtocol.Editor ? "The editor of this server's files" : "A terminal on the editor's server")).ToArray();
         var licensed = services.License.Entitlements;
 
         // The copy's own kind is the one ticked at the start; if it is not among the kinds

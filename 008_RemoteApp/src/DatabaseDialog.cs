@@ -96,7 +96,7 @@ internal sealed class DatabaseDialog : Form
 			_password = field<TextBox>("Password:", Ui.NewSecret(250, profile.PasswordToUse, Kept, _services.Secrets), 28);
 			_save = field<CheckBox>("", Ui.NewCheck("Save the password (encrypted for this Windows user)", 0, 0, profile.Password != null || isNew), 32);
 			_database = field<TextBox>("Database:", Ui.NewText(0, 0, 250, profile.Database));
-			_database.PlaceholderText = profile.Protocol == SessionProtocol.Postgres ? "the user's own, as the server has it" : "none: all of them are listed";
+			_database.PlaceholderText = profile.Protocol == SessionProtocol.PostgreSql ? "the user's own, as the server has it" : "none: all of them are listed";
 			// Lines must hold an entry for every DatabaseTls a profile can carry, or First throws
 			// here.
 			_line = field<ComboBox>("The line:", Ui.NewCombo(0, 0, 336, Lines.Select(line => line.Text), Lines.First(line => line.Tls == profile.DatabaseTls).Text));
@@ -195,9 +195,9 @@ internal sealed class DatabaseDialog : Form
 	private static readonly (DatabaseTls Tls, string Text)[] Lines =
 	{
 		(DatabaseTls.Prefer, "Encrypted when the server offers it"),
-		(DatabaseTls.Encrypted, "Always encrypted"),
-		(DatabaseTls.Verified, "Always encrypted, and the server's certificate is checked"),
-		(DatabaseTls.Clear, "Not encrypted"),
+		(DatabaseTls.Require, "Always encrypted"),
+		(DatabaseTls.Verify, "Always encrypted, and the server's certificate is checked"),
+		(DatabaseTls.Off, "Not encrypted"),
 	};
 
 	// The check opens the connection the way the pages open it, and closes it again.

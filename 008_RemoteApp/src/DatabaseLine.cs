@@ -69,7 +69,7 @@ internal sealed class DatabaseLine : IAsyncDisposable
 				carrying = new RemoteSession(carrierSession, services.Secrets, services.KnownHosts, new UiPrompts(owner, _ => { }), services.Log, services.LogDirectory);
 				// The session is opened before the forward, so a failing SSH server fails before
 				// the database is tried.
-				await carrying.ConnectAsync(80, 24, cancellationToken, persistent: false);
+				await carrying.ConnectAsync(80, 24, cancellationToken, shell: false);
 				// The host and port are taken as the SSH server reaches them; the effective port
 				// puts in the default when none is saved.
 				open = token => carrying.OpenTunnelAsync(session.Host, session.EffectivePort, token);

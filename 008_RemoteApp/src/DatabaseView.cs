@@ -26,7 +26,7 @@ internal sealed partial class DatabaseView : SessionView {
 
 	public DatabaseView(AppServices services, SessionProfile profile) : base(services, profile) {
 		_session = profile;
-		Kind = profile.DatabaseKind ?? DatabaseKind.SQLite;
+		Kind = profile.DatabaseKind ?? DatabaseKind.Sqlite;
 		Dialect = SqlDialect.For(Kind);
 		Controls.Add(_holder);
 		Controls.Add(_strip);
@@ -396,7 +396,7 @@ internal sealed partial class DatabaseView : SessionView {
 			var tables = await TablesAsync(other ?? database);
 			// SQLite's own catalogue calls its main database "main".  A name read with the schema main is
 			// looked up as a name with no schema.
-			IReadOnlyList<string> key = Kind == DatabaseKind.SQLite && name is [var sch, var tbl] && sch.Equals("main", StringComparison.OrdinalIgnoreCase) ? new[] { tbl } : name;
+			IReadOnlyList<string> key = Kind == DatabaseKind.Sqlite && name is [var sch, var tbl] && sch.Equals("main", StringComparison.OrdinalIgnoreCase) ? new[] { tbl } : name;
 			if (QueryReader.Find(tables, key, Kind) is { } entry) {
 				found[NameKey(name)] = (entry.Path, (await ShapeAsync(entry.Path)).Columns.Select(column => column.Name).ToList());
 			}

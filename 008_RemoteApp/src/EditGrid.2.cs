@@ -119,7 +119,7 @@ namespace Remote.App
             // Decimals are free for anything that is neither an integer nor a floating column with
             // a positive scale.
             _free = column.Kind != ColumnKind.Integer && (
-                column.Kind != ColumnKind.Floating || column.Scale <= 0);
+                column.Kind != ColumnKind.Float || column.Scale <= 0);
             // 28 is the most decimal places a decimal holds. For example, a free column holding
             // 12.50m opens with 2 places.
             DecimalPlaces = column.Kind == ColumnKind.Integer ? 0

@@ -29,21 +29,21 @@ sealed class EditGrid : DataGridView
         {
             ColumnKind.Boolean => new DataGridViewCheckBoxColumn { ThreeState = column.Nullable, FlatStyle = FlatStyle.Standard },
             ColumnKind.Integer or ColumnKind.Float or ColumnKind.Decimal => new DataGridViewColumn(new NumberCell()),
-            ColumnKind.Date or ColumnKind.Time or ColumnKind.Timestamp => new DataGridViewColumn(new DateCell()),
-            _ => new DataGridViewTextBoxColumn { MaxInputLength = column.Kind is ColumnKind.String or ColumnKind.Bytes && column.Length > 0 ? column.Length : int.MaxValue },
+            ColumnKind.Date or ColumnKind.Time or ColumnKind.DateTimeZone => new DataGridViewColumn(new DateCell()),
+            _ => new DataGridViewTextBoxColumn { MaxInputLength = column.Kind is ColumnKind.VarChar or ColumnKind.Blob && column.Length > 0 ? column.Length : int.MaxValue },
         };
         made.Tag = column;
         made.HeaderText = column.Name;
         made.ToolTipText = column.NativeType + (column.Nullable ? "" : ", NOT NULL") + (column.AutoIncrement ? ", numbered by the database" : "");
         // Programmatic sorting stops a header click from sorting the grid by itself.
         made.SortMode = DataGridViewColumnSortMode.Programmatic;
-        made.ReadOnly = column.Kind is ColumnKind.Uuid or ColumnKind.Xml or ColumnKind.Other;
+        made.ReadOnly = column.Kind is ColumnKind.Guid;
         made.Width = Ui.Px(column.Kind switch
         {
             ColumnKind.Boolean => 70,
             ColumnKind.Integer => 90,
             ColumnKind.Date or ColumnKind.Time => 110,
-            ColumnKind.Timestamp or ColumnKind.Interval => 170,
+            ColumnKind.DateTimeZone => 170,
             ColumnKind.Text or ColumnKind.Json => 240,
             _ => 150,
         });

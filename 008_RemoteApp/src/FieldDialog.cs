@@ -45,7 +45,7 @@ internal sealed class FieldDialog : Form
         _key = Ui.NewCheck("Primary key", 180, y, key);
         _numbered = Ui.NewCheck("Auto increment", 280, y, field.AutoIncrement);
         _unsigned = Ui.NewCheck("Unsigned", 396, y, field.Unsigned);
-        _unsigned.Visible = kind == DatabaseKind.MariaDb;
+        _unsigned.Visible = kind == DatabaseKind.MySql;
         y += 32;
         Controls.Add(Ui.NewLabel("Default:", 14, y));
         _default = Ui.NewText(100, y, 386, field.Default ?? "");
@@ -138,7 +138,7 @@ internal sealed class FieldDialog : Form
                 AutoIncrement = _numbered.Checked,
 
                 // Only a MariaDB column has unsigned - the box is hidden elsewhere.
-                Unsigned = _kind == DatabaseKind.MariaDb && _unsigned.Checked,
+                Unsigned = _kind == DatabaseKind.MySql && _unsigned.Checked,
                 Default = _default.Text.Trim() is { Length: > 0 } given ? given : null,
                 Comment = TableDesigner.HasComments(_kind) ? _comment.Text.Trim() : _was.Comment,
             };

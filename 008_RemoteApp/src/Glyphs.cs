@@ -22,7 +22,7 @@ static class Glyphs
 
     /// <summary>
     /// Database icons are picked from this array by protocol offset in Of, so its order must follow
-    /// the database protocols from Database upward; a protocol past the last entry would throw.
+    /// the database protocols from MySql upward; a protocol past the last entry would throw.
     /// </summary>
     static readonly Color[] Systems = [
         Color.FromArgb(46, 134, 171),
@@ -83,32 +83,32 @@ static class Glyphs
     }
 
     /// <summary>
-    /// Database protocols map to their value plus one, so a protocol whose value is 8 gets index 9,
-    /// the database store; any protocol not listed falls back to the shell picture at 1.
+    /// Database protocols map to their value plus one, so MySql (3) gets index 4 and Sqlite (7)
+    /// index 8, the database stores; any protocol not listed falls back to the shell picture at 1.
     /// </summary>
     public static int Index(SessionProtocol protocol) => protocol switch
     {
         SessionProtocol.Rdp => 2,
         SessionProtocol.Vnc => 3,
-        >= SessionProtocol.Database and <= SessionProtocol.DatabaseView => (int)protocol + 1,
-        SessionProtocol.DatabaseEditor => 15,
+        >= SessionProtocol.MySql and <= SessionProtocol.Sqlite => (int)protocol + 1,
+        SessionProtocol.Editor => 15,
 
-        SessionProtocol.RemoteHost => 16, _ => 1,
+        SessionProtocol.Link => 16, _ => 1,
     };
 
     /// <summary>
     /// The store colour is picked with the protocol value minus three, so this only lines up with
-    /// Systems while Database keeps its current value.
+    /// Systems while MySql keeps its current value.
     /// </summary>
     public static Bitmap Of(SessionProtocol protocol, int size) => Draw(size,
         protocol switch
         {
             SessionProtocol.Rdp => Rdp,
             SessionProtocol.Vnc => Vnc,
-            >= SessionProtocol.Database and <= SessionProtocol.DatabaseView => graphics =>
+            >= SessionProtocol.MySql and <= SessionProtocol.Sqlite => graphics =>
                 Store(graphics, Systems[(int)protocol - 3]),
-            SessionProtocol.DatabaseEditor => Editor,
-            SessionProtocol.RemoteHost => RemoteHost, _ => Ssh,
+            SessionProtocol.Editor => Editor,
+            SessionProtocol.Link => RemoteHost, _ => Ssh,
         });
 
     static readonly Color Paper = Color.FromArgb(244, 246, 248);

@@ -54,7 +54,7 @@ static class GridChoices {
         };
 
     public static DataGridViewComboBoxColumn Choice(
-        string heading, int width, IEnumerable< string > choices ) {
+        string heading, int width, params IEnumerable< string > choices ) {
         var column = new DataGridViewComboBoxColumn {
             HeaderText = heading,
             Width      = Ui.Px( width ),

@@ -73,7 +73,7 @@ sealed class NoteCategoriesDialog : Form
 
 	string? Ask(string title, string value)
 	{
-		using var dialog = new AnswersDialog(title, "", [new SshPrompt("Name of the category:")]);
+		using var dialog = new AnswersDialog(title, "", [new SshPrompt("Name of the category:", true)]);
 		// The prompt dialog's only text box is prefilled with the current name.
 		dialog.Controls.OfType<TextBox>().First().Text = value;
 		// Blank or whitespace-only answers count as cancel and yield null.

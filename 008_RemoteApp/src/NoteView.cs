@@ -186,7 +186,7 @@ internal sealed partial class NoteView : Control
             if (style.HasFlag(NoteStyle.Strike)) face |= FontStyle.Strikeout;
             if (underline) face |= FontStyle.Underline;
 
-            font = style.HasFlag(NoteStyle.Monospace)
+            font = style.HasFlag(NoteStyle.Code)
                 ? new Font("Consolas", Font.SizeInPoints * scale, face, GraphicsUnit.Point)
                 : new Font(Font.FontFamily, Font.SizeInPoints * scale, face, GraphicsUnit.Point);
             _fonts[(style, scale, underline)] = font;
@@ -238,7 +238,7 @@ internal sealed partial class NoteView : Control
     private int Title(ServerNote note, int y, int right)
     {
         var x = 0;
-        var small = FontOf(NoteStyle.Regular, 0.85f);
+        var small = FontOf(NoteStyle.None, 0.85f);
         if (note.Category.Length > 0 && _category?.Invoke(note.Category) is { } category)
         {
             var chip = new Rectangle(x, y + Ui.Px(1), Measure(category.Name, small) + Ui.Px(12), small.Height + Ui.Px(2));
@@ -246,7 +246,7 @@ internal sealed partial class NoteView : Control
             x = chip.Right + Ui.Px(6);
         }
 
-        var font = FontOf(NoteStyle.Regular | NoteStyle.Bold);
+        var font = FontOf(NoteStyle.None | NoteStyle.Bold);
         var title = new Words(new Rectangle(x, y, Math.Min(Measure(note.DisplayTitle, font), right - x), font.Height),
             note.DisplayTitle, font, ForeColor)
         {
@@ -266,7 +266,7 @@ internal sealed partial class NoteView : Control
         var indent = Ui.Px(14);
         switch (block.Kind)
         {
-            case NoteBlockKind.Blank:
+            case NoteBlockKind.Space:
                 return y + Ui.Px(7);
 
             case NoteBlockKind.Heading:
@@ -287,15 +287,15 @@ internal sealed partial class NoteView : Control
                 // Bullets alternate between filled and hollow from one level to the next.
                 var mark = block.Kind == NoteBlockKind.Bullet ? block.Level % 2 == 0 ? "•" : "◦" : block.Marker;
                 // The marker is right-aligned so it ends Ui.Px(5) before the text.
-                _ops.Add(new Words(new Rectangle(x - Measure(mark, FontOf(NoteStyle.Regular)) - Ui.Px(5), y,
-                    Measure(mark, FontOf(NoteStyle.Regular)), FontOf(NoteStyle.Regular).Height),
-                    mark, FontOf(NoteStyle.Regular), Ui.Muted));
+                _ops.Add(new Words(new Rectangle(x - Measure(mark, FontOf(NoteStyle.None)) - Ui.Px(5), y,
+                    Measure(mark, FontOf(NoteStyle.None)), FontOf(NoteStyle.None).Height),
+                    mark, FontOf(NoteStyle.None), Ui.Muted));
                 return Flow(block.Spans, x, y, right) + Ui.Px(2);
 
             case NoteBlockKind.Task:
                 // A top-level to-do starts flush left, unlike a bullet.
                 var tx = indent * block.Level;
-                var font = FontOf(NoteStyle.Regular);
+                var font = FontOf(NoteStyle.None);
                 var size = Ui.Px(13);
                 // The box is centred on the first line of the text.
                 var box = new Rectangle(tx, y + (font.Height - size) / 2, size, size);
@@ -305,7 +305,7 @@ internal sealed partial class NoteView : Control
                 Action? done = Editable && TaskToggled is not null ? () => TaskToggled?.Invoke(note, line) : null;
                 _ops.Add(new Box(box, block.Done) { Click = done, Name = block.Text });
                 return Flow(block.Spans, box.Right + Ui.Px(6), y, right,
-                    block.Done ? NoteStyle.Strike : NoteStyle.Regular, 1, block.Done ? Ui.Muted : null) + Ui.Px(3);
+                    block.Done ? NoteStyle.Strike : NoteStyle.None, 1, block.Done ? Ui.Muted : null) + Ui.Px(3);
 
             case NoteBlockKind.Quote:
                 // Marks the top of the quote so the bar can span all of its flowed lines.
@@ -323,7 +323,7 @@ internal sealed partial class NoteView : Control
 
             case NoteBlockKind.Command:
                 if (block.Label.Length > 0)
-                    y = Flow([new NoteSpan(block.Label, NoteStyle.Regular, null)], 0, y, right, NoteStyle.Regular, 0.9f, Ui.Muted) + Ui.Px(1);
+                    y = Flow([new NoteSpan(block.Label, NoteStyle.None, null)], 0, y, right, NoteStyle.None, 0.9f, Ui.Muted) + Ui.Px(1);
                 return Code(block.Value, "", y, right, command: block.Value);
 
             case NoteBlockKind.Field:
@@ -335,7 +335,7 @@ internal sealed partial class NoteView : Control
     }
 
     private int Flow(IReadOnlyList<NoteSpan> spans, int left, int y, int right,
-        NoteStyle extra = NoteStyle.Regular, float scale = 1, Color? color = null)
+        NoteStyle extra = NoteStyle.None, float scale = 1, Color? color = null)
     {
         int x = left, lineHeight = FontOf(extra, scale).Height;
         var line = new List<Words>();
@@ -356,7 +356,7 @@ internal sealed partial class NoteView : Control
             var op = new Words(new Rectangle(x, y, size.Width, size.Height), text, font, ink)
             {
                 Hover = underline,
-                Back = style.HasFlag(NoteStyle.Monospace) ? Blend(ForeColor, BackColor, 0.09) : null,
+                Back = style.HasFlag(NoteStyle.Code) ? Blend(ForeColor, BackColor, 0.09) : null,
                 Click = link is null ? null : () => Open(link),
                 Name = link ?? "",
                 Link = link is not null,
@@ -416,8 +416,8 @@ internal sealed partial class NoteView : Control
 
     private int Code(string text, string language, int y, int right, string? command = null)
     {
-        var font = FontOf(NoteStyle.Monospace);
-        var small = FontOf(NoteStyle.Regular, 0.85f);
+        var font = FontOf(NoteStyle.Code);
+        var small = FontOf(NoteStyle.None, 0.85f);
         var pad = Ui.Px(6);
         var buttons = new List<(string label, Action act)> { ("Copy", () => Copy(text)) };
         // Paste is offered only if CanPaste answers true at layout time. It goes first so it sits
@@ -478,8 +478,8 @@ internal sealed partial class NoteView : Control
     /// </summary>
     private int Field(ServerNote note, NoteBlock block, int index, int y, int right)
     {
-        var font = FontOf(NoteStyle.Regular);
-        var small = FontOf(NoteStyle.Regular, 0.85f);
+        var font = FontOf(NoteStyle.None);
+        var small = FontOf(NoteStyle.None, 0.85f);
         // Every field of a note shares one label column, as wide as its widest label but no more
         // than 2/5 of the line, plus 12. With right at 500 the column is capped at 200 +
         // Ui.Px(12).
@@ -513,7 +513,7 @@ internal sealed partial class NoteView : Control
         // The mask is always eight dots, whatever the length of the value. A shown value is set in
         // monospace.
         var spans = block.Hidden
-            ? (IReadOnlyList<NoteSpan>)[new NoteSpan(shown ? block.Value : "••••••••", shown ? NoteStyle.Monospace : NoteStyle.Regular, null)]
+            ? (IReadOnlyList<NoteSpan>)[new NoteSpan(shown ? block.Value : "••••••••", shown ? NoteStyle.Code : NoteStyle.None, null)]
             : block.Spans;
         // The value leaves room for the buttons, but it is never given less than Ui.Px(40) of
         // width.

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Remote.Database;
 using Remote.Ssh;
 

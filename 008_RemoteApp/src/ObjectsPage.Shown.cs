@@ -229,7 +229,7 @@ internal sealed partial class ObjectsPage
             : $"{_grid.Rows.Count:N0} {kind}{(_grid.Rows.Count == 1 ? "" : "s")}"
               + $"{(find.Length > 0 ? $" of {_items.Count:N0}" : "")}{under}"
               + (Group == ObjectGroup.Tables && !OfDatabases
-                 && View.Kind is DatabaseKind.MySql or DatabaseKind.MariaDb
+                 && View.Kind is DatabaseKind.MySql
                     ? "   -   the rows are the server's own estimate" : "");
         Say(_count + (_note == null ? "" : "      " + _note));
         Able();

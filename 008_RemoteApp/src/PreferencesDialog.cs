@@ -120,45 +120,46 @@ internal sealed class PreferencesDialog : Form
         {
             // The copy is made first, so every setting the dialog does not show keeps its value,
             // and the settings given to the dialog are never changed.
-            AppSettings s = _original with { };
-            // Index 0, "Same as Windows", is saved as "system"; the constructor maps any value but
-            // "light" and "dark" to that choice.
-            s.Theme = _theme.SelectedIndex switch { 1 => "light", 2 => "dark", _ => "system" };
-            // Index 0 is "(follow the theme)", which is saved as an empty name; the constructor
-            // maps an empty name back to it.
-            s.ColorScheme = _scheme.SelectedIndex <= 0 ? "" : _scheme.Text;
-            s.FontName = _chosen.Name;
-            s.FontSize = _chosen.SizeInPoints;
-            // A number out of range is clamped instead of refused: "-5" gives 0 and "5000000"
-            // gives 1000000. Text that is no number keeps the value the dialog opened with.
-            s.Scrollback = int.TryParse(_scrollback.Text, out int sb) ? Math.Clamp(sb, 0, 1000000) : _original.Scrollback;
-            // The lowercase label is saved, so the three choices are saved as "block", "underline"
-            // and "bar".
-            s.CursorStyle = _cursor.Text.ToLowerInvariant();
-            s.CursorBlink = _blink.Checked;
-            s.Bell = _bell.Text.ToLowerInvariant();
-            s.CopyOnSelect = _copy.Checked;
-            s.PasteOnRightClick = _paste.Checked;
-            s.ReviewMultilinePaste = _review.Checked;
-            s.BoldIsBright = _bold.Checked;
-            s.WrapLines = _wrap.Checked;
-            s.ConfirmClose = _confirm.Checked;
-            s.UseOpenSshKnownHosts = _openSsh.Checked;
-            s.StackFilePanes = _stack.Checked;
-            s.DoubleClick = _doubleClick.Text.ToLowerInvariant();
-            // Saved by position, not by label, so the long labels can be reworded; anything but 1
-            // or 2 is "ask".
-            s.OpenRemoteWith = _openWith.SelectedIndex switch { 1 => "editor", 2 => "program", _ => "ask" };
-            s.Editor = _editor.Text.Trim();
-            // Clamped to 1 to 8: "0" gives 1 and "20" gives 8.
-            s.ConcurrentTransfers = int.TryParse(_transfers.Text, out int tr) ? Math.Clamp(tr, 1, 8) : _original.ConcurrentTransfers;
-            s.ShowButtonBar = _bar.Checked;
-            // Only the first equals sign splits a line, so the text sent may hold equals signs of
-            // its own. A line with no equals sign or with a blank label is dropped, and the label
-            // is trimmed but the text is not.
-            s.Buttons = _buttons.Lines.Select(l => l.Split('=', 2)).Where(p => p.Length == 2 && p[0].Trim().Length > 0)
-                .Select(p => new CommandButton(p[0].Trim(), Unescape(p[1]))).ToList();
-            return s;
+            return _original with
+            {
+                // Index 0, "Same as Windows", is saved as "system"; the constructor maps any value but
+                // "light" and "dark" to that choice.
+                Theme = _theme.SelectedIndex switch { 1 => "light", 2 => "dark", _ => "system" },
+                // Index 0 is "(follow the theme)", which is saved as an empty name; the constructor
+                // maps an empty name back to it.
+                ColorScheme = _scheme.SelectedIndex <= 0 ? "" : _scheme.Text,
+                FontName = _chosen.Name,
+                FontSize = _chosen.SizeInPoints,
+                // A number out of range is clamped instead of refused: "-5" gives 0 and "5000000"
+                // gives 1000000. Text that is no number keeps the value the dialog opened with.
+                Scrollback = int.TryParse(_scrollback.Text, out int sb) ? Math.Clamp(sb, 0, 1000000) : _original.Scrollback,
+                // The lowercase label is saved, so the three choices are saved as "block", "underline"
+                // and "bar".
+                CursorStyle = _cursor.Text.ToLowerInvariant(),
+                CursorBlink = _blink.Checked,
+                Bell = _bell.Text.ToLowerInvariant(),
+                CopyOnSelect = _copy.Checked,
+                PasteOnRightClick = _paste.Checked,
+                ReviewMultilinePaste = _review.Checked,
+                BoldIsBright = _bold.Checked,
+                WrapLines = _wrap.Checked,
+                ConfirmClose = _confirm.Checked,
+                UseOpenSshKnownHosts = _openSsh.Checked,
+                StackFilePanes = _stack.Checked,
+                DoubleClick = _doubleClick.Text.ToLowerInvariant(),
+                // Saved by position, not by label, so the long labels can be reworded; anything but 1
+                // or 2 is "ask".
+                OpenRemoteWith = _openWith.SelectedIndex switch { 1 => "editor", 2 => "program", _ => "ask" },
+                Editor = _editor.Text.Trim(),
+                // Clamped to 1 to 8: "0" gives 1 and "20" gives 8.
+                ConcurrentTransfers = int.TryParse(_transfers.Text, out int tr) ? Math.Clamp(tr, 1, 8) : _original.ConcurrentTransfers,
+                ShowButtonBar = _bar.Checked,
+                // Only the first equals sign splits a line, so the text sent may hold equals signs of
+                // its own. A line with no equals sign or with a blank label is dropped, and the label
+                // is trimmed but the text is not.
+                Buttons = _buttons.Lines.Select(l => l.Split('=', 2)).Where(p => p.Length == 2 && p[0].Trim().Length > 0)
+                    .Select(p => new CommandButton(p[0].Trim(), Unescape(p[1]))).ToList(),
+            };
         }
     }
 

@@ -42,7 +42,7 @@ internal sealed class RemoteHostDialog : Form
 
         Controls.Add(new PictureBox
         {
-            Image = Glyphs.Of(SessionProtocol.Remote, Ui.Px(24)),
+            Image = Glyphs.Of(SessionProtocol.Link, Ui.Px(24)),
             Location = new Point(518, 12), Size = new Size(28, 28), SizeMode = PictureBoxSizeMode.Zoom,
         });
 
@@ -51,7 +51,7 @@ internal sealed class RemoteHostDialog : Form
         var y = 14;
         (_, _name) = Row("Name:", Ui.NewText(0, 0, 250, profile.Name));
         (_, _folder) = Row("Folder:", Ui.NewCombo(0, 0, 250,
-            _services.Sessions.Folders.Prepend(""), profile.Folder, allowEdit: true));
+            _services.Sessions.Folders.Prepend(""), profile.Folder, editable: true));
 
         var connect = Ui.NewLabel("Connect to:", 14, y);
         _viaGateway = new RadioButton
@@ -157,7 +157,7 @@ internal sealed class RemoteHostDialog : Form
 
         // The licence is checked against a copy with the typed address, so the warning matches
         // what would be saved. It is refreshed only when the way changes.
-        var refusal = _services.Licensed.Refusal(_original with { Protocol = SessionProtocol.Remote, Host = _address.Text.Trim() });
+        var refusal = _services.Licensed.Refusal(_original with { Protocol = SessionProtocol.Link, Host = _address.Text.Trim() });
         _license.Text = refusal ?? "";
     }
 
@@ -222,7 +222,7 @@ internal sealed class RemoteHostDialog : Form
         {
             Name = name.Length > 0 ? name : host,
             Folder = _folder.Text.Trim().Trim('/'),
-            Protocol = SessionProtocol.Remote,
+            Protocol = SessionProtocol.Link,
             LinkDirect = !gateway,
             Host = host,
             Port = port,

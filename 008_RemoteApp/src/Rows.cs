@@ -1,5 +1,3 @@
-using Welradex.Text;
-
 namespace Remote.App;
 
 // The label-and-field layout that the forms were written in: straight down the page, with the field a little to the

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using Remote.Core;
 using Remote.Database;
 using Remote.Ssh;
 

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using Remote.Files;
-using Remote.Import;
 using Remote.Monitoring;
 using Remote.Sessions;
 using Remote.Ssh;

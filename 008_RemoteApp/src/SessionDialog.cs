@@ -122,7 +122,7 @@ internal sealed class SessionDialog : Form
             ("VNC", SessionProtocol.Vnc),
         ];
         if (viaGateway)
-            methods.Add(("Remote Host", SessionProtocol.RemoteHost));
+            methods.Add(("Remote Host", SessionProtocol.Link));
         var methodsShown = methods.ToArray();
         // The method buttons are made only for Quick Connect; in the editor _kinds stays empty and
         // Protocol falls back to _kind.
@@ -201,7 +201,7 @@ internal sealed class SessionDialog : Form
         }
         _auth = signInParent.Add<ComboBox>("Sign in with:", Ui.NewCombo(0, 0, 220,
             new[] { "Password", "Key file", "Questions from the server", "SSH agent" },
-            profile.AuthType switch { AuthenticationType.Key => "Key file", AuthenticationType.Keyboard => "Questions from the server", AuthenticationType.Agent => "SSH agent", _ => "Password" }, false), 220);
+            profile.AuthType switch { AuthenticationType.PublicKey => "Key file", AuthenticationType.KeyboardInteractive => "Questions from the server", AuthenticationType.Agent => "SSH agent", _ => "Password" }, false), 220);
 
         _password = signInParent.Add<TextBox>("Password:", Ui.NewSecret(250, profile.PasswordToUse, Kept, _services.Secrets), 250);
         _savePassword = signInParent.Check(quick ? "Save this session, with its password" : "Save the password (encrypted for this Windows user)", profile.Password != null || quick);
@@ -283,7 +283,7 @@ internal sealed class SessionDialog : Form
         var proxyPage = new Grid(140, 468);
         Page("Proxy").Controls.Add(proxyPage);
         _proxyKind = proxyPage.Add<ComboBox>("Connect through:", Ui.NewCombo(0, 0, 160, ["No proxy", "SOCKS5", "HTTP (CONNECT)"],
-            profile.ProxyKind switch { ProxyKind.Socks => "SOCKS5", ProxyKind.Http => "HTTP (CONNECT)", _ => "No proxy" }, false), 160);
+            profile.ProxyKind switch { ProxyKind.Socks5 => "SOCKS5", ProxyKind.Http => "HTTP (CONNECT)", _ => "No proxy" }, false), 160);
         _proxyHost = proxyPage.Add<TextBox>("Proxy host:", Ui.NewText(0, 0, 250, profile.ProxyHost, false), 250);
         _proxyPort = proxyPage.Add<TextBox>("Proxy port:", Ui.NewText(0, 0, 70, profile.ProxyPort > 0 ? $"{profile.ProxyPort}" : "", false), 70);
         _proxyUser = proxyPage.Add<TextBox>("User name:", Ui.NewText(0, 0, 250, profile.ProxyUser, false), 250);
@@ -355,7 +355,7 @@ internal sealed class SessionDialog : Form
         ok.Click += (_, e) =>
         {
             // No gateway yet, over Remote Host: add one now - the same dialog, afterwards the list has one to choose.
-            if (Protocol == SessionProtocol.RemoteHost && _gateways.Count == 0 && !AddGateway())
+            if (Protocol == SessionProtocol.Link && _gateways.Count == 0 && !AddGateway())
             {
                 // DialogResult None keeps the form open even though OK was pressed.
                 DialogResult = DialogResult.None;
@@ -418,7 +418,7 @@ internal sealed class SessionDialog : Form
         if (_kinds.FirstOrDefault(k => k.Tag is SessionProtocol p && p == protocol) is { } chosen)
             chosen.Checked = true;
         if (auth is { } how)
-            _auth.SelectedIndex = how switch { AuthenticationType.Key => 1, AuthenticationType.Keyboard => 2, AuthenticationType.Agent => 3, _ => 0 };
+            _auth.SelectedIndex = how switch { AuthenticationType.PublicKey => 1, AuthenticationType.KeyboardInteractive => 2, AuthenticationType.Agent => 3, _ => 0 };
         // Page indexes count only the pages showing now, so a desktop session has 0 and 1.
         if (!_quick && page < _tabs.TabPages.Count)
             _tabs.SelectedIndex = page;
@@ -576,7 +576,7 @@ internal sealed class SessionDialog : Form
         ResumeLayout(true);
 
         // Over Quick Connect the dialog is the method's boxes alone, and its height follows what those boxes take.
-        bool viaGateway = protocol == SessionProtocol.RemoteHost;
+        bool viaGateway = protocol == SessionProtocol.Link;
         if (_codeGrid != null)
         {
             _codeGrid.Visible = viaGateway;
@@ -597,7 +597,7 @@ internal sealed class SessionDialog : Form
         {
             // A Remote Host session is checked against the licence for the first Gateway in the
             // list, not the one selected.
-            _license.Text = _services.Licensed.Refusal(new SessionProfile { Protocol = SessionProtocol.RemoteHost, Host = _gateways.FirstOrDefault()?.Host ?? "" }) ?? "";
+            _license.Text = _services.Licensed.Refusal(new SessionProfile { Protocol = SessionProtocol.Link, Host = _gateways.FirstOrDefault()?.Host ?? "" }) ?? "";
         }
         else
         {
@@ -638,7 +638,7 @@ internal sealed class SessionDialog : Form
                 "Whoever runs it gives you its address and an account. Remote keeps it for every code after this one.",
                 "Welradex Remote", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
             return false;
-        using var gateway = new RemoteHostDialog(_services, new SessionProfile { Protocol = SessionProtocol.RemoteHost }, true, true);
+        using var gateway = new RemoteHostDialog(_services, new SessionProfile { Protocol = SessionProtocol.Link }, true, true);
         if (gateway.ShowDialog(this) != DialogResult.OK)
             return false;
         _services.Sessions.Save(gateway.Result);
@@ -658,7 +658,7 @@ internal sealed class SessionDialog : Form
     private bool IsValid(out string message)
     {
         message = "";
-        if (Protocol == SessionProtocol.RemoteHost)
+        if (Protocol == SessionProtocol.Link)
         {
             // Only digits count, so "123 456 789" is accepted as nine digits.
             if (new string([.. _code!.Text.Where(char.IsDigit)]).Length != 9)
@@ -698,11 +698,11 @@ internal sealed class SessionDialog : Form
         {
             var protocol = Protocol;
             // A computer waiting on a Gateway: the code, and the Gateway it passes through.
-            if (protocol == SessionProtocol.RemoteHost && _gatewayChoice?.SelectedIndex >= 0 && new string([.. _code!.Text.Where(char.IsDigit)]) is { Length: 9 } code)
+            if (protocol == SessionProtocol.Link && _gatewayChoice?.SelectedIndex >= 0 && new string([.. _code!.Text.Where(char.IsDigit)]) is { Length: 9 } code)
                 return _gateways[_gatewayChoice.SelectedIndex].ForCode(code, _codeWatch!.Checked);
             bool ssh = protocol == SessionProtocol.Ssh;
             int auth = _auth.SelectedIndex;
-            AuthenticationType authType = auth switch { 1 => AuthenticationType.Key, 2 => AuthenticationType.Keyboard, 3 => AuthenticationType.Agent, _ => AuthenticationType.Password };
+            AuthenticationType authType = auth switch { 1 => AuthenticationType.PublicKey, 2 => AuthenticationType.KeyboardInteractive, 3 => AuthenticationType.Agent, _ => AuthenticationType.Password };
             // Outside Quick Connect, a desktop session uses its own password box and save checkbox
             // on the General page. SSH, and every method in Quick Connect, uses the sign-in box.
             var sessionPassword = !ssh && _desktopPassword != null ? _desktopPassword : _password;    // the desktops' own
@@ -725,8 +725,8 @@ internal sealed class SessionDialog : Form
                 profile = profile with
                 {
                     AuthType = authType,
-                    PrivateKeyPath = authType == AuthenticationType.Key ? SelectedKey?.Path : null,
-                    PrivateKeyPassphrase = authType == AuthenticationType.Key ? Secret(_passphrase, _original.PrivateKeyPassphrase) : null,
+                    PrivateKeyPath = authType == AuthenticationType.PublicKey ? SelectedKey?.Path : null,
+                    PrivateKeyPassphrase = authType == AuthenticationType.PublicKey ? Secret(_passphrase, _original.PrivateKeyPassphrase) : null,
                     SudoOnConnect = _sudo.Checked,
                     SudoUser = _sudoUser.Text.Trim() == "root" ? "" : _sudoUser.Text.Trim(),   // root is the default: no need to say it
                     StartDirectory = _startDirectory.Text.Trim(),
@@ -746,7 +746,7 @@ internal sealed class SessionDialog : Form
                     AutoReconnect = _reconnect!.Checked,
                     AllowLegacyAlgorithms = _legacy!.Checked,
                     KeyExchange = Split(_exchange!.Text), HostKeyAlgorithms = Split(_hostKeys!.Text), Ciphers = Split(_ciphers!.Text), Macs = Split(_macs!.Text),
-                    ProxyKind = _proxyKind!.SelectedIndex switch { 1 => ProxyKind.Socks, 2 => ProxyKind.Http, _ => ProxyKind.None },
+                    ProxyKind = _proxyKind!.SelectedIndex switch { 1 => ProxyKind.Socks5, 2 => ProxyKind.Http, _ => ProxyKind.None },
                     ProxyHost = _proxyHost!.Text.Trim(),
                     ProxyPort = int.TryParse(_proxyPort!.Text, out int proxyPort) ? proxyPort : 0,
                     ProxyUser = _proxyUser!.Text.Trim(),

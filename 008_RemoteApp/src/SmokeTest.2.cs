@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
-using Remote.Core;
 using Remote.Database;
 using Remote.Files;
 using Remote.Monitoring;

@@ -13,7 +13,7 @@ namespace Remote.App;
 /// </summary>
 internal static partial class SmokeTest
 {
-    static async Task DuplicateTabsAsync(IServices services, MainForm form, SessionProfile test)
+    static async Task DuplicateTabsAsync(AppServices services, MainForm form, SessionProfile test)
     {
         // No cancellation, so each server call below waits as long as the server takes; the only
         // time limits are the ones each WaitAsync is given.

@@ -17,10 +17,10 @@ internal static partial class SmokeTest
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IShellDropTarget
     {
-        void DragEnter(IDataObject data, uint keys, long point, ref uint effect);
+        void DragEnter(System.Runtime.InteropServices.ComTypes.IDataObject data, uint keys, long point, ref uint effect);
         void DragOver(uint keys, long point, ref uint effect);
         void DragLeave();
-        void Drop(IDataObject data, uint keys, long point, ref uint effect);
+        void Drop(System.Runtime.InteropServices.ComTypes.IDataObject data, uint keys, long point, ref uint effect);
     }
 
     [ComImport]

@@ -213,7 +213,7 @@ internal sealed class SshView : SessionView
             // The new view may have laid out at a different size once added, so the shell is
             // resized before it opens.
             await page.Shell.ResizeAsync(page.View.Columns, page.View.Rows);
-            await page.Shell.OpenAsync();
+            await page.Shell.OpenAsync(CancellationToken.None);
             return true;
         }
         catch (Exception error) when (error is SshException or IOException or OperationCanceledException)
@@ -338,7 +338,7 @@ internal sealed class SshView : SessionView
             // Every shell, not just the first, is sized before the connection opens its channels.
             foreach (TerminalPage page in _strip.Pages)
                 await page.Shell.ResizeAsync(page.View.Columns, page.View.Rows);
-            await _session.ConnectAsync(_strip.Pages[0].View.Columns, _strip.Pages[0].View.Rows);
+            await _session.ConnectAsync(_strip.Pages[0].View.Columns, _strip.Pages[0].View.Rows, CancellationToken.None);
             Services.Sessions.Connected(Profile.Id);
         }
         catch (OperationCanceledException) { NoticeAll("Canceled."); }
@@ -375,7 +375,6 @@ internal sealed class SshView : SessionView
                 _server.Attach(_session);
                 break;
             case SessionState.Disconnected:
-            case SessionState.Failed:
                 // A transfer that lost its line to a dropped connection must not be left half-waiting forever.
                 lock (_transferGate) if (_transfer is { } transferLink) transferLink.LineLost = true;
                 _transferCancel?.Cancel();
@@ -481,7 +480,7 @@ internal sealed class SshView : SessionView
     {
         _find.Visible = show;
         if (show) { _findText.Focus(); _findText.SelectAll(); }
-        else { Terminal.Find(""); Terminal.Focus(); }
+        else { Terminal.Find("", false, false); Terminal.Focus(); }
     }
 
     private void Find(bool backwards)
@@ -755,9 +754,9 @@ internal sealed class SshView : SessionView
             await link.SendAsync(files, Shown, cancellationToken);
             List<ZmodemProgress> finished;
             lock (done) finished = done.ToList();
-            int sent = finished.Count(p => p.Outcome == ZmodemOutcome.Sent);
+            int sent = finished.Count(p => p.Outcome == ZmodemOutcome.Done);
             page.View.Notice($"ZMODEM: {sent} of {files.Count} file{(files.Count == 1 ? "" : "s")} sent.");
-            foreach (ZmodemProgress blocked in finished.Where(p => p.Outcome == ZmodemOutcome.Refused))
+            foreach (ZmodemProgress blocked in finished.Where(p => p.Outcome == ZmodemOutcome.Skipped))
                 page.View.Notice($"  {blocked.Name} was not taken by the server: a file of that name is there, and rz does not overwrite (\"rz -y\" does).");
             Services.Log($"{Profile.Target}: ZMODEM sent {sent} of {files.Count} file(s)");
         }
@@ -774,7 +773,7 @@ internal sealed class SshView : SessionView
                         (Guid, string, long, DateTime) key = (Profile.Id, file.Path, file.Size, file.ModifiedUtc);
                         // A file sent whole is forgotten; one that began and failed is remembered,
                         // and one that never began is left as it was.
-                        if (done.Any(p => p.Path == file.Path && p.Outcome == ZmodemOutcome.Sent)) Unfinished.Remove(key);
+                        if (done.Any(p => p.Path == file.Path && p.Outcome == ZmodemOutcome.Done)) Unfinished.Remove(key);
                         else if (begun.Contains(file.Path)) Unfinished.Add(key);
                     }
 

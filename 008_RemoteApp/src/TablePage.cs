@@ -690,7 +690,7 @@ internal sealed partial class TablePage : DatabasePage
   {
     // Blank text is NULL only for columns that are not text. For text columns, an empty or blank
     // string is a value in its own right.
-    if (text.Trim().Length == 0 && column.Kind is not (ColumnKind.Text or ColumnKind.FixedText or ColumnKind.LongText or ColumnKind.Json))
+    if (text.Trim().Length == 0 && column.Kind is not (ColumnKind.Text or ColumnKind.Char or ColumnKind.LongText or ColumnKind.Json))
     {
       if (!column.Nullable)
         throw new FormatException($"{column.Name} takes no NULL: it cannot be left empty.");
@@ -813,7 +813,7 @@ internal sealed partial class TablePage : DatabasePage
 
     ColumnDefinition definition = _shape.Columns[column];
     object? value = ValueAt(row, column);
-    bool bytes = definition.Kind is ColumnKind.Binary or ColumnKind.VariableBinary or ColumnKind.Bytes;
+    bool bytes = definition.Kind is ColumnKind.Binary or ColumnKind.VarBinary or ColumnKind.Blob;
 
     // Bytes are shown as hexadecimal text, read only; a text with its line breaks as they are. An
     // empty text is NULL only where the value was NULL.
@@ -883,7 +883,7 @@ internal sealed partial class TablePage : DatabasePage
     try
     {
       byte[] bytes = File.ReadAllBytes(dialog.FileName);
-      bool binary = _shape.Columns[position.X].Kind is ColumnKind.Binary or ColumnKind.VariableBinary or ColumnKind.Bytes;
+      bool binary = _shape.Columns[position.X].Kind is ColumnKind.Binary or ColumnKind.VarBinary or ColumnKind.Blob;
       // A column that is not binary gets the file's contents as text, read again from the file and
       // decoded by File.ReadAllText.
       Set(position.Y, position.X, binary ? bytes : File.ReadAllText(dialog.FileName));

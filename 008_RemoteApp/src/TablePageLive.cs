@@ -219,7 +219,7 @@ internal sealed partial class TablePage
   }
 
   /// <summary>True for a column that holds a point in time.</summary>
-  internal static bool IsTime(ColumnDefinition column) => column.Kind is ColumnKind.DateTime or ColumnKind.Timestamp;
+  internal static bool IsTime(ColumnDefinition column) => column.Kind is ColumnKind.DateTime or ColumnKind.DateTimeZone;
 
   /// <summary>The live view's read: the newest rows by the live column, then by the key, under the filter.</summary>
   private string LiveSql()

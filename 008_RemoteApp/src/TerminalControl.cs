@@ -435,7 +435,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
                 // This skips the trailing half, which the wide glyph has already covered.
                 column = start + 2;
             }
-            else if (first.Flags.HasFlag(Remote.Terminal.CellFlags.Wide2))
+            else if (first.Flags.HasFlag(Remote.Terminal.CellFlags.WideTail))
             {
                 // A stray trailing half whose lead is not in this run gets no drawing at all.
                 continue;
@@ -457,7 +457,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
                         | System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.PreserveGraphicsClipping);
             }
             // Decorations.
-            if ((first.Flags & (Remote.Terminal.CellFlags.Underline | Remote.Terminal.CellFlags.DoubleUnderline | Remote.Terminal.CellFlags.Struck | Remote.Terminal.CellFlags.Overline)) != 0)
+            if ((first.Flags & (Remote.Terminal.CellFlags.Underline | Remote.Terminal.CellFlags.DoubleUnderline | Remote.Terminal.CellFlags.Strikethrough | Remote.Terminal.CellFlags.Overline)) != 0)
             {
                 using var pen = new System.Drawing.Pen(color);
                 if (first.Flags.HasFlag(Remote.Terminal.CellFlags.Underline) || first.Flags.HasFlag(Remote.Terminal.CellFlags.DoubleUnderline))
@@ -468,7 +468,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
                 {
                     graphics.DrawLine(pen, rectangle.Left, rectangle.Bottom - 4, rectangle.Right - 1, rectangle.Bottom - 4);
                 }
-                if (first.Flags.HasFlag(Remote.Terminal.CellFlags.Struck))
+                if (first.Flags.HasFlag(Remote.Terminal.CellFlags.Strikethrough))
                 {
                     graphics.DrawLine(pen, rectangle.Left, rectangle.Top + rectangle.Height / 2, rectangle.Right - 1, rectangle.Top + rectangle.Height / 2);
                 }
@@ -481,7 +481,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
     }
 
     private static bool IsSimple(Remote.Terminal.Cell cell) =>
-        cell.Rune < 0x2500 && (cell.Flags & (Remote.Terminal.CellFlags.Wide | Remote.Terminal.CellFlags.Wide2)) == 0;
+        cell.Rune < 0x2500 && (cell.Flags & (Remote.Terminal.CellFlags.Wide | Remote.Terminal.CellFlags.WideTail)) == 0;
 
     private (int fore, int back) Colors(Remote.Terminal.Cell cell, bool selected, bool reverse)
     {
@@ -788,7 +788,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
             return "";
         }
         var left = from.line - dropped < 0 ? 0 : from.column;
-        return _emulator.GetText(first, left, last, to.column, trim: false);
+        return _emulator.GetText(first, left, last, to.column);
     }
 
     private ((long line, int column) from, (long line, int column) to) Selection()
@@ -917,7 +917,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
     {
         base.OnMouseDown(e);
         Focus();
-        if (Reports(Remote.Terminal.MouseEventKind.Down, ButtonNumber(e.Button), e.Location))
+        if (Reports(Remote.Terminal.MouseEventKind.Press, ButtonNumber(e.Button), e.Location))
         {
             // One bit per reported button: bit 1 is left, 2 is middle and 4 is right.
             _mouseButtons |= 1 << ButtonNumber(e.Button);
@@ -1033,7 +1033,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
     private bool MouseTrackingAny()
     {
         using var scope = _gate.EnterScope();
-        return _emulator.MouseTracking == Remote.Terminal.MouseTracking.Any;
+        return _emulator.MouseTracking == Remote.Terminal.MouseTracking.AnyEvent;
     }
 
     protected override void OnMouseUp(System.Windows.Forms.MouseEventArgs e)
@@ -1043,7 +1043,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
         if (_mouseButtons != 0)
         {
             _mouseButtons &= ~(1 << ButtonNumber(e.Button));
-            Reports(Remote.Terminal.MouseEventKind.Up, ButtonNumber(e.Button), e.Location);
+            Reports(Remote.Terminal.MouseEventKind.Release, ButtonNumber(e.Button), e.Location);
             return;
         }
         if (_selecting)
@@ -1081,7 +1081,7 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
                     byte[] bytes;
                     using (_gate.EnterScope())
                     {
-                        bytes = TerminalInput.EncodeKey(up ? TerminalKey.Up : TerminalKey.Down, KeyModifiers.None, _emulator, backspaceDelete: true)!;
+                        bytes = TerminalInput.EncodeKey(up ? TerminalKey.Up : TerminalKey.Down, KeyModifiers.None, _emulator, backspaceSendsDelete: true)!;
                     }
                     Input?.Invoke(bytes);
                 }

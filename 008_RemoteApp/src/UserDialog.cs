@@ -316,7 +316,7 @@ internal sealed class UserDialog : Form
         // For Postgres with no name box, an empty password takes the role's password away, so the
         // label says that instead of "not yet".
         _word.Text = verdict.Strength == PasswordStrength.None
-            ? _kind == DatabaseKind.Postgres && _name is null ? "No password: the role's password is taken away." : "No password yet."
+            ? _kind == DatabaseKind.PostgreSql && _name is null ? "No password: the role's password is taken away." : "No password yet."
             : $"{verdict.Word}   -   {_password.Text.Length} character{(_password.Text.Length == 1 ? "" : "s")}, about {verdict.Bits:0} bits";
         _word.ForeColor = StrengthBar.Colour(verdict.Strength);
         _hint.Text = verdict.Hint;

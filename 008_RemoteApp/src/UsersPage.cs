@@ -552,7 +552,7 @@ internal sealed class UsersPage : DatabasePage
         using UserDialog dialog = new("Edit " + picked, _kind switch
         {
             DatabaseKind.MySql => "What the user has been granted stays with it. Whoever is signed in stays so: the new name and host count from the next sign-in.",
-            DatabaseKind.Postgres => "What the role has been granted stays with it. One whose password the server keeps the old way (as an MD5 sum) loses the password with the name.",
+            DatabaseKind.PostgreSql => "What the role has been granted stays with it. One whose password the server keeps the old way (as an MD5 sum) loses the password with the name.",
             _ => "The login and the user of " + Database + " are both given the name.",
         }, _kind, picked, true, false);
         if (dialog.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
@@ -617,7 +617,7 @@ internal sealed class UsersPage : DatabasePage
 
         using UserDialog dialog = new("Password of " + picked, _kind switch
         {
-            DatabaseKind.Postgres => "Typed, or made here. An empty one takes the role's password away.",
+            DatabaseKind.PostgreSql => "Typed, or made here. An empty one takes the role's password away.",
             DatabaseKind.SqlServer => "Typed, or made here. The password is the login's.",
             _ => "Typed, or made here.",
         }, _kind, picked, false, true);

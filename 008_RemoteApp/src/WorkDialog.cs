@@ -21,7 +21,7 @@ internal sealed class WorkDialog : Form
 
     private WorkDialog(string title, Func<Action<string>, CancellationToken, Task> work)
     {
-        Ui.BeginInit(this, title, clientWidth: 420, clientHeight: 106, title: true);
+        Ui.BeginInit(this, title, 420, 106, true);
         ControlBox = false;
 
         Button cancel = Ui.NewButton("Cancel", ClientSize.Width - 102, ClientSize.Height - 38, 88);
