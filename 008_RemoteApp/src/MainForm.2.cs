@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Remote.Core;
-using Remote.Databases;
 using Remote.Licensing;
 using Remote.Link;
 using Remote.Sessions;
@@ -19,167 +17,6 @@ namespace Remote.App;
 /// </summary>
 internal sealed partial class MainForm : Form
 {
-    /// <summary>The tree's menu: <paramref name="ofTab"/> serves it for a strip tab's; it has a
-    /// <c>Tag</c> that puts its state in step.</summary>
-    private ContextMenuStrip SessionMenu(Func<SessionView> ofTab = null)
-    {
-        var menu = new ContextMenuStrip();
-        var connect    = menu.Items.Add("Connect",                   null, (s, e) => Connect());
-        var openEditor = menu.Items.Add("Open in the editor",       Glyphs.Of(SessionProtocol.Editor, Ui.Px(16)), (s, e) => OpenInEditor());
-        var closeSession  = menu.Items.Add("Close the connection",  null, (s, e) => CloseConnection(ofTab?.Invoke()));
-        var closeDatabase = menu.Items.Add("Close the database",     null, (s, e) => CloseConnection(ofTab?.Invoke()));
-        var edit       = menu.Items.Add("Edit...",                    null, (s, e) => { if (ofTab != null) _tabs.Rename(ofTab()); else EditSession(EditableName(_tree.SelectedNode)); });
-        var notes      = menu.Items.Add("Notes...",                   null, (s, e) => { if (ofTab != null) _tabs.Note(ofTab()); else EditNotes(EditableName(_tree.SelectedNode)); });
-        var duplicate  = menu.Items.Add("Duplicate",                 null, (s, e) => DuplicateSession());
-        var script     = menu.Items.Add("Run a script...",           null, (s, e) => RunScript());
-        var delete     = menu.Items.Add("Delete",                    null, (s, e) => DeleteSelected());
-        menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("New connection...",                          null, (s, e) => NewSessionOrDatabase());
-        menu.Items.Add("New folder...",                              null, (s, e) => NewFolder());
-        var rename = new ToolStripMenuItem("Rename", null, (s, e) => RenameSelected())
-            { ShortcutKeyDisplayString = ofTab == null ? "F2" : null };
-        menu.Items.Add(rename);
-        var ofDatabases = new ToolStripSeparator();
-        menu.Items.Add(ofDatabases);
-        var openTable    = menu.Items.Add("Open the table",            null, (s, e) => OpenSelectedTable());
-        var designTable  = menu.Items.Add("Design the table",          null, (s, e) => DesignSelectedTable());
-        var newTable     = menu.Items.Add("New table",                 null, (s, e) => NewTable());
-        var newScript    = menu.Items.Add("New SQL script",            null, (s, e) => NewSqlScript());
-        var builder      = menu.Items.Add("Query builder",             null, (s, e) => Builder());
-        var diagram      = menu.Items.Add("Schema diagram",            null, (s, e) => OpenDiagram());
-        var users        = menu.Items.Add("Users and privileges",      null, (s, e) => Account());
-        var openScript   = menu.Items.Add("Open the script",           null, (s, e) => OpenScript());
-        var deleteScript = menu.Items.Add("Delete the script",         null, (s, e) => DeleteScript());
-        var refresh      = menu.Items.Add("Read the tables again",     null, (s, e) => RefreshObjects());
-        ToolStripItem[] databases =
-        {
-            openTable, designTable, newTable, newScript, builder, diagram, users,
-            openScript, deleteScript, refresh
-        };
-        menu.Opening += (s, e) =>
-        {
-            // A strip tab's profile comes first; the tree's selection is used only when the menu
-            // is not a tab's.
-            SessionProfile chosen = (ofTab?.Invoke())?.Profile ?? ChosenSession();
-            // downs is true only for a remote SSH or Telnet session that is the current one, and
-            // the current one uses the same protocol; it is passed to Refusal to decide whether
-            // Connect is allowed.
-            var downs = chosen != null && !chosen.IsLocal && (chosen.Protocol == SessionProtocol.Ssh || chosen.Protocol == SessionProtocol.Telnet)
-                     && Current?.Profile.Id == chosen.Id && Current.Protocol == chosen.Protocol;
-            (ofTab?.Invoke())?.Link?.Inspect();
-            connect.Enabled     = chosen != null && chosen.Refusal(downs) == null;
-            openEditor.Enabled  = chosen != null && chosen.Opens == SessionProtocol.FileTransfer
-                                && (chosen.IsLocal || _services.Settings.TunnelFiles);
-            closeSession.Enabled = chosen != null && !chosen.IsDatabase && !chosen.IsLocal
-                                && chosen.Protocol != SessionProtocol.Editor
-                                && _tabs.Tabs.Any(tab => ReferenceEquals(tab.Profile, chosen));
-            closeDatabase.Enabled = chosen != null && chosen.IsDatabase && (ofTab?.Invoke())?.Link != null;
-
-            bool session = chosen != null;
-            bool connection = ChosenItem() is ConnectionNode;
-            ScriptNode scriptNode = ChosenItem() as ScriptNode;
-            DatabaseNode table = ChosenItem() as DatabaseNode;
-            DatabaseObjects objects = ChosenItem() as DatabaseObjects;
-            bool connected = ChosenDatabase() != null;
-            edit.Enabled      = session || connection || scriptNode != null || (table != null && table.Table != null && !table.IsView) || (ofTab?.Invoke()) != null;
-            notes.Enabled     = session || connection || scriptNode != null || table != null || (ofTab?.Invoke()) != null
-                             || _tree.SelectedNode?.Tag is IList<Remote.Sessions.Account>;
-            duplicate.Enabled = session || connection || scriptNode != null;
-            script.Enabled    = session && chosen.Protocol == SessionProtocol.Ssh;
-            delete.Enabled    = session || connection || scriptNode != null || (table != null && table.Table != null) || objects != null;
-            rename.Enabled    = chosen != null || connection || scriptNode != null || (table != null && table.Table != null && !table.IsView) || (ofTab?.Invoke()) != null;
-            bool list = connected && ChosenFolderName() != null;
-            int families = ChosenFolder() as DatabaseColumns is { Families: { Count: > 0 } } fams ? fams.Families.Count : 0;
-            ToolStripItem[] among = { openTable, designTable, newTable, builder };
-            // Inside a database folder only the table actions show; elsewhere every database
-            // action shows, each enabled only when it applies.
-            ToolStripItem[] of = list ? among : databases;
-            foreach (ToolStripItem one in databases) one.Visible = of.Contains(one);
-            ofDatabases.Visible = of.Any();
-            // The folder name lower-cased gives the item text. Example: "/Views/" gives "Open the
-            // views".
-            openTable.Text    = list ? $"Open the {ChosenFolderName().Trim('/').ToLowerInvariant()}" : "Open the table";
-            newTable.Text     = families > 0 ? $"Add {Remote.Databases.DatabaseColumns.SingleFamily(((DatabaseColumns)ChosenFolder()).Family)}" : "New table";
-            designTable.Text  = families > 0
-                                    ? $"Change the {Remote.Databases.DatabaseColumns.SingleFamily(((DatabaseColumns)ChosenFolder()).Family)}"
-                                    : "Design the table";
-            // The family name gets a capital first letter. Example: "index" gives "Index builder".
-            builder.Text      = families > 0 ? $"{((DatabaseColumns)ChosenFolder()).Family[0].ToString().ToUpperInvariant()}{((DatabaseColumns)ChosenFolder()).Family.Substring(1)} builder" : "Query builder";
-            openScript.Text   = "Open the script";
-            deleteScript.Text = "Delete the script";
-            openTable.Enabled   = list;
-            designTable.Enabled = list && families > 0;
-            newTable.Enabled    = list;
-            builder.Enabled     = list;
-            openTable.Enabled   &= connected;
-            designTable.Enabled &= connected;
-            newTable.Enabled    &= connected;
-            builder.Enabled     &= connected;
-            newScript.Enabled   &= connected;
-            openScript.Enabled   = scriptNode != null;
-            deleteScript.Enabled = scriptNode != null;
-            diagram.Enabled      = connected && ChosenDatabase().Catalog.Columns.All.Count > 0;
-            users.Text           = ChosenDatabase()?.Account.Noun().UpperFirst() ?? "Users and privileges";
-            // Users are shown only when the account's first option is not empty.
-            users.Enabled        = connected && ChosenDatabase().Account.Options[0].Length > 0;
-            diagram.Visible      = connected;
-            users.Visible        = connected && ChosenDatabase().Account.Options[0].Length > 0;
-        };
-        // Tag repeats the Opening logic so the menu's state can be set without showing it, as
-        // TabMenu and TreeMenuOn do; a change to one block must be made to the other as well.
-        menu.Tag = (Action)(() =>
-        {
-            SessionProfile chosen = (ofTab?.Invoke())?.Profile ?? ChosenSession();
-            bool session = chosen != null;
-            bool connection = ChosenItem() is ConnectionNode;
-            ScriptNode scriptNode = ChosenItem() as ScriptNode;
-            DatabaseNode target = ChosenItem() as DatabaseNode;
-            // Here Link being set stands in for the current-session check that Opening makes.
-            connect.Enabled     = chosen != null && chosen.Refusal((ofTab?.Invoke())?.Link != null) == null;
-            openEditor.Enabled  = chosen != null && chosen.Opens == SessionProtocol.FileTransfer;
-            edit.Enabled        = session || connection || scriptNode != null || (target != null && target.Table != null && !target.IsView) || (ofTab?.Invoke()) != null;
-            notes.Enabled       = session || connection || scriptNode != null || target != null || (ofTab?.Invoke()) != null
-                               || _tree.SelectedNode?.Tag is IList<Remote.Sessions.Account>;
-            duplicate.Enabled   = session || connection || scriptNode != null;
-            script.Enabled      = session && chosen.Protocol == SessionProtocol.Ssh;
-            delete.Enabled      = session || connection || scriptNode != null || (target != null && target.Table != null) || ChosenItem() is DatabaseObjects;
-            rename.Enabled      = chosen != null || connection || scriptNode != null
-                               || (target != null && target.Table != null && !target.IsView) || (ofTab?.Invoke()) != null;
-            bool connected = ChosenDatabase() != null;
-            bool list = connected && ChosenFolderName() != null;
-            int families = ChosenFolder() as DatabaseColumns is { Families: { Count: > 0 } } fams ? fams.Families.Count : 0;
-            ToolStripItem[] among = { openTable, designTable, newTable, builder };
-            ToolStripItem[] of = list ? among : databases;
-            foreach (ToolStripItem one in databases) one.Visible = of.Contains(one);
-            ofDatabases.Visible = of.Any();
-            openTable.Text    = list ? $"Open the {ChosenFolderName().Trim('/').ToLowerInvariant()}" : "Open the table";
-            newTable.Text     = families > 0 ? $"Add {Remote.Databases.DatabaseColumns.SingleFamily(((DatabaseColumns)ChosenFolder()).Family)}" : "New table";
-            designTable.Text  = families > 0
-                                    ? $"Change the {Remote.Databases.DatabaseColumns.SingleFamily(((DatabaseColumns)ChosenFolder()).Family)}"
-                                    : "Design the table";
-            builder.Text      = families > 0 ? $"{((DatabaseColumns)ChosenFolder()).Family[0].ToString().ToUpperInvariant()}{((DatabaseColumns)ChosenFolder()).Family.Substring(1)} builder" : "Query builder";
-            openScript.Text   = "Open the script";
-            deleteScript.Text = "Delete the script";
-            openTable.Enabled   = list;
-            designTable.Enabled = list && families > 0;
-            newTable.Enabled    = list;
-            builder.Enabled     = list;
-            openTable.Enabled   &= connected;
-            designTable.Enabled &= connected;
-            newTable.Enabled    &= connected;
-            builder.Enabled     &= connected;
-            newScript.Enabled   &= connected;
-            openScript.Enabled   = scriptNode != null;
-            deleteScript.Enabled = scriptNode != null;
-            diagram.Enabled      = connected && ChosenDatabase().Catalog.Columns.All.Count > 0;
-            users.Text           = ChosenDatabase()?.Account.Noun().UpperFirst() ?? "Users and privileges";
-            users.Enabled        = connected && ChosenDatabase().Account.Options[0].Length > 0;
-            diagram.Visible      = connected;
-            users.Visible        = connected && ChosenDatabase().Account.Options[0].Length > 0;
-        });
-        return menu;
-    }
-
     /// <summary>The names the tab's menu shows for <paramref name="view"/>, without opening it;
     /// <paramref name="choose"/> clicks one of them.</summary>
     internal IReadOnlyList<string> TabMenu(SessionView view, string choose = null)
@@ -241,7 +78,7 @@ internal sealed partial class MainForm : Form
                                       _services.Notes.Has(profile.Id) ? "" : WhereTo(profile),
                                       refusal == null ? null : Ui.Muted, false);
             (profile.Folder.Length > 0 && made.TryGetValue(profile.Folder, out Wanted home) ? home.Under : roots).Add(node);
-            if (profile.IsDatabase && FillDatabase(node, profile))
+            if (profile.DatabaseKind is not null && FillDatabase(node, profile))
                 databaseKeys.Add(node.Key);
         }
         string selection = _tree.SelectedNode?.Name;
@@ -350,7 +187,7 @@ internal sealed partial class MainForm : Form
     {
         // Only collapsing a database session that has open tabs does anything here; folders and
         // other sessions return at once.
-        if (_syncing || node?.Tag is not SessionProfile forSession || !forSession.IsDatabase
+        if (_syncing || node?.Tag is not SessionProfile forSession || forSession.DatabaseKind is null
             || !_tabs.Tabs.Any(tab => tab.Profile.Id == forSession.Id))
             return;
         // Posting lets the collapse finish before tabs are closed, so the tree is not changed
@@ -468,7 +305,7 @@ internal sealed partial class MainForm : Form
         // Example: from "a", to "x": "a/b" becomes "x/b".
         List<string> now = _services.Settings.ClosedFolders.Select(folder =>
                                                                     {
-                                                                        return StartsWithFolder(folder, from) ? to + folder[from.Length..] : folder;
+                                                                        return InPath(folder, from) ? to + folder[from.Length..] : folder;
                                                                     }).ToList();
         if (!now.SequenceEqual(_services.Settings.ClosedFolders))
             _services.Save(_services.Settings with { ClosedFolders = now });

@@ -19,9 +19,9 @@ internal sealed partial class MainForm : Form
     private void EditSession(SessionProfile? session)
     {
         if (session is null) return;
-        if (session.Protocol == SessionProtocol.RemoteHost)
+        if (session.Protocol == SessionProtocol.Link)
         {
-            using var form = new RemoteHostDialog(_services, session, adding: false);
+            using var form = new RemoteHostDialog(_services, session, isNew: false);
             if (form.ShowDialog(this) == DialogResult.OK)
             {
                 _services.Sessions.Save(form.Result);
@@ -31,9 +31,9 @@ internal sealed partial class MainForm : Form
             }
             return;
         }
-        if (session.IsDatabase)
+        if (session.DatabaseKind is not null)
         {
-            using var form = new DatabaseDialog(_services, session, adding: false);
+            using var form = new DatabaseDialog(_services, session, isNew: false);
             if (form.ShowDialog(this) == DialogResult.OK)
             {
                 _services.Sessions.Save(form.Result);
@@ -41,8 +41,8 @@ internal sealed partial class MainForm : Form
             }
             return;
         }
-        using var editor = session.IsEditor ? new EditorDialog(_services, session, adding: false) : null;
-        using var dialog = editor is null ? new SessionDialog(_services, session, adding: false) : null;
+        using var editor = session.IsEditor ? new EditorDialog(_services, session, isNew: false) : null;
+        using var dialog = editor is null ? new SessionDialog(_services, session, isNew: false) : null;
         // Exactly one of editor and dialog is non-null, chosen by IsEditor. A using declaration
         // accepts null, so the unused one costs nothing.
         if ((editor ?? (Form)dialog!).ShowDialog(this) == DialogResult.OK)
@@ -93,8 +93,8 @@ internal sealed partial class MainForm : Form
 
         // The same dialogs an added session opens through, so a copy has exactly what a new session has.
         var draft = _services.Sessions.Draft(session, picker.Kind);
-        using var editor = draft.IsEditor ? new EditorDialog(_services, draft, adding: true) : null;
-        using var dialog = editor is null ? new SessionDialog(_services, draft, adding: true) : null;
+        using var editor = draft.IsEditor ? new EditorDialog(_services, draft, isNew: true) : null;
+        using var dialog = editor is null ? new SessionDialog(_services, draft, isNew: true) : null;
         // Only the dialog's result is saved, so cancelling it leaves no copy behind.
         if ((editor ?? (Form)dialog!).ShowDialog(this) == DialogResult.OK)
             _services.Sessions.Save(editor?.Result ?? dialog!.Result);
@@ -111,7 +111,7 @@ internal sealed partial class MainForm : Form
         {
             // Deleting a folder moves its sessions up a level rather than losing them, so it is
             // not asked as destructive.
-            if (Dialogs.Confirm(this, "Delete the folder " + folder + "? Its sessions move up a level.", destructive: false))
+            if (Dialogs.Confirm(this, "Delete the folder " + folder + "? Its sessions move up a level.", danger: false))
                 _services.Sessions.DeleteFolder(folder);
         }
     }
@@ -120,7 +120,7 @@ internal sealed partial class MainForm : Form
     /// cancelled; the caller decides what each means.</summary>
     private string? Ask(string title, string prompt, string value)
     {
-        using var dialog = new AnswersDialog(title, "", [new SshPrompt(prompt)]);
+        using var dialog = new AnswersDialog(title, "", [new SshPrompt(prompt, true)]);
         // The dialog is built from prompts only, so the starting value goes straight into its
         // first text box.
         dialog.Controls.OfType<TextBox>().First().Text = value;
@@ -149,15 +149,15 @@ internal sealed partial class MainForm : Form
         var protocol = picker.Kind;
         // A null folder is stored as the empty top level.
         var draft = new SessionProfile { Folder = folder ?? "", Protocol = protocol };
-        if (protocol == SessionProtocol.RemoteHost)
+        if (protocol == SessionProtocol.Link)
         {
-            using var dialog = new RemoteHostDialog(_services, draft, adding: true);
+            using var dialog = new RemoteHostDialog(_services, draft, isNew: true);
             if (dialog.ShowDialog(this) == DialogResult.OK) _services.Sessions.Save(dialog.Result);
             return;
         }
-        if (draft.IsDatabase)
+        if (draft.DatabaseKind is not null)
         {
-            using var dialog = new DatabaseDialog(_services, draft, adding: true);
+            using var dialog = new DatabaseDialog(_services, draft, isNew: true);
             if (dialog.ShowDialog(this) == DialogResult.OK) _services.Sessions.Save(dialog.Result);
             return;
         }
@@ -168,13 +168,13 @@ internal sealed partial class MainForm : Form
             // The session needs to be SSH and not temporary to become the tunnel. Otherwise the
             // editor is drafted with no tunnel.
             var tunnel = beneath is { Protocol: SessionProtocol.Ssh, Temporary: false } ssh ? ssh.Id : (Guid?)null;
-            using var dialog = new EditorDialog(_services, draft with { TunnelThrough = tunnel }, adding: true);
+            using var dialog = new EditorDialog(_services, draft with { TunnelThrough = tunnel }, isNew: true);
             if (dialog.ShowDialog(this) == DialogResult.OK) _services.Sessions.Save(dialog.Result);
             return;
         }
         // The session dialog starts with the local Windows user name in lower case.
         using var form = new SessionDialog(_services, draft with { Username = Environment.UserName.ToLowerInvariant() },
-            quick: false, adding: true);
+            quick: false, isNew: true);
         if (form.ShowDialog(this) == DialogResult.OK) _services.Sessions.Save(form.Result);
     }
 
@@ -305,8 +305,8 @@ internal sealed partial class MainForm : Form
             SessionProtocol.Rdp => new RdpView(_services, session),
             SessionProtocol.Vnc => new VncView(_services, session),
             SessionProtocol.Editor => new EditorView(_services, session),
-            SessionProtocol.RemoteHost => new RemoteHostView(_services, session),
-            _ when session.IsDatabase => Watched(new DatabaseView(_services, session)),
+            SessionProtocol.Link => new RemoteHostView(_services, session),
+            _ when session.DatabaseKind is not null => Watched(new DatabaseView(_services, session)),
             _ => new SshView(_services, session),
         };
         // State is redrawn only for the tab on show, so a background tab's changes do not
@@ -345,7 +345,7 @@ internal sealed partial class MainForm : Form
             && !Dialogs.Confirm(this,
                 view is SshView { Files.HasActiveTransfers: true } ? view.Title + " has transfers under way. Close it and stop them?"
                 : view is DatabaseView ? view.Title + " is running a statement. Close it?"
-                : view.Title + " is connected. Close it?", destructive: false))
+                : view.Title + " is connected. Close it?", danger: false))
             return;
         Shut(view);
     }
@@ -370,7 +370,7 @@ internal sealed partial class MainForm : Form
         // there is nothing left to shut.
         if (!await editor.SettleAsync() || !_tabs.Tabs.Contains(editor)) return;
         if (!editor.Busy || !_services.Settings.ConfirmClose
-            || Dialogs.Confirm(this, editor.Title + " has transfers under way. Close it and stop them?", destructive: false))
+            || Dialogs.Confirm(this, editor.Title + " has transfers under way. Close it and stop them?", danger: false))
             Shut(editor);
     }
 
@@ -470,7 +470,7 @@ internal sealed partial class MainForm : Form
             ScriptText = text,
             Refusal = saved is null ? null : _services.Licensed.Refusal(saved),
         };
-        return new RunForm(_services, script + " on " + name, [job]);
+        return new RunForm(_services, script + " on " + name, [job], 1, false);
     }
 
     private void ShowLicenseState()

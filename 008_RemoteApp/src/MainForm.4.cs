@@ -86,7 +86,7 @@ internal sealed partial class MainForm : Form
 
     private void DeleteSqlScript(ScriptNode script)
     {
-        if (!Dialogs.Confirm(this, $"Delete the script {script.Name}?", destructive: true)) return;
+        if (!Dialogs.Confirm(this, $"Delete the script {script.Name}?", danger: true)) return;
         try { script.View.DeleteScript(script.Database, script.Name, script.Table); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -233,7 +233,7 @@ internal sealed partial class MainForm : Form
         async Task ExpandDatabases(DatabaseView view)
         {
             foreach (var nd in _tree.Nodes.OfType<TreeNode>())
-                if (nd.Tag == view.Profile && view.Expanded(database)) _tree.Expand(nd);
+                if (nd.Tag == view.Profile && view.Expanded(database)) nd.Expand();
             // The database list is awaited before the database itself is expanded, so that it has
             // a line to open.
             if (database is not null) await view.DatabasesAsync();
@@ -332,7 +332,7 @@ internal sealed partial class MainForm : Form
 
     /// <summary>The line that says where a session goes, or why it is refused.</summary>
     private string WhereTo(SessionProfile session) => _services.Licensed.Refusal(session)
-        ?? $"{SessionProfile.ProtocolName(session.Protocol)}: " + (session.Protocol == SessionProtocol.Welradex
+        ?? $"{SessionProfile.ProtocolName(session.Protocol)}: " + (session.Protocol == SessionProtocol.Sqlite
         ? session.Database
         : session.IsEditor ? EditorOver(session) : session.Target);
 
@@ -542,7 +542,7 @@ internal sealed partial class MainForm : Form
         if (All(_tree.Nodes).FirstOrDefault(
                 node => node.Text == text && node.Tag is SessionProfile) is not { } node
             || !_tree.IsHandleCreated) return (false, "");
-        var state = new TreeItemState { Mask = 0x18, Item = node.Handle, StateMask = 0x0F00 };
+        var state = new SessionTree.TreeItem { Mask = 0x18, Item = node.Handle, StateMask = 0x0F00 };
         GetItem(_tree.Handle, 0x113E, 0, ref state);
         return ((state.State & 0x0F00) == 0x100, node.ToolTipText);
     }

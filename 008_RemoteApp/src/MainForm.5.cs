@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Remote.Database;
 using Remote.Editing;
-using Remote.Library;
 using Remote.Sessions;
 using Remote.Terminal;
 
@@ -37,7 +36,7 @@ internal sealed partial class MainForm : Form
         _services.SettingsChanged += () =>
         {
             // No look is started while a restart is under way or after the form is disposed.
-            if (KeepsUpToDate && !IsDisposed && !StartAgain) _ = updates.Look(_services.Settings.AutomaticUpdates);
+            if (KeepsUpToDate && !IsDisposed && !StartAgain) updates.Look(_services.Settings.AutomaticUpdates);
         };
         // Something came down last time the program ran, or the option is on: a quiet look at start.
         Shown += (_, _) =>
@@ -51,11 +50,11 @@ internal sealed partial class MainForm : Form
                 _updateNoteGoes.Start();
             }
 
-            if (KeepsUpToDate) _ = updates.Look(_services.Settings.AutomaticUpdates);
+            if (KeepsUpToDate) updates.Look(_services.Settings.AutomaticUpdates);
         };
-        // Looking again with false on close; the task is not awaited because the form is going
+        // Looking again with false on close stops the looking that runs, since the form is going
         // away.
-        FormClosed += (_, _) => { _ = updates.Look(false); _updateNoteGoes.Dispose(); };
+        FormClosed += (_, _) => { updates.Look(false); _updateNoteGoes.Dispose(); };
     }
 
     /// <summary>What is open: the sessions in the tabs and the other windows on show, counting this one as well while a
@@ -79,7 +78,7 @@ internal sealed partial class MainForm : Form
     {
         // Once a restart is under way, or the form is gone, later notices are ignored.
         if (IsDisposed || StartAgain) return;
-        if (notice.Step == Remote.Updating.UpdateStep.Failed)
+        if (notice.Step == Remote.Updating.UpdateStep.Refused)
         {
             ShowUpdate("", "Version " + notice.Version + " is available",
                 () => Dialogs.Warn(this, NotReplaced(notice.Message)));
@@ -199,13 +198,13 @@ internal sealed partial class MainForm : Form
             return "Version " + version + " is available.";
         var notice = await updates.InstallAsync();
         if (IsDisposed) return "";
-        if (notice.Step == Remote.Updating.UpdateStep.Failed)
+        if (notice.Step == Remote.Updating.UpdateStep.Refused)
         {
             Dialogs.Warn(owner, NotReplaced(notice.Message));
             return "Version " + version + " could not be put in place.";
         }
         if (notice.Step != Remote.Updating.UpdateStep.Installed)
-            return notice.Step == Remote.Updating.UpdateStep.Error ? throw new InvalidOperationException(Sentence(notice.Message)) : Sentence(notice.Message);
+            return notice.Step == Remote.Updating.UpdateStep.Failed ? throw new InvalidOperationException(Sentence(notice.Message)) : Sentence(notice.Message);
         ShowWaiting(notice.Version!);
         RestartNow(true, owner);
         return "Version " + notice.Version + " is installed and starts with the next launch.";

@@ -7,7 +7,6 @@ using Remote.Sessions;
 using Remote.Ssh;
 using Welradex.About;
 using Welradex.Licensing;
-using Welradex.Text;
 
 namespace Remote.App;
 

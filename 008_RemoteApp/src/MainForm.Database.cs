@@ -176,7 +176,7 @@ partial class MainForm
         // ToList takes a snapshot first, because reading refreshes the tree while the loop would
         // still be walking it.
         foreach (var node in All(_tree.Nodes).Where(node => node.IsExpanded && Unread(node) is not null
-            && !_refused.ContainsKey(node.Name) && !_reading.Contains(node.Name) && Reachable(node)).ToList())
+            && !_refused.ContainsKey(node.Name) && !_reading.Contains(node.Name) && Unfolded(node)).ToList())
             ReadTablesAsync(node);
     }
 
@@ -190,7 +190,7 @@ partial class MainForm
         if (databases is not null)
         {
             // Scripts saved for the whole session get a group of their own beside the databases.
-            if (view.Scripts().Count > 0) FillGroup(node, view, "", ObjectGroup.Queries);
+            if (view.Scripts("").Count > 0) FillGroup(node, view, "", ObjectGroup.Queries);
             foreach (var database in databases)
             {
                 // The key joins session id and database name, for example "d:7|sales", and child
@@ -312,7 +312,7 @@ partial class MainForm
         {
             GroupNode own => (own.View, own.Database, own.Group),
             DatabaseNode { Table: null } databaseNode => (databaseNode.View, databaseNode.Database, show),
-            SessionProfile session when session.IsDatabase => (DatabaseOf(session), "", ObjectGroup.Tables),
+            SessionProfile session when session.DatabaseKind is not null => (DatabaseOf(session), "", ObjectGroup.Tables),
             _ => ((DatabaseView?)null, "", ObjectGroup.Tables)
         };
         if (wanted.Item1 is { } tab && _tabs.Tabs.Contains(tab))

@@ -1,20 +1,6 @@
-using Remote.Core.Streams;
-using Remote.Portable;
 using System.Drawing;
-using Remote.Char;
-using Remote.Cockpit;
-using Remote.Core.Editor;
-using Remote.Core.Files;
-using Remote.Core.Licensing;
-using Remote.Core.Security;
-using Remote.Core.Sessions;
-using Remote.Core.Settings;
-using Remote.Core.Vnc;
-using Remote.Editor;
 using Remote.Files;
-using Remote.Portable;
-using Remote.Portable.Update;
-using Remote.Shell;
+using Remote.Licensing;
 using Remote.Sessions;
 using Remote.Vnc;
 using Welradex.Licensing;
@@ -67,12 +53,16 @@ internal sealed partial class MainForm : WinForms.Form
     private bool _restartAfterAbout;
 
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern nint GetItem(nint window, int message, nint wParam, ref TreeItemState item);
+    private static extern nint GetItem(nint window, int message, nint wParam, ref SessionTree.TreeItem item);
 
     public MainForm(AppServices services)
     {
         _services = services;
-        _tree = new SessionTree { Dock = WinForms.DockStyle.Fill, HideSelection = false, BorderStyle = WinForms.BorderStyle.None, ShowLines = false, FullRowSelect = true, LabelEdit = true };
+        _tree = new SessionTree
+        {
+            Dock = WinForms.DockStyle.Fill, HideSelection = false, BorderStyle = WinForms.BorderStyle.None, ShowLines = false, FullRowSelect = true, LabelEdit = true,
+            PathSeparator = "/", ShowNodeToolTips = true, ShowRootLines = false,
+        };
         _tabs = new TabStrip();
         _content = new WinForms.Panel { Dock = WinForms.DockStyle.Fill };
         _split = new SplitPanes { Dock = WinForms.DockStyle.Fill, FixedPanel = WinForms.FixedPanel.Panel1 };
@@ -84,8 +74,9 @@ internal sealed partial class MainForm : WinForms.Form
         _state = new WinForms.ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         _license = new WinForms.ToolStripStatusLabel { IsLink = true, LinkBehavior = WinForms.LinkBehavior.HoverUnderline };
         _welcome = new WinForms.Label { Dock = WinForms.DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
-        // A one-minute tick polls for backups.
-        _housekeeping = new WinForms.Timer { Interval = 60_000 };
+        // Scheduled license work runs once an hour: 1 h is 3,600,000 ms, which fits in the int
+        // Interval.
+        _housekeeping = new WinForms.Timer { Interval = (int)TimeSpan.FromHours(1).TotalMilliseconds };
         _fresh = new HashSet<DatabaseView>();
         _refused = new Dictionary<string, string>(StringComparer.Ordinal);
         _reading = new HashSet<string>(StringComparer.Ordinal);
@@ -119,9 +110,14 @@ internal sealed partial class MainForm : WinForms.Form
         _split.Panel1MinSize = Ui.Px(120);
         _floor.Controls.Add(_split);
 
-        _tuck = new TuckAway(_floor, _sidebar, false, "Sessions", true, PinTree, () => _sideWidth, false, null)
+        // Pinned, the tree stands in the split's left pane; let go of, the pane folds away.
+        _tuck = new TuckAway(_floor, _sidebar, false, "Sessions", true, standing =>
         {
-            Hold = () => _tree.IsEditing,
+            if (standing) _split.Panel1.Controls.Add(_sidebar);
+            _split.Panel1Collapsed = !standing;
+        }, () => _sideWidth, false, null)
+        {
+            Hold = () => _naming,
         };
         _treeHead.PinPressed += () => PinTree(!TreePinned);
         // The pinned state is saved whenever it changes, and PinTree also saves, so a pin through
@@ -133,7 +129,7 @@ internal sealed partial class MainForm : WinForms.Form
         _license.LinkColor = Ui.Accent;
         _status.Items.Add(_state);
         _status.Items.Add(_license);
-        _license.Click += (_, _) => ShowLicense();
+        _license.Click += (_, _) => ShowAbout();
 
         Controls.Add(_floor);
         Controls.Add(_status);
@@ -141,82 +137,106 @@ internal sealed partial class MainForm : WinForms.Form
         MainMenuStrip = menu;
         Controls.Add(menu);
 
-        // The result of Find is used without a null check, so the id passed in must name a saved
-        // session.
-        _services.OpenSession = id => Open(_services.Sessions.Find(id)!);
-        _services.EditRemote = (profile, kind) => new RemoteEditDialog(profile, kind).ShowModal(this);
+        // The connection of a session's SSH tab that is open already, for another tab to go
+        // through rather than signing in again.
+        _services.OpenSession = id => _tabs.Tabs.OfType<SshView>().FirstOrDefault(tab => tab.Profile.Id == id)?.Session;
         _services.OpenTab = profile => Open(profile);
 
         _tabs.SelectionChanged += ShowSelected;
         _tabs.CloseRequested += Close;
         _tabs.NewRequested += QuickConnect;
 
-        _tree.NodeMouseDoubleClick += (_, e) => { if (e.Node?.Tag is SessionProfile) OpenSelected(); };
         WireDatabases();
         WireUpdates();
 
-        _tree.KeyDown += TreeKey;
+        _tree.NodeMouseDoubleClick += (_, e) =>
+        {
+            if (e.Node?.Tag is SessionProfile session) { Open(session, false, true); return; }
+            if (e.Node?.Tag is DatabaseNode table && table.Table != null) { OpenTable(table); return; }
+            if (e.Node?.Tag is ScriptNode script) { OpenScript(script); return; }
+            if (e.Node?.Tag is RoutineNode routine) OpenRoutine(routine);
+        };
+        _tree.KeyDown += (_, e) =>
+        {
+            if (e.KeyCode == Keys.Enter && _tree.SelectedNode?.Tag is SessionProfile session) { e.SuppressKeyPress = true; Open(session, false, true); return; }
+            if (e.KeyCode == Keys.Enter && _tree.SelectedNode?.Tag is DatabaseNode table && table.Table != null) { e.SuppressKeyPress = true; OpenTable(table); return; }
+            if (e.KeyCode == Keys.Enter && _tree.SelectedNode?.Tag is ScriptNode script) { e.SuppressKeyPress = true; OpenScript(script); return; }
+            // A user script has its own delete path. Every other selection falls through to
+            // DeleteChosen, which also gets null when nothing is selected.
+            if (e.KeyCode == Keys.Delete && _tree.SelectedNode?.Tag is ScriptNode userScript) { DeleteSqlScript(userScript); return; }
+            if (e.KeyCode == Keys.Delete) { DeleteChosen(_tree.SelectedNode?.Tag); return; }
+            if (e.KeyCode == Keys.F2 && _tree.SelectedNode is { } node && Renamable(node.Tag)) { e.SuppressKeyPress = true; node.BeginEdit(); }
+        };
+        // Label editing is allowed only for items Renamable accepts; _naming records that an edit
+        // is in progress so other code can tell a rename is under way.
         _tree.BeforeLabelEdit += (_, e) =>
         {
+            _naming = !(e.CancelEdit = !Renamable(e.Node?.Tag));
             // Stopping the hover timer and hiding the card keeps a note card from covering the
             // label editor while a name is typed.
-            _naming = true;
-            _hoverWait.Stop(); HideCard();
+            if (_naming) HideCard();
         };
         _tree.AfterLabelEdit += (_, e) =>
         {
             _naming = false;
-            // An empty or null label cancels the edit, so a session or folder can never be saved
-            // with a blank name.
-            if (e.Label is { Length: > 0 })
-            {
-                // Renaming a session to the same name saves nothing, but the tree still refreshes
-                // below.
-                if (e.Node.Tag is SessionProfile profile && !string.Equals(profile.Name, e.Label, StringComparison.Ordinal))
-                {
-                    _services.Save(profile with { Name = e.Label });
-                }
-                else if (e.Node.Tag is Folder f) _services.Save(f with { Name = e.Label });
-                else { e.CancelEdit = true; return; }
-                RefreshTree();
-            }
-            else e.CancelEdit = true;
+            string? typed = e.Label;
+            object? tag = e.Node?.Tag;
+            // A null label means the edit was cancelled (Escape or no change), so nothing is
+            // renamed.
+            if (typed == null || e.Node == null) return;
+            // The tree never commits the typed label itself. The rename is posted to run after
+            // this event returns, so Renamed can refresh the tree without rebuilding nodes inside
+            // the edit callback.
+            e.CancelEdit = true;
+            Ui.Post(this, () => Renamed(tag, typed.Trim()));
         };
-        _tree.AfterCollapse += (_, _) => SetFolderHead("Sessions");
-        _tree.MouseDown += (_, e) => _tree.SetMenu(e.Button == WinForms.MouseButtons.Right);
-
+        // Folder state is saved and shut nodes are cleaned up before the node actually collapses,
+        // while its children are still reachable.
         _tree.BeforeCollapse += (_, e) =>
         {
-            // Only a non-root folder that directly holds at least one session is kept open; the
-            // root and empty folders collapse normally.
-            if (e.Node?.Tag is not Folder folder || folder.Id == Folders.Root || Flat.Sorted<SessionProfile>(_services.Sessions.All.Where(s => s.FolderId == folder.Id)).Length == 0) return;
-            // The node is held before the collapse is cancelled, so the folder stays expanded and
-            // the hold runs instead.
-            Hold(e.Node);
-            e.Cancel = true;
+            KeepFolders(e.Node);
+            CloseShut(e.Node);
         };
-        _tree.AfterExpand += (_, e) =>
+        // Records when a double click happened, or 0 for a single click. BeforeExpand compares
+        // against it, so with 0 the elapsed time is always far above 700 ms and no expand is
+        // blocked.
+        _tree.MouseDown += (_, e) => _clickedTwice = e.Clicks > 1 ? Environment.TickCount64 : 0;
+        _tree.BeforeExpand += (s, e) =>
         {
-            if (e.Node?.Tag is not Folder folder) return;
-            var key = folder.Id.ToString();
-            ForgetRefusal(key);
+            // A double click on a database session toggles its node as well as opening it. When
+            // that database already has an open tab, the expand that comes within 700 ms of the
+            // double click is cancelled, so opening it again doesn't also unfold the tree. Expands
+            // caused by _syncing are never blocked.
+            if (!_syncing && Environment.TickCount64 - _clickedTwice < 700 &&
+                e.Node?.Tag is SessionProfile { DatabaseKind: not null } database &&
+                _tabs.Tabs.Any(tab => tab.Profile.Id == database.Id)) e.Cancel = true;
         };
-        // Only a left click on the node that WoundRange accepts loads more items, using the
-        // parent's and grandparent's tags.
-        _tree.NodeMouseClick += (_, e) => { if (e.Button != WinForms.MouseButtons.Left) return; if (WoundRange(e.Node)) FillMore(e.Node!.Parent?.Parent?.Tag, e.Node.Parent!.Tag); };
-        _tree.ContextMenuStrip = SessionMenu(null);
+        _tree.AfterExpand += (_, e) => KeepFolders(e.Node);
+        _tree.NodeMouseClick += (_, e) =>
+        {
+            // A right click in a TreeView doesn't move the selection. The node is selected first
+            // so that the tree's context menu acts on the clicked node.
+            _tree.SelectedNode = e.Node;
+            if (e.Button == MouseButtons.Left)
+            {
+                ListObjects(e.Node);
+            }
+        };
+        _tree.ContextMenuStrip = ObjectMenu(null);
         // The tab menu reads _menuTab, which MenuRequested sets just before showing it, so the
         // menu must only be shown through that handler.
-        _tabMenu = SessionMenu(() => _menuTab!);
+        _tabMenu = ObjectMenu(() => _menuTab!);
         _tabs.MenuRequested += (tab, point) => { _menuTab = tab; _tabMenu.Show(_tabs, point); };
         _tree.ImageList = Glyphs.Sessions();
         _tree.ItemHeight = Ui.Px(22);
 
         WireNotes();
 
-        _services.Sessions.Changed += RefreshTree;
-        _services.License.Changed += ShowLicenseState;
-        _housekeeping.Tick += (_, _) => _services.Backup.Poll();
+        // Both events may come from other threads, so the tree and the license display are
+        // refreshed on the UI thread.
+        services.License.Changed += () => Ui.Post(this, () => { RefreshTree(); ShowLicenseState(); });
+        services.Sessions.Changed += () => Ui.Post(this, () => { RefreshTree(); ShowLicenseState(); });
+        _housekeeping.Tick += async (_, _) => await services.License.RunScheduledAsync();
         _housekeeping.Start();
 
         Ui.EndInit(this);
@@ -278,12 +298,11 @@ internal sealed partial class MainForm : WinForms.Form
     private WinForms.MenuStrip BuildMenu()
     {
         var menu = new WinForms.MenuStrip();
-        WinForms.ToolStripMenuItem? recent = null;
 
         var file = new WinForms.ToolStripMenuItem("&File");
         file.DropDownItems.Add(Item("&Quick Connect...", Keys.Control | Keys.Shift | Keys.Q, QuickConnect));
-        file.DropDownItems.Add(Item("&New connection...", Keys.Control | Keys.Shift | Keys.N, NewConnection));
-        file.DropDownItems.Add(Item("New &folder...", Keys.None, NewFolder));
+        file.DropDownItems.Add(Item("&New connection...", Keys.Control | Keys.Shift | Keys.N, () => NewSession(null, null)));
+        file.DropDownItems.Add(Item("New &folder...", Keys.None, () => NewFolder(_tree.SelectedNode?.Tag)));
         file.DropDownItems.Add(new WinForms.ToolStripSeparator());
         var imports = new WinForms.ToolStripMenuItem("&Import");
         imports.DropDownItems.Add(Item("Welradex &Backup...", Keys.None, Import));
@@ -292,71 +311,99 @@ internal sealed partial class MainForm : WinForms.Form
         file.DropDownItems.Add(imports);
         file.DropDownItems.Add(Item("&Export a backup...", Keys.None, Export));
         file.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        recent = new WinForms.ToolStripMenuItem("&Recent");
-        recent.DropDownOpening += (_, _) => FillRecent(recent);
+        var recent = new WinForms.ToolStripMenuItem("&Recent");
+        recent.DropDownOpening += (_, _) =>
+        {
+            // Rebuilt each time it opens so the list shows the 10 most recent sessions the app
+            // currently shows, with unsaved sessions marked.
+            recent.DropDownItems.Clear();
+            foreach (SessionProfile session in _services.Sessions.Recent(10).Where(_services.Shows))
+                recent.DropDownItems.Add(session.DisplayName + (session.Temporary ? " (not saved)" : ""), null, (_, _) => Open(session, false, false));
+            // With no recent sessions the submenu would show nothing at all, so a disabled
+            // placeholder stands in.
+            if (recent.DropDownItems.Count == 0) recent.DropDownItems.Add("(none yet)").Enabled = false;
+        };
+        // A submenu that has no items shows no arrow, so the placeholder is there from the start.
+        recent.DropDownItems.Add("(none yet)").Enabled = false;
         file.DropDownItems.Add(recent);
         file.DropDownItems.Add(new WinForms.ToolStripSeparator());
         file.DropDownItems.Add(Item("E&xit", Keys.Alt | Keys.F4, Close));
 
         var edit = new WinForms.ToolStripMenuItem("&Edit");
-        edit.DropDownItems.Add(Item("&Copy", Keys.Control | Keys.Shift | Keys.C, Copy));
-        edit.DropDownItems.Add(Item("&Paste", Keys.Control | Keys.Shift | Keys.V, Paste));
-        edit.DropDownItems.Add(Item("Select &all", Keys.Control | Keys.Shift | Keys.A, SelectAllText));
+        edit.DropDownItems.Add(Item("&Copy", Keys.Control | Keys.Shift | Keys.C, () => InFront(editor => editor.Copy(), terminal => terminal.Copy())));
+        edit.DropDownItems.Add(Item("&Paste", Keys.Control | Keys.Shift | Keys.V, () => InFront(editor => editor.Paste(), terminal => terminal.Paste())));
+        edit.DropDownItems.Add(Item("Select &all", Keys.Control | Keys.Shift | Keys.A, () => InFront(editor => editor.SelectAll(), terminal => terminal.SelectAll())));
         edit.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        edit.DropDownItems.Add(Item("&Find...", Keys.Control | Keys.Shift | Keys.F, Find));
-        edit.DropDownItems.Add(Item("Clear &scrollback", Keys.Control | Keys.Shift | Keys.K, ClearScrollback));
-        edit.DropDownItems.Add(Item("&Reset terminal", Keys.None, ResetTerminal));
+        edit.DropDownItems.Add(Item("&Find...", Keys.Control | Keys.Shift | Keys.F, () =>
+        {
+            if (Current is EditorView editor) editor.ShowFind(false);
+            else (Current as SshView)?.ShowFind(true);
+        }));
+        edit.DropDownItems.Add(Item("Clear &scrollback", Keys.Control | Keys.Shift | Keys.K, () => Terminal?.ClearScrollback()));
+        edit.DropDownItems.Add(Item("&Reset terminal", Keys.None, () => Terminal?.ResetTerminal()));
         edit.DropDownItems.Add(new WinForms.ToolStripSeparator());
         edit.DropDownItems.Add(Item("Pr&eferences...", Keys.Control | Keys.Oemcomma, Preferences));
 
         var view = new WinForms.ToolStripMenuItem("&View");
-        _treeItem = Item("&Sessions", Keys.Control | Keys.Shift | Keys.S, () => _tuck.Toggle());
-        _filesItem = Item("&File manager", Keys.Control | Keys.Shift | Keys.M, OpenFile);
-        var serverItem = Item("Ser&ver", Keys.Control | Keys.Shift | Keys.I, OpenServer);
+        _treeItem = Item("&Sessions", Keys.Control | Keys.Shift | Keys.S, () => PinTree(!_tuck.Pinned));
+        _filesItem = Item("&File manager", Keys.Control | Keys.Shift | Keys.M, () =>
+        {
+            if (Current is SshView ssh) ssh.ShowFiles(!ssh.FilesShown);
+            else if (Current is EditorView local) local.ShowFiles(!local.FilesShown);
+        });
+        var serverItem = Item("Ser&ver", Keys.Control | Keys.Shift | Keys.I, () => { if (Current is SshView ssh) ssh.ShowServer(!ssh.ServerShown); });
         view.DropDownItems.Add(_treeItem);
         view.DropDownItems.Add(_filesItem);
         view.DropDownItems.Add(serverItem);
         view.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        // Zoom items carry only display text and no Tag, so Ctrl++, Ctrl+- and Ctrl+0 are not
-        // routed by ProcessCmdKey and must be handled elsewhere.
-        view.DropDownItems.Add(new WinForms.ToolStripMenuItem("Zoom &in", null, (_, _) => ApplyZoom(_services.Settings.FontSize + 1)) { ShortcutKeyDisplayString = "Ctrl++" });
-        view.DropDownItems.Add(new WinForms.ToolStripMenuItem("Zoom &out", null, (_, _) => ApplyZoom(_services.Settings.FontSize - 1)) { ShortcutKeyDisplayString = "Ctrl+-" });
-        view.DropDownItems.Add(new WinForms.ToolStripMenuItem("&Reset zoom", null, (_, _) => ApplyZoom(0)) { ShortcutKeyDisplayString = "Ctrl+0" });
+        // The zoom items have real shortcut keys, so the menu takes Ctrl++, Ctrl+- and Ctrl+0 for
+        // every kind of tab; a terminal zooms with the same keys of its own.
+        view.DropDownItems.Add(new WinForms.ToolStripMenuItem("Zoom &in", null, (_, _) => Zoom(1), Keys.Control | Keys.Oemplus) { ShortcutKeyDisplayString = "Ctrl++" });
+        view.DropDownItems.Add(new WinForms.ToolStripMenuItem("Zoom &out", null, (_, _) => Zoom(-1), Keys.Control | Keys.OemMinus) { ShortcutKeyDisplayString = "Ctrl+-" });
+        view.DropDownItems.Add(new WinForms.ToolStripMenuItem("&Reset zoom", null, (_, _) => Zoom(0), Keys.Control | Keys.D0) { ShortcutKeyDisplayString = "Ctrl+0" });
         view.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        view.DropDownItems.Add(Item("&Next tab", Keys.Control | Keys.Tab, _tabs.SelectNext));
-        view.DropDownItems.Add(Item("&Previous tab", Keys.Control | Keys.Shift | Keys.Tab, _tabs.SelectPrevious));
-        view.DropDownOpening += (_, _) => { _treeItem.Checked = TreeOut; _filesItem.Checked = Current is FileView; serverItem.Checked = Current is ServerView; };
+        view.DropDownItems.Add(Item("&Next tab", Keys.Control | Keys.Tab, () => _tabs.SelectNext(1)));
+        view.DropDownItems.Add(Item("&Previous tab", Keys.Control | Keys.Shift | Keys.Tab, () => _tabs.SelectNext(-1)));
+        // Check and enabled states depend on the tab in front at the moment the menu opens, so
+        // they are worked out here rather than kept up to date.
+        view.DropDownOpening += (_, _) =>
+        {
+            _treeItem.Checked = _tuck.Pinned;
+            _filesItem.Checked = Current is SshView { FilesShown: true } or EditorView { FilesShown: true };
+            _filesItem.Enabled = Current is SshView or EditorView;
+            serverItem.Checked = Current is SshView { ServerShown: true };
+            serverItem.Enabled = Current is SshView;
+        };
 
         var sessionMenu = new WinForms.ToolStripMenuItem("&Session");
-        sessionMenu.DropDownItems.Add(Item("&Reconnect", Keys.Control | Keys.Shift | Keys.R, () => Current?.Reconnect()));
-        sessionMenu.DropDownItems.Add(Item("&Disconnect", Keys.Control | Keys.Shift | Keys.D, () => Current?.Disconnect()));
-        sessionMenu.DropDownItems.Add(Item("D&uplicate tab", Keys.Control | Keys.Shift | Keys.T, () => DuplicateCurrent()));
-        var terminalHere = Item("New &terminal in this tab", Keys.None, () => { if (Current is ServerView server) server.OpenFromTab(); });
+        sessionMenu.DropDownItems.Add(Item("&Connect", Keys.Control | Keys.Shift | Keys.R, () => Current?.ConnectAsync()));
+        sessionMenu.DropDownItems.Add(Item("&Disconnect", Keys.Control | Keys.Shift | Keys.D, () => Current?.DisconnectAsync()));
+        sessionMenu.DropDownItems.Add(Item("D&uplicate tab", Keys.Control | Keys.Shift | Keys.T, () => { if (Current is { } shown) Open(shown.Profile, true, false); }));
+        var terminalHere = Item("New &terminal in this tab", Keys.None, () => { if (Current is SshView ssh) ssh.NewTerminalAsync(); });
         sessionMenu.DropDownItems.Add(terminalHere);
-        var editorHere = Item("Open the &editor on this session", Keys.None, () => { if (Current is ServerView server) server.OpenFromTab(); });
+        var editorHere = Item("Open the &editor on this session", Keys.None, () => { if (Current is SshView ssh) OpenEditorOver(ssh.Profile); });
         sessionMenu.DropDownItems.Add(editorHere);
         sessionMenu.DropDownOpening += (_, _) =>
         {
-            // The terminal item's text is chosen from the editor item's text before that text is
-            // rewritten on the next line, so the order of these two assignments matters.
-            terminalHere.Text = editorHere.Text == "Open an e&xisting editor in this session" ? "New &terminal in this session" : "New &terminal in this tab";
-            editorHere.Text = editorHere.Text == "Open an e&xisting editor in this session" ? "Open an e&xisting editor in this session" : "Open the &editor on this session";
+            editorHere.Enabled = Current is SshView;
+            terminalHere.Enabled = Current is SshView { IsConnected: true };
         };
-        sessionMenu.DropDownItems.Add(Item("Send files with &ZMODEM...", Keys.None, () => (Current as SshView)?.SendFilesWithZmodem()));
+        sessionMenu.DropDownItems.Add(Item("Send files with &ZMODEM...", Keys.None, () => (Current as SshView)?.PickAndSendFiles()));
         sessionMenu.DropDownItems.Add(Item("Send Ctrl+Alt+Del (VNC)", Keys.None, () => (Current as VncView)?.SendCtrlAltDel()));
-        sessionMenu.DropDownItems.Add(Item("N&otes...", Keys.Control | Keys.Shift | Keys.J, ShowNotes));
+        sessionMenu.DropDownItems.Add(Item("N&otes...", Keys.Control | Keys.Shift | Keys.J, () => { if (NotesTarget() is { } profile) OpenNotes(profile, null, false); }));
         sessionMenu.DropDownItems.Add(new WinForms.ToolStripSeparator());
         sessionMenu.DropDownItems.Add(Item("&Close tab", Keys.Control | Keys.Shift | Keys.W, () => { if (Current is not null) Close(Current); }));
 
         var tools = new WinForms.ToolStripMenuItem("&Tools");
         tools.DropDownItems.Add(Item("&Scripts and batches...", Keys.Control | Keys.Shift | Keys.B, ShowAutomation));
-        tools.DropDownItems.Add(Item("&Run a script on this session...", Keys.Control | Keys.Shift | Keys.E, RunScriptHere));
+        tools.DropDownItems.Add(Item("&Run a script on this session...", Keys.Control | Keys.Shift | Keys.E, () => RunScript(null, null)));
 
         var help = new WinForms.ToolStripMenuItem("&Help");
-        help.DropDownItems.Add(Item("License &agreement", Keys.None, ShowLicenseTerms));
-        help.DropDownItems.Add(Item("&Third-party notices", Keys.None, ShowNotices));
+        help.DropDownItems.Add(Item("License &agreement", Keys.None, () => ShowText(LicenseAgreement.Text)));
+        help.DropDownItems.Add(Item("&Third-party notices", Keys.None, () => ShowText(LicenseAgreement.ThirdParty)));
         help.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        help.DropDownItems.Add(Item("Open the &data folder", Keys.None, () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = _services.Store.Directory, UseShellExecute = true })));
+        // The data folder holds the logs too, in its logs folder.
+        help.DropDownItems.Add(Item("Open the &data folder", Keys.None, () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = _services.Directory, UseShellExecute = true })));
         help.DropDownItems.Add(new WinForms.ToolStripSeparator());
         help.DropDownItems.Add(Item("&About Welradex Remote", Keys.None, ShowAbout));
 

@@ -119,7 +119,7 @@ internal sealed class SessionTree : TreeView
     /// Field order and sizes follow the native item layout sent by reference; reordering breaks the
     /// call.
     /// </summary>
-    private struct TreeItem
+    internal struct TreeItem
     {
         public uint Mask;
         public nint Item;
