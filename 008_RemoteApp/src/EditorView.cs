@@ -1182,7 +1182,7 @@ internal sealed partial class EditorView : SessionView
     private void GoToLine()
     {
         if (Current is not { } document || Dialogs.Headless) return;
-        using var dialog = new AnswersDialog("Go to line", $"{document.Name} has {document.Editor.LineCount:N0} lines.", [new SshPrompt("Line:", Secret: true)]);
+        using var dialog = new AnswersDialog("Go to line", $"{document.Name} has {document.Editor.LineCount:N0} lines.", [new SshPrompt("Line:", Echo: true)]);
         var input = dialog.Controls.OfType<TextBox>().First();
         // Starts on the caret's line.
         input.Text = document.Editor.Place.Line.ToString(CultureInfo.InvariantCulture);

@@ -71,7 +71,7 @@ internal sealed class LinkDialog : Form
     /// Follow is the fallback: anything other than link or skip being checked gives Follow.
     /// </summary>
     public LinkChoice Choice => _link.Checked
-        ? LinkChoice.CopyLink : (_skip.Checked ? LinkChoice.Skip : LinkChoice.Follow);
+        ? LinkChoice.Link : (_skip.Checked ? LinkChoice.Skip : LinkChoice.Follow);
 
     /// <summary>Whether the choice holds for the remaining links.</summary>
     public bool ForAll => _all.Checked;

@@ -319,7 +319,7 @@ internal sealed partial class ScriptPage : DatabasePage, ISqlCatalog
         if (name is null)
         {
             using AnswersDialog ask = new("Save the script", Scope.Length > 0 ? $"The script is saved for the database {Scope}." : "The script is saved for the session, not for one database.",
-                [new SshPrompt("Name of the script:", visible: true)]);
+                [new SshPrompt("Name of the script:", Echo: true)]);
             // Headless, no dialog can be shown, so an unnamed script is not saved.
             if (Dialogs.Headless || ask.ShowDialog(this) != DialogResult.OK)
             {

@@ -47,7 +47,7 @@ internal sealed class SyncDialog : Form
         // row instead of throwing.
         _list.RetrieveVirtualItem += (_, e) => e.Item = e.ItemIndex < _rows.Count ? new(new[] { _rows[e.ItemIndex].File, _rows[e.ItemIndex].Says, _rows[e.ItemIndex].Size }) : new(new[] { "", "", "" });
 
-        var changed = plan.Count(SyncKind.ChangedOnTheOtherSide);
+        var changed = plan.Count(SyncKind.NewerThere);
         _newer = Ui.NewCheck("Also replace the " +
             (changed == 1 ? "file that was" : $"{changed:N0} files that were") +
             " changed later " + (upload ? "on the server" : "on this computer"), 14, 438);
@@ -115,12 +115,12 @@ internal sealed class SyncDialog : Form
             {
                 SyncKind.New => "New: copied",
                 SyncKind.Changed => "Changed: replaced",
-                SyncKind.ChangedOnTheOtherSide => _newer.Checked
+                SyncKind.NewerThere => _newer.Checked
                     ? "Changed later " + remote + ": replaced"
                     : "Changed later " + remote + ": left as it is",
                 SyncKind.Link => "Link made, to " + entry.Target,
                 _ => "Not copied: " + entry.Note
-            }, entry.Kind == SyncKind.Link || entry.Kind == SyncKind.NotCopied ? "" : Ui.FormatSize(entry.Size)));
+            }, entry.Kind == SyncKind.Link || entry.Kind == SyncKind.Blocked ? "" : Ui.FormatSize(entry.Size)));
         }
 
         // A problem is split at the first ": " into file and reason, e.g. "x.txt: denied" gives
@@ -154,14 +154,14 @@ internal sealed class SyncDialog : Form
         var skipped = new System.Collections.Generic.List<string>();
         if (_plan.Same > 0)
             skipped.Add($"{_plan.Same:N0}" + " the same already");
-        var stayed = _plan.Count(SyncKind.ChangedOnTheOtherSide);
+        var stayed = _plan.Count(SyncKind.NewerThere);
         // Files changed later on the other side count as skipped only while the check is off; once
         // on, they count among the copies.
         if (stayed > 0 && !_newer.Checked)
             skipped.Add($"{stayed:N0}" + " changed later " + remote + " and left");
         if (_plan.LinksSkipped > 0)
             skipped.Add(Counted(_plan.LinksSkipped, "link") + " skipped");
-        var left = _plan.Count(SyncKind.NotCopied) + _plan.Problems.Count;
+        var left = _plan.Count(SyncKind.Blocked) + _plan.Problems.Count;
         if (left > 0)
             skipped.Add($"{left:N0}" + " not copied (see the list)");
         _summary.Text = say +

@@ -17,7 +17,7 @@ internal static class FileGlyphs
 
     /// <summary>
     /// Builds the image list in the order that Index relies on: folder, plain file, link, then each
-    /// kind except None, in enum order.
+    /// kind except File (no kind), in enum order.
     /// </summary>
     public static ImageList List()
     {
@@ -26,13 +26,13 @@ internal static class FileGlyphs
         list.Images.Add(Glyphs.Draw(size, Glyphs.Folder));
         list.Images.Add(Glyphs.Draw(size, Glyphs.File));
         list.Images.Add(Glyphs.Draw(size, Glyphs.Link));
-        foreach (var kind in Enum.GetValues<FileKind>().Where(kind => kind != FileKind.None))
+        foreach (var kind in Enum.GetValues<FileKind>().Where(kind => kind != FileKind.File))
             list.Images.Add(Glyphs.Draw(size, graphics => Paint(graphics, kind)));
         return list;
     }
 
     /// <summary>
-    /// Index is 2 + (int)kind for typed files, so it only lines up with List when None is 0 and the
+    /// Index is 2 + (int)kind for typed files, so it only lines up with List when File is 0 and the
     /// other kinds are numbered 1, 2, 3 and so on without gaps. For example, the kind with value 1
     /// is at index 3, the first image after the link.
     /// </summary>
@@ -43,7 +43,7 @@ internal static class FileGlyphs
         if (item.IsDirectory) return 0;
         if (item.IsLink) return 2;
         var kind = FileKinds.Of(item.Name);
-        return kind == FileKind.None ? 1 : 2 + (int)kind;
+        return kind == FileKind.File ? 1 : 2 + (int)kind;
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ internal static class FileGlyphs
                     FileKind.Perl => (Rgb(0x39457E), "Pl", 7.5f),
                     FileKind.Ruby => (Rgb(0xCC342D), "Rb", 7.5f),
                     FileKind.Lua => (Rgb(0x000080), "Lu", 7.5f),
-                    FileKind.Makefile => (Rgb(0x6D8086), "Mk", 7f),
+                    FileKind.Make => (Rgb(0x6D8086), "Mk", 7f),
                     FileKind.C => (Rgb(0x5C6BC0), "C", 9.5f),
                     FileKind.CSharp => (Rgb(0x68217A), "C#", 7.5f),
                     FileKind.Java => (Rgb(0xE76F00), "J", 9.5f),
