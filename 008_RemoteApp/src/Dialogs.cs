@@ -26,16 +26,20 @@ internal static class Dialogs
     public static void Error(IWin32Window? owner, string text) =>
         Show(owner, text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-    /// <summary>A yes or no; <paramref name="danger"/> asks it with the warning sign, for what cannot be taken back.</summary>
-    public static bool Confirm(IWin32Window? owner, string text, bool danger = false) =>
-        Show(owner, text, MessageBoxButtons.YesNo, danger ? MessageBoxIcon.Warning : MessageBoxIcon.Question) ==
-        DialogResult.Yes;
+    /// <summary>
+    /// A yes or no; <paramref name="danger"/> asks it with the warning sign, for what cannot be taken
+    /// back, and without <paramref name="defaultYes"/> Enter answers no.
+    /// </summary>
+    public static bool Confirm(IWin32Window? owner, string text, bool danger = false, bool defaultYes = true) =>
+        Show(owner, text, MessageBoxButtons.YesNo, danger ? MessageBoxIcon.Warning : MessageBoxIcon.Question,
+            defaultYes ? MessageBoxDefaultButton.Button1 : MessageBoxDefaultButton.Button2) == DialogResult.Yes;
 
     /// <returns>Yes, No, or Cancel.</returns>
     public static DialogResult Ask(IWin32Window? owner, string text) =>
         Show(owner, text, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
 
-    private static DialogResult Show(IWin32Window? owner, string text, MessageBoxButtons buttons, MessageBoxIcon icon)
+    private static DialogResult Show(IWin32Window? owner, string text, MessageBoxButtons buttons, MessageBoxIcon icon,
+        MessageBoxDefaultButton first = MessageBoxDefaultButton.Button1)
     {
         if (Headless)
         {
@@ -51,6 +55,6 @@ internal static class Dialogs
         // and never returns; this stops the whole process hanging on it.
         if (owner is Control c && (!c.IsHandleCreated || c.IsDisposed))
             owner = null;
-        return MessageBox.Show(owner, text, Caption, buttons, icon);
+        return MessageBox.Show(owner, text, Caption, buttons, icon, first);
     }
 }
