@@ -213,9 +213,9 @@ internal sealed class FileEditor : CodeEditor
         }
     }
 
-    public void Indent(bool inwards)
+    public void Indent(bool onward)
     {
-        if (!ReadOnly) Shift(inwards);
+        if (!ReadOnly) Shift(onward);
     }
 
     /// <summary>The start and end of the whole lines the selection touches, and those lines.</summary>
