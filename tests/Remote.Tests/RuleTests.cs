@@ -157,6 +157,21 @@ public class RuleTests
     private sealed record Identity(string Cpu, string Board, string Disk, string Mac, string Os) : IMachineIdentitySource;
 
     [Fact]
+    public async Task GivingTheLicenceBackForgetsThatOneWasHeld()
+    {
+        // The state a past activation leaves: the record that a licence was held here.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        LicenseRecord.Note(folder, "remote");
+        var license = new LicenseManager(folder, identity: new Identity("cpu", "board", "disk", "00AABBCCDDEE", "Debian"));
+        Assert.True(license.MayRun);
+
+        var now = await license.DeactivateAsync();
+
+        Assert.False(now.Licensed);
+        Assert.False(license.MayRun);
+    }
+
+    [Fact]
     public async Task ActivatingAgainstTheRefusingServerLeavesTheFreeLicence()
     {
         var (listener, url) = RefusingLicenseServer.StartOnFreePort();

@@ -200,6 +200,40 @@ public sealed class LicenseManager
         }
     }
 
+    /// <summary>
+    /// Gives the activation back: the server is told first, so its seat is freed, and only then is
+    /// the license here forgotten, with the record that a license was held, so the next start asks
+    /// for one again. A refusal is thrown to the caller and leaves everything as it was.
+    /// </summary>
+    public async Task<AppLicense> DeactivateAsync()
+    {
+        await _busy.WaitAsync().ConfigureAwait(false);
+
+        try
+        {
+            var license = AppLicense.Load(Directory, _identity, _clock());
+
+            if (license.Stored is { } stored)
+            {
+                using var client = RemoteLicensing.Client();
+
+                await client.DeactivateAsync(stored.ActivationId, stored.ActivationSecret, license.Fingerprint).ConfigureAwait(false);
+            }
+
+            AppLicense.Remove(Directory);
+            LicenseCheckState.Delete(Directory);
+            LicenseRecord.Forget(Directory);
+
+            _log("license given back");
+
+            return Replace();
+        }
+        finally
+        {
+            _busy.Release();
+        }
+    }
+
     public LicenseCheckState CheckState => LicenseCheckState.Read(Directory);
 
     /// <summary>
