@@ -62,7 +62,66 @@ internal sealed partial class DatabaseView : SessionView {
 	/// <summary>Bring a page forward without the window's menu having to call Select itself.</summary>
 	public void Front(DatabasePage page) => _strip.Select(page);
 
+	/// <summary>Opens the session's first line, in its own database, and reads which databases it has: the one
+	/// the session names, or every one the server lists.  Then each page reads what it shows.</summary>
+	public override async Task ConnectAsync() {
+		// A second connect while one is under way or done is ignored.
+		if (State is SessionState.Connecting or SessionState.Connected) return;
+		Set(SessionState.Connecting, _session.DatabaseKind == DatabaseKind.Sqlite ? "Opening " + _session.Database + "..." : $"Connecting to {_session.Host}...");
+		try {
+			var line = await LineAsync("meta", _session.Database);
+			Current = Dialect.DatabasesSql is null ? "" : _session.Database;
+			await DatabasesAsync();
+			var connection = line.Is.Connection;
+			SetDetail(SessionProfile.ProtocolName(_session.Protocol) + " " + connection.ServerVersion);
+			Set(SessionState.Connected, "Connected - " + SessionProfile.ProtocolName(_session.Protocol) + " " + connection.ServerVersion + (connection.Secured.Length > 0 ? ", " + connection.Secured : "") + (line.Is.Tunnel is null ? "" : ", through SSH"));
+			Services.Sessions.Connected(Profile.Id);
+		} catch (Exception ex) when (ex is DatabaseException or IOException or SshException or InvalidOperationException or OperationCanceledException) {
+			await DropAsync();
+			Set(SessionState.Disconnected, ex is OperationCanceledException ? "Canceled." : ex.Message + (ex is DatabaseException { Code: { Length: > 0 } code } ? "  (" + code + ")" : ""));
+			Services.Log(Profile.Target + ": " + ex.Message);
+			return;
+		}
+		foreach (var page in _strip.Pages.ToList()) page.Connected();
+		ObjectsChanged?.Invoke();
+	}
+
 	public override async Task DisconnectAsync() { await DropAsync(); if (State != SessionState.Disconnected) Set(SessionState.Disconnected, "Disconnected"); }
+
+	/// <summary>Takes in a failure met on a line.  One that leaves the line broken - the connection lost, its
+	/// stream or its SSH session gone - means the session is gone: every line is let go of, the status says
+	/// so and, with <paramref name="dialog"/>, a message does too.  A failure on a page's own line, running a
+	/// <paramref name="statement"/>, took only that line with it, unless what carries the lines broke.</summary>
+	public async Task FailedAsync(Exception ex, bool dialog = true, bool statement = false) {
+		var lost = statement ? ex is IOException or SshException : ex is DatabaseException { ConnectionLost: true } or IOException or SshException;
+		if (!lost || State != SessionState.Connected) return;
+		Services.Log(Profile.Target + ": " + ex.Message);
+		await DropAsync();
+		Set(SessionState.Disconnected, "The connection was lost: " + ex.Message);
+		if (dialog) Dialogs.Warn(this, $"The connection to {Profile.DisplayName} was lost: {ex.Message}\r\n\r\nConnect again to go on.");
+	}
+
+	/// <summary>The server's databases: only the one the session names, or all it lists; null where the
+	/// server is one database, as SQLite's file is.  Read once for each connection.</summary>
+	public async Task<IReadOnlyList<string>?> DatabasesAsync() {
+		if (Databases is not null || Dialect.DatabasesSql is not { } sql) return Databases;
+		if (_session.Database.Length > 0) return Databases = [_session.Database];
+		var rows = await AskAsync(await LineAsync("meta", _session.Database), sql);
+		Databases = rows.Select(row => Convert.ToString(row[0], CultureInfo.InvariantCulture) ?? "").Where(name => name.Length > 0).ToList();
+		ObjectsChanged?.Invoke();
+		return Databases;
+	}
+
+	/// <summary>Whether the session's line in the tree has something under it to show: the database named,
+	/// when one is, among the server's.</summary>
+	public bool Expanded(string? database) => IsConnected && (database is null || Databases is null || Databases.Contains(database, StringComparer.OrdinalIgnoreCase));
+
+	/// <summary>Reads what a database holds - its tables and views, and its routines where the server lists
+	/// them - for the tree to show under it.</summary>
+	public async Task ExpandDatabaseAsync(string database) {
+		await TablesAsync(database);
+		if (Dialect.RoutinesSql(database) is not null) await RoutinesAsync(database);
+	}
 
 	/// <summary>Let go of every line and every cached answer, and have each page let go of what it holds.</summary>
 	private async Task DropAsync() {
@@ -357,7 +416,7 @@ internal sealed partial class DatabaseView : SessionView {
 	public Task<IReadOnlyList<TableFact>> InfoAsync(TablePath table, bool isView) => MetaAsync(table.Database, connection => TableTools.InfoAsync(connection, table, isView, CancellationToken.None));
 
 	/// <summary>The design page of a table, or of a new table when none is given.</summary>
-	public DesignPage OpenDesign(string database, TablePath? table) {
+	public DesignPage OpenDesign(string database, TablePath? table = null) {
 		if (table is not null && _strip.Pages.OfType<DesignPage>().FirstOrDefault(open => open.Table == table) is { } open) { _strip.Select(open); return open; }
 		var page = new DesignPage(this, Services, Databases is null ? "" : database, table);
 		Add(page);

@@ -794,6 +794,65 @@ sealed partial class DesignPage : DatabasePage
   /// <summary>Makes the table what the page says; `true` when it has been done.</summary>
   public Task<bool> Save() => SaveAsync();
 
+  /// <summary>Sends the statements the page would send, on the data line, and reads the table again as the server
+  /// now has it; the view hears that it was redesigned.</summary>
+  private async Task<bool> SaveAsync()
+  {
+    if (_busy || !View.IsConnected) return false;
+
+    (IReadOnlyList<string> statements, string? why) = Planned();
+
+    if (why is not null)
+    {
+      Say(why, true);
+      return false;
+    }
+
+    if (statements.Count == 0)
+    {
+      Say("Nothing to save: the table is as the page says.");
+      return true;
+    }
+
+    TablePath? before = Table;
+    TablePath after = (before ?? new(Database, "", "")) with { Name = Now().Name };
+
+    _busy = true;
+    Able();
+    Say("Saving...");
+
+    try
+    {
+      await View.DataAsync(after.Database, async connection =>
+      {
+        await UserAdmin.ApplyAsync(connection, statements);
+        return true;
+      });
+    }
+    catch (Exception e) when (e is DatabaseException or IOException or Ssh.SshException or InvalidOperationException or OperationCanceledException)
+    {
+      Say(e.Message + (e is DatabaseException full && full.Code is { Length: > 0 } code ? "  (" + code + ")" : ""), true);
+      await View.FailedAsync(e);
+      return false;
+    }
+    finally
+    {
+      _busy = false;
+    }
+
+    // The page is the table's from now on, under its name as saved; what the server has is read into it.
+    Table = after;
+    _was = null;
+    if (before is null) View.Forget(after.Database);
+    else await View.RedesignedAsync(before, after);
+
+    if (IsDisposed) return true;
+
+    Named();
+    await ReadAsync();
+    return true;
+  }
+
   /// <summary>Adds a field as it would be typed; the index of its row.</summary>
   public int AddField(string name, string type, string length = "", bool notNull = false, string @default = "")
   {

@@ -372,6 +372,61 @@ internal sealed partial class DiagramPage : DatabasePage
         }
     }
 
+    /// <summary>Makes the tables of the database what the sheet says: the plan run on the data line, after asking
+    /// about the fields it drops, and the sheet's tables read again as the server now has them. True when it was
+    /// done.</summary>
+    public async Task<bool> Save()
+    {
+        if (_busy || !View.IsConnected) return false;
+        var plan = _schema.Plan(out var problem);
+        if (problem is not null)
+        {
+            Say(problem, bad: true);
+            return false;
+        }
+        if (plan.Count == 0)
+        {
+            Say("Nothing to save: the tables are as the sheet says.");
+            return true;
+        }
+        if (_schema.Dropped is { Count: > 0 } dropped
+            && !Dialogs.Confirm(this, $"Saving drops {string.Join(", ", dropped)}, and what is in {(dropped.Count == 1 ? "it" : "them")}. Save?", true))
+            return false;
+        // Where each table stands once saved: a new one, and a renamed one, under its new name.
+        var saved = _schema.Tables.Select(table => (Table: table, Changed: !table.IsNew && _schema.Changed(table),
+            After: table.Path with { Name = table.Now.Name.Length > 0 ? table.Now.Name : table.Path.Name })).ToList();
+        _busy = true;
+        Able();
+        Say("Saving...");
+        try
+        {
+            await View.DataAsync(Database, async connection =>
+            {
+                await UserAdmin.ApplyAsync(connection, plan);
+                return true;
+            });
+        }
+        catch (Exception ex) when (ex is DatabaseException or IOException or SshException or InvalidOperationException or OperationCanceledException)
+        {
+            Say(ex.Message + (ex is DatabaseException { Code: { Length: > 0 } code } ? "  (" + code + ")" : ""), bad: true);
+            await View.FailedAsync(ex);
+            return false;
+        }
+        finally
+        {
+            _busy = false;
+        }
+        View.Forget(Database);
+        foreach (var (table, changed, after) in saved)
+            if (changed) await View.RedesignedAsync(table.Path, after);
+        if (IsDisposed) return true;
+        // A table made or renamed is read in under its new path; the others are read again in place.
+        foreach (var (table, _, after) in saved)
+            if (table.IsNew || table.Path != after) _schema.Remove(table);
+        await ReadAsync([.. saved.Select(table => table.After)], false);
+        return true;
+    }
+
     /// <summary>The diagram's shape, kept at once: where the tables that were read stand.</summary>
     void Keep() =>
         Services.Diagrams.Write(View.Profile.Id, Database,

@@ -706,7 +706,7 @@ internal sealed class RemoteHostView : SessionView
         var answer = echo
             ? (await prompts.AnswersAsync(title, new SshPromptRequest("", "",
                 [new SshPrompt(prompt, true)]), cancel))?.FirstOrDefault()
-            : await prompts.SecretAsync(title, prompt, confirm: false, cancel);
+            : await prompts.SecretAsync(title, prompt, retry: false, cancel);
         // An empty or dismissed answer cancels the run, which then ends as "Canceled".
         return answer is { Length: > 0 } typed ? typed.Trim() : throw new OperationCanceledException();
     }

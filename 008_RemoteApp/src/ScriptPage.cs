@@ -392,7 +392,7 @@ internal sealed partial class ScriptPage : DatabasePage, ISqlCatalog
             return known.Columns;
         }
 
-        Learn(View.ShapeAsync(table, descriptive: false));
+        Learn(View.ShapeAsync(table));
         return null;
     }
 
@@ -508,6 +508,54 @@ internal sealed partial class ScriptPage : DatabasePage, ISqlCatalog
         if (line is not null)
         {
             try { await line.DisposeAsync(); } catch (Exception ex) when (ex is DatabaseException or IOException or InvalidOperationException) { }
+        }
+    }
+
+    /// <summary>Send `sql` over the page's own connection and show what it gives: the rows of its first result that
+    /// has any, and a line in the report for each statement.</summary>
+    private async Task RunAsync(string sql)
+    {
+        if (_busy || sql.Trim().Length == 0)
+        {
+            return;
+        }
+
+        if (!View.IsConnected)
+        {
+            Say("Not connected.", bad: true);
+            return;
+        }
+
+        // A result still half read goes first: its rows are not this run's.
+        await AbandonAsync();
+        _rows.Clear();
+        _grid.RowCount = 0;
+        _grid.Columns.Clear();
+        _columns = [];
+        _messages.Rows.Clear();
+        _taken = _mine = false;
+        _answering = 0;
+        _given = 0;
+        _sent = SqlSyntax.Statements(sql, View.Kind);
+        Busy(true);
+        Say("Running...");
+        try
+        {
+            _running?.Dispose();
+            _running = new CancellationTokenSource();
+            Stopwatch watch = Stopwatch.StartNew();
+            _since.Restart();
+            IDatabaseConnection connection = await LineAsync();
+            _reader = await connection.ExecuteAsync(sql, _running.Token);
+            await ShowAsync(watch);
+        }
+        catch (Exception ex) when (ex is DatabaseException or OperationCanceledException or IOException or SshException or InvalidOperationException)
+        {
+            await FailedAsync(ex);
+        }
+        finally
+        {
+            Busy(false);
         }
     }
 

@@ -136,6 +136,99 @@ internal sealed partial class TablePage : DatabasePage
   // The columns the rows are ordered by, and which way.
   private readonly List<(string Column, bool Descending)> _order = [];
 
+  public TablePage(DatabaseView view, AppServices services, TablePath table, bool isView) : base(view, services, table.Database)
+  {
+    _table = table;
+    _isView = isView;
+    _italic = new Font(Ui.BaseFont, FontStyle.Italic);
+    _bold = new Font(Ui.BaseFont, FontStyle.Bold);
+    _struck = new Font(Ui.BaseFont, FontStyle.Strikeout);
+
+    // The tools: reading again and the design; the changes; the filter typed as a WHERE clause; the filter and sort
+    // grids and the columns shown.
+    ToolRow.Fit(_refresh, "Refresh", ToolIcon.Refresh);
+    ToolRow.Fit(_design, "Design", ToolIcon.Design);
+    ToolRow.Fit(_add, "New row", ToolIcon.Add);
+    ToolRow.Fit(_remove, "Delete rows", ToolIcon.Remove);
+    ToolRow.Fit(_apply, "Apply", ToolIcon.Apply);
+    ToolRow.Fit(_discard, "Discard", ToolIcon.Discard);
+    ToolRow.Fit(_showFilter, "Filter", ToolIcon.Filter);
+    ToolRow.Fit(_showSort, "Sort", ToolIcon.Sort);
+    ToolRow.Fit(_columns, "Columns", ToolIcon.Columns);
+    _filter.PlaceholderText = "WHERE ...  (Enter applies it)";
+    _bar.Add(_refresh, _design);
+    _bar.Gap();
+    _bar.Add(_add, _remove, _apply, _discard);
+    _bar.Gap();
+    _bar.Add(_showFilter, _showSort, _columns, _filter);
+    _bar.Stretched = _filter;
+    _bar.Show(_design, !isView);
+
+    // The foot: the pages, how many rows a page holds, the live view's check, and what the page says.
+    _size.Items.AddRange(Sizes.Select(size => (object) $"{size:N0} rows").ToArray());
+    _foot.Dock = DockStyle.Bottom;
+    _foot.Height = Ui.Px(30);
+    _foot.Controls.AddRange(new Control[] { _first, _previous, _next, _last, _number, _of, _size, _showLive, _says });
+
+    _grid.Dock = DockStyle.Fill;
+    _grid.VirtualMode = true;
+    _grid.AllowUserToAddRows = _grid.AllowUserToDeleteRows = _grid.AllowUserToResizeRows = false;
+    _grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
+    _grid.ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableAlwaysIncludeHeaderText;
+    _grid.EditMode = DataGridViewEditMode.EditOnKeystrokeOrF2;
+    _grid.BorderStyle = BorderStyle.None;
+    _grid.BackgroundColor = SystemColors.Window;
+    _grid.GridColor = Ui.Border;
+    _grid.RowHeadersWidth = Ui.Px(28);
+    _grid.RowTemplate.Height = Ui.Px(22);
+    _grid.Source = ValueAt;
+    _grid.ContextMenuStrip = Menu();
+    _grid.CellValueNeeded += ValueNeeded;
+    _grid.CellValuePushed += ValuePushed;
+    _grid.CellFormatting += Format;
+    _grid.RowPostPaint += MarkRow;
+    _grid.CellBeginEdit += BeginEdit;
+    _grid.CellValidating += ValidateCell;
+    _grid.CellEndEdit += EditEnded;
+    _grid.CellClick += CellClicked;
+    _grid.CurrentCellDirtyStateChanged += DirtyChanged;
+    _grid.ColumnHeaderMouseClick += HeaderClicked;
+    _grid.DataError += IgnoreDataError;
+    TypeToFind.Attach(_grid);
+
+    _design.Click += DesignClicked;
+    _refresh.Click += RefreshClicked;
+    _add.Click += AddClicked;
+    _remove.Click += RemoveClicked;
+    _apply.Click += ApplyClicked;
+    _discard.Click += DiscardClicked;
+    _first.Click += FirstClicked;
+    _previous.Click += PreviousClicked;
+    _next.Click += NextClicked;
+    _last.Click += LastClicked;
+    _number.KeyDown += NumberKeyDown;
+    _filter.KeyDown += FilterKeyDown;
+    _size.SelectedIndexChanged += SizeChosen;
+
+    _liveTimer.Interval = LiveSeconds[1] * 1000;
+    BuildLive();
+    BuildSettings();
+    _filterPanel.Dock = _sortPanel.Dock = DockStyle.Top;
+    _filterPanel.Height = _sortPanel.Height = Ui.Px(130);
+    _filterPanel.Visible = _sortPanel.Visible = false;
+    Controls.AddRange(new Control[] { _grid, _filterPanel, _sortPanel, _foot, _bar });
+    Stack();
+
+    _tips.SetToolTip(_refresh, "Reads the table again, its columns as well as its rows (F5)");
+    _tips.SetToolTip(_design, "Opens the design of the table");
+    _tips.SetToolTip(_apply, "Writes the changes to the table, all of them or none (Ctrl+S)");
+    _tips.SetToolTip(_discard, "Throws the changes away, unwritten");
+    _tips.SetToolTip(_filter, "A WHERE clause the server carries out: only the rows that pass it are read");
+
+    Tell();
+    Say(view.IsConnected ? "" : "Not connected.");
+  }
+
   /// <summary>A small page button in the foot.</summary>
   private static Button Small(string text, int left) => new()
   {

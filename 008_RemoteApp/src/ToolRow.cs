@@ -34,7 +34,7 @@ internal sealed class ToolRow : Panel
         Fit(new RadioButton { Appearance = Appearance.Button }, text, icon);
 
     /// <summary>Flat, with its picture before its text, and as wide as those need.</summary>
-    private static T Fit<T>(T tool, string text, ToolIcon icon) where T : ButtonBase
+    public static T Fit<T>(T tool, string text, ToolIcon icon) where T : ButtonBase
     {
         tool.Text = text;
         tool.FlatStyle = FlatStyle.Flat;

@@ -40,7 +40,7 @@ public sealed class DiagramStore {
    /// that does not parse is simply skipped: the names come from a file the user
    /// can edit, and a stale entry only costs a table its saved position.
    /// </summary>
-   public IReadOnlyList<(string, int, int)> Read(Guid session, string database) {
+   public IReadOnlyList<(string Table, int X, int Y)> Read(Guid session, string database) {
       try {
          var file = FileOf(session, database);
          if (!File.Exists(file))
