@@ -577,7 +577,7 @@ internal sealed partial class NoteView : Control
     }
 
     /// <summary>Reads a <c>#rrggbb</c> colour; anything else is shown muted.</summary>
-    private static Color ColorOf(string hex) =>
+    internal static Color ColorOf(string hex) =>
         hex.Length == 7 && hex[0] == '#' && int.TryParse(hex[1..], System.Globalization.NumberStyles.HexNumber, null, out var rgb)
             ? Color.FromArgb(rgb >> 16 & 0xFF, rgb >> 8 & 0xFF, rgb & 0xFF)
             : Ui.Muted;
