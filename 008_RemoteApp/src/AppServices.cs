@@ -90,8 +90,8 @@ internal sealed class AppServices : IDisposable
         get; set;
     }
 
-    /// <summary>Supplied by the application window: edits the settings of a session. Returns <c>true</c>
-    /// when something was changed.</summary>
+    /// <summary>Supplied by the application window: opens a file of a session's server (its path) in the editor over
+    /// that session. Returns <c>true</c> when the editor took it.</summary>
     public Func<SessionProfile, string, bool>? EditRemote { get; set; }
 
     /// <summary>Supplied by the application window: opens a tab of this session.</summary>

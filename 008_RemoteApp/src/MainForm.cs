@@ -141,6 +141,7 @@ internal sealed partial class MainForm : WinForms.Form
         // through rather than signing in again.
         _services.OpenSession = id => _tabs.Tabs.OfType<SshView>().FirstOrDefault(tab => tab.Profile.Id == id)?.Session;
         _services.OpenTab = profile => Open(profile);
+        _services.EditRemote = (ssh, path) => { if (OpenEditorOver(ssh) is not EditorView editor) return false; editor.OpenOnceConnected(path); return true; };
 
         _tabs.SelectionChanged += ShowSelected;
         _tabs.CloseRequested += Close;

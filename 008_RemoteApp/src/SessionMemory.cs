@@ -31,6 +31,9 @@ internal sealed record SessionMemory
     /// <summary>The height of the transfers' panel.</summary>
     public int? TransferPanel { get; init; }
 
+    /// <summary>The transfers of its file manager, done or stopped.</summary>
+    public List<TransferRecord>? Transfers { get; init; }
+
     /// <summary>What the editor had open, where the session is an editor's.</summary>
     public EditorMemory? Editor { get; init; }
 }

@@ -91,7 +91,7 @@ internal sealed class SyncDialog : Form
         {
             var rows = new System.Collections.Generic.List<string>();
             rows.AddRange(_rows.Select(row => row.File + " | " + row.Says + (row.Size.Length > 0 ? " | " + row.Size : "")));
-            return new v<string>(rows);
+            return rows;
         }
     }
 

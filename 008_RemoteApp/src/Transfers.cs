@@ -2,8 +2,10 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Windows.Forms;
+using Remote.Editing;
 using Remote.Files;
 using Remote.Sessions;
+using Remote.Ssh;
 
 namespace Remote.App;
 
@@ -403,4 +405,240 @@ sealed record TransferRecord
     public string Error { get; init; } = "";
     public string User { get; init; } = "";
     public DateTimeOffset At { get; init; }
+}
+
+/// <summary>
+/// The transfers of a file manager, under its two panes: a queue that runs as many at once as the settings say, each
+/// going on from where it stopped when it is started again, and the list of what was done kept between runs.
+/// </summary>
+internal sealed class Transfers : UserControl
+{
+    /// <summary>The most transfers the list keeps; the oldest that ended go first.</summary>
+    private const int Kept = 200;
+
+    private readonly AppServices _services;
+    private readonly Guid _session;
+    private readonly Func<IRemoteFiles?> _files;
+    private readonly Func<string> _user;
+    private readonly List<TransferItem> _items = [];
+    private readonly ListView _list = new()
+    {
+        Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false,
+        BorderStyle = BorderStyle.None, VirtualMode = true,
+    };
+    private readonly Label _says = new() { AutoSize = true, ForeColor = Ui.Muted };
+    private readonly Button _stop = ToolRow.Make("Stop", ToolIcon.Stop), _goOn = ToolRow.Make("Go on", ToolIcon.Run),
+        _clear = ToolRow.Make("Clear the finished", ToolIcon.Clear);
+    private readonly System.Windows.Forms.Timer _tick = new() { Interval = 400 };
+    private int _running;
+
+    /// <param name="files">Where the server's files are read and written now; null while there is no connection.</param>
+    /// <param name="user">Who they are read and written as.</param>
+    public Transfers(AppServices services, Guid session, Func<IRemoteFiles?> files, Func<string> user)
+    {
+        _services = services;
+        _session = session;
+        _files = files;
+        _user = user;
+        _items.AddRange(services.Memory.Get(session).Transfers?.Select(TransferItem.From) ?? []);
+        _list.Columns.Add("File", Ui.Px(320));
+        _list.Columns.Add("Where to", Ui.Px(110));
+        _list.Columns.Add("Size", Ui.Px(80), HorizontalAlignment.Right);
+        _list.Columns.Add("Done", Ui.Px(60), HorizontalAlignment.Right);
+        _list.Columns.Add("State", Ui.Px(260));
+        _list.RetrieveVirtualItem += (_, e) => e.Item = e.ItemIndex < _items.Count ? Row(_items[^(e.ItemIndex + 1)]) : new ListViewItem(["", "", "", "", ""]);
+        _list.SelectedIndexChanged += (_, _) => Able();
+        var tools = new ToolRow();
+        tools.Add(_stop, _goOn, _clear, _says);
+        _stop.Click += (_, _) => { foreach (var item in Chosen()) Stop(item); };
+        _goOn.Click += (_, _) => { foreach (var item in Chosen()) GoOn(item); };
+        _clear.Click += (_, _) => { _items.RemoveAll(item => item.Ended); Remember(); ShowRows(); };
+        _tick.Tick += (_, _) => ShowRows();
+        Controls.Add(_list);
+        Controls.Add(tools);
+        ShowRows();
+    }
+
+    /// <summary>Every transfer the list holds, the newest last.</summary>
+    public IReadOnlyList<TransferItem> Items => _items;
+
+    /// <summary>Whether a transfer is running or waits its turn.</summary>
+    public bool Active => _items.Any(item => !item.Ended);
+
+    /// <summary>A transfer started, ended, or was added.</summary>
+    public event Action? Changed;
+
+    /// <summary>Puts transfers at the end of the queue.</summary>
+    public void Add(IEnumerable<TransferItem> items)
+    {
+        _items.AddRange(items);
+        while (_items.Count > Kept && _items.FindIndex(item => item.Ended) is >= 0 and var old) _items.RemoveAt(old);
+        Pump();
+    }
+
+    /// <summary>Starts what waits, as far as the settings let as many run at once.</summary>
+    public void Pump()
+    {
+        while (_running < Math.Max(1, _services.Settings.ConcurrentTransfers) && _files() is not null
+            && _items.FirstOrDefault(item => item.State == "Queued") is { } next)
+            _ = RunAsync(next);
+        ShowRows();
+        Changed?.Invoke();
+    }
+
+    /// <summary>The connection went: what runs stops, to go on from there once it is back. Those are given back.</summary>
+    public IReadOnlyList<TransferItem> LineLost()
+    {
+        var stopped = _items.Where(item => item.State == "Running").ToList();
+        foreach (var item in stopped) { item.State = "Stopped"; item.Cancel.Cancel(); }
+        return stopped;
+    }
+
+    /// <summary>Stops a transfer, to go on from there later.</summary>
+    public void Stop(TransferItem item)
+    {
+        if (item.Ended) return;
+        if (item.State == "Running") { item.State = "Cancelled"; item.Cancel.Cancel(); }
+        else item.State = "Cancelled";
+        ShowRows();
+    }
+
+    /// <summary>Starts a transfer that stopped or failed again, from where it stopped.</summary>
+    public void GoOn(TransferItem item)
+    {
+        if (item.State is "Queued" or "Running" or "Done") return;
+        item.State = "Queued";
+        item.Error = "";
+        item.Resume = true;
+        Pump();
+    }
+
+    private IEnumerable<TransferItem> Chosen() =>
+        _list.SelectedIndices.Cast<int>().Where(index => index < _items.Count).Select(index => _items[^(index + 1)]).ToList();
+
+    private async Task RunAsync(TransferItem item)
+    {
+        item.State = "Running";
+        item.Cancel = new CancellationTokenSource();
+        item.At = DateTimeOffset.UtcNow;
+        _running++;
+        _tick.Start();
+        try
+        {
+            var files = _files() ?? throw new SshDisconnectedException("The session is not connected.");
+            item.User = _user();
+            var token = item.Cancel.Token;
+            if (item.Upload)
+            {
+                await using var source = new FileStream(item.Local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16, true);
+                item.Size = source.Length;
+                // A transfer that stopped goes on after what is there already - unless the file here changed since.
+                long offset = 0;
+                if (item.Resume && (item.Stamp is null || item.Stamp == new DateTimeOffset(File.GetLastWriteTimeUtc(item.Local)))
+                    && await RemoteDocuments.TryStatAsync(files, item.Remote, token) is { IsDirectory: false } there && there.Size <= source.Length)
+                    offset = there.Size;
+                source.Position = offset;
+                Interlocked.Exchange(ref item.Done, offset);
+                await files.UploadAsync(source, item.Remote, offset, new Adding(item), token);
+                if (item.Stamp is { } stamp)
+                    try { await files.SetModifiedAsync(item.Remote, stamp, token); }
+                    catch (SshException) when (!token.IsCancellationRequested) { }
+            }
+            else
+            {
+                var there = await files.StatAsync(item.Remote, token);
+                item.Size = there.Size;
+                var folder = Path.GetDirectoryName(item.Local);
+                if (folder is { Length: > 0 }) Directory.CreateDirectory(folder);
+                long offset = 0;
+                if (item.Resume && File.Exists(item.Local) && (item.Stamp is null || item.Stamp == there.Modified)
+                    && new FileInfo(item.Local).Length is var had && had <= there.Size)
+                    offset = had;
+                await using (var target = new FileStream(item.Local, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16, true))
+                {
+                    Interlocked.Exchange(ref item.Done, offset);
+                    await files.DownloadAsync(item.Remote, target, offset, new Adding(item), token);
+                }
+                if (there.Modified is { } modified) File.SetLastWriteTimeUtc(item.Local, modified.UtcDateTime);
+            }
+            item.State = "Done";
+            item.Resume = false;
+        }
+        catch (OperationCanceledException)
+        {
+            // Stop and the lost connection said what it is; the resume goes on from what arrived.
+            if (item.State == "Running") item.State = "Cancelled";
+            item.Resume = true;
+        }
+        catch (Exception x) when (x is SshException or IOException or UnauthorizedAccessException or ObjectDisposedException)
+        {
+            item.State = item.State == "Stopped" ? "Stopped" : "Failed";
+            item.Error = x.Message;
+            item.Resume = true;
+        }
+        finally
+        {
+            _running--;
+            if (_running == 0) _tick.Stop();
+            if (!IsDisposed)
+            {
+                if (!item.Passing) Remember();
+                item.Finished?.Invoke();
+                Pump();
+            }
+        }
+    }
+
+    /// <summary>What a transfer is shown as: newest at the top.</summary>
+    private static ListViewItem Row(TransferItem item)
+    {
+        var done = Interlocked.Read(ref item.Done);
+        var percent = item.Size > 0 ? $"{Math.Min(100, done * 100 / item.Size)}%" : item.State == "Done" ? "100%" : "";
+        var state = item.State switch
+        {
+            "Running" => item.Upload ? "Sending" : "Bringing down",
+            "Queued" => "Waiting its turn",
+            "Failed" => "Failed: " + item.Error,
+            "Stopped" => "Stopped: the connection went" + (item.Error.Length > 0 ? " (" + item.Error + ")" : ""),
+            "Cancelled" => "Stopped",
+            _ => "Done",
+        };
+        return new ListViewItem([item.Upload ? item.Remote : item.Local, item.Upload ? "the server" : "this computer",
+            item.Size > 0 ? Ui.FormatSize(item.Size) : "", percent, state]);
+    }
+
+    private void ShowRows()
+    {
+        if (IsDisposed) return;
+        _list.VirtualListSize = _items.Count;
+        _list.Invalidate();
+        var running = _items.Count(item => item.State == "Running");
+        var waiting = _items.Count(item => item.State == "Queued");
+        _says.Text = running + waiting == 0 ? "" : $"{running} running, {waiting} waiting";
+        Able();
+    }
+
+    private void Able()
+    {
+        var chosen = Chosen().ToList();
+        _stop.Enabled = chosen.Any(item => !item.Ended);
+        _goOn.Enabled = _files() is not null && chosen.Any(item => item.State is "Failed" or "Stopped" or "Cancelled");
+        _clear.Enabled = _items.Any(item => item.Ended);
+    }
+
+    /// <summary>Keeps the list of what was done with the session; the transfers that only carried a file on its way are not kept.</summary>
+    private void Remember() =>
+        _services.Memory.Update(_session, memory => memory with { Transfers = [.. _items.Where(item => !item.Passing).Select(item => item.ToRecord())] });
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _tick.Dispose();
+        base.Dispose(disposing);
+    }
+
+    /// <summary>Counts what arrives of a transfer as it arrives, on the thread it arrives on.</summary>
+    private sealed class Adding(TransferItem item) : IProgress<long>
+    {
+        public void Report(long value) => Interlocked.Add(ref item.Done, value);
+    }
 }
