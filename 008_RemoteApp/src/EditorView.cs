@@ -56,11 +56,102 @@ internal sealed partial class EditorView : SessionView
     public IReadOnlyList<EditorDocument> Unsaved
         => [.. _strip.Pages.Where(document => document.Dirty)];
 
+    public EditorView(AppServices services, SessionProfile profile)
+        : base(services, profile)
+    {
+        _files = new FileManagerPanel(services, profile, editor: true) { OpenInEditor = (remote, path) => OpenAsync(remote, path) };
+        _files.Moved += Moved;
+        _split = new SplitPanes { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, Panel1MinSize = Ui.Px(180) };
+        _menu = new MenuStrip { Dock = DockStyle.Top };
+        _strip = new PageStrip<EditorDocument>();
+        _stage = new Panel { Dock = DockStyle.Fill };
+        _empty = new Label
+        {
+            Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Ui.Muted,
+            Text = "No file is open. Double-click one in the files, or use File, Open.",
+        };
+        _foot = new Panel { Dock = DockStyle.Bottom, Height = Ui.Px(24), BackColor = Ui.Surface };
+        _where = new Label { Dock = DockStyle.Left, AutoSize = true, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Ui.BaseFont, FontStyle.Bold), Padding = new Padding(Ui.Px(4), Ui.Px(4), Ui.Px(8), 0) };
+        _says = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, ForeColor = Ui.Muted };
+        _line = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, Padding = new Padding(0, Ui.Px(4), Ui.Px(4), 0) };
+        _place = new Label { AutoSize = true };
+        _format = new Label { AutoSize = true, ForeColor = Ui.Muted };
+        _language = new Label { AutoSize = true, ForeColor = Ui.Muted };
+        _tips = new ToolTip();
+        _find = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Visible = false };
+        _findText = new TextBox { Width = Ui.Px(260) };
+        _replaceText = new TextBox { Width = Ui.Px(260) };
+        _findCase = new CheckBox { Text = "Match case", AutoSize = true };
+        _findWord = new CheckBox { Text = "Whole words", AutoSize = true };
+        _findRegex = new CheckBox { Text = "Regular expression", AutoSize = true };
+        _findResult = new Label { AutoSize = true };
+
+        _line.Controls.AddRange([_place, _language, _format]);
+        _foot.Controls.AddRange([_says, _where, _line]);
+        _stage.Controls.Add(_empty);
+        _split.Panel1.Controls.Add(_files);
+        _split.Panel2.Controls.AddRange([_stage, _find, _strip]);
+        Controls.AddRange([_split, _menu, _foot]);
+        BuildMenu();
+        BuildFind();
+        _tabMenu = TabMenu();
+
+        _strip.SelectionChanged += ShowCurrent;
+        _strip.CloseRequested += document => _ = CloseAsync(document);
+        _strip.NewRequested += () => New(remote: _files.RemoteFiles is not null);
+        _strip.MenuRequested += (document, at) => { _menuDocument = document; _tabMenu?.Show(_strip, at); };
+        _split.SplitterMoved += (_, _) => { if (_sized) Remember(); };
+        _split.SizeChanged += (_, _) => SizeFiles(Services.Memory.Get(Profile.Id).Editor?.FilesWidth ?? 0);
+
+        // As it was left: the files it had open (opened once their side is there), and how it was set.
+        if (services.Memory.Get(profile.Id).Editor is { } kept)
+        {
+            (_wrap, _quiet, _keepNames) = (kept.Wrap, kept.Quiet, kept.KeepNames);
+            _toRestore.AddRange(kept.Files);
+            _restoreFront = kept.Active >= 0 && kept.Active < kept.Files.Count ? kept.Files[kept.Active] : null;
+            _split.Panel1Collapsed = kept.FilesHidden;
+        }
+        ShowCurrent();
+        _remembering = true;
+    }
+
+    /// <summary>Renames the file of a document where it is, to the name typed on its tab; one not saved yet only
+    /// takes the name.</summary>
+    private async Task RenameAsync(EditorDocument document, string name)
+    {
+        name = name.Trim();
+        if (name == document.Name) return;
+        if (document.Path.Length == 0) { document.Renamed("", name); _strip.Invalidate(); ShowWhere(); return; }
+        var remote = document.Remote;
+        var (from, old) = (document.Path, document.Name);
+        var to = remote ? RemotePath.Combine(RemotePath.Parent(from), name) : Path.Combine(Path.GetDirectoryName(from) ?? "", name);
+        try
+        {
+            if (remote)
+            {
+                var files = _files.RemoteFiles ?? throw new SshDisconnectedException("The session is not connected.");
+                if (await RemoteDocuments.TryStatAsync(files, to) is not null) { Dialogs.Warn(this, $"{to} is there already: {old} keeps its name."); return; }
+                await files.RenameAsync(from, to, CancellationToken.None);
+            }
+            else
+            {
+                if (File.Exists(to) || Directory.Exists(to)) { Dialogs.Warn(this, $"{to} is there already: {old} keeps its name."); return; }
+                File.Move(from, to);
+            }
+            Moved(remote, from, to);
+            Say($"Renamed {old} to {name} {document.Side}.");
+            if (string.Equals(remote ? _files.RemoteFolder : _files.LocalFolder, remote ? RemotePath.Parent(to) : Path.GetDirectoryName(to), StringComparison.Ordinal))
+                _ = _files.RefreshAsync(remote);
+        }
+        catch (Exception x) when (x is SshException or IOException or UnauthorizedAccessException)
+        { Fail($"{old} was not renamed: {x.Message}"); }
+    }
+
     public override async Task ConnectAsync()
     {
         // Already connected, or a connect still under way: a second call while one is pending does
         // nothing, so only one session is ever made at a time.
-        if (State is SessionState.Connecting or SessionState.Unreachable or SessionState.Connected) return;
+        if (State is SessionState.Connecting or SessionState.Authenticating or SessionState.Connected) return;
 
         // A profile that tunnels through nothing, or through a session profile no longer in the
         // list, edits only this computer's files.
@@ -89,7 +180,7 @@ internal sealed partial class EditorView : SessionView
         var open = Services.OpenSession?.Invoke(carrier.Id);
         if (open is not null)
         {
-            if (open.State is SessionState.Connecting or SessionState.Unreachable)
+            if (open.State is SessionState.Connecting or SessionState.Authenticating)
             {
                 Set(SessionState.Connecting, $"Waiting for the tab of {carrier.DisplayName} to sign in");
                 // A tab still logging in is waited on for at most two minutes; whatever its state
@@ -136,7 +227,7 @@ internal sealed partial class EditorView : SessionView
         {
             // The terminal size matters only for a shell; the editor uses the connection for
             // files, so a fixed 80 by 24 is given.
-            await _session.ConnectAsync(80, 24);
+            await _session.ConnectAsync(80, 24, CancellationToken.None, shell: false);
             Services.Sessions.Connected(Profile.Id);
         }
         catch (OperationCanceledException) { Say("Canceled.", bad: false); }
@@ -151,7 +242,7 @@ internal sealed partial class EditorView : SessionView
         // Continuations run asynchronously so the awaiting code does not run inside the session's
         // StateChanged raise.
         var settled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        void settle(SessionState state, string _) { if (state is not (SessionState.Connecting or SessionState.Unreachable)) settled.TrySetResult(); }
+        void settle(SessionState state, string _) { if (state is not (SessionState.Connecting or SessionState.Authenticating)) settled.TrySetResult(); }
         // The handler goes on before the state is read again, so a change between the two cannot
         // be missed.
         session.StateChanged += settle;
@@ -159,7 +250,7 @@ internal sealed partial class EditorView : SessionView
         {
             // The state is checked again after subscribing: if it already settled, there is no
             // wait at all.
-            if (session.State is SessionState.Connecting or SessionState.Unreachable)
+            if (session.State is SessionState.Connecting or SessionState.Authenticating)
                 await Task.WhenAny(settled.Task, Task.Delay(TimeSpan.FromMinutes(2)));
         }
         finally { session.StateChanged -= settle; }
@@ -199,7 +290,7 @@ internal sealed partial class EditorView : SessionView
         // receding: true tells the file manager that this tab chose to leave, not that the
         // connection dropped.
         _files.Detach("Disconnected", receding: true);
-        Set(SessionState.Idle, "Disconnected");
+        Set(SessionState.Disconnected, "Disconnected");
         ShowWhere();
     }
 
@@ -215,9 +306,8 @@ internal sealed partial class EditorView : SessionView
             case SessionState.Connected: AttachAsync(session); break;
             // Only a borrowed session that went Idle makes this tab connect on its own; its own
             // going Idle just detaches.
-            case SessionState.Idle when _borrowed: _files.Detach(text, receding: false); OnItsOwnAsync(); break;
-            case SessionState.Idle:
-            case SessionState.Disconnecting: _files.Detach(text, receding: false); break;
+            case SessionState.Disconnected when _borrowed: _files.Detach(text, receding: false); OnItsOwnAsync(); break;
+            case SessionState.Disconnected: _files.Detach(text, receding: false); break;
         }
     }
 
@@ -227,7 +317,7 @@ internal sealed partial class EditorView : SessionView
         await LetGoAsync();
         // Checked again after the await: the tab may have been closed, or connected some other way
         // meanwhile.
-        if (!IsDisposed && State == SessionState.Idle)
+        if (!IsDisposed && State == SessionState.Disconnected)
         {
             Say("The tab whose connection this was has ended it: connecting on a connection of the editor's own.", false);
             await ConnectAsync();
