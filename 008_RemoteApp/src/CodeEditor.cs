@@ -430,8 +430,9 @@ internal abstract partial class CodeEditor : UserControl
     /// <summary>Makes the edit control's window now, so the text is what the control keeps of it.</summary>
     public void Realize()
     {
-        _ = _box.Handle;
-        _seen = _box.Text;
+        _loading = true;
+        try { _ = _box.Handle; _seen = _box.Text; }
+        finally { _loading = false; }
     }
 
     /// <summary>Indents the lines the selection touches one level further, or one level less.</summary>

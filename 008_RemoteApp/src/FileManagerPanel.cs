@@ -107,7 +107,6 @@ internal sealed class FileManagerPanel : UserControl
             menu.Show(sync, new Point(0, sync.Height));
         };
         _showTransfers.CheckedChanged += (_, _) => ShowTransfers(_showTransfers.Checked);
-        _transfers.Changed += () => { if (_transfers.Active && !_showTransfers.Checked) _showTransfers.Checked = true; };
         _outer.SplitterMoved += (_, _) =>
         {
             if (!_outer.Panel2Collapsed)
@@ -700,7 +699,7 @@ internal sealed class FileManagerPanel : UserControl
     /// is replaced once that is agreed to. After a cut, the originals are deleted once everything arrived.</summary>
     private async Task CarryAsync(IReadOnlyList<FileItem> items, bool upload, bool cut = false)
     {
-        var target = Pane(!upload);
+        var target = Pane(upload);
         if (items.Count == 0 || _files is null || target.Path.Length == 0) return;
         var files = Files;
         var there = target.Items.Select(item => item.Name).ToHashSet(upload ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
@@ -709,7 +708,7 @@ internal sealed class FileManagerPanel : UserControl
                 + $" in {target.Path} already. Replace {(clashes.Count == 1 ? "it" : "them")}?", danger: true))
             items = [.. items.Except(clashes)];
         var queued = new List<TransferItem>();
-        if (!await TryAsync(Pane(upload), "Not everything was sent", async token =>
+        if (!await TryAsync(Pane(!upload), upload ? "Not everything was sent" : "Not everything was brought", async token =>
             {
                 foreach (var item in items)
                 {
@@ -726,7 +725,7 @@ internal sealed class FileManagerPanel : UserControl
                     queued.AddRange(await CarryOutAsync(plan, upload, newerToo: true, token));
                 }
             })) return;
-        Queue(queued, !upload, cut ? () => DeleteAfterAsync(items, !upload) : null);
+        Queue(queued, upload, cut ? () => DeleteAfterAsync(items, !upload) : null);
         await target.ShowAsync(target.Path, remember: false);
     }
 
@@ -744,20 +743,20 @@ internal sealed class FileManagerPanel : UserControl
         if (_files is null || _local.Path.Length == 0) return;
         var (source, target) = upload ? (_local.Path, _remote.Path) : (_remote.Path, _local.Path);
         SyncPlan? plan = null;
-        if (!await TryAsync(Pane(!upload), "The folders were not compared", async token => plan = await PlanAsync(upload, source, target, token)) || plan is null) return;
+        if (!await TryAsync(Pane(upload), "The folders were not compared", async token => plan = await PlanAsync(upload, source, target, token)) || plan is null) return;
         using var dialog = new SyncDialog(plan, source, target, upload);
         if (Dialogs.Headless ? Dialogs.HeadlessAnswer != DialogResult.Yes : dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
         var queued = new List<TransferItem>();
-        if (await TryAsync(Pane(!upload), "Not everything was made", async token => queued.AddRange(await CarryOutAsync(plan, upload, dialog.ReplaceNewer, token))))
-            Queue(queued, !upload);
-        await RefreshAsync(!upload);
+        if (await TryAsync(Pane(upload), "Not everything was made", async token => queued.AddRange(await CarryOutAsync(plan, upload, dialog.ReplaceNewer, token))))
+            Queue(queued, upload);
+        await RefreshAsync(upload);
     }
 
     private async Task<SyncPlan> PlanAsync(bool upload, string source, string target, CancellationToken token)
     {
         var files = Files;
         ISyncSide here = new LocalSide(), there = new RemoteSide(files);
-        var pane = Pane(!upload);
+        var pane = Pane(upload);
         var progress = new Progress<string>(at => pane.Say("Comparing " + at + "..."));
         var plan = await FileSync.PlanAsync(upload ? here : there, source, upload ? there : here, target,
             TimeSpan.FromSeconds(files.Limited ? 90 : 2), AskLinks(upload), progress, token);

@@ -465,9 +465,6 @@ internal sealed class Transfers : UserControl
     /// <summary>Whether a transfer is running or waits its turn.</summary>
     public bool Active => _items.Any(item => !item.Ended);
 
-    /// <summary>A transfer started, ended, or was added.</summary>
-    public event Action? Changed;
-
     /// <summary>Puts transfers at the end of the queue.</summary>
     public void Add(IEnumerable<TransferItem> items)
     {
@@ -483,7 +480,6 @@ internal sealed class Transfers : UserControl
             && _items.FirstOrDefault(item => item.State == "Queued") is { } next)
             _ = RunAsync(next);
         ShowRows();
-        Changed?.Invoke();
     }
 
     /// <summary>The connection went: what runs stops, to go on from there once it is back. Those are given back.</summary>
