@@ -222,7 +222,7 @@ internal sealed class RemoteHostView : SessionView
         var password = SavedPassword() ?? await AskAsync(Profile.DisplayName, $"Password of {user} on {address}:", echo: false, cancel);
         try
         {
-            return (await ViewerLink.SignInAsync(address, policy, user, password, otp: null,
+            return (await ViewerLink.SignInAsync(address, policy, user, password, totp: null,
                 $"Remote {RemoteLicensing.Version}", cancel)).Token;
         }
         catch (LinkRemoteException e) when (e.Code == "totp_required")
@@ -646,7 +646,7 @@ internal sealed class RemoteHostView : SessionView
         _chooser.Enabled = true;
         _end.Visible = false;
         _again.Visible = true;
-        Set(SessionState.Closed, why);
+        Set(SessionState.Disconnected, why);
         Show(Profile.DisplayName, why);
     }
 

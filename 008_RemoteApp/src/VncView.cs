@@ -53,7 +53,7 @@ internal sealed class VncView : SessionView
                 UiPrompts prompts = new(this, _ => { });
                 _tunnel = new RemoteSession(host, Services.Secrets, Services.KnownHosts, prompts,
                     Services.Log, Services.LogDirectory);
-                await _tunnel.ConnectAsync(cols: 80, rows: 24, _run.Token, secondary: false);
+                await _tunnel.ConnectAsync(80, 24, _run.Token, shell: false);
                 stream = await _tunnel.OpenTunnelAsync(Profile.Host, Profile.EffectivePort, _run.Token);
             }
             else
