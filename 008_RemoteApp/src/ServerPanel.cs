@@ -568,8 +568,8 @@ internal sealed class ServerPanel : UserControl
             {
                 Inner = inner,
                 Heat = [0, 0, 0, Warm(process.Processor / 100), Warm(look.Memory > 0 ? memory / (double)look.Memory : 0)],
+                Ink = process.State == 'Z' ? Ui.Muted : null,
             };
-            row.Ink = process.State == 'Z' ? Ui.Muted : null;
             return row;
         }
 
