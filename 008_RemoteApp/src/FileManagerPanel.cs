@@ -81,6 +81,7 @@ internal sealed class FileManagerPanel : UserControl
         var properties = ToolRow.Make("Properties", ToolIcon.Info);
         _showTransfers = ToolRow.Check("Transfers", ToolIcon.Down, false);
         var tips = new ToolTip();
+        Disposed += (_, _) => tips.Dispose();
         tips.SetToolTip(back, "Up to the folder this one is in (Backspace)");
         tips.SetToolTip(refresh, "Read the folder again (F5)");
         tips.SetToolTip(_send, "Send what is chosen on this computer to the server's folder");
@@ -104,6 +105,7 @@ internal sealed class FileManagerPanel : UserControl
             var menu = new ContextMenuStrip();
             menu.Items.Add("This computer's folder onto the server's", null, (_, _) => _ = SyncAsync(upload: true)).Enabled = _files is not null && _local.Path.Length > 0;
             menu.Items.Add("The server's folder onto this computer's", null, (_, _) => _ = SyncAsync(upload: false)).Enabled = _files is not null && _local.Path.Length > 0;
+            menu.Closed += (_, _) => Ui.Post(this, menu.Dispose);
             menu.Show(sync, new Point(0, sync.Height));
         };
         _showTransfers.CheckedChanged += (_, _) => ShowTransfers(_showTransfers.Checked);
@@ -249,6 +251,7 @@ internal sealed class FileManagerPanel : UserControl
                 else Dialogs.Warn(this, $"\"{typed}\" is not a user name.");
             }
         });
+        menu.Closed += (_, _) => Ui.Post(this, menu.Dispose);
         menu.Show(under, new Point(0, under.Height));
     }
 
