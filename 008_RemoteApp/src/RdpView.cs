@@ -51,7 +51,6 @@ internal sealed class RdpView : SessionView
 					reason => Ui.Post(this, () => Ended(reason)),
 					(width, height) => Ui.Post(this, () => SetDetail($"{width} x {height}"))), typeof(IRemoteDesktopEvents));
 			}
-			_desktop.BringToFront();
 			dynamic rdp = _desktop.Control;
 			rdp.Server = Profile.Host;
 			rdp.UserName = Profile.Username;
@@ -129,7 +128,9 @@ internal sealed class RdpView : SessionView
 	{
 		Set(state, text);
 		_says.Text = Profile.DisplayName + "\r\n\r\n" + text + (state == SessionState.Disconnected ? "\r\n\r\nConnect (Ctrl+Shift+R) to try again." : "");
-		if (state != SessionState.Connected) _says.BringToFront();
+		// The desktop is in front while there is one to show: the remote computer's own sign-in included.
+		if (state == SessionState.Disconnected || _desktop is null) _says.BringToFront();
+		else _desktop.BringToFront();
 	}
 
 	protected override void Dispose(bool disposing)

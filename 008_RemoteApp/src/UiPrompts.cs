@@ -53,7 +53,7 @@ internal sealed class UiPrompts(Control? owner, Action<string> said) : ISessionP
 	/// no owner; a window gone before it could ask gives <paramref name="gone"/>.</summary>
 	private async Task<T> OnWindow<T>(Func<IWin32Window?, T> ask, T gone)
 	{
-		Control? window = owner is { IsDisposed: false } ? owner : Application.OpenForms.Cast<Form>().FirstOrDefault();
+		Control? window = owner is { IsDisposed: false, IsHandleCreated: true } ? owner : Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.IsHandleCreated);
 		if (window is null) return ask(null);
 		var answer = gone;
 		return await Ui.Ask(window, () => { answer = ask(window.FindForm() ?? window); return true; }) ? answer : gone;
