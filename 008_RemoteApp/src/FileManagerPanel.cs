@@ -340,6 +340,8 @@ internal sealed class FileManagerPanel : UserControl
     private async Task WatchedAsync()
     {
         if (_watch is not { } watch || watch.Path != _remote.Path) return;
+        // A name being typed over is not pulled from under the typing: the folder is read once it is done.
+        if (_remote.Renaming) { _settle.Start(); return; }
         await _remote.ShowAsync(_remote.Path, remember: false);
         WatchedRead?.Invoke();
     }
@@ -1010,9 +1012,10 @@ internal sealed class FilePane : UserControl
         if (remote) { _head.Cursor = Cursors.Hand; _head.Click += (_, _) => owner.ChooseUser(_head); }
         _list.Enter += (_, _) => owner.Activated(this);
         _list.ItemActivate += (_, _) => _ = owner.ActivateAsync(this);
-        _list.BeforeLabelEdit += (_, e) => e.CancelEdit = Path.Length == 0 && !remote;
+        _list.BeforeLabelEdit += (_, e) => Renaming = !(e.CancelEdit = Path.Length == 0 && !remote);
         _list.AfterLabelEdit += (_, e) =>
         {
+            Renaming = false;
             e.CancelEdit = true;
             if (e.Label is { } name && e.Item < _items.Count) _ = owner.RenameAsync(remote, _items[e.Item], name);
         };
@@ -1052,6 +1055,9 @@ internal sealed class FilePane : UserControl
 
     public bool CanGoBack => _back.Count > 0;
     public bool CanGoForward => _forward.Count > 0;
+
+    /// <summary>Whether the name of an item is being typed over.</summary>
+    public bool Renaming { get; private set; }
 
     /// <summary>What the line under the list says.</summary>
     public string Status => _status.Text;
