@@ -19,7 +19,7 @@ public class DataRulesTests
     [Theory]
     [InlineData(DatabaseKind.MySql, "SELECT `id`, `name`, `weight` FROM `shop`.`parts` WHERE (name <> 'x') ORDER BY `name` DESC LIMIT 50 OFFSET 100")]
     [InlineData(DatabaseKind.SqlServer, "SELECT [id], [name], [weight] FROM [shop].[dbo].[parts] WHERE (name <> 'x') ORDER BY [name] DESC OFFSET 100 ROWS FETCH NEXT 50 ROWS ONLY")]
-    public void Pages_each_dialect_its_own_way(DatabaseKind kind, string page)
+    public void PagesEachDialectItsOwnWay(DatabaseKind kind, string page)
     {
         SqlDialect dialect = SqlDialect.For(kind);
         TablePath parts = new("shop", "", "parts");
@@ -32,7 +32,7 @@ public class DataRulesTests
     }
 
     [Fact]
-    public void Edits_find_their_row_by_its_key_or_else_by_what_compares_exactly()
+    public void EditsFindTheirRowByItsKeyOrElseByWhatComparesExactly()
     {
         SqlDialect mysql = SqlDialect.For(DatabaseKind.MySql), postgres = SqlDialect.For(DatabaseKind.PostgreSql);
         TablePath parts = new("shop", "public", "parts");
@@ -54,7 +54,7 @@ public class DataRulesTests
     }
 
     [Fact]
-    public void Splits_scripts_into_statements_and_completes_names()
+    public void SplitsScriptsIntoStatementsAndCompletesNames()
     {
         Assert.Equal(["SELECT ';'", "SELECT 2", "SELECT 3"],
             SqlSyntax.Statements("SELECT ';';; SELECT 2 -- not; here\n; /* ; */ SELECT 3", DatabaseKind.MySql));
@@ -78,7 +78,7 @@ public class DataRulesTests
     }
 
     [Fact]
-    public void Judges_passwords_in_words()
+    public void JudgesPasswordsInWords()
     {
         Assert.Equal((PasswordStrength.None, ""), (Passwords.Judge("").Strength, Passwords.Judge("").Word));
         PasswordVerdict shortOne = Passwords.Judge("k3#x");
@@ -103,5 +103,5 @@ public class DataRulesTests
     [InlineData("/etc/systemd/system/app.override", "[Service]\nUser=app", "INI")]
     [InlineData("/etc/fstab", "# disks\nUUID=1 / ext4 defaults 0 1", "Conf")]
     [InlineData("/tmp/data", "{\"a\": 1}", "JSON")]
-    public void Detects_a_files_language(string path, string text, string language) => Assert.Equal(language, CodeLanguage.Detect(path, text).Name);
+    public void DetectsAFilesLanguage(string path, string text, string language) => Assert.Equal(language, CodeLanguage.Detect(path, text).Name);
 }

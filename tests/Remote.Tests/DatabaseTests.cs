@@ -60,7 +60,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [Theory]
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
-    public async Task Signs_in_and_refuses_a_wrong_password(DatabaseKind kind)
+    public async Task SignsInAndRefusesAWrongPassword(DatabaseKind kind)
     {
         await using (IDatabaseConnection connection = await OpenAsync(kind))
         {
@@ -80,7 +80,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
     [InlineData(DatabaseKind.Sqlite)]
-    public async Task Lists_the_databases_and_their_tables(DatabaseKind kind)
+    public async Task ListsTheDatabasesAndTheirTables(DatabaseKind kind)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         TablePath parts = await PartsAsync(connection, kind);
@@ -97,7 +97,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
     [InlineData(DatabaseKind.Sqlite)]
-    public async Task Designs_a_table_and_changes_it(DatabaseKind kind)
+    public async Task DesignsATableAndChangesIt(DatabaseKind kind)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         TablePath parts = await PartsAsync(connection, kind);
@@ -127,7 +127,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
     [InlineData(DatabaseKind.Sqlite)]
-    public async Task Pages_and_edits_rows(DatabaseKind kind)
+    public async Task PagesAndEditsRows(DatabaseKind kind)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         TablePath parts = await PartsAsync(connection, kind);
@@ -153,7 +153,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
     [InlineData(DatabaseKind.Sqlite)]
-    public async Task Copies_a_table_to_another_database(DatabaseKind kind)
+    public async Task CopiesATableToAnotherDatabase(DatabaseKind kind)
     {
         await using IDatabaseConnection from = await OpenAsync(kind);
         await using IDatabaseConnection to = await OpenAsync(kind, second: true);
@@ -175,7 +175,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
     [InlineData(DatabaseKind.Sqlite)]
-    public async Task Builds_a_query_and_reads_it_back(DatabaseKind kind)
+    public async Task BuildsAQueryAndReadsItBack(DatabaseKind kind)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         TablePath parts = await PartsAsync(connection, kind);
@@ -213,7 +213,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [Theory]
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
-    public async Task Makes_a_user_and_grants_it_a_table(DatabaseKind kind)
+    public async Task MakesAUserAndGrantsItATable(DatabaseKind kind)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         TablePath parts = await PartsAsync(connection, kind);
@@ -245,7 +245,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [Theory]
     [InlineData(DatabaseKind.MySql)]
     [InlineData(DatabaseKind.PostgreSql)]
-    public async Task Runs_scripts_whose_statements_fail_or_answer_past_one_packet(DatabaseKind kind)
+    public async Task RunsScriptsWhoseStatementsFailOrAnswerPastOnePacket(DatabaseKind kind)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         Assert.Equal(4, await connection.RunAsync("CREATE TEMPORARY TABLE twice (a int); INSERT INTO twice VALUES (1), (2); SELECT * FROM twice; UPDATE twice SET a = a + 1"));
@@ -259,7 +259,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     }
 
     [Fact]
-    public async Task Looks_at_what_a_mariadb_server_is_doing()
+    public async Task LooksAtWhatAMariadbServerIsDoing()
     {
         await using IDatabaseConnection connection = await OpenAsync(DatabaseKind.MySql);
         await using IDatabaseConnection busy = await OpenAsync(DatabaseKind.MySql);
@@ -280,7 +280,7 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
     [InlineData(DatabaseKind.MySql, "SELECT SLEEP(30)")]
     [InlineData(DatabaseKind.PostgreSql, "SELECT pg_sleep(30)")]
     [InlineData(DatabaseKind.Sqlite, "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n) SELECT COUNT(*) FROM n")]
-    public async Task Cancels_a_long_query(DatabaseKind kind, string sql)
+    public async Task CancelsALongQuery(DatabaseKind kind, string sql)
     {
         await using IDatabaseConnection connection = await OpenAsync(kind);
         var watch = System.Diagnostics.Stopwatch.StartNew();

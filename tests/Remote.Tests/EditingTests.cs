@@ -10,7 +10,7 @@ namespace Remote.Tests;
 public class EditingTests
 {
     [Fact]
-    public async Task Opens_colours_and_saves_a_file_back_over_sftp()
+    public async Task OpensColoursAndSavesAFileBackOverSftp()
     {
         await using var session = await SshServer.Shared.ConnectedAsync();
         await using IRemoteFiles files = await session.OpenFilesAsync(Limit);
@@ -32,7 +32,7 @@ public class EditingTests
     }
 
     [Fact]
-    public async Task Reads_and_writes_what_the_login_may_not_through_sudo()
+    public async Task ReadsAndWritesWhatTheLoginMayNotThroughSudo()
     {
         await using var session = await SshServer.Shared.ConnectedAsync();
         await using IRemoteFiles files = await session.OpenFilesAsync(Limit);

@@ -7,7 +7,7 @@ namespace Remote.Tests;
 public class MonitorTests
 {
     [Fact]
-    public async Task Reads_this_machine_over_ssh()
+    public async Task ReadsThisMachineOverSsh()
     {
         await using var session = await SshServer.Shared.ConnectedAsync();
         ServerMonitor monitor = new(session);

@@ -21,7 +21,7 @@ public sealed class NotesTests : IDisposable
     }
 
     [Fact]
-    public void Keeps_notes_and_reads_them_back_only_with_their_key()
+    public void KeepsNotesAndReadsThemBackOnlyWithTheirKey()
     {
         Guid server = Guid.NewGuid();
         NoteStore store = new(_folder, new Keyed("mine"));
