@@ -1,4 +1,5 @@
-// File.Open with the options of newer .NET, where .NET Framework has only the mode, access and share.
+// File.Open with the options of newer .NET, where .NET Framework has only the mode, access and share; and the path
+// members .NET Framework lacks.
 namespace System.IO
 {
     internal sealed class FileStreamOptions
@@ -25,6 +26,18 @@ namespace System.IO
                 if (made && Environment.OSVersion.Platform == PlatformID.Unix) File.SetUnixFileMode(path, options.UnixCreateMode!.Value);
                 return stream;
             }
+        }
+
+        extension(Path)
+        {
+            /// <summary>
+            /// Whether a path names its place whatever the current folder and drive are: on Unix one that starts at /,
+            /// on Windows one with a drive and a separator after it (C:\), or a UNC or device path (\\server, \\?\).
+            /// </summary>
+            public static bool IsPathFullyQualified(string path) => Path.DirectorySeparatorChar == '/'
+                ? path.StartsWith("/", StringComparison.Ordinal)
+                : path.Length >= 2 && path[0] is '\\' or '/' ? path[1] is '\\' or '/' or '?'
+                : path.Length >= 3 && path[1] == ':' && path[2] is '\\' or '/';
         }
     }
 }

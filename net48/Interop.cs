@@ -1,5 +1,6 @@
 // The attributes of .NET's source-generated interop and regular expressions, which the net48 reference assemblies
-// lack; the generator beside this folder (Generator/) writes what they ask for.
+// lack; the generator beside this folder (Generator/) writes what they ask for. And Marshal.QueryInterface with the
+// interface's id passed in, as newer .NET takes it (.NET Framework takes it by ref).
 namespace System.Runtime.InteropServices
 {
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
@@ -16,6 +17,18 @@ namespace System.Runtime.InteropServices
         Custom = 0,
         Utf8 = 1,
         Utf16 = 2,
+    }
+
+    internal static class InteropPolyfill
+    {
+        extension(Marshal)
+        {
+            public static int QueryInterface(IntPtr pUnk, in Guid iid, out IntPtr ppv)
+            {
+                var id = iid;
+                return Marshal.QueryInterface(pUnk, ref id, out ppv);
+            }
+        }
     }
 }
 

@@ -36,5 +36,16 @@ namespace System
                 (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "osx" : "linux")
                 + "-" + RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
         }
+
+        extension(Environment)
+        {
+            /// <summary>Whether the process runs as root (on Unix, its effective user), or as an administrator (on Windows).</summary>
+            public static bool IsPrivilegedProcess => Environment.OSVersion.Platform == PlatformID.Unix
+                ? geteuid() == 0
+                : new Security.Principal.WindowsPrincipal(Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(Security.Principal.WindowsBuiltInRole.Administrator);
+        }
+
+        [DllImport("libc")]
+        private static extern uint geteuid();
     }
 }

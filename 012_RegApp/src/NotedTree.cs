@@ -13,7 +13,9 @@ internal abstract class NotedTree : TreeView
 
     protected override void OnDrawNode(DrawTreeNodeEventArgs e)
     {
-        // The label is drawn as the tree draws it; the note goes just after it.
+        // The label is drawn as the tree draws it; the note goes just after it. The selected label's
+        // background is laid first: Mono's tree draws that label in the highlight text colour only.
+        if ((e.State & TreeNodeStates.Selected) != 0) e.Graphics.FillRectangle(SystemBrushes.Highlight, e.Bounds);
         e.DrawDefault = true;
         base.OnDrawNode(e);
         if (e.Node is { } node && !e.Bounds.IsEmpty && NoteOf(node) is { Length: > 0 } note)

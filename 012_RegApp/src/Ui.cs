@@ -204,7 +204,8 @@ public static (Button Ok, Button Cancel) OkCancel(Form form, string ok = "OK")
 public static void TitleBar(Form form)
 {
  // Without a handle there is no window to change; AppForm calls this again once the handle exists.
- if (!form.IsHandleCreated) return;
+ // dwmapi is Windows's own; elsewhere the title bar is the window manager's.
+ if (!form.IsHandleCreated || !OperatingSystem.IsWindows()) return;
  int dark = Dark ? 1 : 0;
  // Attribute 20 takes a 4-byte BOOL; 1 gives a dark title bar and 0 a light one. The returned
  // HRESULT is ignored.

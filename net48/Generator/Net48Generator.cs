@@ -18,7 +18,8 @@ public sealed class Net48Generator : IIncrementalGenerator
         var imports = context.SyntaxProvider.ForAttributeWithMetadataName(
             "System.Runtime.InteropServices.LibraryImportAttribute",
             (node, _) => node is MethodDeclarationSyntax,
-            (found, _) => Import((IMethodSymbol)found.TargetSymbol, found.Attributes[0]));
+            (found, _) => Import((IMethodSymbol)found.TargetSymbol, found.Attributes[0],
+                ((MethodDeclarationSyntax)found.TargetNode).Modifiers.Any(SyntaxKind.UnsafeKeyword)));
         var regexes = context.SyntaxProvider.ForAttributeWithMetadataName(
             "System.Text.RegularExpressions.GeneratedRegexAttribute",
             (node, _) => node is MethodDeclarationSyntax or PropertyDeclarationSyntax,
@@ -27,7 +28,7 @@ public sealed class Net48Generator : IIncrementalGenerator
         context.RegisterSourceOutput(regexes, (output, part) => output.AddSource(part.Name, part.Source));
     }
 
-    private static (string Name, string Source) Import(IMethodSymbol method, AttributeData attribute)
+    private static (string Name, string Source) Import(IMethodSymbol method, AttributeData attribute, bool unsafeMember)
     {
         var named = attribute.NamedArguments.ToDictionary(a => a.Key, a => a.Value.Value);
         // StringMarshalling: 1 is UTF-8, 2 is UTF-16.
@@ -43,7 +44,7 @@ public sealed class Net48Generator : IIncrementalGenerator
             (strings == 1 && p.Type.SpecialType == SpecialType.System_String && !p.GetAttributes().Any(a => a.AttributeClass?.Name == "MarshalAsAttribute")
                 ? "[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] " : "")
             + RefKind(p.RefKind) + Type(p.Type) + " @" + p.Name);
-        import.Append($"{Access(method)} static extern partial {Type(method.ReturnType)} {method.Name}({string.Join(", ", parameters)});\n");
+        import.Append($"{Access(method)} static {(unsafeMember ? "unsafe " : "")}extern partial {Type(method.ReturnType)} {method.Name}({string.Join(", ", parameters)});\n");
         return (Hint(method), Wrap(method, import.ToString()));
     }
 

@@ -14,8 +14,8 @@ public static class Hives
             using var identity = WindowsIdentity.GetCurrent();
             return identity.User?.Value ?? "";
         }
-        // .NET has no Windows identity off Windows.
-        catch (PlatformNotSupportedException) { return ""; }
+        // .NET has no Windows identity off Windows, Mono no SID for it.
+        catch (Exception e) when (e is PlatformNotSupportedException or NotImplementedException) { return ""; }
     });
 
     /// <summary>The SID of the current user's pool.</summary>

@@ -75,7 +75,7 @@ public static class RegFile
             if (c is '\0' or '\n' or '\r')
                 return null;
 
-        return new string(chars);
+        return chars.ToString();
     }
 
     public static string HexList(byte[] data, int firstColumn)
