@@ -165,8 +165,11 @@ public class CommandLineTests
         var status = app.Run("--license-status");
         Assert.Equal((0, "License:        not activated (no updates)\n"), (status.Code, status.Output));
 
+        // The agreement is accepted first (here, or with --accept-license on the same line).
         Assert.Equal(2, app.Run("--activate", "--email", "ada@example.com", "--license-key", "REG-0000").Code);
-        var activate = app.Run("--activate", "--email", "ada@example.com", "--license-key", "REG-0000", "--accept-license");
+        var accept = app.Run("--accept-license");
+        Assert.Equal((0, "Welradex Registry License Agreement, last modified 17 October 2026: accepted.\n"), (accept.Code, accept.Output));
+        var activate = app.Run("--activate", "--email", "ada@example.com", "--license-key", "REG-0000");
         Assert.Equal(1, activate.Code);
         Assert.Contains("registry: No license has that key and e-mail address.", activate.Error);
         Assert.Contains("registry: Check the e-mail address and the license key", activate.Error);
@@ -197,7 +200,8 @@ public class CommandLineTests
         Assert.Contains("Last modified 17 October 2026", agreement.Output);
         Assert.Equal(0, app.Run("--license-agreement", "--third-party").Code);
 
-        Assert.Equal((0, RegistryLicensing.Version + "\n"), (app.Run("--version").Code, app.Run("-v").Output));
+        var version = app.Run("--version");
+        Assert.Equal((0, RegistryLicensing.Version + "\n"), (version.Code, version.Output));
         var help = app.Run("--help");
         Assert.Equal(0, help.Code);
         Assert.Contains("--restore BACKUP [--yes]", help.Output);
