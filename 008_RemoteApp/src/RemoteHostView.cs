@@ -222,7 +222,7 @@ internal sealed class RemoteHostView : SessionView
         var password = SavedPassword() ?? await AskAsync(Profile.DisplayName, $"Password of {user} on {address}:", echo: false, cancel);
         try
         {
-            return (await ViewerLink.SignInAsync(address, policy, user, password, totp: null,
+            return (await ViewerLink.SignInAsync(address, policy, user, password, otp: null,
                 $"Remote {RemoteLicensing.Version}", cancel)).Token;
         }
         catch (LinkRemoteException e) when (e.Code == "totp_required")
