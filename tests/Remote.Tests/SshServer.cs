@@ -6,7 +6,7 @@ namespace Remote.Tests;
 
 /// <summary>
 /// Debian's OpenSSH server, started by the tests on 127.0.0.1 on a free port, with a configuration, a host key and
-/// user keys of its own in a temporary folder; it signs in <see cref="User"/>, a user the tests make (as root) with a
+/// user keys of its own in a temporary folder (host keys Ed25519 and ECDSA P-384); it signs in <see cref="User"/>, a user the tests make (as root) with a
 /// password and sudo. <see cref="Shared"/> serves every test; <see cref="Start"/> makes another, e.g. one without SFTP.
 /// </summary>
 public sealed class SshServer : IDisposable
@@ -41,6 +41,7 @@ public sealed class SshServer : IDisposable
         // sshd reads authorized_keys as the user, so the folder is open to read.
         File.SetUnixFileMode(folder, (UnixFileMode)0b111_101_101);
         Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {folder}/host_ed25519");
+        Run("ssh-keygen", $"-q -t ecdsa -b 384 -N \"\" -f {folder}/host_ecdsa");
         Run("ssh-keygen", $"-q -t ed25519 -N \"\" -C user -f {folder}/user_ed25519");
         Run("ssh-keygen", $"-q -t ed25519 -N \"{Passphrase}\" -C user -f {folder}/user_ed25519_pass");
         File.WriteAllText(Path.Combine(folder, "authorized_keys"),
@@ -50,6 +51,7 @@ public sealed class SshServer : IDisposable
             Port {port}
             ListenAddress 127.0.0.1
             HostKey {folder}/host_ed25519
+            HostKey {folder}/host_ecdsa
             PidFile {folder}/sshd.pid
             AuthorizedKeysFile {folder}/authorized_keys
             StrictModes no

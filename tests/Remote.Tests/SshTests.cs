@@ -68,6 +68,20 @@ public class SshTests
     }
 
     [Fact]
+    public async Task AnEcdsaHostKeyAndANistCurveExchangeSignIn()
+    {
+        // Both go through BouncyCastle (009's BouncyEcdsa and BouncyEcdh), as under Mono; the cipher is AES-GCM.
+        var prompts = new TestPrompts();
+        var profile = Server.Profile() with
+            { KeyExchange = ["ecdh-sha2-nistp521"], HostKeyAlgorithms = ["ecdsa-sha2-nistp384"], Ciphers = ["aes256-gcm@openssh.com"] };
+        await using var session = Server.Session(profile, prompts);
+        await session.ConnectAsync(80, 24, Limit, shell: false);
+        Assert.Equal(("ecdh-sha2-nistp521", "ecdsa-sha2-nistp384"), (session.Connection!.Negotiated.KeyExchange, session.Connection.Negotiated.HostKey));
+        Assert.Equal("ecdsa-sha2-nistp384", Assert.Single(prompts.Questions).Key.Type);
+        Assert.Equal("ok", (await session.OpenShell().ExecuteAsync("echo ok", null, Limit)).Output.Trim());
+    }
+
+    [Fact]
     public async Task AnAgentSignsWithTheKeysItHolds()
     {
         var socket = Path.Combine(Directory.CreateTempSubdirectory().FullName, "agent");

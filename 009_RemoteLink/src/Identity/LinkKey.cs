@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Remote.Link.Crypto;
 using Remote.Link.Secure;
 
 namespace Remote.Link.Identity;
@@ -10,9 +11,9 @@ namespace Remote.Link.Identity;
 /// </summary>
 public sealed class LinkKey : IDisposable
 {
-    private readonly ECDsa _key;
+    private readonly BouncyEcdsa _key;
 
-    private LinkKey(ECDsa key, bool hasPrivate)
+    private LinkKey(BouncyEcdsa key, bool hasPrivate)
     {
         _key = key;
         HasPrivateKey = hasPrivate;
@@ -26,11 +27,11 @@ public sealed class LinkKey : IDisposable
     public string Fingerprint { get; }
     public string PublicKeyBase64 => Convert.ToBase64String(PublicKey);
 
-    public static LinkKey Create() => new(ECDsa.Create(ECCurve.NamedCurves.nistP256), hasPrivate: true);
+    public static LinkKey Create() => new(BouncyEcdsa.Create(ECCurve.NamedCurves.nistP256), hasPrivate: true);
 
     public static LinkKey FromPrivate(ReadOnlySpan<byte> pkcs8)
     {
-        var ecdsa = ECDsa.Create();
+        var ecdsa = BouncyEcdsa.Create();
         ecdsa.ImportPkcs8PrivateKey(pkcs8, out _);
         Require(ecdsa);
         return new LinkKey(ecdsa, hasPrivate: true);
@@ -38,7 +39,7 @@ public sealed class LinkKey : IDisposable
 
     public static LinkKey FromPublic(ReadOnlySpan<byte> spki)
     {
-        var ecdsa = ECDsa.Create();
+        var ecdsa = BouncyEcdsa.Create();
         // Trailing bytes are rejected, so one key has one encoding and one fingerprint. Require
         // throws LinkProtocolException, which the catch below does not take, so it does not
         // dispose twice.

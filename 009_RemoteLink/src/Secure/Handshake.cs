@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 
+using Remote.Link.Crypto;
 using Remote.Link.Identity;
 
 namespace Remote.Link.Secure;
@@ -62,7 +63,7 @@ public static class Handshake
     /// <summary>
     /// A fresh P-256 key for the session.
     /// </summary>
-    public static ECDiffieHellman NewEphemeral() => ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+    public static BouncyEcdh NewEphemeral() => BouncyEcdh.Create(ECCurve.NamedCurves.nistP256);
 
     /// <summary>Our side's point: the 65 octets a hello carries.</summary>
     public static byte[] PointOf(ECDiffieHellman key)
@@ -155,7 +156,7 @@ public static class Handshake
     /// The four keys split a single 72-octet HKDF output: viewer-to-host key (32), host-to-viewer
     /// key (32), viewer-to-host salt (4), host-to-viewer salt (4).
     /// </remarks>
-    public static SessionKeys DeriveKeys(ECDiffieHellman ours, ReadOnlySpan<byte> theirPoint, ReadOnlySpan<byte> viewerHello, ReadOnlySpan<byte> hostHello)
+    public static SessionKeys DeriveKeys(BouncyEcdh ours, ReadOnlySpan<byte> theirPoint, ReadOnlySpan<byte> viewerHello, ReadOnlySpan<byte> hostHello)
     {
         // Only the 65-octet uncompressed form is accepted: 0x04, then 32 octets of X and 32 of Y.
         if (theirPoint.Length != 65 || theirPoint[0] != 4)
@@ -168,7 +169,7 @@ public static class Handshake
         byte[] shared;
         try
         {
-            using ECDiffieHellman theirs = ECDiffieHellman.Create(parameters);
+            using ECDiffieHellman theirs = BouncyEcdh.Create(parameters);
             // Creating the key from the peer's point is what rejects coordinates that are not on
             // the curve, and that failure becomes bad_key.
             shared = ours.DeriveRawSecretAgreement(theirs.PublicKey);

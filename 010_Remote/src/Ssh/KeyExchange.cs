@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Security.Cryptography;
+using Remote.Link.Crypto;
 using Remote.Ssh.Crypto;
 
 namespace Remote.Ssh;
@@ -218,12 +219,12 @@ internal sealed class NistExchange : EphemeralExchange
     }
 
     public override HashAlgorithmName Hash => _hash;
-    private ECDiffieHellman? _key;
+    private BouncyEcdh? _key;
 
     protected override byte[] Generate()
     {
         // Kept between Generate and Agree, where it is used once and disposed.
-        _key = ECDiffieHellman.Create(_curve);
+        _key = BouncyEcdh.Create(_curve);
         var point = _key.ExportParameters(false).Q;
         // The SEC1 uncompressed point is one tag byte and then X and Y, each _size bytes. For
         // P-256 that is 1 + 2 * 32 = 65 bytes, for P-521 it is 1 + 2 * 66 = 133.
@@ -245,7 +246,7 @@ internal sealed class NistExchange : EphemeralExchange
 
         try
         {
-            using var other = ECDiffieHellman.Create(new ECParameters
+            using var other = BouncyEcdh.Create(new ECParameters
             {
                 Curve = _curve,
                 Q = new ECPoint { X = theirs.Slice(1, _size).ToArray(), Y = theirs.Slice(1 + _size, _size).ToArray() }

@@ -3,6 +3,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Remote.Link.Crypto;
 using Remote.Ssh.Crypto;
 
 namespace Remote.Ssh;
@@ -295,7 +296,7 @@ public static class PrivateKeyFile
 
   private static ECDsa ImportEc(byte[] der, bool decrypted)
   {
-    var ec = ECDsa.Create();
+    var ec = BouncyEcdsa.Create();
     try
     {
       ec.ImportECPrivateKey(der, out _);
@@ -360,7 +361,7 @@ public static class PrivateKeyFile
       if (point is not null && point.Length == 1 + (2 * size) && point[0] == 4)
         parameters2.Q = new ECPoint { X = point[1..(1 + size)], Y = point[(1 + size)..] };
 
-      var ecdsa = ECDsa.Create();
+      var ecdsa = BouncyEcdsa.Create();
       try
       {
         ecdsa.ImportParameters(parameters2);
@@ -432,7 +433,7 @@ public static class PrivateKeyFile
       rsa.Dispose();
     }
 
-    var ecdsa = ECDsa.Create();
+    var ecdsa = BouncyEcdsa.Create();
     try
     {
       ecdsa.ImportPkcs8PrivateKey(der, out _);
@@ -465,7 +466,7 @@ public static class PrivateKeyFile
       rsa.Dispose();
     }
 
-    var ecdsa = ECDsa.Create();
+    var ecdsa = BouncyEcdsa.Create();
     try
     {
       ecdsa.ImportEncryptedPkcs8PrivateKey(pass, der, out _);
@@ -624,7 +625,7 @@ public static class PrivateKeyFile
     var (curve, size) = SshPublicKey.Curve(type);
     if (point.Length != 1 + (2 * size) || point[0] != 4) throw new SshKeyException("The key file is damaged.");
 
-    return ECDsa.Create(new ECParameters
+    return BouncyEcdsa.Create(new ECParameters
     {
       Curve = curve,
       Q = new ECPoint { X = point[1..(1 + size)], Y = point[(1 + size)..] },

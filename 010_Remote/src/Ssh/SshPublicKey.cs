@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Security.Cryptography;
+using Remote.Link.Crypto;
 using Remote.Ssh.Crypto;
 
 namespace Remote.Ssh;
@@ -165,7 +166,7 @@ public sealed class SshPublicKey : IEquatable<SshPublicKey>
                 {
                     return false;
                 }
-                using var key = ECDsa.Create(ecdsa);
+                using var key = BouncyEcdsa.Create(ecdsa);
                 return key.VerifyData(data, joined, EcdsaHash(Type), DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
             }
             return false;
