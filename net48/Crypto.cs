@@ -43,7 +43,7 @@ namespace System.Security.Cryptography
             byte[] output = new byte[gcm.GetOutputSize(input.Length)];
             int length = gcm.ProcessBytes(input.ToArray(), 0, input.Length, output, 0);
             try { gcm.DoFinal(output, length); }
-            catch (InvalidCipherTextException ex) { throw new CryptographicException("The computed authentication tag did not match the input authentication tag.", ex); }
+            catch (InvalidCipherTextException ex) { throw new AuthenticationTagMismatchException("The computed authentication tag did not match the input authentication tag.", ex); }
             return output;
         }
 

@@ -19,11 +19,23 @@ namespace System
 
         public static DateOnly FromDateTime(DateTime dateTime) => new(dateTime);
 
+        /// <summary>Days since 1 January of the year 1.</summary>
+        public int DayNumber => (int)(_day.Ticks / TimeSpan.TicksPerDay);
+
+        public static DateOnly FromDayNumber(int dayNumber) => new(new DateTime(dayNumber * TimeSpan.TicksPerDay));
+
         public DateTime ToDateTime(TimeSpan time) => _day + time;
 
         public static bool TryParseExact(string? s, string format, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
         {
             bool parsed = DateTime.TryParseExact(s, format, provider, style, out DateTime day);
+            result = parsed ? new DateOnly(day) : default;
+            return parsed;
+        }
+
+        public static bool TryParseExact(string? s, string[] formats, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
+        {
+            bool parsed = DateTime.TryParseExact(s, formats, provider, style, out DateTime day);
             result = parsed ? new DateOnly(day) : default;
             return parsed;
         }

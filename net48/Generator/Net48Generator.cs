@@ -43,7 +43,9 @@ public sealed class Net48Generator : IIncrementalGenerator
             (strings == 1 && p.Type.SpecialType == SpecialType.System_String && !p.GetAttributes().Any(a => a.AttributeClass?.Name == "MarshalAsAttribute")
                 ? "[global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.LPUTF8Str)] " : "")
             + RefKind(p.RefKind) + Type(p.Type) + " @" + p.Name);
-        import.Append($"{Access(method)} static extern partial {Type(method.ReturnType)} {method.Name}({string.Join(", ", parameters)});\n");
+        // A method declared unsafe (it takes or gives pointers) is unsafe in both its parts.
+        string unsafeness = method.DeclaringSyntaxReferences.Any(r => r.GetSyntax() is MethodDeclarationSyntax m && m.Modifiers.Any(SyntaxKind.UnsafeKeyword)) ? "unsafe " : "";
+        import.Append($"{Access(method)} {unsafeness}static extern partial {Type(method.ReturnType)} {method.Name}({string.Join(", ", parameters)});\n");
         return (Hint(method), Wrap(method, import.ToString()));
     }
 

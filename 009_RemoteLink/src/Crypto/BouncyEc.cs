@@ -10,7 +10,9 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities;
 using BigInteger = Org.BouncyCastle.Math.BigInteger;
 #if NETFRAMEWORK
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.X509;
 #endif
@@ -77,9 +79,10 @@ public sealed class BouncyEcdsa : ECDsa
     public void ImportPkcs8PrivateKey(ReadOnlySpan<byte> source, out int bytesRead) =>
         KeySizeValue = _key.Import(BouncyEcKey.Read(source, out bytesRead, d => PrivateKeyFactory.CreateKey(PrivateKeyInfo.GetInstance(d))));
 
-    public void ImportEncryptedPkcs8PrivateKey(ReadOnlySpan<char> password, ReadOnlySpan<byte> source, out int bytesRead)
+    /// <summary>The password in bytes, as PBES2 takes it (UTF-8).</summary>
+    public void ImportEncryptedPkcs8PrivateKey(ReadOnlySpan<byte> passwordBytes, ReadOnlySpan<byte> source, out int bytesRead)
     {
-        char[] pass = password.ToArray();
+        char[] pass = System.Text.Encoding.UTF8.GetChars(passwordBytes.ToArray());
         KeySizeValue = _key.Import(BouncyEcKey.Read(source, out bytesRead, d => PrivateKeyFactory.DecryptKey(pass, EncryptedPrivateKeyInfo.GetInstance(d))));
     }
 

@@ -127,7 +127,7 @@ public sealed class ControlConnection : IAsyncDisposable
             // counted.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel, _closing.Token);
             deadline.CancelAfter(timeout);
-            await using var registration = deadline.Token.Register(() => waiter.TrySetCanceled());
+            using var registration = deadline.Token.Register(() => waiter.TrySetCanceled());
             try
             {
                 return Ok(await waiter.Task);

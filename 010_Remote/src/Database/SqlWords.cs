@@ -83,9 +83,15 @@ internal sealed class SqlWords
     /// </summary>
     const string Common = "SELECT, FROM, WHERE, JOIN, LEFT JOIN, INNER JOIN, ON, AND, OR, NOT, IN, IS NULL, IS NOT NULL, LIKE, BETWEEN,\nGROUP BY, ORDER BY, HAVING, LIMIT, TOP, OFFSET, AS, DISTINCT, INSERT INTO, VALUES, UPDATE, SET, DELETE FROM,\nRETURNING, CREATE TABLE, ALTER TABLE, DROP TABLE, CASE, WHEN, THEN, ELSE, END, UNION, UNION ALL, EXISTS,\nNULL, ASC, DESC";
 
+#if NETFRAMEWORK
+    readonly StringSetLookup _reserved;
+    readonly StringSetLookup _keywords;
+    readonly StringSetLookup _functions;
+#else
     readonly FrozenSet<string>.AlternateLookup<ReadOnlySpan<char>> _reserved;
     readonly FrozenSet<string>.AlternateLookup<ReadOnlySpan<char>> _keywords;
     readonly FrozenSet<string>.AlternateLookup<ReadOnlySpan<char>> _functions;
+#endif
 
     /// <summary>
     /// Throws KeyNotFoundException for a value outside the enum, such as a cast integer.

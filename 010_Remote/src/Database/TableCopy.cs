@@ -21,7 +21,7 @@ public static class TableCopy
         cancellationToken.ThrowIfCancellationRequested();
         // Disposing the registration when the statement ends keeps a later cancellation from
         // pulling a connection that has moved on.
-        await using var stop = cancellationToken.Register(() => connection.CancelAsync());
+        using var stop = cancellationToken.Register(() => connection.CancelAsync());
         try { return await DatabaseConnector.RunAsync(connection, sql, CancellationToken.None).ConfigureAwait(false); }
 
         // A cancellation that lands while the statement is being taken off the server shows up as a refusal like any other.

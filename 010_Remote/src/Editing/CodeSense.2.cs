@@ -418,5 +418,5 @@ public static partial class CodeSense
     }
 
     /// <summary>A systemd key, looked up in the catalogue as `Section.Key`.</summary>
-    private static Entry? Systemd(string section, ReadOnlySpan<char> name) => SystemdCatalog.Value.Find($"{section}.{name}");
+    private static Entry? Systemd(string section, ReadOnlySpan<char> name) => SystemdCatalog.Value.Find($"{section}.{name.ToString()}");
 }

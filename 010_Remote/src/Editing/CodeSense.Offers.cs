@@ -25,7 +25,11 @@ public static partial class CodeSense
     {
         private readonly List<Entry> _entries = [];
         private readonly Dictionary<string, Entry> _words;
+#if NETFRAMEWORK
+        private readonly StringDictionaryLookup _spans;
+#else
         private readonly Dictionary<string, Entry>.AlternateLookup<ReadOnlySpan<char>> _spans;
+#endif
 
         public Catalog(string kind, string text, bool members = false)
         {

@@ -108,7 +108,12 @@ public static class RemoteDocuments
         Write(buffer.AsSpan(offset, count));
         }
 
+    // .NET Framework's Stream has no span or memory members to override: there these are the class's own.
+#if NETFRAMEWORK
+    public void Write(ReadOnlySpan<byte> buffer)
+#else
     public override void Write(ReadOnlySpan<byte> buffer)
+#endif
         {
         // Only the bytes still missing are kept. For example, with count 4096 and 3000 already
         // taken, a 2000-byte chunk adds just 1096. A count of 0 keeps nothing and stops on the
@@ -119,7 +124,11 @@ public static class RemoteDocuments
         if (_taken.Length >= count) throw new Enough();
         }
 
+#if NETFRAMEWORK
+    public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+#else
     public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+#endif
         {
         Write(buffer.Span);
         return ValueTask.CompletedTask;
@@ -155,7 +164,12 @@ public static class RemoteDocuments
         Write(buffer.AsSpan(offset, count));
         }
 
+    // .NET Framework's Stream has no span or memory members to override: there these are the class's own.
+#if NETFRAMEWORK
+    public void Write(ReadOnlySpan<byte> buffer)
+#else
     public override void Write(ReadOnlySpan<byte> buffer)
+#endif
         {
         // The count is updated before forwarding, so the chunk that crosses the limit never
         // reaches the inner stream. A file of exactly the limit passes.
@@ -165,7 +179,11 @@ public static class RemoteDocuments
         inner.Write(buffer);
         }
 
+#if NETFRAMEWORK
+    public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+#else
     public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+#endif
         {
         Write(buffer.Span);
         return ValueTask.CompletedTask;

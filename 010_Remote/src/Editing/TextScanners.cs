@@ -12,8 +12,13 @@ internal sealed class CodeScanner : Scanner
 
     // Keywords and builtins are looked up without a string: the alternate lookup lets
     // Word() test the text in place.
+#if NETFRAMEWORK
+    private readonly StringSetLookup _keywords;
+    private readonly StringSetLookup _builtins;
+#else
     private readonly HashSet<string>.AlternateLookup<ReadOnlySpan<char>> _keywords;
     private readonly HashSet<string>.AlternateLookup<ReadOnlySpan<char>> _builtins;
+#endif
 
     public CodeScanner(Rules rules)
     {

@@ -375,7 +375,7 @@ public static class RemoteTree
         var scratch = Path.Combine(Path.GetTempPath(), "WelradexRemote-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".tmp");
         // DeleteOnClose removes the scratch file even when the download or upload throws.
         // CreateNew refuses to reuse a name that already exists.
-        await using (var stream = new FileStream(scratch, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 64 << 10,
+        using (var stream = new FileStream(scratch, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 64 << 10,
                          FileOptions.DeleteOnClose | FileOptions.Asynchronous))
         {
             await files.DownloadAsync(from.FullPath, stream, cancellationToken: cancellationToken).ConfigureAwait(false);

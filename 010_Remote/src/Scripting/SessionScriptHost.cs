@@ -21,7 +21,7 @@ public sealed class SessionScriptHost(RemoteSession session) : IScriptHost, IAsy
         // never transfers never opens one.
         var files = _files ?? (_files = await session.OpenFilesAsync(cancellationToken).ConfigureAwait(false));
         // Sharing read-write lets a file another process still has open for writing be uploaded.
-        await using var source = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, useAsync: true);
+        using var source = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, useAsync: true);
         await files.UploadAsync(source, remote, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
@@ -34,7 +34,7 @@ public sealed class SessionScriptHost(RemoteSession session) : IScriptHost, IAsy
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
         // Create truncates an existing local file, so a failed download can leave it partly
         // written.
-        await using var destination = new FileStream(local, FileMode.Create, FileAccess.Write, FileShare.Read, 64 * 1024, useAsync: true);
+        using var destination = new FileStream(local, FileMode.Create, FileAccess.Write, FileShare.Read, 64 * 1024, useAsync: true);
         await files.DownloadAsync(remote, destination, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 

@@ -320,7 +320,11 @@ internal class GroupExchange : KeyExchangeMethod
         // Without this, a run of leading zero bytes would give a shorter and weaker exponent than
         // the length asked for.
         bytes[0] |= 0x80; // The top bit set, so the exponent always has its full length
+#if NETFRAMEWORK
+        var x = BigInteger.Create(bytes, isUnsigned: true, isBigEndian: true);
+#else
         var x = new BigInteger(bytes, isUnsigned: true, isBigEndian: true);
+#endif
         return (x, BigInteger.ModPow(g, x, p));
     }
 

@@ -25,7 +25,7 @@ public static class SshAgent
     {
         try
         {
-            await using var agent = await OpenAsync(cancellationToken).ConfigureAwait(false);
+            using var agent = await OpenAsync(cancellationToken).ConfigureAwait(false);
             if (agent is null) return [];
             var reply = await AskAsync(agent, new SshWriter(16).Byte(RequestIdentities), cancellationToken).ConfigureAwait(false);
             if (reply.Length == 0 || reply[0] != IdentitiesAnswer) return [];
@@ -93,7 +93,7 @@ public static class SshAgent
             byte[] reply;
             try
             {
-                await using var agent = await OpenAsync(cancellationToken).ConfigureAwait(false)
+                using var agent = await OpenAsync(cancellationToken).ConfigureAwait(false)
                     ?? throw new SshKeyException("The SSH agent is no longer running.");
                 reply = await AskAsync(agent, new SshWriter(data.Length + 512).Byte(SignRequest)
                     .Binary(PublicKey.Blob).Binary(data.Span).UInt32(flags), cancellationToken).ConfigureAwait(false);

@@ -381,9 +381,18 @@ public sealed class SshChannel : IAsyncDisposable
 		public override bool CanWrite => true;
 		public override long Length => throw new NotSupportedException();
 		public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+		// .NET Framework's Stream has no span or memory members to override: there these are the class's own.
+#if NETFRAMEWORK
+		public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => channel.ReadAsync(buffer, cancellationToken);
+#else
 		public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => channel.ReadAsync(buffer, cancellationToken);
+#endif
 		public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => channel.ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+#if NETFRAMEWORK
+		public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => channel.WriteAsync(buffer, cancellationToken);
+#else
 		public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => channel.WriteAsync(buffer, cancellationToken);
+#endif
 		public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => channel.WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
 		public override int Read(byte[] buffer, int offset, int count) => channel.ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
 		public override void Write(byte[] buffer, int offset, int count) => channel.WriteAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();

@@ -37,7 +37,11 @@ ref struct SshReader(ReadOnlySpan<byte> data)
 		// A set top bit would make the value negative in two's complement, which no field read
 		// here allows.
 		if (bytes.Length > 0 && (bytes[0] & 0x80) != 0) throw new SshProtocolException("The server sent a negative number where none can be.");
+#if NETFRAMEWORK
+		return BigInteger.Create(bytes, isUnsigned: true, isBigEndian: true);
+#else
 		return new BigInteger(bytes, isUnsigned: true, isBigEndian: true);
+#endif
 	}
 	public ReadOnlySpan<byte> ReadRest() => Take(_data.Length);
 	/// <summary>

@@ -455,7 +455,7 @@ public sealed class ZmodemLink
         void Report(long done, ZmodemOutcome? outcome = null) =>
             progress?.Invoke(new ZmodemProgress(index, files.Count, file.Name, done, file.Size, outcome, file.Path));
 
-        await using var stream = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
+        using var stream = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
         long length = stream.Length;
         if (length > LargestFile)
             throw new ZmodemException(file.Name + " is larger than 4 GB, which ZMODEM cannot carry.", cancelledByOtherSide: false);

@@ -52,7 +52,12 @@ internal sealed class TdsHandshakeStream : Stream
         set => throw new NotSupportedException();
     }
 
+    // .NET Framework's Stream has no span or memory members to override: there these are the class's own.
+#if NETFRAMEWORK
+    public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+#else
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+#endif
     {
         if (!_wrapping)
         {
@@ -79,7 +84,11 @@ internal sealed class TdsHandshakeStream : Stream
         return read;
     }
 
+#if NETFRAMEWORK
+    public async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+#else
     public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+#endif
     {
         if (!_wrapping)
         {
@@ -134,11 +143,14 @@ internal sealed class TdsHandshakeStream : Stream
         base.Dispose(disposing);
     }
 
+    // .NET Framework's Stream has no DisposeAsync to pass on to; Dispose does it all there.
+#if !NETFRAMEWORK
     public override async ValueTask DisposeAsync()
     {
         await _inner.DisposeAsync().ConfigureAwait(false);
         await base.DisposeAsync().ConfigureAwait(false);
     }
+#endif
 }
 
 /// <summary>
@@ -736,7 +748,11 @@ internal static class TdsValues
             return new decimal(BinaryPrimitives.ReadInt32LittleEndian(bits), BinaryPrimitives.ReadInt32LittleEndian(bits[4..]), BinaryPrimitives.ReadInt32LittleEndian(bits[8..]), negative, (byte)scale);
         }
 
+#if NETFRAMEWORK
+        var text = BigInteger.Create(digits, isUnsigned: true, isBigEndian: false).ToString(CultureInfo.InvariantCulture);
+#else
         var text = new BigInteger(digits, isUnsigned: true, isBigEndian: false).ToString(CultureInfo.InvariantCulture);
+#endif
 
         if (scale > 0)
         {
@@ -758,7 +774,7 @@ internal static class TdsValues
 
         // Guid's span constructor reads the first three fields little-endian, which matches the
         // byte order these values arrive in.
-        return new Guid(value);
+        return new Guid(value.ToArray());
     }
 
     /// <summary>A 32-bit float's four bytes, as the double its own shortest form reads back as.</summary>

@@ -69,7 +69,11 @@ internal static class DhGroups
         {
             // The first twelve rounds use fixed bases; later ones draw a in [2, n - 2]. With the
             // default 16 rounds, four are random.
+#if NETFRAMEWORK
+            BigInteger a = round < smallPrimes.Length ? smallPrimes[round] : BigInteger.Create(RandomNumberGenerator.GetBytes(bytes), true) % (n - 3) + 2;
+#else
             BigInteger a = round < smallPrimes.Length ? smallPrimes[round] : new BigInteger(RandomNumberGenerator.GetBytes(bytes), true) % (n - 3) + 2;
+#endif
             BigInteger x = BigInteger.ModPow(a, d, n);
 
             if (x.IsOne || x == minus)

@@ -88,7 +88,11 @@ internal static class Ed25519
         }
 
         // The response has to be a canonical scalar. Accepting s and s + L as the same signature would be harmless here, but there is no reason to call something valid that the signer did not produce.
+#if NETFRAMEWORK
+        BigInteger response = BigInteger.Create(signature[32..], isUnsigned: true, isBigEndian: false);
+#else
         BigInteger response = new BigInteger(signature[32..], isUnsigned: true, isBigEndian: false);
+#endif
         if (response >= L)
         {
             return false;
@@ -119,7 +123,11 @@ internal static class Ed25519
         Span<byte> digest = stackalloc byte[SignatureSize];
         hash.GetHashAndReset(digest);
         // 512 bits reduced mod L gives a nearly uniform scalar in [0, L).
+#if NETFRAMEWORK
+        return BigInteger.Create(digest, isUnsigned: true, isBigEndian: false) % L;
+#else
         return new BigInteger(digest, isUnsigned: true, isBigEndian: false) % L;
+#endif
     }
 
     private static BigInteger Clamp(ReadOnlySpan<byte> half)
@@ -132,7 +140,11 @@ internal static class Ed25519
         bytes[31] &= 0x7F;
         bytes[31] |= 0x40;
 
+#if NETFRAMEWORK
+        return BigInteger.Create(bytes, isUnsigned: true, isBigEndian: false);
+#else
         return new BigInteger(bytes, isUnsigned: true, isBigEndian: false);
+#endif
     }
 
     // Unified addition for the twisted Edwards form with a = -1. The unified part is that doubling is the same addition, which is why it is used for the doublings in Multiply and why the formula has no cases.
@@ -205,7 +217,11 @@ internal static class Ed25519
         bool sign = (bytes[31] & 0x80) != 0;
         bytes[31] &= 0x7F;
 
+#if NETFRAMEWORK
+        BigInteger y = BigInteger.Create(bytes, isUnsigned: true, isBigEndian: false);
+#else
         BigInteger y = new BigInteger(bytes, isUnsigned: true, isBigEndian: false);
+#endif
         // Values from P up to 2^255 - 1 would alias canonical y values, so they are rejected.
         if (y >= P || Recover(y, sign) is not (BigInteger x))
         {

@@ -1,0 +1,145 @@
+// Sockets, TLS and WebSockets of newer .NET that .NET Framework lacks: connecting with a cancellation token, Unix
+// domain sockets, TLS set up from options, WebSocket sending and receiving from memory, and the settings of the
+// WebSocket client's keep-alive and certificate check, which there are kept for the code that sets them and not used
+// (the framework's own client decides both).
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security.Authentication;
+using System.Text;
+
+namespace System.Net.Security
+{
+    internal sealed class SslClientAuthenticationOptions
+    {
+        public string? TargetHost { get; set; }
+        public SslProtocols EnabledSslProtocols { get; set; }
+        public RemoteCertificateValidationCallback? RemoteCertificateValidationCallback { get; set; }
+    }
+
+    internal static class SslPolyfill
+    {
+        extension(SslStream stream)
+        {
+            public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken cancellationToken)
+            {
+                // .NET Framework takes the certificate check when the stream is made; Mono's stream takes it later too,
+                // through the method its own constructor calls.
+                if (options.RemoteCertificateValidationCallback is { } check)
+                    typeof(SslStream).GetMethod("SetAndVerifyValidationCallback", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(stream, [check]);
+                // None leaves the choice to the system, as in .NET.
+                var protocols = options.EnabledSslProtocols == SslProtocols.None ? SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls : options.EnabledSslProtocols;
+                return stream.AuthenticateAsClientAsync(options.TargetHost ?? "", null, protocols, false).WaitAsync(cancellationToken);
+            }
+        }
+    }
+}
+
+namespace System.Net.Sockets
+{
+    /// <summary>The path of a Unix domain socket, as sockaddr_un holds it: the family, then the path and a zero.</summary>
+    internal sealed class UnixDomainSocketEndPoint(string path) : EndPoint
+    {
+        public override AddressFamily AddressFamily => AddressFamily.Unix;
+
+        public override SocketAddress Serialize()
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(path);
+            var address = new SocketAddress(AddressFamily.Unix, 2 + bytes.Length + 1);
+            for (int i = 0; i < bytes.Length; i++) address[2 + i] = bytes[i];
+            return address;
+        }
+
+        public override EndPoint Create(SocketAddress socketAddress)
+        {
+            var bytes = new byte[socketAddress.Size - 2];
+            for (int i = 0; i < bytes.Length; i++) bytes[i] = socketAddress[2 + i];
+            return new UnixDomainSocketEndPoint(Encoding.UTF8.GetString(bytes).TrimEnd('\0'));
+        }
+
+        public override string ToString() => path;
+    }
+
+    internal static class SocketsPolyfill
+    {
+        extension(Socket socket)
+        {
+            public async ValueTask ConnectAsync(string host, int port, CancellationToken cancellationToken)
+            {
+                // A cancelled connection attempt goes no further: closing the socket ends it.
+                using (cancellationToken.Register(socket.Dispose))
+                    await socket.ConnectAsync(host, port).WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+}
+
+namespace System.Net.WebSockets
+{
+    internal readonly struct ValueWebSocketReceiveResult(int count, WebSocketMessageType messageType, bool endOfMessage)
+    {
+        public int Count { get; } = count;
+        public WebSocketMessageType MessageType { get; } = messageType;
+        public bool EndOfMessage { get; } = endOfMessage;
+    }
+
+    internal static class WebSocketsPolyfill
+    {
+        internal static readonly ConditionalWeakTable<object, object?> Kept = new();
+
+        extension(WebSocket socket)
+        {
+            public async ValueTask SendAsync(ReadOnlyMemory<byte> buffer, WebSocketMessageType messageType, bool endOfMessage, CancellationToken cancellationToken) =>
+                await socket.SendAsync(MemoryMarshal.TryGetArray(buffer, out var segment) ? segment : new ArraySegment<byte>(buffer.ToArray()),
+                    messageType, endOfMessage, cancellationToken).ConfigureAwait(false);
+
+            public async ValueTask<ValueWebSocketReceiveResult> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken)
+            {
+                // Memory that is no array's is filled from one.
+                bool whole = MemoryMarshal.TryGetArray<byte>(buffer, out var segment);
+                if (!whole) segment = new ArraySegment<byte>(new byte[buffer.Length]);
+                var result = await socket.ReceiveAsync(segment, cancellationToken).ConfigureAwait(false);
+                if (!whole) segment.AsMemory(0, result.Count).CopyTo(buffer);
+                return new ValueWebSocketReceiveResult(result.Count, result.MessageType, result.EndOfMessage);
+            }
+        }
+
+        extension(ClientWebSocketOptions options)
+        {
+            public TimeSpan KeepAliveTimeout
+            {
+                get => Kept.TryGetValue(options, out var value) && value is TimeSpan timeout ? timeout : Threading.Timeout.InfiniteTimeSpan;
+                set => Keep(options, value);
+            }
+
+            public RemoteCertificateValidationCallback? RemoteCertificateValidationCallback
+            {
+                get => null;
+                set { }
+            }
+        }
+
+        internal static void Keep(object owner, object? value)
+        {
+            Kept.Remove(owner);
+            Kept.Add(owner, value);
+        }
+    }
+}
+
+namespace System.Net.Http
+{
+    internal static class SslOptionsPolyfill
+    {
+        extension(SocketsHttpHandler handler)
+        {
+            public SslClientAuthenticationOptions SslOptions
+            {
+                get => WebSockets.WebSocketsPolyfill.Kept.TryGetValue(handler, out var value) && value is SslClientAuthenticationOptions ssl ? ssl : new();
+                set => WebSockets.WebSocketsPolyfill.Keep(handler, value);
+            }
+        }
+    }
+}
