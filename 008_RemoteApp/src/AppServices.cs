@@ -90,8 +90,8 @@ internal sealed class AppServices : IDisposable
         get; set;
     }
 
-    /// <summary>Supplied by the application window: edits the settings of a session. Returns <c>true</c>
-    /// when something was changed.</summary>
+    /// <summary>Supplied by the application window: opens a file of a session's server (its path) in the editor over
+    /// that session. Returns <c>true</c> when the editor took it.</summary>
     public Func<SessionProfile, string, bool>? EditRemote { get; set; }
 
     /// <summary>Supplied by the application window: opens a tab of this session.</summary>
@@ -108,7 +108,7 @@ internal sealed class AppServices : IDisposable
     internal static bool ShowRemoteHostAnyway { get; set; }
 
     /// <summary>Whether this session is shown: a remote host only where <see cref="RemoteHostShown"/>.</summary>
-    public bool Shows(SessionProfile session) => session.Protocol != SessionProtocol.RemoteHost || RemoteHostShown;
+    public bool Shows(SessionProfile session) => session.Protocol != SessionProtocol.Link || RemoteHostShown;
 
     /// <summary>The key of this computer in the link — made on first use and kept, protected, in the data
     /// directory.</summary>

@@ -646,7 +646,7 @@ internal sealed class RemoteHostView : SessionView
         _chooser.Enabled = true;
         _end.Visible = false;
         _again.Visible = true;
-        Set(SessionState.Closed, why);
+        Set(SessionState.Disconnected, why);
         Show(Profile.DisplayName, why);
     }
 
@@ -706,7 +706,7 @@ internal sealed class RemoteHostView : SessionView
         var answer = echo
             ? (await prompts.AnswersAsync(title, new SshPromptRequest("", "",
                 [new SshPrompt(prompt, true)]), cancel))?.FirstOrDefault()
-            : await prompts.SecretAsync(title, prompt, confirm: false, cancel);
+            : await prompts.SecretAsync(title, prompt, retry: false, cancel);
         // An empty or dismissed answer cancels the run, which then ends as "Canceled".
         return answer is { Length: > 0 } typed ? typed.Trim() : throw new OperationCanceledException();
     }
