@@ -1,5 +1,6 @@
 // Windows Forms members of newer .NET that .NET Framework's lacks. There is no dark mode there: the colour mode stays
-// Classic whatever is asked, and a text box keeps its placeholder text without showing it.
+// Classic whatever is asked, a text box keeps its placeholder text without showing it, and a folder dialog opens at
+// its initial folder by choosing it.
 using System.Runtime.CompilerServices;
 
 namespace System.Windows.Forms
@@ -20,6 +21,28 @@ namespace System.Windows.Forms
             public static bool IsDarkModeEnabled => false;
 
             public static void SetColorMode(SystemColorMode systemColorMode) { }
+        }
+
+        extension(Control.ControlCollection controls)
+        {
+            public void AddRange(params Control[] added) => controls.AddRange(added);
+        }
+
+        extension(FolderBrowserDialog dialog)
+        {
+            /// <summary>The description is shown in the dialog, not as its title, whatever is asked.</summary>
+            public bool UseDescriptionForTitle
+            {
+                get => false;
+                set { }
+            }
+
+            /// <summary>The folder the dialog opens at: the one it has chosen, until another is chosen.</summary>
+            public string InitialDirectory
+            {
+                get => dialog.SelectedPath;
+                set => dialog.SelectedPath = value;
+            }
         }
 
         extension(TextBox box)

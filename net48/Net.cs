@@ -18,6 +18,12 @@ namespace System.Net.Security
         public SslProtocols EnabledSslProtocols { get; set; }
         public RemoteCertificateValidationCallback? RemoteCertificateValidationCallback { get; set; }
     }
+}
+
+// In the namespace every file has, so that code naming System.Net.Security's types in full finds it too.
+namespace System
+{
+    using System.Net.Security;
 
     internal static class SslPolyfill
     {

@@ -23,8 +23,8 @@ namespace System.IO.Enumeration
     }
 }
 
-// Symbolic links (LinkTarget, ResolveLinkTarget of newer .NET), which .NET Framework lacks: read with the C library's
-// readlink, as Mono runs on Unix.
+// Symbolic links (LinkTarget, ResolveLinkTarget, CreateSymbolicLink of newer .NET), which .NET Framework lacks: read
+// and made with the C library's readlink and symlink, as Mono runs on Unix.
 namespace System.IO
 {
     using System.Runtime.InteropServices;
@@ -34,6 +34,17 @@ namespace System.IO
     {
         [DllImport("libc", SetLastError = true)]
         private static extern nint readlink(string path, byte[] buffer, nint size);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int symlink(string target, string linkPath);
+
+        extension(File)
+        {
+            public static FileSystemInfo CreateSymbolicLink(string path, string pathToTarget) => new FileInfo(Link(path, pathToTarget));
+        }
+
+        private static string Link(string path, string target) =>
+            symlink(target, path) == 0 ? path : throw new IOException($"The link {path} could not be made (error {Marshal.GetLastWin32Error()}).");
 
         extension(FileSystemInfo info)
         {
@@ -58,6 +69,19 @@ namespace System.IO
             var buffer = new byte[4096];
             nint length = readlink(path, buffer, buffer.Length);
             return length < 0 ? null : Encoding.UTF8.GetString(buffer, 0, (int)length);
+        }
+    }
+
+    /// <summary>Apart from LinksPolyfill: static members of two extensions may not share a form in one class.</summary>
+    internal static class FolderLinksPolyfill
+    {
+        extension(Directory)
+        {
+            public static FileSystemInfo CreateSymbolicLink(string path, string pathToTarget)
+            {
+                File.CreateSymbolicLink(path, pathToTarget);
+                return new DirectoryInfo(path);
+            }
         }
     }
 }

@@ -26,6 +26,8 @@ namespace System
 
         public DateTime ToDateTime(TimeSpan time) => _day + time;
 
+        public DateTime ToDateTime(TimeOnly time) => _day + time.ToTimeSpan();
+
         public static bool TryParseExact(string? s, string format, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
         {
             bool parsed = DateTime.TryParseExact(s, format, provider, style, out DateTime day);
@@ -56,6 +58,14 @@ namespace System
         public static bool operator >=(DateOnly left, DateOnly right) => left._day >= right._day;
     }
 
+    /// <summary>A time of day, with no date: as much of it as the code asks for. Public, as DateOnly takes one.</summary>
+    public readonly struct TimeOnly(long ticks)
+    {
+        public static TimeOnly MinValue => default;
+
+        public TimeSpan ToTimeSpan() => new(ticks);
+    }
+
     internal static class TimePolyfill
     {
         extension(DateTimeOffset)
@@ -67,6 +77,12 @@ namespace System
         {
             /// <summary>Milliseconds since the system started, without the 49.7-day wrap of TickCount.</summary>
             public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+        }
+
+        extension(decimal value)
+        {
+            /// <summary>How many digits it has after the point.</summary>
+            public byte Scale => (byte)((decimal.GetBits(value)[3] >> 16) & 0xFF);
         }
 
         extension(TimeSpan)

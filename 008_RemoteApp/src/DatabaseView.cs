@@ -580,7 +580,7 @@ internal sealed partial class DatabaseView : SessionView {
 				var stream = new StreamWriter(file, false, new UTF8Encoding(false));
 				// OrderBy is stable and false sorts first, so the tables keep their order and the
 				// views come after them.
-				await using (stream) foreach (var table in tables.OrderBy(entry => entry.IsView)) {
+				using (stream) foreach (var table in tables.OrderBy(entry => entry.IsView)) {
 					say("Writing " + table.Path.Name + "...");
 					void tell(long done) => say($"{table.Path.Name}: {done:N0} rows written");
 					var did = written;
@@ -661,7 +661,7 @@ internal sealed partial class DatabaseView : SessionView {
 			await WorkDialog.RunAsync(this, "Writing " + table.Name + " to a file", async (say, stop) => {
 				say("Reading how it is made...");
 				await using var line = await NewLineAsync(table.Database, stop);
-				await using var writer = new StreamWriter(file, false, new UTF8Encoding(false));
+				using var writer = new StreamWriter(file, false, new UTF8Encoding(false));
 				written = await TableTools.DumpAsync(line.Connection, table, isView, writer, rows, done => say($"{done:N0} rows written"), stop);
 			});
 		} catch {

@@ -640,7 +640,7 @@ internal sealed partial class EditorView : SessionView
                 if (!AgreedToWriteOver(document, path, same, existing.Exists, existing.Exists ? new DateTimeOffset(existing.LastWriteTimeUtc) : null, existing.Exists ? existing.Length : -1, false, Dialogs.Headless)) return false;
                 // FileMode.Create truncates a file that is there, so a shorter text leaves nothing
                 // of the old end behind.
-                await using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
+                using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
                     await stream.WriteAsync(bytes);
                 modified = new DateTimeOffset(File.GetLastWriteTimeUtc(path));
                 saved = $"Saved {path} on this computer";

@@ -286,7 +286,7 @@ internal sealed class RemoteHostView : SessionView
         await tcp.ConnectAsync(address.Host, address.Port, timeout.Token);
         System.Security.Cryptography.X509Certificates.X509Certificate? seen = null;
         var errors = System.Net.Security.SslPolicyErrors.None;
-        await using var tls = new System.Net.Security.SslStream(tcp.GetStream(), false,
+        using var tls = new System.Net.Security.SslStream(tcp.GetStream(), false,
             (_, certificate, _, policyErrors) => { seen = certificate is null ? null : new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate); errors = policyErrors; return true; });
         await tls.AuthenticateAsClientAsync(new System.Net.Security.SslClientAuthenticationOptions { TargetHost = address.Host }, timeout.Token);
         // A handshake without a certificate throws AuthenticationException, which ConnectAsync

@@ -43,7 +43,9 @@ internal sealed class SessionTree : TreeView
         base.OnHandleCreated(e);
         // The extended style needs a live handle, so it is set after the base creates it;
         // recreating the handle runs this again.
-        SendMessage(Handle, SetExtendedStyle, Buffered, Buffered);
+        // The style is the Windows tree view's own; Mono's draws its tree itself.
+        if (OperatingSystem.IsWindows())
+            SendMessage(Handle, SetExtendedStyle, Buffered, Buffered);
     }
 
     protected override void OnBeforeExpand(TreeViewCancelEventArgs e)

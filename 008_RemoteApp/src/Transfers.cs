@@ -526,7 +526,7 @@ internal sealed class Transfers : UserControl
             var token = item.Cancel.Token;
             if (item.Upload)
             {
-                await using var source = new FileStream(item.Local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16, true);
+                using var source = new FileStream(item.Local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16, true);
                 item.Size = source.Length;
                 // A transfer that stopped goes on after what is there already - unless the file here changed since.
                 long offset = 0;
@@ -550,7 +550,7 @@ internal sealed class Transfers : UserControl
                 if (item.Resume && File.Exists(item.Local) && (item.Stamp is null || item.Stamp == there.Modified)
                     && new FileInfo(item.Local).Length is var had && had <= there.Size)
                     offset = had;
-                await using (var target = new FileStream(item.Local, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16, true))
+                using (var target = new FileStream(item.Local, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16, true))
                 {
                     Interlocked.Exchange(ref item.Done, offset);
                     await files.DownloadAsync(item.Remote, target, offset, new Adding(item), token);

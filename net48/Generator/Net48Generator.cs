@@ -84,8 +84,9 @@ public sealed class Net48Generator : IIncrementalGenerator
         return source.ToString();
     }
 
+    /// <summary>The file's name: the member with its parameters, so that overloads have one each.</summary>
     private static string Hint(ISymbol member) =>
-        member.ContainingType.ToDisplayString().Replace('<', '[').Replace('>', ']') + "." + member.Name + ".g.cs";
+        new string(member.ToDisplayString().Select(c => char.IsLetterOrDigit(c) || c == '.' ? c : '_').ToArray()) + ".g.cs";
 
     private static string Type(ITypeSymbol type) => type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat
         .AddMiscellaneousOptions(SymbolDisplayMiscellaneousOptions.IncludeNullableReferenceTypeModifier));
