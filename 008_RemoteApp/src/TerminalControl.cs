@@ -557,6 +557,9 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
 
     protected override bool IsInputKey(System.Windows.Forms.Keys keyData) => true;
 
+    // Every character is the terminal's too: Mono's forms hand one no control claims to the menu's mnemonics.
+    protected override bool IsInputChar(char charCode) => true;
+
     protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, System.Windows.Forms.Keys keyData) => base.ProcessCmdKey(ref msg, keyData);
 
     protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs e)
