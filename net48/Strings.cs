@@ -107,12 +107,6 @@ namespace System
             public bool ContainsAny(char value0, char value1) => span.IndexOfAny(value0, value1) >= 0;
         }
 
-        extension<T>(List<T> list)
-        {
-            /// <summary>What list[a..b] asks for.</summary>
-            public List<T> Slice(int start, int length) => list.GetRange(start, length);
-        }
-
         extension<T>(Span<T> span)
         {
             /// <summary>Equal item by item, by the comparer given or the default one (which .NET Framework's
