@@ -43,6 +43,14 @@ namespace System
             public static bool IsPrivilegedProcess => Environment.OSVersion.Platform == PlatformID.Unix
                 ? geteuid() == 0
                 : new Security.Principal.WindowsPrincipal(Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(Security.Principal.WindowsBuiltInRole.Administrator);
+
+            /// <summary>The program's file, which starts it again: under Mono the process's own file is mono, and
+            /// the program is the entry assembly (Mono starts a .exe given to Process.Start with itself).</summary>
+            public static string? ProcessPath => Type.GetType("Mono.Runtime") is not null && Reflection.Assembly.GetEntryAssembly() is { } entry
+                ? entry.Location
+                : Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+
+            public static int ProcessId => Diagnostics.Process.GetCurrentProcess().Id;
         }
 
         [DllImport("libc")]
