@@ -1,4 +1,4 @@
-// Windows Forms members of newer .NET that .NET Framework's lacks. There is no dark mode there: the colour mode stays
+// Windows Forms members of newer .NET that .NET Framework's lacks, or Mono's. There is no dark mode there: the colour mode stays
 // Classic whatever is asked, a text box keeps its placeholder text without showing it, and a folder dialog opens at
 // its initial folder by choosing it.
 using System.Runtime.CompilerServices;
@@ -21,6 +21,16 @@ namespace System.Windows.Forms
             public static bool IsDarkModeEnabled => false;
 
             public static void SetColorMode(SystemColorMode systemColorMode) { }
+        }
+
+        extension(Control control)
+        {
+            /// <summary>.NET Framework 4.7's, which Mono's Windows Forms lacks: logical units at 96 dpi in the screen's.</summary>
+            public int LogicalToDeviceUnits(int value)
+            {
+                using var graphics = control.CreateGraphics();
+                return (int)Math.Round(value * graphics.DpiY / 96);
+            }
         }
 
         extension(Control.ControlCollection controls)

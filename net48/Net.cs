@@ -1,7 +1,7 @@
 // Sockets, TLS and WebSockets of newer .NET that .NET Framework lacks: connecting with a cancellation token, Unix
-// domain sockets, TLS set up from options, WebSocket sending and receiving from memory, and the settings of the
-// WebSocket client's keep-alive and certificate check, which there are kept for the code that sets them and not used
-// (the framework's own client decides both).
+// domain sockets, TLS set up from options, WebSocket sending and receiving from memory, the WebSocket client's
+// keep-alive, which there is kept for the code that sets it and not used (the framework's own client decides it), and
+// the certificate checks of the WebSocket client and the HTTP handler, applied where the framework has a place for them.
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
@@ -120,11 +120,34 @@ namespace System.Net.WebSockets
                 set => Keep(options, value);
             }
 
+            /// <summary>
+            /// The framework's client has no check of its own: it asks the ServicePointManager's, as Mono's does once
+            /// its TLS defaults say so. That check hands a connection to the one set here, in the flow that opens it.
+            /// </summary>
             public RemoteCertificateValidationCallback? RemoteCertificateValidationCallback
             {
-                get => null;
-                set { }
+                get => Check.Value;
+                set
+                {
+                    Check.Value = value;
+                    AskServicePointManager();
+                }
             }
+        }
+
+        private static readonly AsyncLocal<RemoteCertificateValidationCallback?> Check = new();
+        private static bool _asked;
+
+        private static void AskServicePointManager()
+        {
+            if (_asked) return;
+            _asked = true;
+            // Where no check was set, the system's own decides, as by default.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                Check.Value is { } check ? check(sender, certificate, chain, errors) : errors == SslPolicyErrors.None;
+            var mono = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            if (mono?.GetProperty("DefaultSettings")?.GetValue(null) is { } defaults)
+                mono.GetProperty("UseServicePointManagerCallback")?.SetValue(defaults, (bool?)true);
         }
 
         internal static void Keep(object owner, object? value)
@@ -141,10 +164,16 @@ namespace System.Net.Http
     {
         extension(SocketsHttpHandler handler)
         {
+            /// <summary>Of the options, the certificate check is applied, through the framework handler's own.</summary>
             public SslClientAuthenticationOptions SslOptions
             {
                 get => WebSockets.WebSocketsPolyfill.Kept.TryGetValue(handler, out var value) && value is SslClientAuthenticationOptions ssl ? ssl : new();
-                set => WebSockets.WebSocketsPolyfill.Keep(handler, value);
+                set
+                {
+                    WebSockets.WebSocketsPolyfill.Keep(handler, value);
+                    if (value.RemoteCertificateValidationCallback is { } check)
+                        handler.ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => check(request, certificate, chain, errors);
+                }
             }
         }
     }

@@ -448,13 +448,15 @@ internal sealed class BuilderPage : DatabasePage, ISqlCatalog
             // Empty texts and duplicates are left out.
             foreach (var column in grid.Columns.OfType<DataGridViewComboBoxColumn>().Where(column => Equals(column.Tag, GridChoices.Free)))
             {
-                column.Items.Clear();
-                column.Items.AddRange(_design.Fields.Concat(values.Select(row => (string)row[column.Index]!))
+                GridChoices.Offer(column, _design.Fields.Concat(values.Select(row => (string)row[column.Index]!))
                     .Where(text => text.Length > 0).Distinct().ToArray());
             }
 
             for (var i = 0; i < values.Count; i++)
                 grid.Rows[grid.Rows.Add(values[i])].Tag = clause == "FROM" ? _design.Joins[i] : null;
+            // Mono's grid begins the edit of a row as it is added, before the row holds its values,
+            // and would write the empty box back into it: the edit shows what the cell holds.
+            grid.RefreshEdit();
         }
         finally { _filling = false; }
     }

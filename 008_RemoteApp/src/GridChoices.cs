@@ -131,5 +131,25 @@ static class GridChoices {
         grid.DataError += ( _, e ) => e.ThrowException = false;
     }
 
+    // A combo column's choices, in place of the ones it had. Mono's grid begins edits on its own
+    // (EditOnEnter: as the grid is made, and as a change of the list goes over its rows) and can
+    // keep the combo box of such an edit after it lets the cell go; each change of the list fills
+    // that box again from the column, and fails where nothing is chosen in it. So before each
+    // change the edit is ended, and a box left over is given a choice.
+    public static void Offer( DataGridViewComboBoxColumn column, object[] choices ) {
+        LetGo( column.DataGridView );
+        column.Items.Clear();
+        LetGo( column.DataGridView );
+        column.Items.AddRange( choices );
+    }
+
+    static void LetGo( DataGridView grid ) {
+        grid.EndEdit();
+        if ( grid.EditingControl is ComboBox { SelectedItem: null } left ) {
+            left.Items.Add( "" );
+            left.SelectedIndex = 0;
+        }
+    }
+
     public static readonly object Free = new();
 }

@@ -590,7 +590,7 @@ internal sealed class SessionDialog : Form
             box.PerformLayout();
             // The 104 logical units, scaled to device units, leave room for the licence note and
             // the OK and Cancel buttons under the grid that is shown.
-            ClientSize = new Size(ClientSize.Width, box.Top + box.PreferredSize.Height + LogicalToDeviceUnits(104));
+            ClientSize = new Size(ClientSize.Width, box.Top + box.PreferredSize.Height + this.LogicalToDeviceUnits(104));
         }
 
         if (viaGateway)

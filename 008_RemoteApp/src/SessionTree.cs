@@ -110,6 +110,9 @@ internal sealed class SessionTree : TreeView
         // needs a native handle, otherwise nothing is sent.
         if (!IsHandleCreated || OverlayImage < 0 || ImageList is null || !ReferenceEquals(node.TreeView, this) || node.Handle == 0)
             return;
+        // The overlay is the Windows tree view's own (comctl32); Mono's draws its tree itself.
+        if (!OperatingSystem.IsWindows())
+            return;
         ImageList_SetOverlayImage(ImageList.Handle, OverlayImage, 1);
         // Overlay state lives in bits 8 to 11, so 0x100 selects overlay 1 and the mask 0xF00
         // clears any other overlay.

@@ -94,8 +94,7 @@ internal sealed partial class TablePage
 
     foreach (DataGridViewComboBoxColumn combo in new[] { (DataGridViewComboBoxColumn) _conditions.Columns[2], (DataGridViewComboBoxColumn) _orders.Columns[0] })
     {
-      combo.Items.Clear();
-      combo.Items.AddRange(names);
+      GridChoices.Offer(combo, names);
     }
 
     _columnsMenu.Items.Clear();

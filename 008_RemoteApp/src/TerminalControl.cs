@@ -166,9 +166,22 @@ internal sealed class TerminalControl : System.Windows.Forms.Control
 
     private void ApplyFont()
     {
-        // A font name that cannot be created falls back to Consolas at the same size.
-        try { SetFont(new System.Drawing.Font(_fontName, FontSize)); }
-        catch (System.ArgumentException) { SetFont(new System.Drawing.Font("Consolas", FontSize)); }
+        // A font name that cannot be created, or that the system answers with another family (as Mono does, without
+        // a throw), falls back to Consolas at the same size, and where that is not given either, to the system's
+        // monospaced family: the cells are measured from the font.
+        SetFont(Given(_fontName) ?? Given("Consolas") ?? new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, FontSize));
+    }
+
+    private System.Drawing.Font? Given(string name)
+    {
+        try
+        {
+            var font = new System.Drawing.Font(name, FontSize);
+            if (font.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase)) return font;
+            font.Dispose();
+        }
+        catch (System.ArgumentException) { }
+        return null;
     }
 
     private void SetFont(System.Drawing.Font font)
