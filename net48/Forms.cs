@@ -1,6 +1,7 @@
 // Windows Forms members of newer .NET that .NET Framework's lacks. There is no dark mode there: the colour mode stays
 // Classic whatever is asked, a text box keeps its placeholder text without showing it, and a folder dialog opens at
-// its initial folder by choosing it.
+// its initial folder by choosing it. A button that closes a modal form leaves it open, as on .NET, when its Click handler
+// sets DialogResult back to None (Button, at the end).
 using System.Runtime.CompilerServices;
 
 namespace System.Windows.Forms
@@ -57,5 +58,34 @@ namespace System.Windows.Forms
                 }
             }
         }
+    }
+}
+
+/// <summary>
+/// The programs' buttons (this stands before Windows Forms' own for their <c>Button</c>). Mono closes a modal form the
+/// moment a button sets its DialogResult, before the button's Click handlers run, so a handler that sets it back to
+/// None to keep the form open, as .NET lets it, comes too late. Here the handlers run while the form's close is
+/// raised, and a DialogResult set back to None cancels it.
+/// </summary>
+internal class Button : System.Windows.Forms.Button
+{
+    protected override void OnClick(EventArgs e)
+    {
+        var result = DialogResult;
+        if (result == DialogResult.None || FindForm() is not { Modal: true } form)
+        {
+            base.OnClick(e);
+            return;
+        }
+        System.ComponentModel.CancelEventHandler? clicked = null;
+        clicked = (_, closing) =>
+        {
+            form.Closing -= clicked;
+            DialogResult = DialogResult.None;
+            try { base.OnClick(e); } finally { DialogResult = result; }
+            closing.Cancel |= form.DialogResult == DialogResult.None;
+        };
+        form.Closing += clicked;
+        form.DialogResult = result;
     }
 }
