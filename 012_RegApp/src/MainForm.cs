@@ -481,13 +481,12 @@ internal sealed partial class MainForm : AppForm
         };
         // The default value has no name to rename, and indices beyond the loaded values are
         // refused.
-        _values.BeforeLabelEdit += (_, e) => e.CancelEdit = e.Item >= _values.Values.Count || _values.Values[e.Item].IsDefault;
+        _values.BeforeLabelEdit += (_, e) => e.CancelEdit = _values.Edited(e.Item) is not { IsDefault: false };
         _values.AfterLabelEdit += (_, e) =>
         {
             e.CancelEdit = true;
-            if (e.Label is not { Length: > 0 } label || e.Item >= _values.Values.Count) return;
+            if (e.Label is not { Length: > 0 } label || _values.Edited(e.Item) is not { } value) return;
             if (_values.Key is not { } key) return;
-            var value = _values.Values[e.Item];
             if (label == value.Name) return;
             // The index -1 is passed to each operation made here, in the same way as every other
             // edit from the window. The renamed value is selected afterwards.
@@ -1360,9 +1359,10 @@ internal sealed partial class MainForm : AppForm
         _forward.Click += (_, _) => Step(1);
         _up.Click += (_, _) => GoUp();
 
-        _address.KeyDown += (_, e) =>
+        // Enter is taken as typed: under Mono the list of suggestions, while open, keeps its KeyDown.
+        _address.KeyPress += (_, e) =>
         {
-            if (e.KeyCode == Keys.Enter) { GoToTyped(); e.SuppressKeyPress = true; }
+            if (e.KeyChar == '\r') { GoToTyped(); e.Handled = true; }
         };
         _address.SelectedIndexChanged += (_, _) => { if (_address.SelectedItem is string item && !_navigating) GoToTyped(item); };
         _address.ComboBox.AutoCompleteMode = AutoCompleteMode.SuggestAppend;

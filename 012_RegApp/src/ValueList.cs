@@ -39,6 +39,11 @@ internal sealed class ValueList : ListView
     /// values.
     /// </summary>
     public RegValue? Selected => SelectedIndices.Count > 0 && SelectedIndices[0] < _values.Count ? _values[SelectedIndices[0]] : null;
+    /// <summary>
+    /// The value of a label edit's index. Mono's virtual list hands -1 (it looks the row up among fresh ones); the row
+    /// edited is then the one selected.
+    /// </summary>
+    public RegValue? Edited(int index) => index < 0 ? Selected : index < _values.Count ? _values[index] : null;
     public List<RegValue> SelectedValues => SelectedIndices.Cast<int>().Where(i => i < _values.Count).Select(i => _values[i]).ToList();
 
     ListViewItem Item(int index)
