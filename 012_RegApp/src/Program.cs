@@ -24,7 +24,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         var arguments = args.ToList();
-        var directory = Take(arguments, "--data") ?? DataDirectory.Default;
+        // --data DIR comes before the command, as the help has it; after it, --data is the command's own (--search's).
+        var directory = (arguments.FirstOrDefault() == "--data" ? Take(arguments, "--data") : null) ?? DataDirectory.Default;
         var open = Take(arguments, "--open");
         var carried = Take(arguments, "--script");
         var updatedFrom = Take(arguments, RegistryUpdates.UpdatedFromSwitch);
@@ -40,6 +41,11 @@ internal static class Program
             {
                 Console.Error.WriteLine("registry: " + e.Message);
                 if (RegistryLicensing.Advice(e.Code) is { } advice) Console.Error.WriteLine("registry: " + advice);
+                return 1;
+            }
+            catch (Exception e) when (e is Reg.Native.RegistryException or IOException or UnauthorizedAccessException or ArgumentException)
+            {
+                Console.Error.WriteLine("registry: " + e.Message);
                 return 1;
             }
         }

@@ -77,6 +77,9 @@ public class CommandLineTests
         Assert.Equal([0xff, 0xfe], File.ReadAllBytes(file)[..2]);
         Assert.Equal(Header + $"[{key}]\r\n\r\n[{key}\\Child]\r\n\"Name\"=\"value\"\r\n\"Count\"=dword:0000002a\r\n\r\n", File.ReadAllText(file));
         Assert.Equal(2, app.Run("--export", key.ToString()).Code);
+        // A key that is not there fails as the other commands fail: its message, exit code 1.
+        var missing = app.Run("--export", key + "\\Missing", "--out", file);
+        Assert.Equal((1, $"registry: Reading {key}\\Missing: it does not exist.\n"), (missing.Code, missing.Error));
     }
 
     [Fact]
@@ -100,6 +103,19 @@ public class CommandLineTests
         Assert.Equal([$"{key}\\Needle Key"], Found("needle key", "--whole"));
         Assert.Equal([$"{key}\\Other  Text = a needle here"], Found("^a n[e]+dle", "--regex"));
         Assert.StartsWith("registry: 0 found in 3 keys and 2 values in ", app.Run("--search", "nothing like it", "--under", key.ToString()).Output);
+    }
+
+    [Fact]
+    public void DataIsTheFolderOnlyBeforeTheCommand()
+    {
+        // Without --data DIR first the program keeps to its own data folder, and a --data after --search is the search's.
+        using var app = new RegistryApp(byDefault: true);
+        var key = StandIn.Key("CommandDataAfter");
+        StandIn.Run(Header + $"[{key}]\r\n\"Needle\"=\"x\"\r\n\"Text\"=\"a needle here\"\r\n");
+
+        var search = app.Run("--search", "needle", "--data", "--under", key.ToString());
+        Assert.True(search.Code == 0, search.Error);
+        Assert.StartsWith($"{key}  Text = a needle here\nregistry: 1 found", search.Output);
     }
 
     [Fact]

@@ -16,13 +16,19 @@ internal sealed class RegistryApp : IDisposable
     private static readonly string Exe = typeof(RegistryApp).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "RegistryExe").Value!;
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("registry-app-").FullName;
+    private readonly bool _byDefault;
 
-    /// <summary>A data folder in the state a past activation leaves (the license.validated record), or none.</summary>
-    public RegistryApp(bool licensedBefore = true)
+    /// <summary>
+    /// A data folder in the state a past activation leaves (the license.validated record), or none: the one given with
+    /// --data, or (byDefault) the one the program takes without it, under the temporary home.
+    /// </summary>
+    public RegistryApp(bool licensedBefore = true, bool byDefault = false)
     {
+        _byDefault = byDefault;
         Directory.CreateDirectory(Path.Combine(Folder, "home"));
+        string data = byDefault ? Directory.CreateDirectory(Path.Combine(Folder, "home", ".local", "share", "Welradex", "Registry")).FullName : Folder;
         if (licensedBefore)
-            System.IO.File.WriteAllText(Path.Combine(Folder, "license.validated"),
+            System.IO.File.WriteAllText(Path.Combine(data, "license.validated"),
                 """{"product":"registry","first":"2026-12-01T00:00:00+00:00","last":"2026-12-01T00:00:00+00:00"}""");
     }
 
@@ -41,12 +47,13 @@ internal sealed class RegistryApp : IDisposable
     public (int Code, string Output, string Error) Answer(string input, params string[] arguments)
     {
         var start = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string argument in (string[])[Exe, "--data", Folder, .. arguments]) start.ArgumentList.Add(argument);
+        foreach (string argument in (string[])[Exe, .. _byDefault ? [] : new[] { "--data", Folder }, .. arguments]) start.ArgumentList.Add(argument);
         start.Environment["WELRADEX_LICENSE_SERVER"] = LicenseServer.Url;
         start.Environment["WELRADEX_REGISTRY_ROOT"] = StandIn.Root;
         // The stand-in is built beside the tests, where Mono looks for advapi32.dll and the others.
         start.Environment["LD_LIBRARY_PATH"] = AppContext.BaseDirectory;
         start.Environment["HOME"] = Path.Combine(Folder, "home");
+        start.Environment.Remove("XDG_DATA_HOME");
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
