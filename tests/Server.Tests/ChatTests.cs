@@ -78,6 +78,27 @@ public class ChatTests
         await chat.ApiAsync("me", new { }, HttpStatusCode.Unauthorized, fresh);
     }
 
+    [Fact]
+    public async Task AgentsPresenceAndCannedAnswersChangedOnOneDashboardReachTheOthers()
+    {
+        await using var chat = await Chat.CreateAsync();
+        await chat.StartServerAsync();
+        var token = await chat.AdminAsync();
+        await using var admin = await AgentAsync(chat, token);
+        await using var other = await AgentAsync(chat, token);
+
+        await admin.RequestAsync("agent.save", new { username = "bob", displayName = "Bob", password = "another long password", role = "agent" });
+        await other.ReceiveAsync("agents.changed");
+        Assert.Contains((await other.RequestAsync("agents.list"))!["agents"]!.AsArray(), a => a!["username"]!.GetValue<string>() == "bob");
+
+        await admin.RequestAsync("presence.set", new { status = "away" });
+        Assert.NotNull(await other.ReceiveAsync("presence", m => m["status"]!.GetValue<string>() == "away"));
+        Assert.False((await other.ReceiveAsync("availability"))["online"]!.GetValue<bool>());
+
+        await admin.RequestAsync("canned.save", new { title = "Thanks", body = "Thank you!" });
+        await other.ReceiveAsync("canned.changed");
+    }
+
     /// <summary>A visitor that says hello, gives its name and address, and writes: its conversation's id.</summary>
     private static async Task<(Peer Visitor, long Conversation)> VisitorWritesAsync(Chat chat, string name, string email, string text)
     {
