@@ -61,6 +61,30 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task AVisitorGivesTheirNameAndEndsTheChat()
+    {
+        await using var chat = await Chat.CreateAsync();
+        await chat.StartServerAsync();
+        var token = await chat.AdminAsync();
+        await using var agent = await AgentAsync(chat, token);
+        await using var visitor = await VisitorAsync(chat);
+        await visitor.SendAsync(new { type = "hello", protocol = 1, page = new { url = "https://shop.example/" } });
+        await visitor.ReceiveAsync("welcome");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => visitor.RequestAsync("identify", new { name = "Kari", email = "kari@" }));
+        Assert.Equal("Kari", (await visitor.RequestAsync("identify", new { name = "Kari", email = "kari@example.com" }))!["name"]!.GetValue<string>());
+        Assert.Equal("Kari", (await agent.ReceiveAsync("visitor.updated"))["visitor"]!["name"]!.GetValue<string>());
+
+        var conversationId = Id((await visitor.RequestAsync("message", new { body = "Hello" }))!["conversation"]);
+        // Sent without a rid: the closed conversation comes before any reply would.
+        await visitor.SendAsync(new { type = "end" });
+        Assert.NotNull(await visitor.ReceiveAsync("conversation", m => m["conversation"]?["status"]?.GetValue<string>() == "closed"));
+        var ended = await agent.ReceiveAsync("conversation", m => m["conversation"]!["status"]!.GetValue<string>() == "closed");
+        Assert.Equal(conversationId, Id(ended["conversation"]));
+        Assert.Equal("Kari", ended["conversation"]!["visitorName"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task AgentsSignInUseTheirTokenAndSignOut()
     {
         await using var chat = await Chat.CreateAsync();
