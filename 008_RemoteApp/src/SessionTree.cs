@@ -83,8 +83,9 @@ internal sealed class SessionTree : TreeView
             if (ReferenceEquals(_dropTarget, value) || !IsHandleCreated)
                 return;
             _dropTarget = value;
-            // Passing zero clears the native drop highlight.
-            SendMessage(Handle, SelectItem, DropHighlight, value is null ? 0 : value.Handle);
+            // Passing zero clears the native drop highlight, which is the Windows tree view's own.
+            if (OperatingSystem.IsWindows())
+                SendMessage(Handle, SelectItem, DropHighlight, value is null ? 0 : value.Handle);
         }
     }
 
@@ -94,7 +95,10 @@ internal sealed class SessionTree : TreeView
     /// </summary>
     public void ScrollAtEdge(Point client)
     {
-        // One row height counts as the edge band at the top and at the bottom.
+        // One row height counts as the edge band at the top and at the bottom. The scroll is the
+        // Windows tree view's own message.
+        if (!OperatingSystem.IsWindows())
+            return;
         int edge = ItemHeight;
         if (client.Y < edge)
             SendMessage(Handle, VerticalScroll, 0, 0);
