@@ -1145,10 +1145,10 @@ internal sealed class MainForm : Form
     /// <summary>Says again what is chosen to be sent, one small picture to a box, each of them taken off on its own.</summary>
     private void ShowAttached()
     {
-        // The old thumbnails are disposed before the boxes are cleared, because images hold
-        // unmanaged memory.
-        foreach (Control box in _strip.Controls)
-            box.BackgroundImage?.Dispose();
+        // The old boxes are disposed with their thumbnails, because images hold unmanaged memory
+        // and a box left alive would paint its freed image.
+        foreach (Control box in _strip.Controls.Cast<Control>().ToList())
+            using (box.BackgroundImage) box.Dispose();
         _strip.Controls.Clear();
 
         var pictures = _shown is not null && _attached.TryGetValue(_shown.Key, out List<Attachment>? chosen)
