@@ -138,6 +138,19 @@ public sealed class SyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TextsOfTheSameSecondAreKeptInTheOrderTheyCameIn()
+    {
+        using var sync = Sync();
+        // Twilio's times are to the second: both come in at the start of one.
+        await Task.Delay(1000 - DateTime.UtcNow.Millisecond);
+        await InboundAsync("+447700900123", First, "One");
+        await InboundAsync("+447700900123", First, "Two");
+
+        await RoundAsync(sync);
+        Assert.Equal(["One", "Two"], _messages.Thread(First, "+447700900123").Select(m => m.Body));
+    }
+
+    [Fact]
     public async Task ARoundWithoutAnAccountOrWithAWrongTokenSaysSo()
     {
         using var sync = Sync();
