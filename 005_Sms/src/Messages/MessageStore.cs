@@ -127,8 +127,8 @@ public sealed class MessageStore
                 // Blocked parties are filtered per group, while messages already marked blocked
                 // are dropped before grouping and never count as unread.
                 if (blocked(group.Key)) continue;
-                // A group always holds at least one message, so MaxBy never returns null here.
-                var last = group.MaxBy(m => m.Time)!;
+                // The last of the thread: of the messages of the same second, the one kept last.
+                var last = group.OrderBy(m => m.Time).Last();
                 result.Add(new Conversation(
                     file.Number, group.Key, last.Copy(),
                     group.Count(m => !m.Read), group.Count()));
