@@ -71,9 +71,7 @@ public sealed partial class TwilioStandIn : IAsyncDisposable
         await using var standIn = await StartAsync(Option("--account", "AC" + new string('0', 32)), Option("--token", "token"),
             numbers.Count > 0 ? numbers : ["+15550100001"], int.Parse(Option("--port", "5481"), CultureInfo.InvariantCulture));
         Console.WriteLine($"Twilio stand-in on {standIn.Url} (Ctrl-C ends it)");
-        var done = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-        await done.Task;
+        await standIn._app.WaitForShutdownAsync();
     }
 
     private string NewSid(string prefix) => prefix + Interlocked.Increment(ref _next).ToString("x32", CultureInfo.InvariantCulture);
