@@ -9,23 +9,24 @@ namespace Remote.App;
 /// Navicat's connections, brought over from the file it exports them to (File, Export Connections: a .ncx file,
 /// one <c>Connection</c> element each): MySQL, MariaDB, PostgreSQL, SQL Server and SQLite, each with the SSH
 /// session its tunnel goes through, made for it or found among the sessions already here.  The passwords in the
-/// file are encrypted Navicat's own way and are not read: they are asked for on the first connection.
+/// file, encrypted Navicat's own way, are read (<see cref="Password"/>) and kept as every password here is; one that
+/// cannot be read is asked for on the first connection.
 /// </summary>
-internal sealed class NavicatImportDialog : ImportDialog
+internal sealed partial class NavicatImportDialog : ImportDialog
 {
 	private readonly AppServices _services;
 
 	/// <summary>A connection as Navicat exports it, and the SSH session its tunnel goes through, if any.</summary>
 	private sealed record Found(string Name, SessionProtocol? Protocol, string Kind, string Host, int Port, string User, string Database,
-		bool Tls, Tunnel? Through);
+		bool Tls, Tunnel? Through, string? Password);
 
 	private sealed record Tunnel(string Host, int Port, string User, string Key);
 
 	public NavicatImportDialog(AppServices services)
 		: base("Import from Navicat",
 			"Navicat's connections, as it exports them (File, Export Connections: a .ncx file). MySQL, MariaDB, PostgreSQL, SQL Server " +
-			"and SQLite come over, with the SSH sessions their tunnels go through. Passwords in the file are encrypted Navicat's own way " +
-			"and are not read here: each is asked for on the first connection, and can be saved then.",
+			"and SQLite come over, with the SSH sessions their tunnels go through, and the passwords exported with them; one that cannot " +
+			"be read is asked for on the first connection, and can be saved then.",
 			"Navicat", ("Connection", 190), ("Kind", 90), ("Host", 170), ("Through SSH", 160))
 	{
 		_services = services;
@@ -83,7 +84,7 @@ internal sealed class NavicatImportDialog : ImportDialog
 					Value("SSH_AuthenMethod").Equals("PUBLICKEY", StringComparison.OrdinalIgnoreCase) ? Value("SSH_PrivateKey") : "")
 				: null;
 			found.Add(new Found(Value("ConnectionName"), protocol, kind, Value("Host"), Number("Port"), Value("UserName"), database,
-				Value("SSL").Equals("true", StringComparison.OrdinalIgnoreCase), through));
+				Value("SSL").Equals("true", StringComparison.OrdinalIgnoreCase), through, Password(Value("Password"))));
 		}
 		return found;
 	}
@@ -91,7 +92,7 @@ internal sealed class NavicatImportDialog : ImportDialog
 	protected override void Import(IReadOnlyList<object> ticked, string folder)
 	{
 		var saved = new List<SessionProfile>();
-		var tunnels = 0;
+		var (tunnels, withPassword) = (0, 0);
 		foreach (var connection in ticked.OfType<Found>())
 		{
 			Guid? through = null;
@@ -118,10 +119,11 @@ internal sealed class NavicatImportDialog : ImportDialog
 			{
 				Host = connection.Host, Port = connection.Port, Username = connection.User, Database = connection.Database,
 				DatabaseTls = connection.Tls ? DatabaseTls.Require : DatabaseTls.Prefer, TunnelThrough = through,
+				Password = connection.Password is null ? kept?.Password : _services.Secrets.Protect(connection.Password),
 			});
+			if (connection.Password is not null) withPassword++;
 		}
 		_services.Sessions.SaveAll(saved);
-		// A password Navicat exported is encrypted its own way, and none is brought over.
-		Imported = (saved.Count, tunnels, 0);
+		Imported = (saved.Count, tunnels, withPassword);
 	}
 }

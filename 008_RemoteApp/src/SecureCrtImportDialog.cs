@@ -8,21 +8,21 @@ namespace Remote.App;
 /// <summary>
 /// SecureCRT's SSH sessions, brought over from what it keeps them in: the settings it exports (an XML file of
 /// nested keys, the sessions under "Sessions") or its session files (one .ini a session, in folders).  A session
-/// already brought over is brought up to date.  The passwords SecureCRT keeps are encrypted its own way and are
-/// not read: they are asked for on the first connection.
+/// already brought over is brought up to date.  The passwords SecureCRT keeps, encrypted its own way, are read
+/// (<see cref="Password"/>) and kept as every password here is; one that cannot be read is asked for on the first connection.
 /// </summary>
 internal sealed partial class SecureCrtImportDialog : ImportDialog
 {
 	private readonly AppServices _services;
 
 	/// <summary>A session as SecureCRT keeps it.</summary>
-	private sealed record Found(string Folder, string Name, string Protocol, string Host, int Port, string User, string Key);
+	private sealed record Found(string Folder, string Name, string Protocol, string Host, int Port, string User, string Key, string? Password);
 
 	public SecureCrtImportDialog(AppServices services)
 		: base("Import from SecureCRT",
 			"SecureCRT's SSH sessions: choose the settings it exported (File, Export Settings: an .xml file), its session files (.ini), " +
-			"or the Sessions folder of its configuration. Passwords SecureCRT saved are encrypted its own way and are not read here: " +
-			"each is asked for on the session's first connection, and can be saved then.",
+			"or the Sessions folder of its configuration. Passwords SecureCRT saved come too; one it keeps under a passphrase of your own " +
+			"is asked for on the session's first connection, and can be saved then.",
 			"SecureCRT", ("Session", 190), ("Folder", 150), ("Host", 170), ("", 110))
 	{
 		_services = services;
@@ -107,12 +107,13 @@ internal sealed partial class SecureCrtImportDialog : ImportDialog
 		var protocol = values.GetValueOrDefault("Protocol Name") ?? "SSH2";
 		var port = number(values.GetValueOrDefault($"[{protocol}] Port") ?? values.GetValueOrDefault("Port") ?? "");
 		return new Found(folder, name, protocol, values.GetValueOrDefault("Hostname") ?? "", port > 0 ? port : 22,
-			values.GetValueOrDefault("Username") ?? "", values.GetValueOrDefault("Identity Filename V2") ?? values.GetValueOrDefault("Identity Filename") ?? "");
+			values.GetValueOrDefault("Username") ?? "", values.GetValueOrDefault("Identity Filename V2") ?? values.GetValueOrDefault("Identity Filename") ?? "",
+			Password(values.GetValueOrDefault("Password V2"), values.GetValueOrDefault("Password")));
 	}
 
 	protected override void Import(IReadOnlyList<object> ticked, string folder)
 	{
-		var (added, merged) = (0, 0);
+		var (added, merged, withPassword) = (0, 0, 0);
 		var saved = new List<SessionProfile>();
 		foreach (var session in ticked.OfType<Found>())
 		{
@@ -123,12 +124,13 @@ internal sealed partial class SecureCrtImportDialog : ImportDialog
 			{
 				Host = session.Host, Port = session.Port, Username = session.User,
 				AuthType = key is null ? AuthenticationType.Password : AuthenticationType.PublicKey, PrivateKeyPath = key,
+				Password = session.Password is null ? kept?.Password : _services.Secrets.Protect(session.Password),
 			});
+			if (session.Password is not null) withPassword++;
 			if (kept is null) added++;
 			else merged++;
 		}
 		_services.Sessions.SaveAll(saved);
-		// A password SecureCRT kept is encrypted its own way, and none is brought over.
-		Imported = (added + merged, merged, 0);
+		Imported = (added + merged, merged, withPassword);
 	}
 }
