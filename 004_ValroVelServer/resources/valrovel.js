@@ -124,8 +124,9 @@
     render();
   }
 
-  function load() {
-    return fetch(base + '/widget/config').then(function (r) { return r.json(); }).then(apply);
+  // A design just published is asked of the server itself, not of the browser's cache.
+  function load(cache) {
+    return fetch(base + '/widget/config', { cache: cache }).then(function (r) { return r.json(); }).then(apply);
   }
 
   function request(message) {
@@ -226,8 +227,9 @@
     var typed = given(phone);
     if (!typed) return Promise.resolve(undefined);
     var digits = typed.replace(/[^0-9]/g, '');
-    var code = callingCodes.match(new RegExp(config.prechat.phoneCountry + '([0-9]+)'));
-    var number = typed.charAt(0) === '+' ? '+' + digits : '+' + (code ? code[1] : '') + digits.replace(/^0/, '');
+    var code = (callingCodes.match(new RegExp(config.prechat.phoneCountry + '([0-9]+)')) || [])[1] || '';
+    // The calling code typed without its plus is not put in again; a leading 0 (the trunk prefix) is dropped.
+    var number = typed.charAt(0) === '+' ? '+' + digits : '+' + code + digits.replace(new RegExp('^(0|' + code + ')'), '');
     return request({ type: 'phone.check', phone: number }).then(function (data) {
       if (!data.valid) throw new Error('That phone number does not look right.');
       phone.value = data.phone;
@@ -311,7 +313,7 @@
           render();
           break;
         case 'design':
-          load();
+          load('no-cache');
           break;
         case 'navigate':
           if (/^https?:/.test(message.url)) location.href = message.url;

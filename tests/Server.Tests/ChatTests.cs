@@ -221,11 +221,11 @@ public class ChatTests
         var token = await chat.AdminAsync();
         async Task<JsonNode> Api(string action, object body, HttpStatusCode status = HttpStatusCode.OK) => (await chat.ApiAsync(action, body, status, token))["data"]!;
 
-        // A PNG, uploaded under the name the design's asset fields take.
+        // A PNG uploaded under its own name is served at its url, and a design takes it as the logo.
         var png = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3 };
-        var asset = (await Api("asset.upload", new { name = "0a1b2c3d.png", data = Convert.ToBase64String(png) }))["asset"]!;
+        var asset = (await Api("asset.upload", new { name = "logo-orange.png", data = Convert.ToBase64String(png) }))["asset"]!;
         var file = asset["fileName"]!.GetValue<string>();
-        Assert.Equal(png, await chat.Http.GetByteArrayAsync(chat.Base + "/assets/" + file));
+        Assert.Equal(png, await chat.Http.GetByteArrayAsync($"http://127.0.0.1:{chat.Port}" + asset["url"]!.GetValue<string>()));
         Assert.Equal(HttpStatusCode.NotFound, (await chat.Http.GetAsync(chat.Base + "/assets/99-0a1b2c3d.png")).StatusCode);
         await chat.ApiAsync("asset.upload", new { name = "x.png", data = "bm90IGFuIGltYWdl" }, HttpStatusCode.BadRequest, token);
 

@@ -68,6 +68,7 @@
     if (socket) { socket.onclose = null; socket.close(); socket = null; }
     show('chats');
     $('notice').hidden = true;
+    say($('login'), '');
     showSignIn();
   }
 
@@ -173,6 +174,7 @@
         break;
       case 'session.ended':
         signedOut();
+        say($('login'), message.reason);
         break;
     }
   }
@@ -335,6 +337,9 @@
     e.preventDefault();
     var text = $('text').value.trim();
     if (!text || !current) return;
+    // "/shortcut" alone is put in as its canned answer, to be sent as it is or changed first.
+    var typed = canned.filter(function (c) { return c.shortcut && '/' + c.shortcut.toLowerCase() === text.toLowerCase(); })[0];
+    if (typed) { cannedUsed = typed; $('text').value = typed.body; return; }
     stopTyping();
     $('text').value = '';
     // Sent as the canned answer when it went out as it was put in.
@@ -614,12 +619,14 @@
     var list = el('div'), assets = el('div'), frame = el('iframe', { class: 'preview', src: 'preview', title: 'The widget on a page' });
     var editor = form([['note', 'Note'], ['config', 'The design (JSON)', 'textarea']], {}, ['Preview', 'Save', 'Save and publish'], function (v, f, pressed) {
       var config = JSON.parse(v.config || 'null');
-      if (pressed === 'Preview') return request('design.preview', { config: config }).then(function (d) { preview(d); return d.problems.join(' ') || 'Shown in the preview.'; });
+      if (pressed === 'Preview') return request('design.preview', { config: config }).then(function (d) { preview(d); return (d.problems.join(' ') || 'Shown in the preview.') + kept(d); });
       return request('design.save', { config: config, note: v.note, publish: pressed === 'Save and publish' }).then(function (d) {
         loadList();
-        return 'Saved as version ' + d.design.version + (d.design.status === 'published' ? ', and published.' : '.');
+        return 'Saved as version ' + d.design.version + (d.design.status === 'published' ? ', and published.' : '.') + kept(d);
       });
     });
+    // What the licence shows at the built-in design's values, whatever the design says.
+    function kept(d) { return d.locked.length ? ' The licence keeps these at their defaults: ' + d.locked.join(', ') + '.' : ''; }
     editor.elements.config.rows = 16;
     function edit(d) { editor.fill({ note: d.design ? d.design.note : 'From the built-in design', config: JSON.stringify(d.design ? d.design.config : d.config, null, 2) }); }
     function preview(d) { frame.contentWindow.postMessage({ design: { config: d.effective, css: d.css } }, location.origin); }

@@ -21,7 +21,7 @@ namespace ValroVel.Server.Chat;
 ///   /valrovel.js         the widget a visitor downloads
 ///   /widget/config       the look of the chat
 ///   /widget/flags.png    the prompt's two-flag picture
-///   /assets/{id}-{name}  a file the design uses (logo, background, sound)
+///   /assets/{fileName}   a file the design uses (logo, background, sound)
 ///   /files/{id}          a chat attachment (by agent, by token)
 ///   /dashboard/          the agents' dashboard, its preview, its pages and its files
 ///   /twilio/sms          an inbound SMS
@@ -490,8 +490,8 @@ internal sealed class Endpoints
             return;
         }
 
-        // "{id}-{name}". The file's id is what answers; the name must match it, and lets a
-        // browser save it under its own. Checked against the same expression DesignCompiler
+        // "{id}-{8 hex digits of its SHA-256}.{ext}". The file's id is what answers; the name must
+        // match it. Checked against the same expression DesignCompiler
         // fingerprints by, so one only ever asks for what another considers valid.
         int dash = fileName.IndexOf('-');
         // The pattern is tested first, so the id is parsed only from a name it accepts.
