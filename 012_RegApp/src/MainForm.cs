@@ -482,6 +482,14 @@ internal sealed partial class MainForm : AppForm
         // The default value has no name to rename, and indices beyond the loaded values are
         // refused.
         _values.BeforeLabelEdit += (_, e) => e.CancelEdit = _values.Edited(e.Item) is not { IsDefault: false };
+        // Mono's list starts that edit from a click on the selected row after MouseDown, and fails when it is
+        // cancelled there: while the default value is selected, a click offers no edit.
+        _values.MouseDown += (_, _) =>
+        {
+            if (_values.Selected is not { IsDefault: true }) return;
+            _values.LabelEdit = false;
+            Ui.Post(_values, () => _values.LabelEdit = true);
+        };
         _values.AfterLabelEdit += (_, e) =>
         {
             e.CancelEdit = true;
