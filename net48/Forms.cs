@@ -1,7 +1,8 @@
 // Windows Forms members of newer .NET that .NET Framework's lacks, or Mono's. There is no dark mode there: the colour mode stays
 // Classic whatever is asked, a text box keeps its placeholder text without showing it, and a folder dialog opens at
 // its initial folder by choosing it. A button that closes a modal form leaves it open, as on .NET, when its Click handler
-// sets DialogResult back to None (Button, at the end).
+// sets DialogResult back to None (Button, at the end); a grid draws, binds and edits under Mono as on .NET (DataGridView,
+// after it).
 using System.Runtime.CompilerServices;
 
 namespace System.Windows.Forms
@@ -97,5 +98,52 @@ internal class Button : System.Windows.Forms.Button
         };
         form.Closing += clicked;
         form.DialogResult = result;
+    }
+}
+
+/// <summary>
+/// The programs' grids (this stands before Windows Forms' own for their <c>DataGridView</c>), where Mono's grid does
+/// otherwise than .NET's. A default cell style given without the colours of selected cells keeps them empty, where
+/// .NET gives them its own, so the current cell was drawn with no text: it is given them. The grid binds itself again
+/// as it is put on a form and as its window is made: it begins an edit there (EditOnEnter), which makes the row for new
+/// entries into an empty row of its own, and it takes that row away and puts it back, telling of a removal while its
+/// last row seems gone; so it binds with no edit begun, and that removal is not told. And it begins the edit of a row
+/// as the row is added, before the row holds its values, so that the edit showed nothing and gave that back to the
+/// cell: a value put into the current cell while its edit is unchanged is shown in the edit.
+/// </summary>
+internal class DataGridView : System.Windows.Forms.DataGridView
+{
+    private static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
+    private bool _binding;
+
+    protected override void OnDefaultCellStyleChanged(EventArgs e)
+    {
+        if (Mono && DefaultCellStyle.SelectionBackColor.IsEmpty) DefaultCellStyle.SelectionBackColor = SystemColors.Highlight;
+        if (Mono && DefaultCellStyle.SelectionForeColor.IsEmpty) DefaultCellStyle.SelectionForeColor = SystemColors.HighlightText;
+        base.OnDefaultCellStyleChanged(e);
+    }
+
+    protected override void OnBindingContextChanged(EventArgs e) => Bind(() => base.OnBindingContextChanged(e));
+
+    protected override void OnHandleCreated(EventArgs e) => Bind(() => base.OnHandleCreated(e));
+
+    private void Bind(Action bind)
+    {
+        var mode = EditMode;
+        if (Mono) (_binding, EditMode) = (true, DataGridViewEditMode.EditProgrammatically);
+        try { bind(); }
+        finally { (_binding, EditMode) = (false, mode); }
+    }
+
+    protected override void OnRowsRemoved(DataGridViewRowsRemovedEventArgs e)
+    {
+        if (!_binding) base.OnRowsRemoved(e);
+    }
+
+    protected override void OnCellValueChanged(DataGridViewCellEventArgs e)
+    {
+        if (Mono && IsCurrentCellInEditMode && !IsCurrentCellDirty && CurrentCellAddress == new Point(e.ColumnIndex, e.RowIndex)
+            && EditingControl?.Text != Convert.ToString(CurrentCell.FormattedValue)) RefreshEdit();
+        base.OnCellValueChanged(e);
     }
 }

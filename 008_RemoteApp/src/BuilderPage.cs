@@ -454,9 +454,6 @@ internal sealed class BuilderPage : DatabasePage, ISqlCatalog
 
             for (var i = 0; i < values.Count; i++)
                 grid.Rows[grid.Rows.Add(values[i])].Tag = clause == "FROM" ? _design.Joins[i] : null;
-            // Mono's grid begins the edit of a row as it is added, before the row holds its values,
-            // and would write the empty box back into it: the edit shows what the cell holds.
-            grid.RefreshEdit();
         }
         finally { _filling = false; }
     }
@@ -804,7 +801,7 @@ internal sealed class BuilderPage : DatabasePage, ISqlCatalog
         // them.
         foreach (var column in _grids.Values.SelectMany(grid => grid.Columns.OfType<DataGridViewComboBoxColumn>()
                      .Where(column => Equals(column.Tag, GridChoices.Free))))
-            column.Items.AddRange(names.Where(name => !column.Items.Contains(name)).Cast<object>().ToArray());
+            GridChoices.Offer(column, [.. column.Items.Cast<object>(), .. names.Where(name => !column.Items.Contains(name))]);
     }
 
     /// <summary>Gives a table the name that it is called by in this query.</summary>

@@ -154,7 +154,7 @@ namespace Remote.App
 
         // ---- IDataGridViewEditingControl --------------------------------------
 
-        public DataGridView? EditingControlDataGridView { get; set; }
+        public System.Windows.Forms.DataGridView? EditingControlDataGridView { get; set; }
         public object? EditingControlFormattedValue
         {
             get
@@ -277,7 +277,7 @@ namespace Remote.App
 
         // ---- IDataGridViewEditingControl --------------------------------------
 
-        public DataGridView? EditingControlDataGridView { get; set; }
+        public System.Windows.Forms.DataGridView? EditingControlDataGridView { get; set; }
         public object? EditingControlFormattedValue
         {
             // An unchecked box means null and is passed on as "". Otherwise the value is written

@@ -143,7 +143,7 @@ static class GridChoices {
         column.Items.AddRange( choices );
     }
 
-    static void LetGo( DataGridView grid ) {
+    static void LetGo( System.Windows.Forms.DataGridView grid ) {
         grid.EndEdit();
         if ( grid.EditingControl is ComboBox { SelectedItem: null } left ) {
             left.Items.Add( "" );
