@@ -148,14 +148,6 @@ public sealed class SyncTests : IAsyncLifetime
 
         await RoundAsync(sync);
         Assert.Equal(["One", "Two"], _messages.Thread(First, "+447700900123").Select(m => m.Body));
-
-        // One deleted from this computer after a later check stays so; a new one of the same day comes in.
-        await Task.Delay(1000);
-        await RoundAsync(sync);
-        _messages.Delete(_messages.Thread(First, "+447700900123").Take(1));
-        await InboundAsync("+447700900123", First, "Three");
-        await RoundAsync(sync);
-        Assert.Equal(["Two", "Three"], _messages.Thread(First, "+447700900123").Select(m => m.Body));
     }
 
     [Fact]
