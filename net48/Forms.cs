@@ -109,12 +109,15 @@ internal class Button : System.Windows.Forms.Button
 /// entries into an empty row of its own, and it takes that row away and puts it back, telling of a removal while its
 /// last row seems gone; so it binds with no edit begun, and that removal is not told. And it begins the edit of a row
 /// as the row is added, before the row holds its values, so that the edit showed nothing and gave that back to the
-/// cell: a value put into the current cell while its edit is unchanged is shown in the edit.
+/// cell: a value put into the current cell while its edit is unchanged is shown in the edit. A value typed into the row
+/// for new entries is committed, and told, while the row is still that row, and the row becomes a real one only after,
+/// with no word of it, where .NET tells it of a real row: so it is told again as the next row is entered.
 /// </summary>
 internal class DataGridView : System.Windows.Forms.DataGridView
 {
     private static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
     private bool _binding;
+    private DataGridViewCellEventArgs? _newRowValue;
 
     protected override void OnDefaultCellStyleChanged(EventArgs e)
     {
@@ -144,6 +147,14 @@ internal class DataGridView : System.Windows.Forms.DataGridView
     {
         if (Mono && IsCurrentCellInEditMode && !IsCurrentCellDirty && CurrentCellAddress == new Point(e.ColumnIndex, e.RowIndex)
             && EditingControl?.Text != Convert.ToString(CurrentCell.FormattedValue)) RefreshEdit();
+        if (Mono && e.RowIndex >= 0 && e.RowIndex == NewRowIndex) _newRowValue = e;
         base.OnCellValueChanged(e);
+    }
+
+    protected override void OnRowEnter(DataGridViewCellEventArgs e)
+    {
+        if (_newRowValue is { } value && value.RowIndex != NewRowIndex) base.OnCellValueChanged(value);
+        _newRowValue = null;
+        base.OnRowEnter(e);
     }
 }
