@@ -111,11 +111,17 @@ internal class Button : System.Windows.Forms.Button
 /// as the row is added, before the row holds its values, so that the edit showed nothing and gave that back to the
 /// cell: a value put into the current cell while its edit is unchanged is shown in the edit. A value typed into the row
 /// for new entries is committed, and told, while the row is still that row, and the row becomes a real one only after,
-/// with no word of it, where .NET tells it of a real row: so it is told again as the next row is entered.
+/// with no word of it, where .NET tells it of a real row: so it is told again as the next row is entered. Nor does it
+/// raise DefaultValuesNeeded as the row for new entries is entered, and it reads the cells of that row as empty whatever
+/// they hold, a check box's too as it is ticked: so that event is raised as the row is entered, and what its cells hold
+/// is shown, a check box's as its edited value. A check box is edited with no control of its own, so its edit is not
+/// refreshed.
 /// </summary>
 internal class DataGridView : System.Windows.Forms.DataGridView
 {
     private static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
+    private static readonly System.Reflection.FieldInfo? StoredValue =
+        typeof(DataGridViewCell).GetField("valuex", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
     private bool _binding;
     private DataGridViewCellEventArgs? _newRowValue;
 
@@ -146,15 +152,32 @@ internal class DataGridView : System.Windows.Forms.DataGridView
     protected override void OnCellValueChanged(DataGridViewCellEventArgs e)
     {
         if (Mono && IsCurrentCellInEditMode && !IsCurrentCellDirty && CurrentCellAddress == new Point(e.ColumnIndex, e.RowIndex)
-            && EditingControl?.Text != Convert.ToString(CurrentCell.FormattedValue)) RefreshEdit();
+            && EditingControl is { } editing && editing.Text != Convert.ToString(CurrentCell.FormattedValue)) RefreshEdit();
         if (Mono && e.RowIndex >= 0 && e.RowIndex == NewRowIndex) _newRowValue = e;
         base.OnCellValueChanged(e);
+    }
+
+    protected override void OnCellFormatting(DataGridViewCellFormattingEventArgs e)
+    {
+        if (NewRowValue(e.RowIndex, e.ColumnIndex) is { } value) e.Value = value;
+        base.OnCellFormatting(e);
     }
 
     protected override void OnRowEnter(DataGridViewCellEventArgs e)
     {
         if (_newRowValue is { } value && value.RowIndex != NewRowIndex) base.OnCellValueChanged(value);
         _newRowValue = null;
+        if (Mono && e.RowIndex >= 0 && e.RowIndex == NewRowIndex)
+        {
+            OnDefaultValuesNeeded(new DataGridViewRowEventArgs(Rows[e.RowIndex]));
+            foreach (DataGridViewCell cell in Rows[e.RowIndex].Cells)
+                if (cell is IDataGridViewEditingCell box && NewRowValue(e.RowIndex, cell.ColumnIndex) is { } given && cell.FormattedValueType.IsInstanceOfType(given))
+                    (box.EditingCellFormattedValue, box.EditingCellValueChanged) = (given, true);
+        }
         base.OnRowEnter(e);
     }
+
+    /// <summary>The value put into a cell of the row for new entries, which Mono's cell keeps but reads as empty while the row is that row.</summary>
+    private object? NewRowValue(int row, int column) =>
+        Mono && row >= 0 && row == NewRowIndex && column >= 0 ? StoredValue?.GetValue(Rows[row].Cells[column]) : null;
 }
