@@ -392,6 +392,7 @@ internal sealed class ProductTile : Control {
     if (e.KeyCode is Keys.Enter or Keys.Space) AboutUi.Open(_product.Url);
     base.OnKeyDown(e);
   }
+  protected override bool IsInputKey(Keys keyData) => keyData == Keys.Enter || base.IsInputKey(keyData);
 
   protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
   protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
