@@ -1555,9 +1555,9 @@ internal sealed class Hub
         var conversation = RelayTarget(agent, picked, out var problem);
         if (conversation is null)
         {
-            // Two chats in play: hold the text until the intended one is known, rather than
+            // Two chats could be meant: hold the text until the intended one is known, rather than
             // leaving it to chance.
-            if (picked is null && text.Length > 0 && RelayInPlay(agent).Count > 1)
+            if (picked is null && text.Length > 0 && problem is not null && problem.StartsWith("Which chat", StringComparison.Ordinal))
             {
                 _relayHeld[agent.Id] = (text, sid, Clock.Now);
             }
