@@ -436,6 +436,8 @@ internal sealed class ServerConfig
             else
                 errors.Add($"server.listen: \"{item}\" is not an address:port (use [::]:8443 for IPv6).");
         }
+        if (listen.Count == 0)
+            errors.Add($"server.listen must name at least one address:port, e.g. 127.0.0.1:8181{values.Where("server.listen")}.");
 
         // dns.fallback_servers: where lookups fall back to when the OS has no
         // resolver of its own - or nowhere
