@@ -432,8 +432,8 @@ public sealed class BackupStore
 
             if (text.StartsWith("; Taken: ", StringComparison.Ordinal))
             {
-                DateTimeOffset.TryParse(text["; Taken: ".Length..], CultureInfo.InvariantCulture,
-                    DateTimeStyles.RoundtripKind, out taken);
+                if (DateTimeOffset.TryParse(text["; Taken: ".Length..], CultureInfo.InvariantCulture,
+                    DateTimeStyles.RoundtripKind, out var parsed)) taken = parsed;
             }
             else if (text.StartsWith("; Before: ", StringComparison.Ordinal))
             {
