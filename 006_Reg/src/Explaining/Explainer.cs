@@ -682,9 +682,9 @@ public static partial class Explainer
         if (parent.Equals(@"HKLM\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces", StringComparison.OrdinalIgnoreCase))
             return Display(new RegPath(Hive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\" + name + @"\Connection"), "Name");
 
-        // Six parts means HKLM\SYSTEM\CurrentControlSet\Control\Class\{class}\0000, a driver
+        // Seven parts means HKLM\SYSTEM\CurrentControlSet\Control\Class\{class}\0000, a driver
         // instance.
-        if (parts.Length == 6 && parent.StartsWith(@"HKLM\SYSTEM\CurrentControlSet\Control\Class\", StringComparison.OrdinalIgnoreCase)
+        if (parts.Length == 7 && parent.StartsWith(@"HKLM\SYSTEM\CurrentControlSet\Control\Class\", StringComparison.OrdinalIgnoreCase)
             && name.All(char.IsAsciiDigit))
             return Display(key, "DriverDesc");
 
