@@ -150,13 +150,14 @@ public sealed partial class ScriptParser {
             }
         }
 
+        bool wasHive = key.IsHive;
         key = View(key, view, args[2]);
         int line = LineOf(args[0].Start);
         // /va wins over /v and /ve when both are given, and a key delete is then not made.
         if (allValues) { _script.Operations.Add(new DeleteAllValues(line, key)); return; }
         if (value != null) { _script.Operations.Add(new DeleteValue(line, key, value)); return; }
         // Only a whole key delete is refused on a hive; its values may still be deleted.
-        if (key.IsHive) { Error(args[2].Start, args[2].Length, "A hive cannot be deleted."); return; }
+        if (wasHive || key.IsHive) { Error(args[2].Start, args[2].Length, "A hive cannot be deleted."); return; }
         _script.Operations.Add(new DeleteKey(line, key));
     }
 
