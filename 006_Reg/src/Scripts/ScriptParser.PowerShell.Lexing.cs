@@ -91,7 +91,7 @@ public sealed partial class ScriptParser {
                         typeEnd++;
                     } while (typeEnd < _text.Length && types > 0 && _text[typeEnd] is not ('\n' or '\r'));
                     // The brackets are dropped and the name trimmed: [ byte[] ] gives byte[].
-                    tokens.Add(new PsToken(PsKind.TypeName, i, typeEnd - i, _text[(i + 1)..(typeEnd - 1)].Trim()));
+                    tokens.Add(new PsToken(PsKind.TypeName, i, typeEnd - i, _text[(i + 1)..(types == 0 ? typeEnd - 1 : typeEnd)].Trim()));
                     Add(i, typeEnd - i, TokenKind.TypeTag);
                     i = typeEnd; continue;
                 }
