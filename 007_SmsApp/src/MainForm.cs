@@ -1000,7 +1000,7 @@ internal sealed class MainForm : Form
             _attached.Remove(entry.Key);
             ShowAttached();
             _text.ReadOnly = false;
-            _text.Clear();
+            if (_shown?.Key == entry.Key) _text.Clear();
             if (_newConversation?.Key == entry.Key) _newConversation = null;
             ShowAll(entry.Key);
             _thread.ScrollToEnd();
