@@ -45,7 +45,6 @@ internal sealed class BuilderPage : DatabasePage, ISqlCatalog
     private static readonly string[] Clauses = ["SELECT", "FROM", "WHERE", "GROUP BY", "HAVING", "ORDER BY", "LIMIT"];
     private QueryDesign _design;
     private ScriptPage? _script;
-    private bool _own = true;          // the SQL in the script is from here, and may be replaced by another reading of it here
     private string _statement = "";    // what is in it, so that it is not replaced for what the user typed after
     private bool _written;             // the SQL was written by the user, and is to stay as it is typed
     private int _readings;             // which reading of the SQL has been asked for last, so that an answer to an older one does not stand
@@ -90,9 +89,6 @@ internal sealed class BuilderPage : DatabasePage, ISqlCatalog
             Dock = DockStyle.Fill
         };
         _script = from;
-        // A script passed in is not the page's own, so Build swaps only its own statement in it,
-        // never writes over it.
-        _own = from == null;
         _statement = statement;
 
         _says = new Label { AutoSize = true, Location = new Point(Ui.Px(8), Ui.Px(5)) };
@@ -847,19 +843,17 @@ internal sealed class BuilderPage : DatabasePage, ISqlCatalog
         // stored _statement when the script is checked for changes.
         var sql = _written ? _sql.Code.Replace("\r\n", "\n", StringComparison.Ordinal).Trim() : _design.Sql();
         if (sql.Length == 0 || !View.IsConnected) return null;
-        // The earlier script is reused when it is still open and either was made here, or still
-        // holds the statement this page last put in it. Swap replaces that statement there and
-        // fails when the user has changed it, and then a new script is opened.
-        if (_script is { } again && View.Pages.Contains(again) && (_own || again.Swap(_statement, sql)))
+        // The earlier script is reused when it is still open and still holds the statement this
+        // page last put in it. Swap replaces that statement there and fails when the user has
+        // changed it, and then a new script is opened.
+        if (_script is { } again && View.Pages.Contains(again) && again.Swap(_statement, sql))
         {
             View.Front(again);
-            // In a script made elsewhere, Swap has already put the new statement in place.
-            if (_own) again.Write(sql);
+            // Swap has already put the new statement in place.
         }
         else
         {
             _script = View.NewScript(Database);
-            _own = true;
             _script.Write(sql);
         }
         // The statement is remembered, so the next Build can tell whether the script still holds
