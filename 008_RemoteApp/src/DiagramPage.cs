@@ -238,13 +238,13 @@ internal sealed partial class DiagramPage : DatabasePage
                     .ToList();
                 // Reading the tables first places them wherever the canvas puts them; the stored
                 // places are then set on top of that.
-                await ReadAsync([.. there.Select(place => place.Entry!.Path)], false);
+                bool read = await ReadAsync([.. there.Select(place => place.Entry!.Path)], false);
                 foreach (var (entry, x, y) in there)
                     if (_schema.Tables.FirstOrDefault(table => table.Path == entry!.Path) is { } table)
                         _canvas.PutAt(table, x, y);
                 // The places are written back at once, so those of tables that have gone are
-                // dropped from the store.
-                Keep();
+                // dropped from the store; only when every table was read.
+                if (read) Keep();
             }
             else if (_known.Count is > 0 and <= 30)
                 await ReadAsync([.. _known.Select(table => table.Path)], true);
