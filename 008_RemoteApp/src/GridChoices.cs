@@ -97,6 +97,9 @@ static class GridChoices {
                 combo.DropDownStyle = grid.CurrentCell?.OwningColumn?.Tag == Free
                     ? ComboBoxStyle.DropDown
                     : ComboBoxStyle.DropDownList;
+                // The editing control is reused, so the handler is attached only once.
+                combo.TextUpdate -= TypedIntoCombo;
+                combo.TextUpdate += TypedIntoCombo;
             }
         };
 
@@ -152,4 +155,12 @@ static class GridChoices {
     }
 
     public static readonly object Free = new();
+
+    // Text typed into a combo marks the cell dirty, as a change of selection does.
+    private static void TypedIntoCombo( object? sender, EventArgs e ) {
+        if ( sender is DataGridViewComboBoxEditingControl { EditingControlDataGridView: { } grid } control ) {
+            control.EditingControlValueChanged = true;
+            grid.NotifyCurrentCellDirty( true );
+        }
+    }
 }
