@@ -253,7 +253,7 @@ partial class MainForm
         var known = view.KnownTables(database);
         // Schema folders appear when tables and views together span more than one schema, so both
         // groups of a database are split the same way.
-        var schemas = (known ?? Array.Empty<TableEntry>()).Select(table => table.Path.Schema)
+        var schemas = group != ObjectGroup.Queries && (known ?? Array.Empty<TableEntry>()).Select(table => table.Path.Schema)
             .Concat(objects.Select(item => item.Schema)).Distinct(StringComparer.Ordinal).Count() > 1;
         foreach (var schema in objects.Select(item => item.Schema).Distinct(StringComparer.Ordinal)
             .Order(StringComparer.OrdinalIgnoreCase).ToList())
