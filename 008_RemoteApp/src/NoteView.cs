@@ -60,9 +60,27 @@ internal sealed partial class NoteView : Control
     }
 
     /// <summary>Everything shown, line by line, as plain text.</summary>
-    public string PlainText() => string.Join("\r\n", _ops.OfType<Words>().GroupBy(op => op.Bounds.Top)
-        .OrderBy(line => line.Key)
+    public string PlainText() => string.Join("\r\n", Lines(_ops.OfType<Words>())
         .Select(line => string.Concat(line.OrderBy(op => op.Bounds.Left).Select(op => op.Text)).TrimEnd()));
+
+    /// <summary>Words whose heights overlap share a line, whatever their size.</summary>
+    private static IEnumerable<List<Words>> Lines(IEnumerable<Words> words)
+    {
+        var line = new List<Words>();
+        var bottom = int.MinValue;
+        foreach (var op in words.OrderBy(op => op.Bounds.Top))
+        {
+            if (line.Count > 0 && op.Bounds.Top >= bottom)
+            {
+                yield return line;
+                line = [];
+            }
+            line.Add(op);
+            bottom = Math.Max(bottom, op.Bounds.Bottom);
+        }
+        if (line.Count > 0)
+            yield return line;
+    }
 
     /// <summary>The words a click reaches, for a test that cannot go through the mouse.</summary>
     internal IReadOnlyList<string> Clickable => [.. _ops.Where(op => op.Click is not null).Select(op => op.Name)];
