@@ -232,11 +232,12 @@ internal sealed class PropertiesDialog : Form
         {
             uint set = 0, clear = 0;
             for (var b = 0; b < 9; b++)
-                if (_bits[b].CheckState != _initial[b])
+                if (_touched[b] || _bits[b].CheckState != _initial[b])
                 {
-                    // Only boxes that differ from their baseline become requests. For example, a
-                    // mixed box that is ticked adds its bit to set, a ticked box that is cleared
-                    // adds its bit to clear, and a box left as it was adds nothing to either.
+                    // Only boxes that differ from their baseline, or that the user touched, become
+                    // requests. For example, a mixed box that is ticked adds its bit to set, a
+                    // ticked box that is cleared adds its bit to clear, and a box left as it was
+                    // adds nothing to either.
                     if (_bits[b].CheckState == CheckState.Checked) set |= 256u >> b;
                     else if (_bits[b].CheckState == CheckState.Unchecked) clear |= 256u >> b;
                     // Indeterminate back in its own place is no request at all.
