@@ -157,7 +157,7 @@ internal sealed class RemoteHostView : SessionView
         catch (Exception ex) when (ex is LinkRemoteException or LinkProtocolException or IOException
             or System.Net.WebSockets.WebSocketException or HttpRequestException
             or System.Security.Authentication.AuthenticationException
-            or System.Net.Sockets.SocketException or FormatException or JsonException)
+            or System.Net.Sockets.SocketException or FormatException or JsonException or TimeoutException)
         {
             await DropAsync();
             Ended(Explain(ex));
