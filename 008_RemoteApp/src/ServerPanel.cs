@@ -84,6 +84,7 @@ internal sealed class ServerPanel : UserControl
     private long _saidAt;
     private int _looks;
     private int _journalTurn;
+    private int _followTurn;
     private int _journalLines;
 
     public ServerPanel(AppServices services, SessionProfile profile)
@@ -885,12 +886,12 @@ internal sealed class ServerPanel : UserControl
     {
         // Each quick change of selection takes a new turn; only the last one follows, 250 ms after
         // it.
-        var turn = ++_journalTurn;
+        var turn = ++_followTurn;
         var wait = new System.Windows.Forms.Timer { Interval = 250 };
         wait.Tick += (_, _) =>
         {
             wait.Dispose();
-            if (turn == _journalTurn && !IsDisposed) Follow();
+            if (turn == _followTurn && !IsDisposed) Follow();
         };
         wait.Start();
     }
