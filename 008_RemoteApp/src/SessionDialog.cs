@@ -213,7 +213,7 @@ internal sealed class SessionDialog : Form
         var browse = Ui.NewButton("Browse...", 0, 0, 90);
         browse.Click += (_, _) => BrowseKey();
         // Only keys added with Browse can be removed. Keys found in .ssh stay in the list.
-        _removeKey.Click += (_, _) => { if (SelectedKey is { Added: true } k) { _services.Keys.Remove(k.Path); ShowKeys(null); } };
+        _removeKey.Click += (_, _) => { if (SelectedKey is { Added: true } k) { _services.Keys.Remove(k.Path); _chosenKey = null; ShowKeys(null); } };
         // The page's width, at the page's column: the buttons group there the way the notes under the list do.
         var buttons = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
         browse.Margin = new Padding(0, 0, 6, 0);
