@@ -72,9 +72,9 @@ internal static partial class SmokeTest
         }
 
         // CUT and PASTE move what was cut to where it is pasted.
-        remote.Select(f => f.Name == "css");
-        // The last argument true marks a cut, where false was a copy. "css" is then pasted into
-        // itself.
+        remote.Select(f => f.Name == "index.html");
+        // The last argument true marks a cut, where false was a copy. "index.html" is then pasted
+        // into the css folder.
         files.CopySelected(true, true);
         await files.ShowRemoteFolderAsync("/root/website/css");
         await files.PasteIntoAsync(true);
@@ -159,7 +159,7 @@ internal static partial class SmokeTest
         // Crumb 1 is "root", one level up from "website". Pressing it should select the folder the
         // user came from.
         remote.PressCrumb(1);
-        Check(await WaitAsync(() => Tree.SameFolder(remote.Path, "/root/website")) && remote.Selected is [{ } site] && site.Name == "website", "a press on a folder of the path goes there (" + remote.Path + ")");
+        Check(await WaitAsync(() => Tree.SameFolder(remote.Path, "/root")) && remote.Selected is [{ } site] && site.Name == "website", "a press on a folder of the path goes there (" + remote.Path + ")");
         // This Back returns to the css folder, which holds "site", ready for the download step
         // below.
         remote.Back();
