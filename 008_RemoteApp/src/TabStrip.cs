@@ -149,7 +149,7 @@ internal class PageStrip<T> : Control where T : class, IStripPage
         {
             // Cleared first so that Select below sees a change and raises SelectionChanged even
             // when the neighbour chosen is the only candidate.
-            Selected = null;
+            if (_tabs.Count > 0) Selected = null;
             // The tab now at the removed index takes over, or the new last tab when the removed
             // one was last: removing index 2 of 3 selects index 1.
             Select(_tabs.Count == 0 ? null : _tabs[Math.Min(i, _tabs.Count - 1)]);
