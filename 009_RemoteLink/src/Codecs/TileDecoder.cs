@@ -49,6 +49,7 @@ public sealed class TileDecoder {
         var changed = new List<(int X, int Y, int W, int H)>(tiles);
         var columns = (Width + TileSize - 1) / TileSize;
         var rows = (Height + TileSize - 1) / TileSize;
+        Span<int> palette = stackalloc int[16];
 
         for (var i = 0; i < tiles; i++) {
             var tx = reader.U16();
@@ -92,7 +93,7 @@ public sealed class TileDecoder {
                 case 2: {                                        // a palette, a nibble a pixel
                     var colours = reader.U8();
                     if (colours is < 2 or > 16) throw new LinkProtocolException("bad_tile", "A palette has 2 to 16 colours.");
-                    Span<int> palette = stackalloc int[16];
+                    palette.Clear();
                     for (var c = 0; c < colours; c++)
                         palette[c] = reader.U8() | reader.U8() << 8 | reader.U8() << 16 | unchecked((int)0xFF000000);
                     var rowBytes = (w + 1) / 2;
