@@ -56,6 +56,7 @@ public sealed class SecureChannel : IAsyncDisposable
     /// Released once per queued message and once on close, so the writer wakes for each.
     /// </summary>
     private readonly SemaphoreSlim _signal = new(0);
+    private readonly TaskCompletionSource _closeDone = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private long _interactiveBytes;
     private Task? _writer;
     private int _closed;
@@ -229,16 +230,20 @@ public sealed class SecureChannel : IAsyncDisposable
 
     private async Task CloseCoreAsync(string reason, Exception? failure)
     {
-        // Runs once; later callers return at once without waiting for the close to finish.
-        if (Interlocked.Exchange(ref _closed, 1) != 0) return;
-        // Completing both queues lets the writer drain what is left and then exit.
-        _interactive.Writer.TryComplete();
-        _bulk.Writer.TryComplete();
-        _signal.Release();
-        // Queued messages get up to two seconds to go out before the writer is cancelled.
-        if (_writer is not null) await Task.WhenAny(_writer, Task.Delay(2000));
-        _closing.Cancel();
-        await _transport.CloseAsync(reason);
+        // Runs once; later callers wait for the first close to finish.
+        if (Interlocked.Exchange(ref _closed, 1) != 0) { await _closeDone.Task; return; }
+        try
+        {
+            // Completing both queues lets the writer drain what is left and then exit.
+            _interactive.Writer.TryComplete();
+            _bulk.Writer.TryComplete();
+            _signal.Release();
+            // Queued messages get up to two seconds to go out before the writer is cancelled.
+            if (_writer is not null) await Task.WhenAny(_writer, Task.Delay(2000));
+            _closing.Cancel();
+            await _transport.CloseAsync(reason);
+        }
+        finally { _closeDone.TrySetResult(); }
         Closed?.Invoke(failure);
     }
 
