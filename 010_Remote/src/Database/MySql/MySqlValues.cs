@@ -186,7 +186,7 @@ internal static class MySqlValues
 
         ulong value = BinaryPrimitives.ReadUInt64BigEndian(padded);
         // A 64-bit value with its top bit set is over long.MaxValue and becomes a decimal.
-        return value > long.MaxValue ? (decimal)value : (long)value;
+        return value > long.MaxValue ? (object)(decimal)value : (long)value;
     }
 
     private static object Date(ReadOnlySpan<byte> text) =>
