@@ -341,6 +341,15 @@ public sealed class SchemaDesign
                 Columns = [.. other.Columns.Select(column => column == was ? name : column)],
             })],
         };
+        if (was != null && was != name)
+            foreach (var from in Tables.Where(from => Links(from).Any(link => link.To == table)).ToList())
+                from.Now = from.Now with
+                {
+                    ForeignKeys = [.. from.Now.ForeignKeys.Select(other => Referred(from, other) == table ? other with
+                    {
+                        RefColumns = [.. other.RefColumns.Select(column => column == was ? name : column)],
+                    } : other)],
+                };
         return null;
     }
 
@@ -469,8 +478,8 @@ public sealed class SchemaDesign
         }
     }
 
-    /// <summary>Every statement the tables need: the new tables first, each
-    /// after the ones it refers to, then the tables that exist.
+    /// <summary>Every statement the tables need, each table after the ones it
+    /// refers to.
     ///
     /// Two tables of one name, or a table no statement can be made for, stop
     /// the plan, and the problem says why.</summary>
@@ -479,9 +488,10 @@ public sealed class SchemaDesign
         problem = null;
         List<string> plan = [];
  
-        // Only new tables are ordered: tables that exist already stand in the database, so a new
-        // table may refer to them without waiting on them.
-        var ordered = Ordered(Tables.Where(table => table.IsNew)).Concat(Tables.Where(table => !table.IsNew));
+        // All tables are ordered: a new table may refer to a field or index that the alter of a
+        // table that exists adds, so it waits on that table. New tables come first otherwise, so
+        // in a cycle a new table is made before a table that exists refers to it.
+        var ordered = Ordered(Tables.OrderBy(table => !table.IsNew));
         foreach (var table in ordered)
         {
             // Same compares names and homes without regard to case, so "Orders" and "orders" in
