@@ -34,7 +34,7 @@ public sealed class ShellFiles(SshConnection connection, Func<string, Cancellati
 	{
 		// LC_ALL=C fixes the English month names and the column layout ParseLine and ParseDate
 		// expect.
-		string text = await RunAsync("cd -- " + RemotePath.Quote(path) + " && LC_ALL=C ls -la", cancellationToken).ConfigureAwait(false);
+		string text = await RunAsync("cd -- " + RemotePath.Quote(path) + " && TZ=UTC LC_ALL=C ls -la", cancellationToken).ConfigureAwait(false);
 		IReadOnlyList<FileItem> items = [.. text.Split('\n').Select(line => Remote.Files.ShellFiles.ParseLine(line.TrimEnd('\r'), path)).OfType<FileItem>().Where(item => item.Name is not "." and not "..")];
 		return items;
 	}
@@ -43,7 +43,7 @@ public sealed class ShellFiles(SshConnection connection, Func<string, Cancellati
 	{
 		// -d describes a folder itself rather than its contents, and -L follows a link so the
 		// answer is about the target.
-		string text = await RunAsync("LC_ALL=C ls -ladL -- " + RemotePath.Quote(path), cancellationToken).ConfigureAwait(false);
+		string text = await RunAsync("TZ=UTC LC_ALL=C ls -ladL -- " + RemotePath.Quote(path), cancellationToken).ConfigureAwait(false);
 		string line = text.Split('\n')[0].TrimEnd('\r');
 		FileItem item = Remote.Files.ShellFiles.ParseLine(line, RemotePath.Parent(path)) ?? throw new SshException($"The server's answer about {path} cannot be read.");
 		// The listing prints the path as given, so the name and full path are replaced with the
