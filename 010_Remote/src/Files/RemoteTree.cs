@@ -103,11 +103,11 @@ public static class RemoteTree
                 // Progress is reported every 200 entries, so a large walk does not flood the
                 // caller with reports.
                 if (summary.Count % 200 == 0) progress?.Report(summary.Count);
-                // Complete turns false once the limit is reached. Returning it then stops
+                // Complete turns false once the limit is reached. Returning false then stops
                 // WalkAsync at every level of the recursion.
                 if (summary.Count >= WalkLimit) summary.Complete = false;
                 await Task.CompletedTask.ConfigureAwait(false);
-                return summary.Complete;
+                return summary.Count < WalkLimit;
             }, () => summary.Complete = false, cancellationToken).ConfigureAwait(false);
         }
 
