@@ -288,6 +288,18 @@ public sealed class SshConnection : IAsyncDisposable
 					.String("keepalive@openssh.com").Boolean(true).Memory,
 				cancellationToken).ConfigureAwait(false);
 		}
+		catch (OperationCanceledException)
+		{
+			// The request did not go out, so its entry leaves the queue and later replies keep
+			// their order.
+			lock (_gate)
+			{
+				var kept = _globalReplies.Where(r => r != reply).ToArray();
+				_globalReplies.Clear();
+				foreach (var r in kept) _globalReplies.Enqueue(r);
+			}
+			throw;
+		}
 		finally { _globalGate.Release(); }
 		try
 		{
