@@ -100,8 +100,14 @@ public sealed class KnownHosts
     public void Replace(string host, int port, SshPublicKey key)
     {
         // Only our own database is rewritten. A key for this host in a read-only database still
-        // counts in Check afterwards.
+        // counts in Check afterwards. Revoked lines naming this host are kept.
+        using Lock.Scope _ = _gate.EnterScope();
+        string name = Name(host, port);
+        string[] revoked = File.Exists(Path)
+            ? File.ReadLines(Path).Where(line => Parse(line) is { Marker: "@revoked" } e && Matches(e.Patterns, name)).ToArray()
+            : [];
         Remove(host, port);
+        if (revoked.Length > 0) File.AppendAllLines(Path, revoked);
         Add(host, port, key);
     }
 
