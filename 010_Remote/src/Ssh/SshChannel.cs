@@ -120,7 +120,21 @@ public sealed class SshChannel : IAsyncDisposable
 				// cancelled wait leaves its entry queued, so later replies still line up.
 				using (_gate.EnterScope()) { _replies.Enqueue(reply); }
 			}
-			await _connection.SendAsync(writer.Memory, cancellationToken).ConfigureAwait(false);
+			try { await _connection.SendAsync(writer.Memory, cancellationToken).ConfigureAwait(false); }
+			catch when (reply is not null)
+			{
+				// The request never went out, so its entry must not take a later reply.
+				using (_gate.EnterScope())
+				{
+					var count = _replies.Count;
+					for (var i = 0; i < count; i++)
+					{
+						var queued = _replies.Dequeue();
+						if (queued != reply) { _replies.Enqueue(queued); }
+					}
+				}
+				throw;
+			}
 		}
 		finally { _writeGate.Release(); }
 		return reply is null || await reply.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
