@@ -1159,7 +1159,7 @@ internal sealed partial class MainForm : AppForm
         _settings = _settings with { Theme = theme };
         SaveSettings();
         if (Dialogs.Confirm(this, "The colors change when the program starts again. Start it again now?"))
-            Restart(elevated: false, script: null);
+            Restart(elevated: false, script: Unsaved ? _script.Content : null);
     }
 
     // ------------------------------------------------------------------ Starting again
