@@ -286,7 +286,7 @@ sealed class ScriptPage : UserControl
     {
         // Checked before the question about keeping the text, so an empty script never asks to
         // save anything.
-        if (_script.Operations.Count == 0)
+        if (_script is null || _script.Operations.Count == 0)
         {
             Dialogs.Info(this, "The script makes no changes to turn into a .reg file.");
             return;
@@ -513,9 +513,12 @@ sealed class ScriptPage : UserControl
             var failed = result.Failed;
             string where = failed is not null && failed.Line >= 0 ? $"line {failed.Line + 1}" : "a change";
             // With no change made, or no backup to restore from, there is nothing to put back, so
-            // only the error is shown.
-            if (result.Done == 0 || result.Backup is null)
+            // only the error is shown, with how many changes were made.
+            if (result.Done == 0)
                 Dialogs.Error(this, $"Nothing was changed: {where} could not be made.\r\n\r\n{result.Error}");
+            else if (result.Backup is null)
+                Dialogs.Error(this, $"The script stopped at {where}: {result.Error}"
+                    + $"\r\n\r\n{result.Done:N0} of {operations.Count:N0} changes were made before it and are still in place; no backup was taken to put them back from.");
             else if (Dialogs.Confirm(this, $"The script stopped at {where}: {result.Error}"
                      + $"\r\n\r\n{result.Done:N0} of {operations.Count:N0} changes were made before it. Put back what they changed, from the backup taken just before?", true))
             {
