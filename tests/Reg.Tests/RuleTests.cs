@@ -111,8 +111,9 @@ public class RuleTests
             reg query HKCU\Software\Example
             reg import other.reg
             reg delete HKCU
+            reg delete HKCR /reg:32 /f
             """);
-        Assert.Equal([(0, false), (1, false), (2, false), (3, true), (4, false), (5, false)], bad.Problems.Select(p => (p.Line, p.Warning)));
+        Assert.Equal([(0, false), (1, false), (2, false), (3, true), (4, false), (5, false), (6, true), (6, false)], bad.Problems.Select(p => (p.Line, p.Warning)));
         Assert.Empty(bad.Operations);
     }
 
@@ -150,6 +151,7 @@ public class RuleTests
             Set-ItemProperty -Path HKCU:\Software\Example -Name N -Value (Get-ItemPropertyValue -Path HKCU:\Software\Other -Name M)
             Get-ChildItem HKCU:\Software | Remove-Item
             Set-ItemProperty -Path HKCU:\Software\Example -Name N -Value 1 -Type Bogus
+            Set-ItemProperty -Path HKCU:\Software\Example -Name N -Value [
             """);
         Assert.Equal([0, 1, 2, 3, 4], bad.Problems.Where(p => !p.Warning).Select(p => p.Line).Distinct());
         Assert.Empty(bad.Operations);

@@ -121,6 +121,18 @@ public sealed class DatabaseTests(DatabaseServers servers) : IClassFixture<Datab
         Assert.Equal(["id", "name", "cost", "stock"], changed.Columns.Select(column => column.Name));
         Assert.Empty(changed.Indexes);
         Assert.Equal(0.25m, Convert.ToDecimal((await connection.RowsAsync($"SELECT cost FROM {SqlDialect.For(kind).Table(parts)} WHERE name = 'bolt'"))[0][0]));
+
+        // On the diagram, a new table refers to the key, which is then renamed: the plan renames it before it makes the table
+        // that refers to it by its new name.
+        SchemaDesign schema = new(kind);
+        SchemaTable stock = schema.Put(parts, changed);
+        SchemaTable orders = schema.New(parts.Database, parts.Schema, parts.Name + "_orders")!;
+        Assert.Null(schema.SetField(orders, null, new DesignColumn { Name = "part", Type = Whole(kind) }, false));
+        Assert.Null(schema.Link(orders, "part", stock, "id"));
+        Assert.Null(schema.SetField(stock, "id", changed.Columns[0] with { Name = "code" }, true));
+        IReadOnlyList<string> plan = schema.Plan(out string? problem);
+        Assert.Null(problem);
+        Assert.Matches(@"^CREATE TABLE [^(]*\(.*REFERENCES [^(]*\(\W?code\W?\)", plan[^1].ReplaceLineEndings(" "));
     }
 
     [Theory]

@@ -41,6 +41,7 @@ public class RuleTests
 
         known.Replace("db.example", 2222, other);
         Assert.Equal(HostKeyStatus.Trusted, known.Check("db.example", 2222, other).Status);
+        Assert.Equal(HostKeyStatus.Revoked, known.Check("db.example", 2222, revoked).Status);
         Assert.Contains("this line is not one", File.ReadAllLines(path));
         Assert.DoesNotContain(File.ReadAllLines(path), line => line.StartsWith(hashed, StringComparison.Ordinal));
     }

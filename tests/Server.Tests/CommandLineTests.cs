@@ -23,6 +23,7 @@ public class CommandLineTests
         Assert.Equal(0, check.Code);
         Assert.Contains($"listening on 127.0.0.1:{chat.Port}", check.Output);
         Assert.NotEqual(0, (await chat.RunAsync("--settings", "set", "server.listen", "not an address")).Code);
+        Assert.NotEqual(0, (await chat.RunAsync("--settings", "set", "server.listen", ",")).Code);
     }
 
     [Fact]
