@@ -1,300 +1,361 @@
-using System.Drawing.Imaging;
+using System.Drawing;
+using System.Windows.Forms;
+using Remote.Editing;
+using Remote.Files;
 using Remote.Sessions;
+using Remote.Ssh;
 
 namespace Remote.App;
 
+/// <summary>
+/// Drives the window the way a user would: connects to a test server, looks at the real file
+/// lists on it and edits its files. Asserts what is meant to be true.
+/// </summary>
 internal static partial class SmokeTest
 {
-    /// <summary>A file browser: it opens in the home folder, makes, renames, copies and moves things both ways, travels back and forward and
-    /// along its path, and changes a folder's permissions and owner through everything in it.</summary>
-    private static async Task ExplorerAsync(MainForm form, SshView view)
+    static async Task DuplicateTabsAsync(AppServices services, MainForm form, SessionProfile test)
     {
-        var files = view.Files;
-        var (local, remote, transfers) = files.Inspect();
+        // No cancellation, so each server call below waits as long as the server takes; the only
+        // time limits are the ones each WaitAsync is given.
+        var deadline = CancellationToken.None;
+        // Every confirmation a dialog would ask is answered Yes while no one is at the window,
+        // until it is changed before the editor's tab is closed.
+        Dialogs.HeadlessAnswer = DialogResult.Yes;
+        var tabs = form.TabsForTest;
+        using (var saved = new SessionDialog(services, test, false, false))
+        using (var quick = new SessionDialog(services, new SessionProfile(), true, false))
+            Check(!saved.AsksKind && saved.Text.StartsWith("SSH session: ", StringComparison.Ordinal) && quick.AsksKind,
+                "a saved session's window shows its own kind's settings and does not ask the kind; Quick Connect does (" + saved.Text + ")");
+        using (var chosen = new SessionDialog(services, new SessionProfile { Protocol = SessionProtocol.Vnc }, false, true))
+            Check(!chosen.AsksKind && chosen.Text == "New VNC session" && string.Join(",", chosen.PageTitles) == "General,Display",
+                $"a new session's window is of the kind that was chosen before it ({chosen.Text}: {string.Join(",", chosen.PageTitles)})");
 
-        // It opens in the home folder, not in the root.
-        Check(await WaitAsync(() => remote.Path == view.Me.Home), $"root's files start in root's home ({remote.Path})");
-        // This clears any "smoke.txt" left behind by an earlier run, so the counts checked below
-        // start clean.
-        remote.Select(f => f.Name == "smoke.txt");
-        await files.DeleteSelectedAsync(true);
+        var kinds = services.Sessions.DuplicateKinds(test);
+        var asking = new ConnectionKindDialog(services, test, kinds);
+        Check(string.Join(",", asking.Offered) == "SSH,Editor"
+            && asking.Kind == SessionProtocol.Ssh, "Duplicate on an SSH session asks what the copy is to be: " + string.Join(", ", asking.Offered));
+        asking.Choose(SessionProtocol.Editor);
+        await ShotDialogAsync(asking, "dialog-duplicate");
 
-        // A random suffix keeps concurrent or repeated runs from sharing a temp folder.
-        var work = Path.Combine(Path.GetTempPath(), "remote-smoke-" + Guid.NewGuid().ToString("N")[..8]);
-        var fetched = Path.Combine(work, "fetched");
-        // A folder with a folder in it and files in both.
-        Directory.CreateDirectory(Path.Combine(work, "site", "css"));
-        Directory.CreateDirectory(fetched);
-        await File.WriteAllTextAsync(Path.Combine(work, "site", "index.html"), "<p>hello</p>");
-        await File.WriteAllTextAsync(Path.Combine(work, "site", "css", "site.css"), "p { color: teal }");
-
-        await files.NewFolderAsync(true, "site");
-        Check(remote.Items.Any(f => f.Name == "site"), "a new folder is made on the server");
-
-        // A renamed folder stays chosen under its new name.
-        await files.RenameAsync(true, remote.Items.Single(f => f.Name == "site"), "website");
-        Check(remote.Items.Any(f => f.Name == "website")
-            && remote.Selected is [{ } renamed] && renamed.Name == "website",
-            "a name typed over its own renames it, and it stays chosen");
-        await files.ShowRemoteFolderAsync("/root/website");
-        await files.ShowLocalAsync(Path.Combine(work, "site"));
-
-        // COPY: what is copied on this computer arrives on the server.
-        local.SelectAll();
-        files.CopySelected(false, false);
-        await files.PasteIntoAsync(true);
-        // The local "site" folder holds index.html and the css folder, so the server's folder
-        // should end up with exactly two items.
-        Check(await WaitAsync(() => remote.Items.Count == 2), "what is copied on this computer is pasted on the server (" + string.Join(", ", remote.Items.Select(f => f.Name)) + ")");
-
-        // A COPY THAT STAYS ON THE SERVER is pasted beside the original under a name of its own.
-        remote.Select(f => f.Name == "site");
-        files.CopySelected(true, false);
-        await files.PasteIntoAsync(true);
-        // Pasting into the folder the copy came from clashes with the original's name. A numbered
-        // name is expected rather than an overwrite.
-        Check(remote.Items.Any(f => f.Name == "site (2)"), "a copy pasted beside the original gets a name of its own (" + string.Join(", ", remote.Items.Select(f => f.Name)) + ")");
-
-        // F2 puts it in edit mode and selects the name only, what is before the extension, ready to be typed over.
-        remote.BeginRename(remote.Items.Single(f => f.Name == "index.html"));
-        await Task.Delay(300);
-        // Editing only returns a value when the edit box really opened. That depends on the window
-        // having focus, so otherwise the step is passed without being checked.
-        if (remote.Editing() is (var typed, var chosen))
+        form.HeadlessDuplicateAs = SessionProtocol.Editor;
+        var opened = form.Open(test, false, false);
+        var terminal = opened as SshView;
+        var connected = terminal != null && await WaitAsync(() => terminal.Status.Contains("Connected"), 15);
+        // Everything after this needs the SSH view and its connection, so the test ends here
+        // rather than failing at each later step.
+        if (!connected) { Fail("the test server's session opens, for the editor's second round"); return; }
+        form.TabMenu(terminal!, "Duplicate");
+        var copy = services.Sessions.All.FirstOrDefault(x => x.Protocol == SessionProtocol.Editor && x.Name == test.Name);
+        Check(copy is { Name: "Test server", Temporary: false } && copy.Folder == test.Folder,
+            "copied as an editor, it is an editor over the session, called what the session is called (" + copy?.Name + ")");
+        // Put back so that a later Duplicate is not silently taken as an editor copy.
+        form.HeadlessDuplicateAs = null;
+        if (copy != null)
+            Check(services.Sessions.Draft(test, SessionProtocol.Editor).Name == "Test server (copy)"
+                && string.Join(",", services.Sessions.DuplicateKinds(copy)) == "Editor,Ssh",
+                "a second one has the name with (copy); and the editor can be copied as an SSH session");
+        if (_shots != null)
         {
-            Check(typed == "index.html" && chosen == "index".Length, $"F2 opens the name to be typed over, what is before the extension selected ({typed}, to {chosen})");
-            remote.CancelRename();
-            await Task.Delay(100);
-        }
-        else
-        {
-            Pass("(the box a name is typed over in did not open: the self-test's window is not in front)");
-        }
-
-        // CUT and PASTE move what was cut to where it is pasted.
-        remote.Select(f => f.Name == "index.html");
-        // The last argument true marks a cut, where false was a copy. "index.html" is then pasted
-        // into the css folder.
-        files.CopySelected(true, true);
-        await files.ShowRemoteFolderAsync("/root/website/css");
-        await files.PasteIntoAsync(true);
-        // After the paste, the css folder lists both index.html and site.css, so the cut contents
-        // of "site" show up here.
-        Check(remote.Items.Any(f => f.Name == "site.css") && remote.Items.Any(f => f.Name == "index.html"),
-            "what is cut is moved to where it is pasted");
-
-        // Back, Forward, Back, with the folder that was left chosen again.
-        remote.Back();
-        Check(await WaitAsync(() => Tree.SameFolder(remote.Path, "/root/website")) && remote.Items.All(f => f.Name != "site.css") && remote.CanGoForward,
-            "Back goes to the folder before, where it no longer is (" + remote.Path + ")");
-        // Going Back selects again the folder that was left, so a history step keeps the
-        // selection.
-        Check(remote.Selected is [{ } css] && css.Name == "css", "with the folder that was left chosen");
-        remote.Forward();
-        // Forward runs out after one step, so CanGoForward must be false again.
-        Check(await WaitAsync(() => Tree.SameFolder(remote.Path, "/root/website/css")) && !remote.CanGoForward, "and Forward goes back in (" + remote.Path + ")");
-        remote.Back();
-        await WaitAsync(() => Tree.SameFolder(remote.Path, "/root/website"));
-        await Task.Delay(300);
-        Shot(form, "files-explorer");
-
-        // THE PATH BAR: a path is shown as its folders, and the folders behind an arrow can be listed.
-        Check(string.Join(" > ", remote.Crumbs.Select(c => c.Text)) == "/ > root > website", "the server's path is shown as its folders (" + string.Join(" > ", remote.Crumbs.Select(c => c.Text)) + ")");
-        // This computer's bar starts with a This PC crumb whose path is empty, followed by the
-        // drive root. The last crumb must be the full current path.
-        Check(local.Crumbs is [{ Text: "This PC", Path: "" }, { } drive, ..] && drive.Path == Path.GetPathRoot(local.Path)
-            && local.Crumbs[^1].Path == local.Path,
-            "this computer's path too, from This PC and the drive (" + string.Join(" > ", local.Crumbs.Select(c => c.Text)) + ")");
-
-        const string pathB = "/root";
-        var folders = await remote.Folders(pathB);
-        Check(folders.Any(f => f.Text == "website"), "the arrow behind a folder lists the folders in it (" + string.Join(", ", folders.Select(f => f.Text)) + ")");
-        // An empty path stands for This PC, so the folders listed behind it are the drives.
-        var behind = await local.Folders("");
-        Check(behind.Any(f => f.Path == Path.GetPathRoot(local.Path)), "behind This PC are the drives (" + string.Join(", ", behind.Select(f => f.Text)) + ")");
-
-        Check(await WaitAsync(() => remote.Places().Count > 0, 5) && remote.Places().Any(p => p.Path == "/"),
-            "the server's places have the home folder and the root (" + string.Join(", ", remote.Places().Select(p => p.Text)) + ")");
-        var all = local.Places();
-        Check(all.Any(p => p.Text == "Desktop")
-            && all.Any(p => DriveInfo.GetDrives().Select(d => d.Name.TrimEnd('\\')).Contains(p.Text, StringComparer.OrdinalIgnoreCase))
-            && all.Any(p => p.Path == Path.GetPathRoot(local.Path)),
-            "this computer's places have the special folders and the drives (" + string.Join(", ", all.Select(p => p.Text)) + ")");
-
-        // The list behind an arrow has the folders, opens on the path's own, and scrolls with the wheel.
-        if (Environment.GetEnvironmentVariable("REMOTE_SMOKE_LISTS") is { Length: > 0 })
-        {
-            var many = Path.Combine(Path.GetTempPath(), "remote-smoke-many-" + Guid.NewGuid().ToString("N")[..8]);
-            foreach (var f in Enumerable.Range(1, 40)) { Directory.CreateDirectory(Path.Combine(many, $"folder {f:00}", "inner")); }
-            await files.ShowLocalAsync(Path.Combine(many, "folder 20"));
-            // Count - 2 is the arrow of the parent, "many". Its list holds the 40 sibling folders.
-            await local.Bar.PressArrowAsync(local.Crumbs.Count - 2);
-            await Task.Delay(400);
-            if (local.Bar.OpenList is { } list)
+            var fileKinds = Enum.GetValues<FileKind>();
+            // One 40-pixel column per file kind plus an 8-pixel margin; with 10 kinds the sheet is
+            // 408 wide. 96 high holds the 16-pixel row at y 8 and the 32-pixel row at y 36, which
+            // ends at 68.
+            using var sheet = new Bitmap(fileKinds.Length * 40 + 8, 96);
+            using (var g = Graphics.FromImage(sheet))
             {
-                // Folders 01 to 40 sort in order, so "folder 20" sits at index 19.
-                Check(list.Items.Count == 40 && list.SelectedIndex == 19,
-                    $"the list behind an arrow has the folders, the path's own chosen ({list.Items.Count}, {list.SelectedIndex})");
-                // The list is only drawn when it has no form of its own, that is when it is hosted
-                // in a separate top-level window.
-                if (_shots is not null && list.FindForm() is null && list.TopLevelControl is { } window)
+                g.Clear(Ui.Dark ? Color.FromArgb(32, 36, 42) : Color.White);
+                for (var i = 0; i < fileKinds.Length; i++)
                 {
-                    using var image = new Bitmap(window.Width, window.Height);
-                    window.DrawToBitmap(image, new Rectangle(Point.Empty, window.Size));
-                    image.Save(Path.Combine(_shots, "list-folders.png"), ImageFormat.Png);
+                    g.DrawImage(FileGlyphs.Of(fileKinds[i], 16), 8 + i * 40, 8);
+                    g.DrawImage(FileGlyphs.Of(fileKinds[i], 32), 8 + i * 40, 36);
                 }
-                var top = list.TopIndex;
-                // A negative delta scrolls down, and -360 is three notches of 120. TopIndex must
-                // then grow.
-                Ui.Wheel(list, -360);
-                await Task.Delay(200);
-                Check(list.TopIndex > top, $"the mouse's wheel scrolls it (from line {top} to {list.TopIndex})");
-                local.Bar.CloseList();
             }
-            else { Fail("the list behind an arrow opens"); }
-            await files.ShowLocalAsync(Path.Combine(work, "site"));
-            Directory.Delete(many, true);
+            sheet.Save(Path.Combine(_shots, "file-icons.png"), System.Drawing.Imaging.ImageFormat.Png);
         }
+        Check(
+            FileGlyphs.Index(new FileItem("index.php", "/index.php", false, 1, null, "", null)) != FileGlyphs.Index(new FileItem("app.py", "/app.py", false, 1, null, "", null))
+                && FileGlyphs.Index(new FileItem("x", "/x", false, 1, null, "", null)) == 1
+                && FileGlyphs.Index(new FileItem("php", "/php", true, 0, null, "", null)) == 0,
+            "a file's picture is its kind's: PHP's is not Python's, a file of no known kind has the plain sheet, a folder the folder");
+        var (_, remote, _) = terminal!.Files.Inspect();
 
-        // Crumb 1 is "root", one level up from "website". Pressing it should select the folder the
-        // user came from.
-        remote.PressCrumb(1);
-        Check(await WaitAsync(() => Tree.SameFolder(remote.Path, "/root")) && remote.Selected is [{ } site] && site.Name == "website", "a press on a folder of the path goes there (" + remote.Path + ")");
-        // This Back returns to the css folder, which holds "site", ready for the download step
-        // below.
-        remote.Back();
-        await WaitAsync(() => Tree.SameFolder(remote.Path, "/root/website/css"));
+        // A folder that is looked at is watched on the server: what is made in it from elsewhere
+        // shows in the pane without being read by hand. A Save on the same connection is the
+        // other writer.
+        await terminal.Files.ShowRemoteFolderAsync("/home/alice");
+        Check(await WaitAsync(() => remote!.Status.Contains("watched"), 10), $"the folder the remote pane shows is watched on the server ({remote!.Status})");
+        var remoteFiles = terminal.Files.RemoteFiles!;
+        // Counts the reads the watch causes, so the check below can tell a refresh from the watch
+        // apart from a list that was already current.
+        var reads = 0;
+        terminal.Files.WatchedRead += () => reads++;
 
-        // CUT on the server and pasted here: it is brought down, then removed there.
-        await files.ShowLocalAsync(fetched);
-        remote.Select(f => f.Name == "site");
-        files.CopySelected(true, true);
-        await files.PasteIntoAsync(false);
-        // A move from the server deletes the source only after the download. Both conditions are
-        // polled because they finish asynchronously.
-        Check(await WaitAsync(() => Directory.Exists(Path.Combine(fetched, "site", "css"))
-                && remote.Items.All(f => f.Name != "site")),
-            "what is cut on the server and pasted here is brought down, then removed there");
+        await RemoteDocuments.SaveAsync(remoteFiles, "/home/alice/watched-one.php",
+            System.Text.Encoding.UTF8.GetBytes("<?php\n$count = 1;\necho $count;\n"), null, deadline);
+        // reads > 0 is what shows the pane was read because of the watch and not by hand.
+        Check(await WaitAsync(() => remote.Items.Any(f => f.Name == "watched-one.php"), 10) && reads > 0,
+            $"a file made in it from elsewhere shows by itself, without the pane being read by hand ({reads} reading(s))");
+        await remoteFiles.RenameAsync("/home/alice/watched-one.php", "/home/alice/watched.php", deadline);
+        Check(await WaitAsync(() => remote.Items.Any(f => f.Name == "watched.php"), 10), "and one that is renamed there");
+        await remoteFiles.CreateDirectoryAsync("/home/alice/watched-folder", deadline);
+        Check(await WaitAsync(() => remote.Items.Any(f => f.Name == "watched-folder"), 10), "and a folder that is made");
+        await terminal.Files.ShowRemoteFolderAsync("/home/alice/watched-folder");
+        Check(await WaitAsync(() => remote.Status.Contains("watched"), 10), "another folder shown is the one that is watched");
+        await RemoteDocuments.SaveAsync(remoteFiles, "/home/alice/watched-folder/inner.txt",
+            "inner"u8.ToArray(), null, deadline);
+        Check(await WaitAsync(() => remote.Items.Any(f => f.Name == "inner.txt"), 10),
+            "and what is made in that one shows");
+        // Gives the pane time to draw the new items before the shot is taken.
+        await Task.Delay(300);
+        Shot(terminal.Files, "files-icons-watched");
+        // Back to the home folder, where the next files are saved and must show before they are
+        // opened.
+        await terminal.Files.ShowRemoteFolderAsync("/home/alice");
 
-        // THE PERMISSIONS OF A FOLDER: the owner is chosen from the server's users, and what is changed is applied to the folder and everything in it.
-        await files.ShowRemoteFolderAsync("/root");
-        var website = remote.Items.Single(f => f.Name == "website");
-        using (var properties = files.PropertiesOf([website]))
-        {
-            await properties.Loaded;
-            // Boxes 0, 4 and 2 are read against the mode of the folder and everything inside it.
-            // Checked means every item has that bit, Unchecked means none has it, and
-            // Indeterminate means only some do.
-            Check(properties.State(0) == CheckState.Checked && properties.State(4) == CheckState.Unchecked && properties.State(2) == CheckState.Indeterminate,
-                $"a folder's permissions speak for what is in it: all, none, some ({properties.State(0)}, {properties.State(4)}, {properties.State(2)})");
-            Check(properties.Users.Contains("www-data") && properties.Users.Contains("root"),
-                "the owner is chosen from the server's users (" + string.Join(", ", properties.Users) + ")");
-            properties.Set(4, true);
-            properties.SetOwner("www-data", "www-data");
-            var changes = properties.Changes;
-            // Set and Clear are bit masks over the mode. 0b010000 is octal 020, the group's write
-            // bit, so ticking box 4 asks for only that bit to be added and nothing to be taken
-            // away.
-            Check(changes is not null && changes.Set == 0b010000 && changes.Clear == 0 && changes.ModeRecursive
-                && changes.Owner == "www-data" && changes.Group == "www-data" && changes.OwnerRecursive,
-                $"what was changed is what is asked for ({changes})");
-            await files.ApplyPropertiesAsync([website], changes);
-        }
-
-        await files.ShowRemoteFolderAsync("/root/website");
-        var inside = remote.Items.SingleOrDefault(f => f.Name == "index.html");
-        // Group write added to an rw-r--r-- file gives rw-rw-r--. The folder below gets the same
-        // one bit, rwxr-xr-x becoming rwxrwxr-x.
-        Check(inside is not null && inside.Attributes == "rw-rw-r--" && inside.Owner == "www-data" && inside.Group == "www-data",
-            "permissions and owner are changed through the whole folder (" + string.Join(", ", remote.Items.Select(f => f.Name + ":" + f.Attributes + " " + f.Owner)) + ")");
-        await files.ShowRemoteFolderAsync("/root");
-        website = remote.Items.Single(f => f.Name == "website");
-        Check(website is not null && website.Attributes == "rwxrwxr-x" && website.Owner == "www-data", $"the folder itself among them ({website.Attributes} {website.Owner})");
-
-        // EVERY PAGE OF THE DIALOG is shot.
-        foreach (var (page, name) in new[] { (0, "dialog-properties"), (1, "dialog-properties-security") })
-        {
-            // Each page gets its own dialog. These are not disposed here, unlike the one above.
-            var dialog = files.PropertiesOf([website]);
-            await dialog.Loaded;
-            await ShotDialogAsync(dialog, name, page);
-        }
-
-        // The Yes answer lets the delete confirmation pass when run headless. It stays set for
-        // whatever runs after this.
-        Dialogs.HeadlessAnswer = DialogResult.Yes;
-        remote.Select(f => f.Name == "website");
-        await files.DeleteSelectedAsync(true);
-        Check(remote.Items.All(f => f.Name != "website"), "and the folder is deleted with what is in it");
-
-        Directory.Delete(work, true);
-    }
-
-    /// <summary>A database's session shut in the tree: asked about first where something would be lost, and closed without a question where nothing would.</summary>
-    private static async Task ShutInTreeAsync(AppServices services, MainForm form)
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "remote-smoke-shut-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(folder);
-        var profile = new SessionProfile
-        {
-            Name = "Shut me (SQLite)",
-            Protocol = SessionProtocol.Sqlite,
-            Database = Path.Combine(folder, "shut.db"),
-            CreatedAt = DateTimeOffset.UtcNow,
-        };
-        services.Sessions.Save(profile);
-
-        var view = form.Open(profile, false, false) as DatabaseView;
-        if (view is null || !await WaitAsync(() => view.State == SessionState.Connected))
-        {
-            Fail("a database's session opens, and stands open in the tree");
+        // An ELF file saved with no extension is a program, not text.
+        await RemoteDocuments.SaveAsync(remoteFiles, "/home/alice/program",
+            new byte[] { 0x7F, (byte)'E', (byte)'L', (byte)'F', 2, 1, 1, 0, 0, 0, 0, 0, 9, 9, 9, 9 }, null, deadline);
+        // A script with no file extension, known by what it starts with.
+        await RemoteDocuments.SaveAsync(remoteFiles, "/home/alice/notes",
+            "#!/bin/sh\necho notes\n"u8.ToArray(), null, deadline);
+        // Not checked: this only waits so the open steps below find both names in the pane.
+        await WaitAsync(() => remote.Items.Any(f => f.Name == "program")
+            && remote.Items.Any(f => f.Name == "notes"), 10);
+        await ShotDialogAsync(new OpenWithDialog("watched.php", ""), "dialog-open-with");
+        // Until an answer is kept, what a server's file is opened with is asked.
+        await ShotDialogAsync(new PreferencesDialog(services.Settings), "dialog-preferences-general", 1);
+        // The setting must still be "ask" here, or the headless answer below would not be used.
+        Check(services.Settings.OpenRemoteWith == "ask", "what a server's file is opened with is asked, until an answer is kept");
+        FileManagerPanel.HeadlessOpenWith = ("editor", false);
+        await terminal.Files.OpenAsync(true, "watched.php");
+        var editor = tabs.Tabs.OfType<EditorView>().FirstOrDefault(v => v.OnOpenTab);
+        bool editing = editor != null && await WaitAsync(
+            () => editor.Status.StartsWith("Editing", StringComparison.Ordinal), 15);
+        Check(editing && editor!.OnOpenTab,
+            "opened in the program's own editor: in the editor's tab over the session, on the session's connection (" + editor?.Status + ")");
+        Check(services.Settings.OpenRemoteWith == "ask" && tabs.Selected == editor,
+            "the answer was for this once; the editor's tab is in front");
+        // Every later step works on this editor's tab.
+        if (editor == null)
             return;
+
+        // The second value keeps the answer, so the setting becomes "editor" from here on.
+        FileManagerPanel.HeadlessOpenWith = ("editor", true);
+        await terminal.Files.OpenAsync(true, "notes");
+        var kept = services.Settings.OpenRemoteWith == "editor"
+            && await WaitAsync(() => editor.Documents.Any(d => d.Name == "notes"), 15);
+        Check(kept, "kept, the answer is the setting; a script without an extension is the editor's, by what it starts with");
+        FileManagerPanel.HeadlessOpenWith = null;
+        // Cleared so that only a launch caused by the next open is counted.
+        FileManagerPanel.HeadlessStarted.Clear();
+        // The number of documents before the open; it must not grow if the file goes to an outside
+        // program.
+        var pages = editor.Documents.Count;
+        await terminal.Files.OpenAsync(true, "program");
+        var sawProgram = await WaitAsync(() => FileManagerPanel.HeadlessStarted.Any(p => Path.GetFileName(p) == "program"), 15);
+        Check(sawProgram && editor.Documents.Count == pages,
+            "a file that is no text goes to its own program all the same, as it did before: brought down, and opened by Windows");
+        // Puts the setting back to "ask", so the test leaves it as it found it.
+        services.Save(services.Settings with { OpenRemoteWith = "ask" });
+
+        // The editing surface of one file: language and a picture; the menu of its tab; and
+        // renaming it from the title, from F2 and from the pane on the same connection.
+        var page = editor.Documents.First(document => document.Path == "/home/alice/watched.php");
+        editor.Strip.Select(page);
+        Check(page.Kind == FileKind.Php && page.Picture != null
+            && editor.Documents.First(document => document.Path == "/home/alice/notes").Kind == FileKind.Shell,
+            "a file's tab has the picture of what kind of file it is - by its name, or by the language it turned out to be");
+        var offered = editor.TabMenu(page);
+        Check(offered.Contains("Save as, on the server...") && offered.Contains("Rename")
+            && offered.Contains("> /home/alice") && offered.Contains("> /home/alice/watched.php") && offered.Contains("> watched.php")
+            && offered.Contains("Close the others"),
+            "the right button on a file's tab offers: " + string.Join(", ", offered));
+        editor.TabMenu(page, "> /home/alice");
+        var aFolder = editor.Copied;
+        editor.TabMenu(page, "> /home/alice/watched.php");
+        var aFile = editor.Copied;
+        editor.TabMenu(page, "> watched.php");
+        Check(aFolder == "/home/alice" && aFile == "/home/alice/watched.php" && editor.Copied == "watched.php",
+            "Copy has the folder's path, the whole path and the name");
+        editor.Strip.RightClick(page);
+        await Task.Delay(250);
+        var menu = editor.TabMenuShown;
+        Check(menu != null && menu.Visible, "the right button opens the menu on the tab");
+        if (menu != null) { Shot(menu, "editor-tab-menu"); menu.Close(); }
+        editor.TabMenu(page, "Rename");
+        var box = editor.Strip.NameBox;
+        if (box != null) { box.Text = "renamed.php"; await Task.Delay(150); Shot(editor.Strip, "editor-tab-rename"); }
+        // True confirms the typed name. The F2 box further down is ended with false, so that name
+        // stays as it is.
+        editor.Strip.EndNaming(true);
+        var renamed = box != null && await WaitAsync(() => page.Name == "renamed.php", 10);
+        // Both stats are needed: the new name must exist on the server and the old one must be
+        // gone.
+        var onTheServer = renamed && page.Name == "renamed.php"
+            && await RemoteDocuments.TryStatAsync(remoteFiles, "/home/alice/renamed.php", deadline) != null
+            && await RemoteDocuments.TryStatAsync(remoteFiles, "/home/alice/watched.php", deadline) == null;
+        Check(onTheServer, $"Rename has the name typed on the tab, and the file is renamed on the server ({page.Path}; {editor.Said})");
+        Check(editor.Press(Keys.F2) && editor.Strip.NameBox != null, "F2 does the same for the file in front");
+        editor.Strip.EndNaming(false);
+
+        // A file renamed in the pane is renamed on its tab, too - same session, same file.
+        var (_, remote2, _) = editor.Files.Inspect();
+        await editor.Files.ShowRemoteFolderAsync("/home/alice");
+        var item = remote2.Items.FirstOrDefault(file => file.Name == "renamed.php");
+        if (item != null)
+        {
+            // The pane and the tab share the session, so the tab's path must follow this rename
+            // without a save.
+            await editor.Files.RenameAsync(true, item, "page.php");
+            Check(page.Path == "/home/alice/page.php" && page.Title == "page.php",
+                "a file renamed in the pane is the same file in its tab (" + page.Path + ")");
         }
+        else Fail("the editor's pane shows the renamed file");
 
-        // A view that has been disposed is taken to mean its tab was closed.
-        bool Standing() => !view.IsDisposed;
+        // Saving a copy on the server asks for the file in a window that shows the folder the
+        // file is in.
+        var browse = new RemoteFileDialog(editor.Files.RemoteFiles, "/home/alice", "page-copy.php", true, "alice");
+        var shown = await WaitAsync(() => browse.List.Path == "/home/alice", 10);
+        Check(shown, "the window that saves on the server shows the folder the file is in");
+        browse.FileName = "watched-folder";
+        // Naming a folder enters it and returns false instead of accepting a path.
+        Check(!await browse.AcceptAsync() && await WaitAsync(() => browse.List.Path == "/home/alice/watched-folder", 10),
+            "a folder named in it is gone into");
+        browse.FileName = "page-copy.php";
+        Check(await browse.AcceptAsync() && browse.Result == "/home/alice/watched-folder/page-copy.php",
+            "and a name gives the file's whole path (" + browse.Result + ")");
+        await ShotDialogAsync(browse, "dialog-save-on-server");
 
-        // Something typed in a script would be lost: the question is asked, and answered no the session stays.
-        view.NewScript("", "").Write("SELECT 1");
+        // Save as in the tab's menu asks which remote file it saves as; what is saved is on the
+        // server.
+        editor.AskRemotePath = _ => "/home/alice/watched-folder/page-copy.php";
+        editor.TabMenu(page, "Save as, on the server...");
+        var savedCopy = await WaitAsync(() => editor.Said.StartsWith("Saved page.php as watched-folder/page-copy.php", StringComparison.Ordinal), 10);
+        Check(savedCopy && await RemoteDocuments.TryStatAsync(remoteFiles, "/home/alice/watched-folder/page-copy.php", deadline) != null,
+            "Save as in the tab's menu saves it under the other name on the server (" + page.Path + ")");
+        editor.AskRemotePath = null;
+
+        // Writing at several places at once.
+        var papers = page.Editor;
+        // In "alpha\nbeta\ngamma" the lines start at 0, 6 and 11, which are the caret places
+        // checked below.
+        papers.Replace(0, papers.Plain.Length, "alpha\nbeta\ngamma");
+        papers.Caret = 0;
+        papers.Key(Keys.Control | Keys.Alt | Keys.Down);
+        papers.Key(Keys.Control | Keys.Alt | Keys.Down);
+        Check(papers.Carets == 3 && papers.CaretPlaces.SequenceEqual([0, 6, 11]),
+            "Ctrl+Alt+Down sets a caret on the line below, and again (" + string.Join(",", papers.CaretPlaces) + ")");
+        papers.TypeText("// ");
+        Check(papers.Plain == "// alpha\n// beta\n// gamma" && papers.Carets == 3,
+            "what is typed is written at every caret: " + papers.Plain.Replace("\n", "\\n"));
+        await Task.Delay(200);
+        ShotWindow(form, "editor-carets");
+        // Takes away the space after each "//", which leaves "//alpha" and the others.
+        papers.Key(Keys.Back);
+        Check(papers.Plain == "//alpha\n//beta\n//gamma",
+            "Backspace takes a character away before each: " + papers.Plain.Replace("\n", "\\n"));
+        papers.Key(Keys.End);
+        papers.TypeText(";");
+        Check(papers.Plain == "//alpha;\n//beta;\n//gamma;",
+            "End takes every caret to its line's end: " + papers.Plain.Replace("\n", "\\n"));
+        // The edits at every caret are one undo step; after it only the main caret is left.
+        papers.Undo();
+        Check(papers.Plain == "//alpha\n//beta\n//gamma" && papers.Carets == 1,
+            "one Ctrl+Z takes back what was written at all of them - and leaves one caret");
+        // In "//alpha\n//beta\n//gamma" the second line starts at 8 and the third at 15, so 2, 10
+        // and 17 are all just after the "//" on each line.
+        papers.Caret = 2;
+        papers.ToggleCaret(10);
+        papers.ToggleCaret(17);
+        Check(papers.Carets == 3 && papers.CaretPlaces.SequenceEqual([2, 10, 17]),
+            "Alt and a click sets a caret where it is clicked (" + string.Join(",", papers.CaretPlaces) + ")");
+        // Three pasted lines and three carets, so each line goes to one caret instead of the whole
+        // text going to every one.
+        papers.PasteAtCarets("1\n2\n3");
+        Check(papers.Plain == "//1alpha\n//2beta\n//3gamma",
+            "a text of as many lines as there are carets is pasted a line at each: " + papers.Plain.Replace("\n", "\\n"));
+        papers.Key(Keys.Escape);
+        Check(papers.Carets == 1, "Esc leaves one caret");
+        // A caret in column 2 on every line from the start to the end of the text; Delete then
+        // removes the 1, 2 and 3 the paste put there.
+        papers.ColumnCarets(2, papers.Plain.Length);
+        papers.Key(Keys.Delete);
+        Check(papers.Plain == "//alpha\n//beta\n//gamma" && papers.Carets == 3,
+            "a column of carets drawn down the lines; Delete takes a character away after each");
+        papers.Key(Keys.Escape);
+
+        // The page is filled with a PHP file: a variable's name that is changed is offered to be
+        // renamed in its other places once the name is finished.
+        papers.SelectStretch(0, papers.Plain.Length);
+        // "count" also stands as a function and inside a comment; neither of these may be renamed.
+        papers.Replace(0, papers.Plain.Length, "<?php\n$count = 0;\nforeach ($items as $item) {\n    $count += count($item); // $count grows\n}\necho \"Found $count\";\n");
+        // 6 is the length of "$count", so the caret sits at the end of the first name and "er"
+        // extends it.
+        papers.Caret = papers.Plain.IndexOf("$count", StringComparison.Ordinal) + 6;
+        papers.TypeText("er");
+        Check(papers.Proposal.Length == 0, "while a variable's name is being typed in, nothing is offered");
+        // Marks the name as finished, which is when an offer may be made.
+        papers.Settle();
+        Check(papers.Proposal.StartsWith("Rename count to counter in the 2 other places too?", StringComparison.Ordinal), "once it is finished, the editor offers to rename it in its other places: " + papers.Proposal);
+        await Task.Delay(200);
+        ShotWindow(form, "editor-rename");
+        Check(papers.TakeProposal()
+            && papers.Plain == "<?php\n$counter = 0;\nforeach ($items as $item) {\n    $counter += count($item); // $count grows\n}\necho \"Found $counter\";\n",
+            "taken, the variable has the new name wherever it stood - not the function of the same name, nor the comment: " + papers.Plain.Replace("\n", "\\n"));
+        Check(editor.Said.StartsWith("Renamed count to counter in 2 other places", StringComparison.Ordinal), "and the tab says so: " + editor.Said);
+        // Undoes only the renaming. The typed "$counter" stays, and the other places keep
+        // "$count".
+        papers.Undo();
+        Check(papers.Plain.Contains("$count += count($item)") && papers.Plain.Contains("$counter = 0"),
+            "one Ctrl+Z takes the renaming back, and leaves what was typed");
+        // A name the caret goes out of is finished.
+        papers.Caret = papers.Plain.IndexOf("$count +=", StringComparison.Ordinal) + 6;
+        // Of the other places, only the one in the echo is still a variable (the one in the
+        // comment is not), hence "the one other place".
+        papers.TypeText("x");
+        // Moving the caret out of the name is what finishes it, with no Settle.
+        papers.Caret = 0;
+        Check(papers.Proposal.Length > 0,
+            "the caret gone out of the name finishes it as well: " + papers.Proposal);
+        Check(papers.Proposal.StartsWith("Rename count to countx in the one other place too?", StringComparison.Ordinal),
+            "and it says how many places there are");
+        papers.Key(Keys.Escape);
+        Check(papers.Proposal.Length == 0, "Esc lets the offer go");
+        // A new name is not a renaming of one that looks like its start.
+        papers.Caret = papers.Plain.Length;
+        // "$item2" starts like "$item", but it is a name of its own and must not give an offer.
+        papers.TypeText("$item2 = 1;");
+        papers.Settle();
+        papers.Caret = 0;
+        Check(papers.Proposal.Length == 0, "a new name that is typed is no renaming of one that looks like its start");
+        // No, so that closing the tab does not save the edited text back to the server.
         Dialogs.HeadlessAnswer = DialogResult.No;
-        // Only the questions suppressed after this point are counted, so earlier dialogs don't
-        // satisfy the check.
-        var questions = Dialogs.Suppressed.Count;
-        form.ShutInTree(profile.Name, false);
-        await Task.Delay(400);
-        // OpenInTree returning true means the tree node is expanded again after the No answer.
-        Check(Standing() && view.State == SessionState.Connected && form.OpenInTree(profile.Name) == true
-            && Dialogs.Suppressed.Skip(questions).Any(message => message.Contains("and lose", StringComparison.Ordinal)),
-            "shutting a database's session in the tree asks where something would be lost; answered no, it stays connected and stands open again");
-
+        form.CloseTab(editor);
+        await WaitAsync(() => tabs.Tabs.OfType<EditorView>().Any() == false, 10);
+        // Put back to Yes for the rest of the run.
         Dialogs.HeadlessAnswer = DialogResult.Yes;
-        form.ShutInTree(profile.Name, false);
-        // Once the tree node has closed, OpenInTree returns null, meaning nothing is under it.
-        Check(await WaitAsync(() => !Standing(), 5) && form.OpenInTree(profile.Name) is null,
-            "shut in the tree, a database's session is closed: its tab is gone, and nothing is under it any more");
 
-        var again = form.Open(profile, false, false) as DatabaseView;
-        if (again is not null && await WaitAsync(() => again.State == SessionState.Connected))
+        // The test files off the server, so it is left as it was.
+        foreach (var path in new[]
         {
-            questions = Dialogs.Suppressed.Count;
-            form.ShutInTree(profile.Name, false);
-            // A freshly opened session has no typed script, so no new question may be suppressed.
-            Check(await WaitAsync(() => again.IsDisposed, 5) && Dialogs.Suppressed.Count == questions, "and with nothing in it to lose, without a question");
-        }
-        else
+            "/home/alice/page.php", "/home/alice/notes", "/home/alice/program",
+            "/home/alice/watched-folder/inner.txt", "/home/alice/watched-folder/page-copy.php"
+        })
         {
-            Fail("the database's session opens again");
+            // A file that an earlier step failed to make is absent; that is ignored so that the
+            // rest are still removed.
+            try { await remoteFiles.DeleteFileAsync(path, deadline); }
+            catch (SshException) { }
         }
+        // Removed only after the two files in it, so that it is empty.
+        try { await remoteFiles.DeleteDirectoryAsync("/home/alice/watched-folder", deadline); }
+        catch (SshException) { }
 
-        services.Sessions.Delete(profile.Id);
-        try
-        {
-            // The database file may still be locked just after the close, so failing to delete it
-            // is ignored.
-            Directory.Delete(folder, true);
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        {
-        }
+        form.CloseTab(terminal);
+        // Waits until the SSH view is gone before its saved session copy is removed.
+        await WaitAsync(() => tabs.Tabs.OfType<SshView>().Any() == false, 10);
+        // The copied session is not what a test leaves.
+        if (copy != null)
+            services.Sessions.Delete(copy.Id);
     }
 }
