@@ -921,7 +921,7 @@ internal sealed class ServerPanel : UserControl
             // If another unit was asked for during the await, this stream is closed and not kept.
             if (turn != _journalTurn || _journalOf != unit) { await feed.DisposeAsync(); return; }
             _feed = feed;
-            _journalHead.Text = $"The journal of {unit}: its last {300} lines, and what is written to it now - by the server's clock" + (feed.ThroughSudo ? " - read as root, through sudo" : "");
+            _journalHead.Text = $"The journal of {unit}: its last {ServerMonitor.JournalLines} lines, and what is written to it now - by the server's clock" + (feed.ThroughSudo ? " - read as root, through sudo" : "");
         }
         catch (Exception exception) when (exception is SshException or IOException or OperationCanceledException or ObjectDisposedException)
         {
