@@ -48,11 +48,11 @@ internal sealed class AgentApi
 
     private static (RateLimiter Address, RateLimiter Username) FailureLimitersFor(ServerConfig config)
     {
-        var perMinute = config.LoginAttemptsPer15Minutes;
+        var per15Minutes = config.LoginAttemptsPer15Minutes;
         // The same setting drives both limiters, and the per-name one gets ten times the room.
         // With 15 attempts per 15 minutes, the address limiter is built with (1.0, 15) and the
         // username limiter with (10.0, 150).
-        return (new RateLimiter(perMinute / 15.0, perMinute), new RateLimiter(perMinute * 10 / 15.0, perMinute * 10));
+        return (new RateLimiter(per15Minutes / 15.0, per15Minutes), new RateLimiter(per15Minutes * 10 / 15.0, per15Minutes * 10));
     }
 
     public void Apply(ServerConfig config, ServerConfig old)

@@ -85,7 +85,7 @@ internal sealed class Endpoints
         return (bytes, $"\"{Convert.ToHexString(SHA256.HashData(bytes))[..16].ToLowerInvariant()}\"");
     }
 
-    /// <summary>The widget with its "Powered by" line gone. (Phase H-Cs4)</summary>
+    /// <summary>The widget with its "Powered by" line gone.</summary>
     internal static string WithoutBranding(string source)
     {
         int at = source.IndexOf(BrandingContent, StringComparison.Ordinal);
@@ -130,7 +130,7 @@ internal sealed class Endpoints
         }
     }
 
-    /// <summary>A PNG or the widget itself, read from the program. (Phase H-Cs3)</summary>
+    /// <summary>A PNG or the widget itself, read from the program.</summary>
     private static byte[] Resource(string name)
     {
         using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name)
@@ -196,13 +196,13 @@ internal sealed class Endpoints
     }
 
     /// <summary>The standard's own path, or null. Agents kept apart, the agents' listener
-    /// and the public one serve different things. (Phase H-Ds17)</summary>
+    /// and the public one serve different things.</summary>
     private string? Route(HttpRequest request)
     {
         if (!_hub.Config.AgentsApart)
         {
             // The chat's one port: a path the chat does not know may still be the
-            // dashboard's own. (Phase H-Ds17)
+            // dashboard's own.
             string? relative = Relative(request.Path);
             // If the path is outside the base or not one the chat answers, the dashboard's own
             // path is tried instead, which may itself be null.
@@ -214,14 +214,14 @@ internal sealed class Endpoints
 
     /// <summary>What the public port answers to, once the chat's mount is gone: the
     /// standard's paths at their root. The root's index and whatever else the chat does
-    /// not claim belong to the site behind it. (Phase H-Ds17)</summary>
+    /// not claim belong to the site behind it.</summary>
     private string? PublicPath(HttpRequest request)
     {
         string path = request.Path;
         if (path.EndsWith('/'))
         {
             // A path ending in a slash is the chat's root, or a WebSocket asking for it
-            // under any path. (Phase H-Ds17)
+            // under any path.
             if (!(request.Header("Upgrade")?.Contains("websocket", StringComparison.OrdinalIgnoreCase) ?? false)
                 && Relative(path) != "")
             {
@@ -230,7 +230,7 @@ internal sealed class Endpoints
             return "";
         }
 
-        // Their last one or two sections, which is where every one of them lives. (Phase H-Ds17)
+        // Their last one or two sections, which is where every one of them lives.
         int slash = path.LastIndexOf('/');
         // Only the last section is compared: "/site/chat/valrovel.js" gives "/valrovel.js".
         if (path[slash..] is "/valrovel.js" or "/health")
@@ -256,7 +256,7 @@ internal sealed class Endpoints
     }
 
     /// <summary>What the agents' own listener answers: the dashboard at its own paths,
-    /// and /health. (Phase H-Ds17)</summary>
+    /// and /health.</summary>
     private static string? AgentsPath(HttpRequest request)
     {
         string path = request.Path;
@@ -266,13 +266,13 @@ internal sealed class Endpoints
         }
 
         // /health does not add up to much there, but what it answers may as well be
-        // what the chat answers. (Phase H-Ds17)
+        // what the chat answers.
         if (path.EndsWith("/health", StringComparison.Ordinal))
         {
             return "/health";
         }
 
-        // Any other read of the dashboard's folder is sent on to its page. (Phase H-Ds17)
+        // Any other read of the dashboard's folder is sent on to its page.
         return request.Method is "GET" or "HEAD" && WebDashboard.FolderName(path) is not null
             ? "/dashboard"
             : null;
@@ -362,7 +362,7 @@ internal sealed class Endpoints
 
     // ---- /valrovel.js --------------------------------------------------------
 
-    /// <summary>The widget's own name leading the script it serves. (Phase H-Cs4)</summary>
+    /// <summary>The widget's own name leading the script it serves.</summary>
     internal const string ScriptHeader = "/* Brightwave Chat visitor widget */\n";
 
     /// <summary>
@@ -435,7 +435,7 @@ internal sealed class Endpoints
             return;
         }
 
-        // Written when the settings or the design are, not on each request. (Phase H-Cs3)
+        // Written when the settings or the design are, not on each request.
         DesignService.Published design = _hub.Design.Current;
         headers["ETag"] = design.ETag;
 
@@ -483,7 +483,7 @@ internal sealed class Endpoints
             return;
         }
 
-        // The dashboard's own files: public like the design's. (Phase H-Ds1)
+        // The dashboard's own files: public like the design's.
         if (WebDashboard.Holds(fileName))
         {
             await WebDashboard.FileAsync(context, fileName);
@@ -523,7 +523,7 @@ internal sealed class Endpoints
         ServerConfig config = _hub.Config;
         if (path == "/dashboard")
         {
-            // Sent on to the folder's own page. (Phase H-Ds17)
+            // Sent on to the folder's own page.
             await context.RespondAsync(302, null, default,
                 [new KeyValuePair<string, string>("Location", (WebDashboard.FolderName(context.Request.Path) ?? "/dashboard"[1..]) + "/")]);
             return;
@@ -693,7 +693,7 @@ internal sealed class Endpoints
         return header is not null && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : null;
     }
 
-    /// <summary>The agent-side calls' gate: the address the request is actually from, which is the proxy's for an agent behind one. (Phase H-Ds7)</summary>
+    /// <summary>The agent-side calls' gate: the address the request is actually from, which is the proxy's for an agent behind one.</summary>
     private async Task<bool> RequireAgentAddressAsync(HttpContext context)
     {
         if (_hub.Config.AgentAllow.Contains(context.Request.ClientAddress))

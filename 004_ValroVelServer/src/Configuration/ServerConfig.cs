@@ -346,7 +346,7 @@ internal sealed class ServerConfig
     static HashSet<string> KnownKeys()
     {
         var values = SettingValues.Empty;
-        // Every setting is read through t() whatever the values, so building from nothing records
+        // Every setting is read through text() whatever the values, so building from nothing records
         // every name. A setting read only under some condition would be missing from Keys. This
         // build must not throw: the defaults have to pass every check, or Keys fails.
         FromValues(values, "", AppContext.BaseDirectory, false);
@@ -363,14 +363,14 @@ internal sealed class ServerConfig
         // Problems are collected rather than thrown one by one, so a single load reports all of
         // them.
         var errors = new List<string>();
-        string? t(string key) => values.Get(key);
+        string? text(string key) => values.Get(key);
 
         // A bad or out-of-range value is an error but still yields the fallback, so building goes
         // on and later checks still run. Parsing is culture-invariant: "1,000" and "1e3" are
         // rejected, while surrounding spaces and a leading sign are accepted.
         int number(string key, int fallback, int min, int max)
         {
-            string? value = t(key);
+            string? value = text(key);
             if (value is null)
                 return fallback;
             if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) || number < min || number > max)
@@ -384,7 +384,7 @@ internal sealed class ServerConfig
         bool boolean(string key, bool fallback)
         {
             // Matching ignores case. Any other word is an error and the fallback is used.
-            switch (t(key)?.ToLowerInvariant())
+            switch (text(key)?.ToLowerInvariant())
             {
                 case null: return fallback;
                 case "true" or "yes" or "1" or "on": return true;
@@ -399,7 +399,7 @@ internal sealed class ServerConfig
         {
             // The value is lowercased before comparing and returned lowercased, so "JSON" is
             // stored as "json".
-            string? value = t(key)?.ToLowerInvariant();
+            string? value = text(key)?.ToLowerInvariant();
             if (value is null)
                 return fallback;
             if (!choices.Contains(value))
@@ -414,13 +414,13 @@ internal sealed class ServerConfig
         {
             // The fallback is parsed only when the key is absent. A parse error leaves the list as
             // Nobody.
-            try { return IpAllowList.Parse(t(key) ?? fallback, emptyMeansAnyone); }
+            try { return IpAllowList.Parse(text(key) ?? fallback, emptyMeansAnyone); }
             catch (FormatException e) { errors.Add(key + ": " + e.Message); return IpAllowList.Nobody; }
         }
 
         string? path(string key)
         {
-            string? value = t(key);
+            string? value = text(key);
             // A rooted value replaces baseDirectory in Path.Combine. A relative one, such as
             // certs/chat.pem with base /etc/chat, gives /etc/chat/certs/chat.pem.
             return value is null ? null : Path.GetFullPath(Path.Combine(baseDirectory, value));
@@ -429,7 +429,7 @@ internal sealed class ServerConfig
         // server.listen: port numbers ([::]:8181), an interface ([::1]:8181)
         var listen = new List<IPEndPoint>();
         // An address without a port parses with port 0, and the range check rejects it.
-        foreach (string item in (t("server.listen") ?? "127.0.0.1:8181").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string item in (text("server.listen") ?? "127.0.0.1:8181").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             if (IPEndPoint.TryParse(item, out var endpoint) && endpoint.Port is > 0 and <= 65535)
                 listen.Add(endpoint);
@@ -442,7 +442,7 @@ internal sealed class ServerConfig
         // dns.fallback_servers: where lookups fall back to when the OS has no
         // resolver of its own - or nowhere
         var fallbackServers = new List<IPAddress>(LicenseLookup.DefaultResolvers);
-        if (t("dns.fallback_servers") is { } fallback)
+        if (text("dns.fallback_servers") is { } fallback)
         {
             // A value that is present, even an empty one, replaces the defaults. "none" alone
             // leaves no servers, and duplicates are removed when the property is set.
@@ -460,7 +460,7 @@ internal sealed class ServerConfig
         // already serves
         var agentListen = new List<IPEndPoint>();
         // Unset or empty means the agents share server.listen.
-        foreach (string item in (t("agents.listen") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string item in (text("agents.listen") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             if (!(IPEndPoint.TryParse(item, out var endpoint) && endpoint.Port is > 0 and <= 65535))
             {
@@ -476,13 +476,13 @@ internal sealed class ServerConfig
         // server.base_path: so the chat can live under any path of a domain (and
         // several chats on one machine, each under its own). Never a trailing slash;
         // "/" is the same as none.
-        var basePath = "/" + (t("server.base_path") ?? "/chat").Trim('/');
+        var basePath = "/" + (text("server.base_path") ?? "/chat").Trim('/');
         // Unset gives /chat, "chat/" gives /chat, and "/" or "" give "/", which is stored as
         // empty. The check skips the leading slash and accepts only ASCII letters.
         if (basePath.Length > 1 && !basePath.Skip(1).All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '/' or '_'))
             errors.Add("server.base_path may only contain letters, digits, - _ . and /.");
 
-        string? publicUrl = t("server.public_url")?.TrimEnd('/');
+        string? publicUrl = text("server.public_url")?.TrimEnd('/');
         if (publicUrl is not null && !(Uri.TryCreate(publicUrl, UriKind.Absolute, out var publicUri)
             && publicUri.Scheme is "http" or "https" && publicUri.AbsolutePath == "/" && string.IsNullOrEmpty(publicUri.Query)))
         {
@@ -490,7 +490,7 @@ internal sealed class ServerConfig
         }
 
         var origins = new List<string>();
-        foreach (string item in (t("widget.allowed_origins") ?? "").Split([',', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string item in (text("widget.allowed_origins") ?? "").Split([',', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             // A "*" anywhere means any origin, the same as an empty list. Items after it are not
             // checked.
@@ -508,7 +508,7 @@ internal sealed class ServerConfig
 
         // The configuration is built even when errors exist, so the cross-checks below can still
         // add theirs. Initializers run in order, so errors follow the order of the properties.
-        var paths = new ServerConfig
+        var config = new ServerConfig
         {
             SourcePath = source,
             FromFile = fromFile,
@@ -521,7 +521,7 @@ internal sealed class ServerConfig
             TlsCertificate = path("tls.certificate"),
             TlsKey = path("tls.key"),
             TlsPfx = path("tls.pfx"),
-            TlsPfxPassword = t("tls.pfx_password"),
+            TlsPfxPassword = text("tls.pfx_password"),
             DatabasePath = path("database.path") ?? DefaultDatabasePath,
             AllowedOrigins = origins,
             WidgetConnect = choice("widget.connect", "always", ["always", "lazy"]),
@@ -530,16 +530,16 @@ internal sealed class ServerConfig
             SessionHours = number("agents.session_hours", 12, 1, 720),
             SessionMaxDays = number("agents.session_max_days", 14, 1, 365),
             PresenceGraceSeconds = number("agents.presence_grace_seconds", 20, 0, 600),
-            TwilioAccountSid = t("twilio.account_sid"),
-            TwilioAuthToken = t("twilio.auth_token"),
-            TwilioFrom = t("twilio.from"),
-            TwilioMessagingServiceSid = t("twilio.messaging_service_sid"),
-            TwilioApiBase = (t("twilio.api_base") ?? "https://api.twilio.com").TrimEnd('/'),
-            TwilioLookupBase = (t("twilio.lookup_base") ?? "https://lookups.twilio.com").TrimEnd('/'),
+            TwilioAccountSid = text("twilio.account_sid"),
+            TwilioAuthToken = text("twilio.auth_token"),
+            TwilioFrom = text("twilio.from"),
+            TwilioMessagingServiceSid = text("twilio.messaging_service_sid"),
+            TwilioApiBase = (text("twilio.api_base") ?? "https://api.twilio.com").TrimEnd('/'),
+            TwilioLookupBase = (text("twilio.lookup_base") ?? "https://lookups.twilio.com").TrimEnd('/'),
             TwilioValidateSignature = boolean("twilio.validate_signature", true),
             SmsMedia = choice("twilio.media", "reject", ["reject", "store"]),
             SmsMediaMaxBytes = number("twilio.media_max_bytes", 5 * 1024 * 1024, 1024, 50 * 1024 * 1024),
-            SmsMediaRejectReply = t("twilio.media_reject_reply"),
+            SmsMediaRejectReply = text("twilio.media_reject_reply"),
             MaxConnections = number("limits.max_connections", 5000, 10, 1000000),
             MaxConnectionsPerIp = number("limits.max_connections_per_ip", 30, 1, 100000),
             ConnectionsPerMinutePerIp = number("limits.connections_per_minute_per_ip", 120, 1, 1000000),
@@ -563,45 +563,45 @@ internal sealed class ServerConfig
         };
 
         // Setting only one of the PEM pair is an error.
-        if ((paths.TlsCertificate is null) != (paths.TlsKey is null))
+        if ((config.TlsCertificate is null) != (config.TlsKey is null))
             errors.Add("tls.certificate and tls.key go together (PEM files); or use tls.pfx.");
-        if (paths.TlsCertificate is not null && paths.TlsPfx is not null)
+        if (config.TlsCertificate is not null && config.TlsPfx is not null)
             errors.Add("Set either tls.certificate and tls.key, or tls.pfx, not both.");
         // Each named TLS file must exist at load, whatever the other TLS checks found.
-        foreach (string? file in new[] { paths.TlsCertificate, paths.TlsKey, paths.TlsPfx })
+        foreach (string? file in new[] { config.TlsCertificate, config.TlsKey, config.TlsPfx })
             if (file is not null && !File.Exists(file))
                 errors.Add("The TLS file " + file + " does not exist.");
 
         // The sender counts once, whether it is twilio.from or the messaging service. Setting any
         // part without the rest, such as only twilio.account_sid, is an error.
-        string?[] twilio = [paths.TwilioAccountSid, paths.TwilioAuthToken, paths.TwilioFrom ?? paths.TwilioMessagingServiceSid];
+        string?[] twilio = [config.TwilioAccountSid, config.TwilioAuthToken, config.TwilioFrom ?? config.TwilioMessagingServiceSid];
         if (twilio.Any(k => k is not null) && twilio.Any(k => k is null))
             errors.Add("SMS needs twilio.account_sid, twilio.auth_token and twilio.from (or twilio.messaging_service_sid) together.");
-        if (paths.TwilioEnabled && paths.PublicUrl is null)
+        if (config.TwilioEnabled && config.PublicUrl is null)
             errors.Add("SMS needs server.public_url: Twilio signs each webhook with the URL it called, and the server checks that signature against it.");
         // Checked as typed; it is not normalized first.
-        if (paths.TwilioFrom is not null && !PhoneNumbers.IsE164(paths.TwilioFrom))
+        if (config.TwilioFrom is not null && !PhoneNumbers.IsE164(config.TwilioFrom))
             errors.Add("twilio.from must be an E.164 number such as +15551234567.");
         // Warnings do not stop the start.
-        if (!paths.TwilioValidateSignature)
-            paths.Warnings.Add("twilio.validate_signature is off: anyone can post fake SMS messages to the webhook. Only for testing.");
-        if (paths.AllowedOrigins.Count == 0)
-            paths.Warnings.Add("widget.allowed_origins is empty: the widget can be used from any website.");
+        if (!config.TwilioValidateSignature)
+            config.Warnings.Add("twilio.validate_signature is off: anyone can post fake SMS messages to the webhook. Only for testing.");
+        if (config.AllowedOrigins.Count == 0)
+            config.Warnings.Add("widget.allowed_origins is empty: the widget can be used from any website.");
 
         // Reading this key also makes it a known one, so it gets this warning rather than the
         // unknown-setting one below.
-        if (t("database.sqlite_library") is not null)
-            paths.Warnings.Add("database.sqlite_library is no longer used (the settings themselves are read with SQLite): put the library beside the program instead (" + (OperatingSystem.IsWindows() ? "sqlite3.dll" : "libsqlite3.so") + "), and unset it.");
+        if (text("database.sqlite_library") is not null)
+            config.Warnings.Add("database.sqlite_library is no longer used (the settings themselves are read with SQLite): put the library beside the program instead (" + (OperatingSystem.IsWindows() ? "sqlite3.dll" : "libsqlite3.so") + "), and unset it.");
         // This must stay after every read of a key, or settings read later would be reported as
         // unknown.
         foreach (string key in values.UnreadKeys())
-            paths.Warnings.Add(key + values.Where(key) + " is not a setting this build knows; it is ignored.");
+            config.Warnings.Add(key + values.Where(key) + " is not a setting this build knows; it is ignored.");
 
         // Warnings gathered so far are dropped along with the discarded configuration.
         if (errors.Count > 0)
             throw new FormatException("The configuration " + source + " has problems:\n  " + string.Join("\n  ", errors));
 
-        return paths;
+        return config;
     }
 
     // Two sockets the chat could serve the same requests from twice.

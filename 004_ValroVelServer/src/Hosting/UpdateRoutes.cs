@@ -139,16 +139,16 @@ internal static class UpdateRoutes
             {
                 // Each argument goes through ArgumentList as it stands, so a settings path with
                 // spaces needs no quoting.
-                var args = new ProcessStartInfo(binary) { UseShellExecute = false, CreateNoWindow = true };
-                args.ArgumentList.Add("--update");
-                args.ArgumentList.Add("--requested");
+                var startInfo = new ProcessStartInfo(binary) { UseShellExecute = false, CreateNoWindow = true };
+                startInfo.ArgumentList.Add("--update");
+                startInfo.ArgumentList.Add("--requested");
                 if (settings is not null)
                 {
-                    args.ArgumentList.Add("--config");
-                    args.ArgumentList.Add(settings);
+                    startInfo.ArgumentList.Add("--config");
+                    startInfo.ArgumentList.Add(settings);
                 }
 
-                process = Process.Start(args);
+                process = Process.Start(startInfo);
                 // Process.Start can return null without throwing when no process was started.
                 return process is null ? $"{binary} --update could not be started" : null;
             }

@@ -16,7 +16,7 @@ internal sealed class HttpContext(HttpRequest request, Stream stream, byte[]? le
     /// Bytes already read past the head on this connection. They are the start of the body and are
     /// used before the stream is read.
     /// </summary>
-    private byte[]? rn = leftover;
+    private byte[]? _leftover = leftover;
 
     public HttpRequest Request { get; } = request;
 
@@ -37,7 +37,7 @@ internal sealed class HttpContext(HttpRequest request, Stream stream, byte[]? le
             return null;
         }
         using var buffer = new MemoryStream();
-        byte[] already = rn ?? [];
+        byte[] already = _leftover ?? [];
         // Only the declared length is taken from the leftover. For example, with 100 leftover
         // bytes and a Content-Length of 40, the other 60 are ignored.
         buffer.Write(already, 0, (int)Math.Min(already.Length, length));

@@ -445,7 +445,7 @@ internal sealed class HttpServer
                 headEnd += scanFrom;
                 // The terminator can come in the same read that pushes the head past 16 KB. Such a
                 // head is refused just as if it had never ended.
-                if (headEnd > 16 * 1024) return (null, Array.Empty<byte>()); // the terminator turned up behind too much head
+                if (headEnd > HttpRequest.MaxHeadBytes) return (null, Array.Empty<byte>()); // the terminator turned up behind too much head
                 var request = HttpRequest.Parse(buffer.AsSpan(0, headEnd), socketAddress, out var failure);
                 if (request is null)
                 {
@@ -458,7 +458,7 @@ internal sealed class HttpServer
             // Checked after every read, so filled is at most 16 KB when the next read starts and
             // the 20 KB buffer still has at least 4 KB free. A read into an empty slice would
             // return 0, and that would look like a closed connection.
-            if (filled > 16 * 1024) return (null, Array.Empty<byte>());
+            if (filled > HttpRequest.MaxHeadBytes) return (null, Array.Empty<byte>());
         }
     }
 
