@@ -59,9 +59,9 @@ internal static partial class ColorText
             {
                 Call(_target, VTable.BeginDraw);
                 CallVoid(_target, VTable.SetTextAntialiasMode, D2D1_TEXT_ANTIALIAS_MODE_GRAYSCALE);
-                var chrome = new ColorF { R = color.R / 255f, G = color.G / 255f, B = color.B / 255f, A = color.A / 255f };
+                var brushColor = new ColorF { R = color.R / 255f, G = color.G / 255f, B = color.B / 255f, A = color.A / 255f };
                 nint brush = 0;
-                if (Call(_target, VTable.CreateSolidColorBrush, &chrome, null, &brush) >= 0)
+                if (Call(_target, VTable.CreateSolidColorBrush, &brushColor, null, &brush) >= 0)
                 {
                     // DRAW_TEXT_OPTIONS_ENABLE_COLOR_FONT: without it the layers are skipped.
                     DrawLayout(_target, new PointF2 { X = 0f, Y = 0f }, layout, brush,

@@ -208,10 +208,10 @@ internal static class CommandLine
         var protector = new DpapiSecretProtector();
         var settings = AppSettings.Load(directory);
         var messages = new MessageStore(directory);
-        // The default country for numbers written without a code is the first one the account's
+        // The default calling code for numbers written without a code is the first one the account's
         // numbers reveal, in its own order; with no account or none recognised, "1".
-        var defaultCountry = accounts.Account?.InOrder.Select(n => Countries.CallingCodeOf(n.Number)).FirstOrDefault(c => c is not null) ?? "1";
-        var toE164 = PhoneNumber.Normalize(to, defaultCountry);
+        var defaultCallingCode = accounts.Account?.InOrder.Select(n => Countries.CallingCodeOf(n.Number)).FirstOrDefault(c => c is not null) ?? "1";
+        var toE164 = PhoneNumber.Normalize(to, defaultCallingCode);
         if (toE164 is null)
         {
             Console.Error.WriteLine($"sms: {to} is not a phone number.");
@@ -222,7 +222,7 @@ internal static class CommandLine
         // keeps in service is used, so an account past its number limit still sends from a
         // licensed one.
         var fromE164 = from is not null
-            ? PhoneNumber.Normalize(from, defaultCountry)
+            ? PhoneNumber.Normalize(from, defaultCallingCode)
             : new LicensedNumbers(license.Entitlements, accounts.Account?.Numbers ?? []).InService.FirstOrDefault();
         if (fromE164 is null)
         {

@@ -771,9 +771,9 @@ internal sealed class MainForm : Form
         // after an arrow.
         string country = Countries.Of(party)?.Code ?? "";
         if (!several) return country;
-        string call = country.Length > 0 ? country + "  → " : "→ ";
+        string prefix = country.Length > 0 ? country + "  → " : "→ ";
         string to = PhoneNumber.Display(line);
-        return call + to[^4..];
+        return prefix + to[^4..];
     }
 
     private void ShowConversation(ListEntry? entry, bool toEnd)
@@ -1255,10 +1255,10 @@ internal sealed class MainForm : Form
         // twice leaves no second, empty conversation behind.
         if (_services.Messages.Thread(from, to).Count == 0) _newConversation = entry;
 
-        var numbers = FilterNumber;
+        var filter = FilterNumber;
         // A filter on another number would hide the new conversation, so the filter goes back to
         // "All numbers".
-        if (numbers is not null && numbers != from) _numberFilter.SelectedIndex = 0;
+        if (filter is not null && filter != from) _numberFilter.SelectedIndex = 0;
 
         ShowAll(entry.Key);
         _text.Focus();
@@ -1886,7 +1886,7 @@ internal sealed class MainForm : Form
             Dialogs.Warn(owner, NotReplaced(result.Message));
             return $"Version {version} could not be put in place.";
         }
-        // A step other than Restart or NotReplaced is reported: Failed as an exception, anything
+        // A step other than Installed or Refused is reported: Failed as an exception, anything
         // else as a sentence.
         if (result.Step != UpdateStep.Installed)
             return result.Step == UpdateStep.Failed ? throw new InvalidOperationException(Sentence(result.Message)) : Sentence(result.Message);

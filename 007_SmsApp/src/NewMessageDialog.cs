@@ -19,12 +19,12 @@ internal sealed class NewMessageDialog : AppForm
     {
         _services = services;
         Ui.BeginInit(this, "New message", 460, 190);
-        var y = new Rows(this, 70);
-        y.Add("To:", _to, 360);
-        _country.Location = new Point(90, y.Y - 6);
+        var rows = new Rows(this, 70);
+        rows.Add("To:", _to, 360);
+        _country.Location = new Point(90, rows.Y - 6);
         Controls.Add(_country);
-        y.Y += 16;
-        y.Add("From:", _from, 360);
+        rows.Y += 16;
+        rows.Add("From:", _from, 360);
         foreach (var (number, name) in services.Contacts.All.OrderBy(c => c.Value, StringComparer.CurrentCultureIgnoreCase))
         {
             var entry = $"{name} ({PhoneNumber.Display(number)})";

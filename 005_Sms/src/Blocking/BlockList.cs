@@ -171,7 +171,7 @@ public sealed class BlockList
         var key = PhoneNumber.Key(sender);
         return Update(rules =>
         {
-            var named = rules.Blocked.Where(b =>
+            var remaining = rules.Blocked.Where(b =>
                 !string.Equals(b.Sender, key, StringComparison.OrdinalIgnoreCase)).ToList();
             // Enrolment is skipped when the number is already allowed, so unblocking twice never
             // adds a duplicate allow entry.
@@ -179,12 +179,12 @@ public sealed class BlockList
                 string.Equals(a.Sender, key, StringComparison.OrdinalIgnoreCase));
             // Nothing was removed and nothing is to be added, so the file is left alone and false
             // comes back.
-            if (named.Count == rules.Blocked.Count && !enroll)
+            if (remaining.Count == rules.Blocked.Count && !enroll)
                 return null;
 
             return rules with
             {
-                Blocked = named,
+                Blocked = remaining,
                 Allowed = enroll
                     ? [.. rules.Allowed, new(key, at ?? DateTimeOffset.UtcNow, "Unblocked")]
                     : rules.Allowed,
