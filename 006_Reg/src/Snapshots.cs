@@ -20,7 +20,7 @@ public static class Snapshots
     public static void Walk(RegPath root, Action<RegPath, List<RegValue>> visit, Action<RegPath, string> skipped)
     {
         // An absent starting key is reported like error 2, not found, rather than walked as empty.
-        using var key = RegKey.Open(root, false) ?? throw RegistryException.From(2, "Reading", root);
+        using var key = RegKey.Open(root, false) ?? throw RegistryException.From(NativeMethods.ErrorFileNotFound, "Reading", root);
         Walk(key, visit, skipped);
     }
 
@@ -36,7 +36,7 @@ public static class Snapshots
             var child = key.Path.Child(name);
             RegKey? opened;
             try { opened = RegKey.Open(child, false); }
-            catch (RegistryException old) { skipped(child, old.Message); continue; }
+            catch (RegistryException ex) { skipped(child, ex.Message); continue; }
             // A subkey that vanished between listing and opening is passed over without being
             // reported.
             if (opened is null) continue;
@@ -44,16 +44,16 @@ public static class Snapshots
             using (opened)
             {
                 // A key that links to another one is named once rather than walked below.
-                if (LinkTarget(opened) is RegPath ended)
+                if (LinkTarget(opened) is RegPath target)
                 {
-                    skipped(child, $"a link to {ended}, left out");
+                    skipped(child, $"a link to {target}, left out");
                     continue;
                 }
 
                 // A failure deeper down is reported against this child and the walk carries on
                 // with its siblings.
                 try { Walk(opened, visit, skipped); }
-                catch (RegistryException old) { skipped(child, old.Message); }
+                catch (RegistryException ex) { skipped(child, ex.Message); }
             }
         }
     }

@@ -165,8 +165,8 @@ internal sealed class ExportItem : ICheckItem
 	public string? Note => Node.IsValue ? RegValue.TypeName(Node.Type.GetValueOrDefault()) : null;
 
 	public int Image => Node.IsValue
-		? (Node.Type is RegType.String or RegType.ExpandString or RegType.Link or RegType.MultiString ? 4 : 5)
-		: (Node.Key.IsHive ? 3 : 0);
+		? (Node.Type is RegType.String or RegType.ExpandString or RegType.Link or RegType.MultiString ? Icons.Text : Icons.Binary)
+		: (Node.Key.IsHive ? Icons.Hive : Icons.Folder);
 
 	public Check State => Node.State;
 

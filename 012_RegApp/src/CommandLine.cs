@@ -373,9 +373,9 @@ internal static class CommandLine
 
                     Explanation explanation = Explainer.ExplainKey(explainKey);
                     Console.WriteLine(explanation.Title);
-                    if (explanation.Inside is { } icon)
+                    if (explanation.Inside is { } inside)
                     {
-                        Console.WriteLine("Inside: " + icon);
+                        Console.WriteLine("Inside: " + inside);
                     }
 
                     Console.WriteLine(explanation.About);

@@ -34,7 +34,7 @@ internal sealed class KeyTree : NotedTree
 		BorderStyle = BorderStyle.None;
 		foreach (var path in RegPath.AllHives)
 		{
-			var node = new TreeNode(path.ToString()) { Tag = path, ImageIndex = 3, SelectedImageIndex = 3 };
+			var node = new TreeNode(path.ToString()) { Tag = path, ImageIndex = Icons.Hive, SelectedImageIndex = Icons.Hive };
 			node.Nodes.Add(Placeholder);	// guaranteed plus
 			Nodes.Add(node);
 		}
@@ -115,15 +115,15 @@ internal sealed class KeyTree : NotedTree
 	{
 		base.OnAfterExpand(e);
 		// Only a plain key changes icon; a link or hive keeps its own icon when opened or closed.
-		if (e.Node is { } node && node.ImageIndex == 0)
-			node.ImageIndex = node.SelectedImageIndex = 1;
+		if (e.Node is { } node && node.ImageIndex == Icons.Folder)
+			node.ImageIndex = node.SelectedImageIndex = Icons.FolderOpen;
 	}
 
 	protected override void OnAfterCollapse(TreeViewEventArgs e)
 	{
 		base.OnAfterCollapse(e);
-		if (e.Node is { } node && node.ImageIndex == 1)
-			node.ImageIndex = node.SelectedImageIndex = 0;
+		if (e.Node is { } node && node.ImageIndex == Icons.FolderOpen)
+			node.ImageIndex = node.SelectedImageIndex = Icons.Folder;
 	}
 
 	public void Fill(TreeNode node)
@@ -158,7 +158,7 @@ internal sealed class KeyTree : NotedTree
 		Parallel.For(0, names.Count, new ParallelOptions { MaxDegreeOfParallelism = Math.Min(8, Environment.ProcessorCount) }, i =>
 		{
 			var child = path.Child(names[i]);
-			int image = 0;
+			int image = Icons.Folder;
 			bool hasSubKeys = true;	// where it could not be opened, give the benefit of the doubt rather than hiding a key whose subkeys just cannot be counted
 			if (look)
 				using (var key = RegKey.TryOpen(child, ReadAccess))
@@ -169,7 +169,7 @@ internal sealed class KeyTree : NotedTree
 						try { hasSubKeys = key.Info().SubKeys > 0; }
 						catch (RegistryException) { }
 						if (Snapshots.LinkTarget(key) is not null)
-							image = 2;	// a symbolic link
+							image = Icons.Link;	// a symbolic link
 					}
 			var made = new TreeNode(names[i]) { Tag = child, ImageIndex = image, SelectedImageIndex = image };
 			if (hasSubKeys)

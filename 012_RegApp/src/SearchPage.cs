@@ -327,7 +327,7 @@ internal sealed class SearchPage : UserControl
                        (search.Denied > 0
                            ? $"; {search.Denied:N0} keys this user may not read were passed over"
                            : "") +
-                       (search.Truncated ? $"; stopped at {200000:N0} found" : "");
+                       (search.Truncated ? $"; stopped at {RegistrySearch.MaxHits:N0} found" : "");
     }
 
     private ListViewItem Item(int index)
@@ -340,7 +340,7 @@ internal sealed class SearchPage : UserControl
         // An empty value name is the key's default value, shown as "(Default)"; a null name means
         // the hit is the key itself and the column stays blank.
         var name = hit.ValueName is { } n ? n.Length == 0 ? "(Default)" : n : "";
-        var item = new ListViewItem(
+        return new ListViewItem(
         [
             hit.Key.ToString(),
             name,
@@ -356,11 +356,10 @@ internal sealed class SearchPage : UserControl
         {
             // Icon 0 for keys, 4 for the string types and 5 for every other value type, matching
             // the order in Icons.Make.
-            ImageIndex = hit.Kind == HitKind.Key ? 0 : hit.Type is RegType.String or RegType.ExpandString or RegType.MultiString
-                ? 4
-                : 5
+            ImageIndex = hit.Kind == HitKind.Key ? Icons.Folder : hit.Type is RegType.String or RegType.ExpandString or RegType.MultiString
+                ? Icons.Text
+                : Icons.Binary
         };
-        return item;
     }
 
     private void Open()

@@ -252,15 +252,15 @@ public static IDisposable Frozen(Control control)
 
 sealed class Thaw : IDisposable
 {
- readonly Control rx;
- public Thaw(Control control) { rx = control; }
+ readonly Control _control;
+ public Thaw(Control control) { _control = control; }
  public void Dispose()
  {
-  if (!rx.IsHandleCreated) return;
-  SendMessage(rx.Handle, 0x000B, 1, 0);
+  if (!_control.IsHandleCreated) return;
+  SendMessage(_control.Handle, 0x000B, 1, 0);
   // Redraw is turned back on first, then the control and its children are invalidated so the whole
   // control repaints.
-  rx.Invalidate(true);
+  _control.Invalidate(true);
  }
 }
 

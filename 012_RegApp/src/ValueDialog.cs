@@ -119,8 +119,7 @@ internal sealed class ValueDialog : AppForm
         };
         // What the databases say about this value: the known values for the key
         // may list what each of its numbers means.
-        var known = Explainer.Known(_key)?.Values.FirstOrDefault(v => v.Name.Equals(_name.ReadOnly && _name.Text == "(Default)" ? "" : _name.Text, StringComparison.OrdinalIgnoreCase));
-        var hint = known;
+        var hint = Explainer.Known(_key)?.Values.FirstOrDefault(v => v.Name.Equals(_name.ReadOnly && _name.Text == "(Default)" ? "" : _name.Text, StringComparison.OrdinalIgnoreCase));
         _known.Items.Clear();
         // Only plain numbers get the list of choices: flags combine, so one chosen meaning would
         // not stand for the whole value.

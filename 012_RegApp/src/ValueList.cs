@@ -52,7 +52,7 @@ internal sealed class ValueList : ListView
         if (index >= _values.Count) return new ListViewItem(["", "", "", ""]);
         var v = _values[index];
         var item = new ListViewItem([v.ShownName, RegValue.TypeName(v.Type), v.Display, _meanings[index] ?? ""])
-        { ImageIndex = v.IsText || v.Type == RegType.MultiString ? 4 : 5 };
+        { ImageIndex = v.IsText || v.Type == RegType.MultiString ? Icons.Text : Icons.Binary };
         // A meaning that starts with a warning sign is shown in the warning colour alone.
         if (_meanings[index]?.StartsWith('⚠') == true) { item.UseItemStyleForSubItems = false; item.SubItems[3].ForeColor = Ui.Bad; }
         return item;

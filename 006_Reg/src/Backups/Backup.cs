@@ -47,11 +47,11 @@ public sealed class Backup
         // also removes everything the change creates beneath it.
         void NoteAbsent(RegPath key)
         {
-            foreach (var room in key.SelfAndAncestors())
+            foreach (var path in key.SelfAndAncestors())
             {
-                if (Exists(room)) continue;
+                if (Exists(path)) continue;
 
-                absentKeys.Add(room);
+                absentKeys.Add(path);
                 return;
             }
         }
@@ -377,11 +377,11 @@ public sealed class BackupStore
         var stamp = backup.Taken.ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss-fff", CultureInfo.InvariantCulture);
         var file = Path.Combine(Folder, stamp + ".reg");
 
-        var taken = 2;
+        var suffix = 2;
         while (System.IO.File.Exists(file))
         {
-            file = Path.Combine(Folder, $"{stamp}_{taken}.reg");
-            taken++;
+            file = Path.Combine(Folder, $"{stamp}_{suffix}.reg");
+            suffix++;
         }
 
         // Writing to a temporary file and then moving it means a finished .reg file never appears

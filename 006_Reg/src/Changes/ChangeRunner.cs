@@ -110,16 +110,16 @@ public sealed class ChangeRunner
                 RegKey.Rename(r.Key, r.NewName);
                 break;
             case RenameValue r:
-                using (RegKey key = RegKey.Open(r.Key, write: true) ?? throw RegistryException.From(2, "Renaming a value of", r.Key))
+                using (RegKey key = RegKey.Open(r.Key, write: true) ?? throw RegistryException.From(NativeMethods.ErrorFileNotFound, "Renaming a value of", r.Key))
                 {
                     RegValue value = key.GetValue(r.Name)
-                        ?? throw new RegistryException($"{r.Key} has no value \"{(r.Name.Length == 0 ? "(Default)" : r.Name)}\" to rename.", 2, r.Key.ToString());
+                        ?? throw new RegistryException($"{r.Key} has no value \"{(r.Name.Length == 0 ? "(Default)" : r.Name)}\" to rename.", NativeMethods.ErrorFileNotFound, r.Key.ToString());
                     // A rename that differs only in letter case is let through, since the lookup
                     // finds the same value under the new name; without this check, such a rename
                     // would be refused as a clash with itself.
                     if (key.GetValue(r.NewName) is not null
                         && !r.Name.Equals(r.NewName, System.StringComparison.OrdinalIgnoreCase))
-                        throw new RegistryException($"{r.Key} has a value \"{r.NewName}\" already.", 183, r.Key.ToString());
+                        throw new RegistryException($"{r.Key} has a value \"{r.NewName}\" already.", NativeMethods.ErrorAlreadyExists, r.Key.ToString());
                     // The delete comes before the set so that a case-only rename leaves one value
                     // with the new spelling rather than removing the value just written.
                     key.DeleteValue(r.Name);
@@ -142,7 +142,7 @@ public sealed class ChangeRunner
                     return RegKey.Exists(c.Key) ? ("(exists)", "Same as now") : ("", "New key");
                 case DeleteKey d:
                 {
-                    using RegKey? key = RegKey.TryOpen(d.Key, 0x20019u);
+                    using RegKey? key = RegKey.TryOpen(d.Key, NativeMethods.KeyRead);
                     // A key that exists but cannot be opened for reading is told apart from one
                     // that is not there at all.
                     if (key is null) return RegKey.Exists(d.Key) ? ("(cannot be read)", "Deletes") : ("", "Not there");
@@ -151,7 +151,7 @@ public sealed class ChangeRunner
                 }
                 case SetValue s:
                 {
-                    using RegKey? key = RegKey.TryOpen(s.Key, 0x20019u);
+                    using RegKey? key = RegKey.TryOpen(s.Key, NativeMethods.KeyRead);
                     RegValue? now = key?.GetValue(s.Value.Name);
                     // Data equal to what is there already reads "Same as now", so a rerun script
                     // shows which lines will make no difference.
@@ -160,13 +160,13 @@ public sealed class ChangeRunner
                 }
                 case DeleteValue v:
                 {
-                    using RegKey? key = RegKey.TryOpen(v.Key, 0x20019u);
+                    using RegKey? key = RegKey.TryOpen(v.Key, NativeMethods.KeyRead);
                     RegValue? now = key?.GetValue(v.Name);
                     return now is null ? ("", "Not there") : (Typed(now), "Deletes");
                 }
                 case DeleteAllValues a:
                 {
-                    using RegKey? key = RegKey.TryOpen(a.Key, 0x20019u);
+                    using RegKey? key = RegKey.TryOpen(a.Key, NativeMethods.KeyRead);
                     int n = key?.Info().Values ?? 0;
                     return n == 0 ? ("", "Not there") : ($"{n} values", "Deletes");
                 }
@@ -174,7 +174,7 @@ public sealed class ChangeRunner
                     return RegKey.Exists(r.Key) ? ("(exists)", "Renames") : ("", "Not there");
                 case RenameValue r:
                 {
-                    using RegKey? key = RegKey.TryOpen(r.Key, 0x20019u);
+                    using RegKey? key = RegKey.TryOpen(r.Key, NativeMethods.KeyRead);
                     RegValue? now = key?.GetValue(r.Name);
                     return now is null ? ("", "Not there") : (Typed(now), "Renames");
                 }

@@ -262,9 +262,8 @@ public static partial class Explainer
                 return ("A file type: " + progId,
                     "A ProgID: a kind of file and how it is opened. Extensions (.xyz) name it as their default value; its shell key has the commands of its right-click menu, DefaultIcon its icon, CurVer the newer ProgID that stands for it.");
             // Exactly three segments, such as HKLM\Software\Contoso; parts[2] is the maker's name.
-            case [{ } tree, var company, _] when (tree is "HKLM" or "HKCU") && company.Equals("Software", StringComparison.OrdinalIgnoreCase):
-                string who = "Programs by " + parts[2];
-                return (who, $"The settings {parts[2]}'s programs keep for {(parts[0] == "HKLM" ? "every user of the computer" : "you")}. What they mean is theirs to say.");
+            case [{ } tree, var software, _] when (tree is "HKLM" or "HKCU") && software.Equals("Software", StringComparison.OrdinalIgnoreCase):
+                return ("Programs by " + parts[2], $"The settings {parts[2]}'s programs keep for {(parts[0] == "HKLM" ? "every user of the computer" : "you")}. What they mean is theirs to say.");
             default:
                 return null;
         }
@@ -382,19 +381,19 @@ public static partial class Explainer
             return UserAssist(value);
 
         string name = value.Name;
-        bool when = name.Contains("Time", StringComparison.OrdinalIgnoreCase) || name.Contains("Date", StringComparison.OrdinalIgnoreCase)
+        bool timeName = name.Contains("Time", StringComparison.OrdinalIgnoreCase) || name.Contains("Date", StringComparison.OrdinalIgnoreCase)
                     || name.Contains("Install", StringComparison.OrdinalIgnoreCase) || name.Contains("Last", StringComparison.OrdinalIgnoreCase)
                     || name.Contains("Stamp", StringComparison.OrdinalIgnoreCase) || name.Contains("Created", StringComparison.OrdinalIgnoreCase);
         // Unix seconds from 2000 through 2099, taken for a time only when the name says so.
-        if (value.Number32 is { } seconds && when && seconds is >= 946684800u and < 4102444800u)
+        if (value.Number32 is { } seconds && timeName && seconds is >= 946684800u and < 4102444800u)
             return Date(DateTimeOffset.FromUnixTimeSeconds(seconds));
         // A FILETIME in 100-ns ticks: taken for a time only when its name or its type says so.
         if ((value.Number64.HasValue || (value.Type == RegType.Binary && value.Data.Length == 8))
-            && FileTime(BinaryPrimitives.ReadInt64LittleEndian(value.Data)) is { } faith && (when || value.Type == RegType.QWord))
-            return Date(faith);
+            && FileTime(BinaryPrimitives.ReadInt64LittleEndian(value.Data)) is { } fileTime && (timeName || value.Type == RegType.QWord))
+            return Date(fileTime);
         // Any 16-byte binary is tried as a SYSTEMTIME. SystemTime rejects field values out of
         // range.
-        if (value.Type == RegType.Binary && value.Data.Length == 16 && SystemTime(value.Data) is { } born) return Date(born);
+        if (value.Type == RegType.Binary && value.Data.Length == 16 && SystemTime(value.Data) is { } systemTime) return Date(systemTime);
         if (value.Type == RegType.String && name.Equals("InstallDate", StringComparison.OrdinalIgnoreCase)
             && DateTime.TryParseExact(value.Text, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day))
             return day.ToString("D", CultureInfo.CurrentCulture);
@@ -403,11 +402,11 @@ public static partial class Explainer
 
         if (value.IsText && value.Text is { Length: > 0 } text)
         {
-            if (text[0] == '@' && Hives.Indirect(text) is { } said) return said;
+            if (text[0] == '@' && Hives.Indirect(text) is { } resolved) return resolved;
             // Checked before variable expansion, so a missing startup file is reported in place of
             // the expanded text.
             if (Missing(path, value, text) is { } gone) return "⚠ Not found: " + gone;
-            if (value.Type == RegType.ExpandString && text.Contains('%') && Environment.ExpandEnvironmentVariables(text) is { } open && open != text) return open;
+            if (value.Type == RegType.ExpandString && text.Contains('%') && Environment.ExpandEnvironmentVariables(text) is { } expanded && expanded != text) return expanded;
             if (IsGuid(text) && Guid(text) is { } guid) return guid;
             if (LooksLikeSid(text) && Account(text) is { } account) return account;
         }
@@ -415,7 +414,7 @@ public static partial class Explainer
         // A zero second byte is taken as the high byte of an ASCII character in UTF-16LE.
         if (value.Type == RegType.Binary && value.Data.Length >= 4 && value.Data.Length % 2 == 0 && value.Data[1] == 0
             && Utf16Text(value.Data) is { } quoted) return "Text: " + quoted;   // UTF-16 text kept as binary.
-        if (IsGuid(name) && Guid(name) is { } by) return by;
+        if (IsGuid(name) && Guid(name) is { } guidName) return guidName;
         // Only for 0 or 1, for a key with no catalog line, and for a name shaped like a switch:
         // NoDrives=1 reads "Yes".
         return value.Number32 is <= 1 and var flag && known is null && BooleanName().IsMatch(name)
@@ -581,7 +580,7 @@ public static partial class Explainer
         {
             using RegKey? key = RegKey.TryOpen(new RegPath(Hive.ClassesRoot, tree));
             if (key?.GetValue("") is { IsText: true, Text.Length: > 0 } value) return value.Text.StartsWith('@') ? Hives.Indirect(value.Text) ?? value.Text : value.Text;
-            if (key?.GetValue("LocalizedString") is { IsText: true } spoken && Hives.Indirect(spoken.Text) is { } felt) return felt;
+            if (key?.GetValue("LocalizedString") is { IsText: true } localized && Hives.Indirect(localized.Text) is { } resolved) return resolved;
         }
 
         using RegKey? lib = RegKey.TryOpen(new RegPath(Hive.ClassesRoot, @"TypeLib\" + g));
@@ -589,7 +588,7 @@ public static partial class Explainer
         if (lib?.SubKeyNames().FirstOrDefault() is { } version)
         {
             using RegKey? named = RegKey.TryOpen(lib.Path.Child(version));
-            if (named?.GetValue("") is { IsText: true, Text.Length: > 0 } idea) return idea.Text;
+            if (named?.GetValue("") is { IsText: true, Text.Length: > 0 } description) return description.Text;
         }
 
         using RegKey? known = RegKey.TryOpen(new RegPath(Hive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FolderDescriptions\" + g));

@@ -184,7 +184,7 @@ public sealed class RegKey : IDisposable
 
         if (parent is null)
         {
-            throw new RegistryException($"{path} is a hive, which cannot be deleted.", 5, path.ToString());
+            throw new RegistryException($"{path} is a hive, which cannot be deleted.", NativeMethods.ErrorAccessDenied, path.ToString());
         }
 
         // Checking first lets a missing key return false before the parent is opened for delete
@@ -236,7 +236,7 @@ public sealed class RegKey : IDisposable
 
         if (parent is null)
         {
-            throw new RegistryException($"{path} is a hive, which cannot be renamed.", 5, path.ToString());
+            throw new RegistryException($"{path} is a hive, which cannot be renamed.", NativeMethods.ErrorAccessDenied, path.ToString());
         }
 
         using var holder = Open(parent, DeleteAccess | KeyReadWrite) ?? throw RegistryException.From(ErrorFileNotFound, "Renaming", path);

@@ -228,13 +228,13 @@ public sealed partial class ScriptParser {
         var keys = new List<RegPath>();
         // Path may be an array: the command is done for each key in it, in order.
         foreach (object? written in path.Value as object[] is { } several ? several : new[] { path.Value }) {
-            string texted = Convert.ToString(written, CultureInfo.InvariantCulture) ?? "";
+            string keyText = Convert.ToString(written, CultureInfo.InvariantCulture) ?? "";
             // a path with wildcards names keys that are only known when the registry is read
-            if (texted.Contains('*') || texted.Contains('?')) {
+            if (keyText.Contains('*') || keyText.Contains('?')) {
                 Error(path.At.Start, path.At.Length, $"A path with wildcards needs PowerShell itself to know what it means: write each key in full.");
                 return;
             }
-            if (!RegPath.TryParse(texted, out var key)) { Error(path.At.Start, path.At.Length, $"\"{Shorten(texted)}\" is not a key of the registry: HKCU:\\..., HKLM:\\..., or Registry::HKEY_..."); return; }
+            if (!RegPath.TryParse(keyText, out var key)) { Error(path.At.Start, path.At.Length, $"\"{Shorten(keyText)}\" is not a key of the registry: HKCU:\\..., HKLM:\\..., or Registry::HKEY_..."); return; }
             // A path of several keys retags the same token for each, which only repeats the
             // colouring.
             Retag(path.At, TokenKind.Key);
@@ -248,7 +248,7 @@ public sealed partial class ScriptParser {
                 var item = given.ContainsKey("Name") ? key.Child(text("Name")) : key;
                 _script.Operations.Add(new CreateKey(line, item));
                 // New-Item -Value sets the new key's default value as REG_SZ.
-                if (given.TryGetValue("Value", out var first)) _script.Operations.Add(new SetValue(line, item, RegValue.String("", Convert.ToString(first.Value, CultureInfo.InvariantCulture) ?? "", RegType.String)));
+                if (given.TryGetValue("Value", out var defaultValue)) _script.Operations.Add(new SetValue(line, item, RegValue.String("", Convert.ToString(defaultValue.Value, CultureInfo.InvariantCulture) ?? "", RegType.String)));
                 break;
             }
             case "New-ItemProperty" or "Set-ItemProperty": {

@@ -239,7 +239,7 @@ public sealed class RegistrySearch
         get
         {
             List<RegPath> roots = [new(Hive.CurrentUser, ""), new(Hive.LocalMachine, "")];
-            using var users = RegKey.TryOpen(new RegPath(Hive.Users, ""), 0x20019);
+            using var users = RegKey.TryOpen(new RegPath(Hive.Users, ""), NativeMethods.KeyRead);
             foreach (var sid in users?.SubKeyNames() ?? [])
                 // skip the current user's own keys (reached through HKCU)
                 if (!sid.StartsWith(Hives.CurrentUserSid, StringComparison.OrdinalIgnoreCase)

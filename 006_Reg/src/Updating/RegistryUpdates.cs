@@ -51,10 +51,9 @@ public sealed class RegistryUpdates : IDisposable
         _log = log;
         Watch = new UpdateWatch(current, async cancellationToken =>
             {
-                UpdateResult answer = await _updater().CheckAsync(cancellationToken).ConfigureAwait(false);
                 // The answer is kept as well as returned, so that CheckAsync can hand back the
                 // full result and not only the state the watch derives from it.
-                return _answer = answer;
+                return _answer = await _updater().CheckAsync(cancellationToken).ConfigureAwait(false);
             });
     }
 
@@ -328,7 +327,7 @@ public sealed class RegistryUpdates : IDisposable
 
     public static IReadOnlyList<string> RelaunchArguments(IReadOnlyList<string> arguments, string current)
     {
-        var answers = new List<string>();
+        var result = new List<string>();
         for (int i = 0; i < arguments.Count; i++)
         {
             // An earlier pair is left out, switch and version both.
@@ -341,11 +340,11 @@ public sealed class RegistryUpdates : IDisposable
                 i++;
                 continue;
             }
-            answers.Add(arguments[i]);
+            result.Add(arguments[i]);
         }
-        answers.Add(UpdatedFromSwitch);
-        answers.Add(current);
-        return answers;
+        result.Add(UpdatedFromSwitch);
+        result.Add(current);
+        return result;
     }
 
     // Stops looking, cancels a download under way and waits up to fifteen seconds for it to end.
