@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Geo = System.Drawing.Rectangle;
 
 /// <summary>One address bar: Explorer-style crumbs, each with a list of what is
 /// under it, plus a Recent-locations button. Click empty space to type a path
@@ -20,7 +19,7 @@ internal sealed class BreadcrumbBar : Control
 {
     readonly bool _remote;
     readonly TextBox _edit = new() { BorderStyle = BorderStyle.None, Visible = false };
-    readonly List<(Geo Cell, Part Part, int Index)> _parts = [];
+    readonly List<(Rectangle Cell, Part Part, int Index)> _parts = [];
     List<Crumb> _crumbs = [];
     string _path = "";
     int _first;
@@ -196,7 +195,7 @@ internal sealed class BreadcrumbBar : Control
         var want = chevron;
         var pad = gap;
 
-        var inner = new Geo(1, 1, Math.Max(0, Width - 2), Math.Max(0, Height - 2));
+        var inner = new Rectangle(1, 1, Math.Max(0, Width - 2), Math.Max(0, Height - 2));
         var room = inner.Width - arrow * 2;
         var natural = _crumbs.Select(c => Measure(c.Text) + pad * 2).ToList();
 
@@ -209,19 +208,19 @@ internal sealed class BreadcrumbBar : Control
             && natural.Skip(_first).Sum() + (natural.Count - _first) * want > room) _first++;
 
         // Places, at the left, pointing further towards the root.
-        _parts.Add((new Geo(inner.Left, inner.Top, arrow, inner.Height), Part.Places, -1));
+        _parts.Add((new Rectangle(inner.Left, inner.Top, arrow, inner.Height), Part.Places, -1));
         var x = inner.Left + arrow;
         for (int i = _first; i < _crumbs.Count; i++)
         {
             // A crumb is cut so its arrow still fits before the Recent button, but never narrower
             // than 20 pixels at scale, so on a very narrow bar the pieces can run past it.
             var used = Math.Max(Ui.Px(20), Math.Min(natural[i], inner.Right - arrow - want - x));
-            _parts.Add((new Geo(x, inner.Top, used, inner.Height), Part.Crumb, i));
+            _parts.Add((new Rectangle(x, inner.Top, used, inner.Height), Part.Crumb, i));
             x += used;
-            _parts.Add((new Geo(x, inner.Top, want, inner.Height), Part.Arrow, i));
+            _parts.Add((new Rectangle(x, inner.Top, want, inner.Height), Part.Arrow, i));
             x += want;
         }
-        _parts.Add((new Geo(inner.Right - arrow, inner.Top, arrow, inner.Height), Part.Recent, -1));
+        _parts.Add((new Rectangle(inner.Right - arrow, inner.Top, arrow, inner.Height), Part.Recent, -1));
         Invalidate();
     }
 
@@ -424,7 +423,7 @@ internal sealed class BreadcrumbBar : Control
             }
             if (entry.Chosen)
                 e.Graphics.DrawImage(FolderImage.Value, e.Bounds.Left + gap, e.Bounds.Top + (e.Bounds.Height - icon) / 2, icon, icon);
-            var text = new Geo(e.Bounds.Left + gap + icon + gap, e.Bounds.Top, e.Bounds.Width - icon - 3 * gap, e.Bounds.Height);
+            var text = new Rectangle(e.Bounds.Left + gap + icon + gap, e.Bounds.Top, e.Bounds.Width - icon - 3 * gap, e.Bounds.Height);
             TextRenderer.DrawText(e.Graphics, entry.Text, entry.Bold ? bold : Font, text,
                 entry.Chosen ? list.ForeColor : Ui.Muted,
                 TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
@@ -482,7 +481,7 @@ internal sealed class BreadcrumbBar : Control
         var cell = _parts[at].Cell;
         // The Recent list opens right-aligned to its button so it stays inside the bar; the others
         // open under the left edge of their part.
-        drop.Show(this, new(_parts[at].Item2 == Part.Recent
+        drop.Show(this, new(_parts[at].Part == Part.Recent
             ? cell.Right - Math.Min(list.Width + 2, Width) : cell.Left, Height));
     }
 
@@ -492,7 +491,7 @@ internal sealed class BreadcrumbBar : Control
     /// <summary>Open the folder list under the crumb at <c>crumb</c>, if that crumb is shown.</summary>
     public Task PressArrowAsync(int crumb)
     {
-        var at = _parts.FindIndex(p => p.Part == Part.Arrow && p.Item3 == crumb);
+        var at = _parts.FindIndex(p => p.Part == Part.Arrow && p.Index == crumb);
         // An arrow hidden behind the chevron has no part, so asking for it does nothing.
         return at < 0 ? Task.CompletedTask : ShowFoldersAsync(at, crumb);
     }

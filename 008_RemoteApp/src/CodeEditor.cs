@@ -836,10 +836,10 @@ internal abstract partial class CodeEditor : UserControl
     }
 
     [LibraryImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static partial nint SendMessage(nint window, int message, nint wide, nint narrow);
+    private static partial nint SendMessage(nint window, int message, nint wParam, nint lParam);
 
     [LibraryImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static partial nint SendMessage(nint window, int message, nint wide, ref Spot narrow);
+    private static partial nint SendMessage(nint window, int message, nint wParam, ref Spot lParam);
 
     /// <summary>A point as the edit control reads and writes its scroll position.</summary>
     [StructLayout(LayoutKind.Sequential)]

@@ -47,7 +47,7 @@ sealed class ConnectionKindDialog : Form
         // The databases begin 12 pixels below where the remote group says it ends.
         Group("A database", Databases, y + 12, _ => "", chosen);
 
-        var ok = Ui.OkCancel(this, "Next >").Item1;
+        var ok = Ui.OkCancel(this, "Next >").Ok;
         ok.Click += (_, _) => DialogResult = DialogResult.OK;
         Ui.EndInit(this);
     }
@@ -67,7 +67,7 @@ sealed class ConnectionKindDialog : Form
         // offered, no tile is ticked.
         Group("", offered, 18, kind => licensed.Allows(kind) ? "" : " (paid license)", copied.Protocol);
 
-        var ok = Ui.OkCancel(this, "Next >").Item1;
+        var ok = Ui.OkCancel(this, "Next >").Ok;
         ok.Click += (_, _) => DialogResult = DialogResult.OK;
         Ui.EndInit(this);
     }

@@ -175,7 +175,7 @@ internal sealed class DatabaseDialog : Form
 		string name = _name.Text.Trim();
 		// Built from the original with a copy, so what the dialog does not show, such as the id
 		// and protocol, is carried over.
-		SessionProfile result = _original with
+		return _original with
 		{
 			Name = name.Length > 0 ? name : (_file ? Path.GetFileNameWithoutExtension(_database.Text.Trim()) : ""),
 			Folder = _folder.Text.Trim().Trim('/'),
@@ -188,7 +188,6 @@ internal sealed class DatabaseDialog : Form
 			TunnelThrough = !_file && _through.SelectedIndex > 0 ? _carriers[_through.SelectedIndex - 1].Id : null,
 			ConnectOnStartup = _startup.Checked
 		};
-		return result;
 	}
 
 	// The kinds of line a server's connection may be asked to use, in the order the list shows them.

@@ -506,8 +506,8 @@ internal sealed partial class DatabaseView : SessionView {
 	/// the database's own lines and of what is cached for it.</summary>
 	public async Task<bool> CloseDatabaseAsync(string database) {
 		var lost = _strip.Pages.Where(page => !page.Fixed && page.Database.Equals(database, StringComparison.OrdinalIgnoreCase)).ToList();
-		var sayitional = lost.Select(page => page.WouldLose).OfType<string>().ToList();
-		if (sayitional.Count > 0 && !Dialogs.Confirm(this, $"Close {database} and lose {string.Join(", and ", sayitional)}?", true)) return false;
+		var wouldLose = lost.Select(page => page.WouldLose).OfType<string>().ToList();
+		if (wouldLose.Count > 0 && !Dialogs.Confirm(this, $"Close {database} and lose {string.Join(", and ", wouldLose)}?", true)) return false;
 		foreach (var page in lost) await CloseAsync(page, false);
 		if (_objects.Database.Equals(database, StringComparison.OrdinalIgnoreCase) && Databases is not null && IsConnected) _objects.Show("", _objects.Group);
 		// The session's own database keeps its lines.  Only extra per-database lines, keyed

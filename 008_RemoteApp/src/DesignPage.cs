@@ -116,8 +116,6 @@ sealed partial class DesignPage : DatabasePage
 
     foreach (string section in Sections)
     {
-      string text = section;
-
       ToolIcon icon = section switch
       {
         "Fields" => ToolIcon.Fields,
@@ -127,7 +125,7 @@ sealed partial class DesignPage : DatabasePage
         _ => ToolIcon.Preview
       };
 
-      RadioButton button = ToolRow.Toggle(text, icon);
+      RadioButton button = ToolRow.Toggle(section, icon);
 
       button.Location = new(left, Ui.Px(2));
       // Each pass of the loop captures its own section, so every button picks its own section.
@@ -153,8 +151,8 @@ sealed partial class DesignPage : DatabasePage
 
     // What the system will not take for it, the screen does not offer: the flag on a system that has no unsigned
     // numbers, and the comment on a system that does not write them.
-    ((DataGridViewColumn)_fields.Columns[8]).Visible = kind == DatabaseKind.MySql;
-    ((DataGridViewColumn)_fields.Columns[9]).Visible = TableDesigner.HasComments(kind);
+    _fields.Columns[8].Visible = kind == DatabaseKind.MySql;
+    _fields.Columns[9].Visible = TableDesigner.HasComments(kind);
 
     _indexes = Grid(Plain("Name", 240), Plain("Fields (with commas between)", 340), Tick("Unique", 70));
 
@@ -167,7 +165,7 @@ sealed partial class DesignPage : DatabasePage
       Choice("On update", 110, Actions));
 
     // On this system the name of a foreign key cannot be changed from here.
-    ((DataGridViewColumn)_foreign.Columns[0]).ReadOnly = kind == DatabaseKind.SqlServer;
+    _foreign.Columns[0].ReadOnly = kind == DatabaseKind.SqlServer;
 
     _options.Controls.AddRange(
       new Label { Text = "Name:", AutoSize = true, Location = new(Ui.Px(12), Ui.Px(15)) },

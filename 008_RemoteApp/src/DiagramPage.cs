@@ -318,8 +318,7 @@ internal sealed partial class DiagramPage : DatabasePage
         // A table not made yet is not the server's to read again: it is the sheet's.
         foreach (var table in _schema.Tables.Where(table => table.IsNew).ToList())
             _schema.Remove(table);
-        var paths = _schema.Tables.Select(table => table.Path).ToList();
-        return ReadAsync(paths, false);
+        return ReadAsync(_schema.Tables.Select(table => table.Path).ToList(), false);
     }
 
     /// <summary>Reads the definition and the relations of the tables, and draws them: each table once, the one it is redrawn.</summary>
@@ -501,7 +500,7 @@ internal sealed partial class DiagramPage : DatabasePage
     {
         if (Dialogs.Headless) return;
         using AnswersDialog ask = new("The new table's name", "", [new SshPrompt("Name of the table:", true)]);
-        ((TextBox)ask.Controls.OfType<TextBox>().First()).Text = table.Name;
+        ask.Controls.OfType<TextBox>().First().Text = table.Name;
         if (ask.ShowDialog(this) != DialogResult.OK) return;
         var name = ask.Answers[0].Trim();
         // An empty name, or the name it has already, changes nothing and is not reported.

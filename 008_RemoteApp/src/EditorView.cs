@@ -474,7 +474,7 @@ internal sealed partial class EditorView : SessionView
             var info = new FileInfo(path);
             // 8 MB is 8,388,608 bytes; a file that does not exist is left to ReadAllBytesAsync to
             // report.
-            if (info.Exists && info.Length > 8L * 1024 * 1024)
+            if (info.Exists && info.Length > TextFile.Largest)
                 throw new IOException($"{info.Name} has {info.Length:N0} bytes: too large for the editor, which opens files of up to 8 MB.");
             var bytes = await File.ReadAllBytesAsync(path);
             return (bytes, new DateTimeOffset(File.GetLastWriteTimeUtc(path)), bytes.Length, null);
@@ -483,7 +483,7 @@ internal sealed partial class EditorView : SessionView
         var files = _files.RemoteFiles ?? throw new SshDisconnectedException("The session is not connected.");
         Say($"Reading {path}...", bad: false);
         var user = RemoteUser;
-        var result = await RemoteDocuments.ReadAsync(files, path, 8L * 1024 * 1024, Elevate(),
+        var result = await RemoteDocuments.ReadAsync(files, path, TextFile.Largest, Elevate(),
             ask ? reason => Ui.Ask(this, () => !(_declined = !Dialogs.Confirm(this, $"{path} cannot be read as {user}: {reason}\r\n\r\nRead it as root, through sudo?", false))) : null);
         return (result.Content, result.Item.Modified, result.Item.Size, result.Through);
     }
@@ -549,8 +549,7 @@ internal sealed partial class EditorView : SessionView
         }
 
         // An empty or cancelled answer is no save, and false.
-        var saved = path is { Length: > 0 } target && await WriteAsync(document, remote, target, asked: true);
-        return saved;
+        return path is { Length: > 0 } target && await WriteAsync(document, remote, target, asked: true);
     }
 
     /// <summary>What answers where a document is to be saved on the server, in place of the dialog.</summary>

@@ -91,14 +91,14 @@ internal sealed class FieldDialog : Form
             if (DialogResult != DialogResult.OK)
                 return;
 
-            var was = Complaint();
+            var complaint = Complaint();
 
-            if (was is null)
+            if (complaint is null)
                 return;
 
             // The reason is shown under the controls and the close is cancelled, so the dialog
             // stays open with what was typed.
-            _wrong.Text = was;
+            _wrong.Text = complaint;
             e.Cancel = true;
         };
     }
@@ -128,7 +128,7 @@ internal sealed class FieldDialog : Form
 
             // A copy of the column as read, so whatever these controls do not show is kept
             // unchanged.
-            var rebuilt = _was with
+            return _was with
             {
                 Name = _name.Text.Trim(),
                 Type = type,
@@ -142,8 +142,6 @@ internal sealed class FieldDialog : Form
                 Default = _default.Text.Trim() is { Length: > 0 } given ? given : null,
                 Comment = TableDesigner.HasComments(_kind) ? _comment.Text.Trim() : _was.Comment,
             };
-
-            return rebuilt;
         }
     }
 
@@ -151,7 +149,7 @@ internal sealed class FieldDialog : Form
 
     // null unless a whole number is written there.
     private static int? Number(string text) =>
-        int.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var was) ? was : null;
+        int.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var number) ? number : null;
 
     // What is wrong, or nothing.
     public string? Complaint()

@@ -91,9 +91,9 @@ static class Glyphs
         SessionProtocol.Rdp => 2,
         SessionProtocol.Vnc => 3,
         >= SessionProtocol.MySql and <= SessionProtocol.Sqlite => (int)protocol + 1,
-        SessionProtocol.Editor => 15,
+        SessionProtocol.Editor => EditorIndex,
 
-        SessionProtocol.Link => 16, _ => 1,
+        SessionProtocol.Link => LinkIndex, _ => 1,
     };
 
     /// <summary>

@@ -196,7 +196,7 @@ partial class MainForm
                 // The key joins session id and database name, for example "d:7|sales", and child
                 // keys are built on it, so it must stay stable across refreshes to keep expansion
                 // state.
-                var under = new Wanted($"d:{session.Id}|{database}", database, new DatabaseNode(view, database, "", null), 9,
+                var under = new Wanted($"d:{session.Id}|{database}", database, new DatabaseNode(view, database, "", null), Glyphs.DatabaseIndex,
                     $"A database of {session.DisplayName}: choosing it lists its tables in the tab");
                 node.Under.Add(under);
                 FillGroups(under, view, database);
@@ -223,7 +223,7 @@ partial class MainForm
     private void FillGroup(Wanted parent, DatabaseView view, string database, ObjectGroup group)
     {
         var groupNode = new Wanted($"{parent.Key}|g:{group}", group.ToString(), new GroupNode(view, database, group),
-            group == ObjectGroup.Tables ? 11 : group == ObjectGroup.Views ? 12 : group == ObjectGroup.Functions ? 14 : 13);
+            group == ObjectGroup.Tables ? Glyphs.TableIndex : group == ObjectGroup.Views ? Glyphs.ViewIndex : group == ObjectGroup.Functions ? Glyphs.FunctionIndex : Glyphs.ScriptIndex);
         parent.Under.Add(groupNode);
         var objects = group is ObjectGroup.Tables or ObjectGroup.Views
             ? view.KnownTables(database)?.Where(table => table.IsView == (group == ObjectGroup.Views))
@@ -262,7 +262,7 @@ partial class MainForm
             if (schemas)
             {
                 under = new Wanted($"{groupNode.Key}|{schema}", schema, new DatabaseNode(view, database, schema, null),
-                    10);
+                    Glyphs.SchemaIndex);
                 groupNode.Under.Add(under);
             }
             foreach (var table in objects.Where(item => item.Schema == schema).OrderBy(item => item.Name, StringComparer.OrdinalIgnoreCase))
@@ -271,7 +271,7 @@ partial class MainForm
                 // distinct nodes.
                 var named = $"{under.Key}|{(table.Tag is ScriptNode ? "q" : table.Tag is RoutineNode routine ? $"r{routine.Routine.Id}" : "t")}:{table.Name}";
                 var item = new Wanted(named, table.Name, table.Tag,
-                    table.Tag is DatabaseNode { IsView: true } ? 12 : table.Tag is DatabaseNode ? 11 : table.Tag is RoutineNode ? 14 : 13, table.Ought);
+                    table.Tag is DatabaseNode { IsView: true } ? Glyphs.ViewIndex : table.Tag is DatabaseNode ? Glyphs.TableIndex : table.Tag is RoutineNode ? Glyphs.FunctionIndex : Glyphs.ScriptIndex, table.Ought);
                 under.Under.Add(item);
                 // Only tables, not views, hold scripts, and only when the store lists scripts
                 // under that table's key.
@@ -280,7 +280,7 @@ partial class MainForm
                     foreach (var script in view.Scripts(database, key))
                         item.Under.Add(new Wanted($"{item.Key}|q:{script}", script,
                             new ScriptNode(view, database, script, key),
-                            13, "A script: SQL kept with the table " + table.Name + " - double-click opens it"));
+                            Glyphs.ScriptIndex, "A script: SQL kept with the table " + table.Name + " - double-click opens it"));
             }
         }
     }

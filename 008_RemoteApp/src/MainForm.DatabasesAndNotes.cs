@@ -270,15 +270,15 @@ internal sealed partial class MainForm : Form
     {
         using var dialog = new NavicatImportDialog(_services);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var (found, skipped, kept) = dialog.Imported;
-        // Skipped entries are subtracted from those found. For example, 5 found with 2 skipped
-        // reports 3 imported.
-        var imported = found - skipped;
+        var (found, tunnels, kept) = dialog.Imported;
+        // The tunnels' SSH sessions are subtracted from those found. For example, 5 found with 2
+        // tunnels reports 3 imported.
+        var imported = found - tunnels;
         Dialogs.Info(this,
             $"{imported} connection{(imported == 1 ? "" : "s")} imported from Navicat, " +
             $"{kept} with {(kept == 1 ? "its" : "their")} password" +
-            (skipped > 0
-                ? $", and {skipped} SSH session{(skipped == 1 ? "" : "s")} " +
+            (tunnels > 0
+                ? $", and {tunnels} SSH session{(tunnels == 1 ? "" : "s")} " +
                   $"for the tunnels they go through."
                 : ".") +
             " The passwords are kept as Remote keeps every password: " +

@@ -28,8 +28,7 @@ internal sealed partial class MainForm : Form
 				if (view == null) return null;
 				// Prefer the saved profile so that edits and notes apply to the stored session. A
 				// tab opened from an unsaved profile falls back to its own copy.
-				object? saved = _services.Sessions.Find(view.Profile.Id);
-				return saved ?? view.Profile;
+				return _services.Sessions.Find(view.Profile.Id) ?? view.Profile;
 			}
 			return _tree.SelectedNode?.Tag;
 		}

@@ -135,7 +135,7 @@ internal sealed partial class MainForm : Form
     /// <para>Where another window asked, that window is closed and the restart follows it.</para></summary>
     private void RestartNow(bool offered, IWin32Window? owner = null)
     {
-        var mover = owner ?? this;
+        var parent = owner ?? this;
         var question = "Version " + _services.Updates.Installed + " is installed and starts with the next launch of the program.";
         // Only views that report unsaved text are named; a null Unsaved means nothing is lost.
         List<string> left = [.. _tabs.Tabs.OfType<DatabaseView>().Select(view => view.Unsaved).OfType<string>()];
@@ -145,13 +145,13 @@ internal sealed partial class MainForm : Form
         {
             // Unsaved work gets the danger form of the question, ahead of the plain count of open
             // sessions.
-            if (!Dialogs.Confirm(mover, $"{question} Restart now and lose {string.Join(", and ", left)}?", danger: true)) return;
+            if (!Dialogs.Confirm(parent, $"{question} Restart now and lose {string.Join(", and ", left)}?", danger: true)) return;
         }
         else if (open > 0)
         {
-            if (!Dialogs.Confirm(mover, $"{question} {open} session{(open == 1 ? " is" : "s are")} open. Close {(open == 1 ? "it" : "them")} and restart now?")) return;
+            if (!Dialogs.Confirm(parent, $"{question} {open} session{(open == 1 ? " is" : "s are")} open. Close {(open == 1 ? "it" : "them")} and restart now?")) return;
         }
-        else if (offered && !Dialogs.Confirm(mover, question + " Restart now?")) return;
+        else if (offered && !Dialogs.Confirm(parent, question + " Restart now?")) return;
 
         if (owner is Form window && !ReferenceEquals(window, this))
         {

@@ -435,8 +435,7 @@ internal sealed partial class MainForm : WinForms.Form
     {
         // A lone modifier is not a shortcut; passing it straight on skips the menu walk on every
         // Shift, Ctrl or Alt press.
-        var bare = keyData is Keys.None or Keys.Shift or Keys.Control or Keys.Alt;
-        if (bare) return base.ProcessCmdKey(ref msg, keyData);
+        if (keyData is Keys.None or Keys.Shift or Keys.Control or Keys.Alt) return base.ProcessCmdKey(ref msg, keyData);
         foreach (var menu in MainMenuStrip!.Items.OfType<WinForms.ToolStripMenuItem>())
             foreach (var item in menu.DropDownItems.OfType<WinForms.ToolStripMenuItem>())
                 if (item.Tag is Keys shortcut && shortcut == keyData && shortcut != (Keys.Alt | Keys.F4))

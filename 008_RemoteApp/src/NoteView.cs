@@ -327,9 +327,9 @@ internal sealed partial class NoteView : Control
 
             case NoteBlockKind.Quote:
                 // Marks the top of the quote so the bar can span all of its flowed lines.
-                var rest = y;
+                var top = y;
                 var bottom = Flow(block.Spans, Ui.Px(12), y, right, NoteStyle.Italic, 1, Ui.Muted);
-                _ops.Add(new Fill(new Rectangle(Ui.Px(2), rest, Ui.Px(3), bottom - rest), Blend(Ui.Accent, BackColor, 0.55)));
+                _ops.Add(new Fill(new Rectangle(Ui.Px(2), top, Ui.Px(3), bottom - top), Blend(Ui.Accent, BackColor, 0.55)));
                 return bottom + Ui.Px(3);
 
             case NoteBlockKind.Rule:
@@ -463,8 +463,7 @@ internal sealed partial class NoteView : Control
                 var fits = cut.Length;
                 while (fits > 1 && Measure(cut[..fits], font) > text_right - pad)
                     fits--;
-                var op = new Words(new Rectangle(pad, y, Measure(cut[..fits], font), font.Height), cut[..fits], font, ForeColor);
-                _ops.Add(op);
+                _ops.Add(new Words(new Rectangle(pad, y, Measure(cut[..fits], font), font.Height), cut[..fits], font, ForeColor));
                 y += font.Height;
                 cut = cut[fits..];
             } while (cut.Length > 0);

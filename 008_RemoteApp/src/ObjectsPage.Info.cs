@@ -77,7 +77,7 @@ internal sealed partial class ObjectsPage
         {
             var info = Services.SqlScripts.Info(View.Profile.Id, script.Database, script.Name, script.Table);
             List<TableFact> known = info is { } found
-                ? [new("Modified", found.Item1, false), new("Size", found.Item2, true)]
+                ? [new("Modified", found.LastWrite, false), new("Size", found.Length, true)]
                 : [];
             if (script.Table.Length > 0)
                 known.Insert(0, new("Kept with the table", script.Table, false));

@@ -66,26 +66,26 @@ internal sealed partial class ObjectsPage
             Add(items, "Refresh", Again).Enabled = connected;
             return;
         }
-        if (Selected is TableDetail table2 && !table2.IsView)
+        if (Selected is TableDetail oneTable && !oneTable.IsView)
         {
             Add(items, "Open table", OpenSelected);
             Add(items, "Design table", DesignSelected);
             Add(items, "New table", () => View.OpenDesign(Database));
             Add(items, "Delete table", DeleteSelected);
             items.Add(new ToolStripSeparator());
-            Add(items, "Empty table", () => Do(View.EmptyTableAsync(table2.Path, false)));
-            Add(items, "Truncate table", () => Do(View.EmptyTableAsync(table2.Path, true)));
+            Add(items, "Empty table", () => Do(View.EmptyTableAsync(oneTable.Path, false)));
+            Add(items, "Truncate table", () => Do(View.EmptyTableAsync(oneTable.Path, true)));
             var copy = Add(items, "Duplicate table");
-            Add(copy.DropDownItems, "Structure and data", () => Do(View.DuplicateTableAsync(table2.Path, true)));
-            Add(copy.DropDownItems, "Structure only", () => Do(View.DuplicateTableAsync(table2.Path, false)));
+            Add(copy.DropDownItems, "Structure and data", () => Do(View.DuplicateTableAsync(oneTable.Path, true)));
+            Add(copy.DropDownItems, "Structure only", () => Do(View.DuplicateTableAsync(oneTable.Path, false)));
             items.Add(new ToolStripSeparator());
             var file = Add(items, "Dump SQL file");
-            Add(file.DropDownItems, "Structure and data...", () => Dump(table2, rows: true));
-            Add(file.DropDownItems, "Structure only...", () => Dump(table2, rows: false));
+            Add(file.DropDownItems, "Structure and data...", () => Dump(oneTable, rows: true));
+            Add(file.DropDownItems, "Structure only...", () => Dump(oneTable, rows: false));
             var more = Add(items, "Maintain");
             // Which maintenance steps there are depends on the dialect.
-            foreach (var care in TableTools.Care(View.Dialect, table2.Path))
-                Add(more.DropDownItems, care.Label, () => Do(View.CareAsync(table2.Path, care)));
+            foreach (var care in TableTools.Care(View.Dialect, oneTable.Path))
+                Add(more.DropDownItems, care.Label, () => Do(View.CareAsync(oneTable.Path, care)));
             items.Add(new ToolStripSeparator());
             Add(items, "New SQL script", () => View.NewScript(Database));
             Add(items, "Query builder", () => View.NewBuilder(Database, null, null));

@@ -120,7 +120,7 @@ internal sealed partial class ObjectsPage
                 headings = ["Name", "Schema", "Rows", "Modified", "Size", "Engine", "Auto increment", "Comment"];
                 // The schema is said only when the database's relations spread over two or more.
                 items = [.. entries.Select(detail => new Item(detail, detail.Path.Name,
-                    detail.IsView ? 12 : 11, [detail.Path.Name,
+                    detail.IsView ? Glyphs.ViewIndex : Glyphs.TableIndex, [detail.Path.Name,
                         details.Select(d => d.Path.Schema).Distinct().Count() > 1 ? detail.Path.Schema : null,
                         detail.Rows, detail.Modified, detail.Bytes, detail.Engine,
                         detail.AutoIncrement, detail.Comment]))];
@@ -128,7 +128,7 @@ internal sealed partial class ObjectsPage
             }
             case IReadOnlyList<RoutineEntry> routines:
                 headings = ["Name", "Schema", "Kind", "Modified"];
-                items = [.. routines.Select(routine => new Item(routine, routine.Path.Name, 14,
+                items = [.. routines.Select(routine => new Item(routine, routine.Path.Name, Glyphs.FunctionIndex,
                     [routine.Path.Name, routines.Select(r => r.Path.Schema).Distinct().Count() > 1
                         ? routine.Path.Schema : null,
                         routine.IsProcedure ? "Procedure" : "Function", routine.Modified]))];
@@ -137,16 +137,16 @@ internal sealed partial class ObjectsPage
                 headings = ["Name"];
                 // Image indexes point into the Sessions image list, copied into _pictures in its
                 // order.
-                items = [.. databases.Select(name => new Item(new DatabaseNode(View, name, "", null), name, 9, [name]))];
+                items = [.. databases.Select(name => new Item(new DatabaseNode(View, name, "", null), name, Glyphs.DatabaseIndex, [name]))];
                 break;
             case IReadOnlyList<ScriptNode> scripts:
                 headings = ["Name", "Table", "Modified", "Size"];
                 // Each script's file says when it was last changed and how big it is.
                 items = [.. scripts.Select(script => (script, info: Services.SqlScripts.Info(
                         View.Profile.Id, script.Database, script.Name, script.Table)))
-                    .Select(found => new Item(found.script, found.script.Name, 13,
+                    .Select(found => new Item(found.script, found.script.Name, Glyphs.ScriptIndex,
                         [found.script.Name, found.script.Table.Length > 0 ? found.script.Table : null,
-                         found.info?.Item1, found.info?.Item2]))];
+                         found.info?.LastWrite, found.info?.Length]))];
                 break;
         }
         // A column none of the listed objects has a value for is left out, bar the name.

@@ -26,17 +26,17 @@ internal sealed class PreferencesDialog : Form
 
         // ===================== Terminal =====================
         TabPage terminal = new("Terminal") { BackColor = SystemColors.Control };
-        Rows g = new(terminal, 150);
-        _theme = g.Add("Theme:", Ui.NewCombo(0, 0, 200, ["Same as Windows", "Light", "Dark"],
+        Rows terminalRows = new(terminal, 150);
+        _theme = terminalRows.Add("Theme:", Ui.NewCombo(0, 0, 200, ["Same as Windows", "Light", "Dark"],
             settings.Theme is "light" ? "Light" : settings.Theme is "dark" ? "Dark" : "Same as Windows"), 200);
-        _scheme = g.Add("Terminal colors:", Ui.NewCombo(0, 0, 200,
+        _scheme = terminalRows.Add("Terminal colors:", Ui.NewCombo(0, 0, 200,
             TerminalPalette.BuiltIn.Select(p => p.Name).Prepend("(follow the theme)"),
             settings.ColorScheme.Length > 0 ? settings.ColorScheme : "(follow the theme)"), 200);
 
         // The font of the settings is the starting point; _chosen changes only when the font
         // dialog returns OK.
         _chosen = new Font(settings.FontName, settings.FontSize);
-        _font = g.Add("Font:", Ui.NewText(0, 0, 200, $"{settings.FontName}, {settings.FontSize:0.#} pt"), 200);
+        _font = terminalRows.Add("Font:", Ui.NewText(0, 0, 200, $"{settings.FontName}, {settings.FontSize:0.#} pt"), 200);
         // The font is shown as text but only the font dialog changes it.
         _font.ReadOnly = true;
         // Placed from the font box, so it stays beside it wherever the row is.
@@ -52,27 +52,27 @@ internal sealed class PreferencesDialog : Form
         };
         terminal.Controls.Add(choose);
 
-        _scrollback = g.Add("Scrollback (lines):", Ui.NewText(0, 0, 80, settings.Scrollback.ToString()), 80);
-        _cursor = g.Add("Cursor:", Ui.NewCombo(0, 0, 120, ["Block", "Underline", "Bar"], settings.CursorStyle), 120);
-        _blink = g.Check("Blinking cursor", settings.CursorBlink);
-        _bell = g.Add("Bell:", Ui.NewCombo(0, 0, 120, ["Flash", "Sound", "None"], settings.Bell), 120);
-        _copy = g.Check("Copy what is selected at once", settings.CopyOnSelect);
-        _paste = g.Check("The right mouse button pastes, or copies what is selected", settings.PasteOnRightClick);
-        _review = g.Check("Show a text of more than one line before it is pasted", settings.ReviewMultilinePaste);
-        _bold = g.Check("Bold text in the bright colors", settings.BoldIsBright);
-        _wrap = g.Check("Wrap long lines", settings.WrapLines);
-        g.Note("A change of theme shows when the program is started again.");
+        _scrollback = terminalRows.Add("Scrollback (lines):", Ui.NewText(0, 0, 80, settings.Scrollback.ToString()), 80);
+        _cursor = terminalRows.Add("Cursor:", Ui.NewCombo(0, 0, 120, ["Block", "Underline", "Bar"], settings.CursorStyle), 120);
+        _blink = terminalRows.Check("Blinking cursor", settings.CursorBlink);
+        _bell = terminalRows.Add("Bell:", Ui.NewCombo(0, 0, 120, ["Flash", "Sound", "None"], settings.Bell), 120);
+        _copy = terminalRows.Check("Copy what is selected at once", settings.CopyOnSelect);
+        _paste = terminalRows.Check("The right mouse button pastes, or copies what is selected", settings.PasteOnRightClick);
+        _review = terminalRows.Check("Show a text of more than one line before it is pasted", settings.ReviewMultilinePaste);
+        _bold = terminalRows.Check("Bold text in the bright colors", settings.BoldIsBright);
+        _wrap = terminalRows.Check("Wrap long lines", settings.WrapLines);
+        terminalRows.Note("A change of theme shows when the program is started again.");
         tabs.TabPages.Add(terminal);
 
         // ===================== General =====================
         TabPage general = new("General") { BackColor = SystemColors.Control };
-        Rows h = new(general, 150);
-        _confirm = h.Check("Ask before closing a tab that is connected", settings.ConfirmClose);
-        _openSsh = h.Check("Also trust the host keys in OpenSSH's known_hosts of this user", settings.UseOpenSshKnownHosts);
-        _stack = h.Check("File manager: the panes one above the other", settings.StackFilePanes);
-        _doubleClick = h.Add("Double click a remote file:", Ui.NewCombo(0, 0, 200,
+        Rows generalRows = new(general, 150);
+        _confirm = generalRows.Check("Ask before closing a tab that is connected", settings.ConfirmClose);
+        _openSsh = generalRows.Check("Also trust the host keys in OpenSSH's known_hosts of this user", settings.UseOpenSshKnownHosts);
+        _stack = generalRows.Check("File manager: the panes one above the other", settings.StackFilePanes);
+        _doubleClick = generalRows.Add("Double click a remote file:", Ui.NewCombo(0, 0, 200,
             ["Edit", "Download", "Nothing"], settings.DoubleClick), 200);
-        _openWith = h.Add("Open it with:", Ui.NewCombo(0, 0, 320,
+        _openWith = generalRows.Add("Open it with:", Ui.NewCombo(0, 0, 320,
         [
             "Ask each time",
             "The program's own editor",
@@ -84,10 +84,10 @@ internal sealed class PreferencesDialog : Form
             _ => "Ask each time",
         }), 320);
         // Trimmed in Result; an empty editor stands for the program Windows opens the file with.
-        _editor = h.Add("Editor:", Ui.NewText(0, 0, 320, settings.Editor), 320);
-        h.Note("The program that edits a remote file. Empty: the one Windows opens it with. A file that is no text is opened with it whatever is chosen above.", 34);
-        _transfers = h.Add("Transfers at once:", Ui.NewText(0, 0, 50, settings.ConcurrentTransfers.ToString()), 50);
-        h.Note("Installing new versions by themselves, and looking for one now, is in Help, About.");
+        _editor = generalRows.Add("Editor:", Ui.NewText(0, 0, 320, settings.Editor), 320);
+        generalRows.Note("The program that edits a remote file. Empty: the one Windows opens it with. A file that is no text is opened with it whatever is chosen above.", 34);
+        _transfers = generalRows.Add("Transfers at once:", Ui.NewText(0, 0, 50, settings.ConcurrentTransfers.ToString()), 50);
+        generalRows.Note("Installing new versions by themselves, and looking for one now, is in Help, About.");
         tabs.TabPages.Add(general);
 
         // ===================== Buttons =====================

@@ -79,13 +79,13 @@ internal sealed class PropertiesDialog : Form
         var tabs = new TabControl { Location = new(10, 10), Size = new(420, 456) };
 
         var general = new TabPage("General") { BackColor = SystemColors.Control };
-        var bar = new PictureBox
+        var icon = new PictureBox
         {
             Location = new(14, 14), Size = new(32, 32), SizeMode = PictureBoxSizeMode.StretchImage,
             Image = Glyphs.Draw(64, single == null || single.IsDirectory && !single.IsLink ? Glyphs.Folder
                 : single.IsLink ? Glyphs.Link : Glyphs.File),
         };
-        general.Controls.Add(bar);
+        general.Controls.Add(icon);
         general.Controls.Add(new Label
         {
             Text = single?.Name ?? $"{items.Count} items",

@@ -412,10 +412,10 @@ internal sealed class QueryCanvas : ScrollableControl
 		var line = Line(join).Select(Window).ToArray();
 		if (line.Length == 0) return;
 
-		var shown = ReferenceEquals(_selected, join);
-		using var pen = new Pen(shown ? Ui.Accent : Ui.Muted, shown ? 2.2f : 1.4f);
+		var chosen = ReferenceEquals(_selected, join);
+		using var pen = new Pen(chosen ? Ui.Accent : Ui.Muted, chosen ? 2.2f : 1.4f);
 		graphics.DrawLines(pen, line);
-		using var brush = new SolidBrush(shown ? Ui.Accent : Ui.Muted);
+		using var brush = new SolidBrush(chosen ? Ui.Accent : Ui.Muted);
 		// A small square on each end: which column it starts at and ends at.
 		foreach (var end in new[] { line[0], line[^1] })
 			graphics.FillRectangle(brush, end.X - Ui.Px(3), end.Y - Ui.Px(3), Ui.Px(6), Ui.Px(6));
@@ -429,7 +429,7 @@ internal sealed class QueryCanvas : ScrollableControl
 			var patch = new Rectangle(middle.X - size.Width / 2, middle.Y - size.Height / 2, size.Width, size.Height);
 			using var clear = new SolidBrush(SystemColors.Window);
 			graphics.FillRectangle(clear, patch);
-			TextRenderer.DrawText(graphics, word, Ui.BaseFont, patch, shown ? Ui.Accent : Ui.Muted,
+			TextRenderer.DrawText(graphics, word, Ui.BaseFont, patch, chosen ? Ui.Accent : Ui.Muted,
 				TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 		}
 	}
@@ -440,7 +440,7 @@ internal sealed class QueryCanvas : ScrollableControl
 		// A box wholly outside the client area is skipped.
 		if (!bounds.IntersectsWith(ClientRectangle)) return;
 
-		var shown = ReferenceEquals(_selected, box);
+		var chosen = ReferenceEquals(_selected, box);
 		var radius = Ui.Px(6);
 		using (var body = Rounded(bounds, radius, all: true))
 		using (var fill = new SolidBrush(Ui.Surface))
@@ -520,7 +520,7 @@ internal sealed class QueryCanvas : ScrollableControl
 				track.Width, Math.Max(Ui.Px(8), track.Height * box.Shown / box.Rows));
 		}
 
-		using (var pen = new Pen(shown ? Ui.Accent : Ui.Border, shown ? 2f : 1f))
+		using (var pen = new Pen(chosen ? Ui.Accent : Ui.Border, chosen ? 2f : 1f))
 		using (var path = Rounded(bounds, radius, all: true))
 			graphics.DrawPath(pen, path);
 	}
@@ -855,8 +855,8 @@ internal sealed class QueryCanvas : ScrollableControl
 		// The box is scrolled only as far as needed to bring the row into view: at most to the row
 		// itself, and at least far enough that it is the last one shown.
 		box.First = Math.Clamp(shownAt - box.Shown + 1, 0, Math.Max(0, Math.Min(shownAt, box.Rows - box.Shown)));
-		var rows = RowBounds(box, shownAt - box.First);
-		return Window(new Point(rows.Left + Ui.Px(60), rows.Top + RowHeight / 2));
+		var band = RowBounds(box, shownAt - box.First);
+		return Window(new Point(band.Left + Ui.Px(60), band.Top + RowHeight / 2));
 	}
 
 	/// <summary>Where a row's tick is on its box, for the same.</summary>

@@ -540,14 +540,14 @@ internal sealed class RemoteHostView : SessionView
         _end.Visible = true;
         session.Start(ReceiveAsync);
         Watch(session);
-        var literal = session.Mode == "view" ? "watching" : "in control";
+        var standing = session.Mode == "view" ? "watching" : "in control";
         // "view" and "unattended" are left out of the rights shown. With nothing left, the session
         // is described as one that may watch.
         var rights = string.Join(", ", session.Rights.Where(r => r is not ("view" or "unattended")).Select(Rights.Describe));
         var role = session.Welcome.TryGetProperty("conference", out var c) && c.TryGetProperty("role", out var r) ? r.GetString() : null;
         SetDetail(hostName);
-        Set(SessionState.Connected, $"Connected to {hostName} {via} - end-to-end encrypted, {literal}");
-        Show(hostName, $"Connected {via}, {literal}{(role == "viewer" ? " (someone else has control: this session watches)" : "")}. " +
+        Set(SessionState.Connected, $"Connected to {hostName} {via} - end-to-end encrypted, {standing}");
+        Show(hostName, $"Connected {via}, {standing}{(role == "viewer" ? " (someone else has control: this session watches)" : "")}. " +
             $"The session may: {(rights.Length > 0 ? rights : "watch")}.\r\nEncrypted from here to the host (AES-256-GCM); {(via == "directly" ? "nothing" : "the Gateway")} in between can read it.");
         Services.Sessions.Connected(Profile.Id);
     }

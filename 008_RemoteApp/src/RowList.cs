@@ -118,7 +118,7 @@ internal sealed class RowList : Control
     public void SetRows(IReadOnlyList<Row> rows)
     {
         var key = Selected?.Key;
-        var moved = _selected;
+        var previous = _selected;
         _rows = [.. rows];
         // The selection is found again by Key equality, not by position. A key that is no longer
         // present leaves nothing selected.
@@ -127,7 +127,7 @@ internal sealed class RowList : Control
         Invalidate();
         // Fires only when the list goes from having a selection to having none, or back. A kept
         // selection that merely moved to another index raises no event.
-        if (moved >= 0 != _selected >= 0) SelectionChanged?.Invoke();
+        if (previous >= 0 != _selected >= 0) SelectionChanged?.Invoke();
     }
 
     public bool Select(object key)

@@ -195,10 +195,10 @@ internal sealed class SchemaCanvas : ScrollableControl
         foreach (IGrouping<int, Box> column in _boxes.Where(box => linked.Contains(box.Table)).GroupBy(box => level[box.Table]).OrderBy(group => group.Key))
         {
             int top = Ui.Px(20);
-            foreach (Box column2 in column.OrderBy(box => box.Table.Name, StringComparer.OrdinalIgnoreCase))
+            foreach (Box box in column.OrderBy(box => box.Table.Name, StringComparer.OrdinalIgnoreCase))
             {
-                column2.At = new Point(left, top);
-                top = Frame(column2).Bottom + Ui.Px(30);
+                box.At = new Point(left, top);
+                top = Frame(box).Bottom + Ui.Px(30);
             }
 
             left += column.Max(box => box.Width) + gutter;
@@ -208,12 +208,12 @@ internal sealed class SchemaCanvas : ScrollableControl
         // Tables no wire touches start 10 pixels (scaled) below the deepest column, or at the top
         // when nothing is linked at all.
         int down = deepest + (linked.Count > 0 ? Ui.Px(10) : 0), band = 0;
-        foreach (Box column in _boxes.Where(box => !linked.Contains(box.Table)).OrderBy(box => box.Table.Name, StringComparer.OrdinalIgnoreCase))
+        foreach (Box box in _boxes.Where(box => !linked.Contains(box.Table)).OrderBy(box => box.Table.Name, StringComparer.OrdinalIgnoreCase))
         {
             // A row wraps once it would run past the wider of 1100 scaled pixels and the linked
             // columns' right edge; the first box of a row never wraps, so a box wider than the
             // limit still gets a place.
-            if (wall > Ui.Px(24) && wall + column.Width > Math.Max(Ui.Px(1100), left))
+            if (wall > Ui.Px(24) && wall + box.Width > Math.Max(Ui.Px(1100), left))
             {
                 int along = Ui.Px(24);
                 down += band + Ui.Px(30);
@@ -221,9 +221,9 @@ internal sealed class SchemaCanvas : ScrollableControl
                 wall = along;
             }
 
-            column.At = new Point(wall, down);
-            wall += column.Width + Ui.Px(30);
-            band = Math.Max(band, Frame(column).Height);
+            box.At = new Point(wall, down);
+            wall += box.Width + Ui.Px(30);
+            band = Math.Max(band, Frame(box).Height);
         }
 
         // The scroll is reset because the layout starts at the sheet's top-left corner, which

@@ -556,7 +556,7 @@ internal sealed class ServerPanel : UserControl
 
         RowList.Row Line(ServerProcess process, bool inner, long memory)
         {
-            var row = new RowList.Row(
+            return new RowList.Row(
                 process.Id,
                 process.Name,
                 process.Id.ToString(CultureInfo.InvariantCulture),
@@ -571,7 +571,6 @@ internal sealed class ServerPanel : UserControl
                 Heat = [0, 0, 0, Warm(process.Processor / 100), Warm(look.Memory > 0 ? memory / (double)look.Memory : 0)],
                 Ink = process.State == 'Z' ? Ui.Muted : null,
             };
-            return row;
         }
 
         var rows = new List<RowList.Row>();
@@ -664,8 +663,8 @@ internal sealed class ServerPanel : UserControl
             _ => inSight.OrderBy(row => row.service.Name, StringComparer.OrdinalIgnoreCase),
         };
         // Ties are broken by name only in ascending order; descending reverses the whole order.
-        var ordered2 = descending ? ordered.Reverse() : ordered.ThenBy(row => row.service.Name, StringComparer.OrdinalIgnoreCase);
-        return [.. ordered2.Select(row => new RowList.Row(
+        var inOrder = descending ? ordered.Reverse() : ordered.ThenBy(row => row.service.Name, StringComparer.OrdinalIgnoreCase);
+        return [.. inOrder.Select(row => new RowList.Row(
             row.service.Name,
             row.service.Short,
             PlainWords.State(row.service),

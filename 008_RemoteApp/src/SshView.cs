@@ -110,13 +110,13 @@ internal sealed class SshView : SessionView
         _split.Panel1.Controls.Add(_buttons);
         Controls.Add(_split);
 
-        TuckBar files = new();
-        Controls.Add(files);
+        TuckBar bar = new();
+        Controls.Add(bar);
 
         // The panel's out size is 55% of the view, at least 200 px: 1000 px tall gives 550.
-        _tuck = new TuckAway(this, _files, true, "Files", false, standing => Stand(_files, standing), () => Math.Max(Ui.Px(200), Height * 55 / 100), true, files);
+        _tuck = new TuckAway(this, _files, true, "Files", false, standing => Stand(_files, standing), () => Math.Max(Ui.Px(200), Height * 55 / 100), true, bar);
         // 70% here, at least 260 px: 1000 px tall gives 700.
-        _serverTuck = new TuckAway(this, _server, true, "Server", false, standing => Stand(_server, standing), () => Math.Max(Ui.Px(260), Height * 70 / 100), true, files);
+        _serverTuck = new TuckAway(this, _server, true, "Server", false, standing => Stand(_server, standing), () => Math.Max(Ui.Px(260), Height * 70 / 100), true, bar);
 
         // Only one panel stands at the bottom: bringing one out tucks the other away.
         _tuck.CameOut += delegate { _serverTuck.Tuck(); if (IsConnected && !_filesAttached) AttachFilesAsync(); };
@@ -205,8 +205,8 @@ internal sealed class SshView : SessionView
         if (!IsConnected) return false;
         // A new shell starts at the front terminal's size, so its first prompt fits the grid it is
         // shown in.
-        TerminalControl size = Front.View;
-        TerminalPage page = Page(_session.AddTerminal(size.Columns, size.Rows));
+        TerminalControl front = Front.View;
+        TerminalPage page = Page(_session.AddTerminal(front.Columns, front.Rows));
         page.View.Focus();
         try
         {
@@ -421,7 +421,7 @@ internal sealed class SshView : SessionView
     {
         if (standing)
         {
-            (panel == _files ? _serverTuck : (TuckAway?)_tuck)?.Pin(false);
+            (panel == _files ? _serverTuck : _tuck)?.Pin(false);
             _split.Panel2.Controls.Add(panel!);
         }
 

@@ -144,7 +144,7 @@ internal sealed class SyncDialog : Form
             folderBit.Add(Counted(links, "link"));
         // Sync is disabled only when there are no files to copy and no folders or links to make;
         // skipped items alone leave it disabled.
-        var queue = copies.Count == 0 && folderBit.Count == 0;
+        var nothingToDo = copies.Count == 0 && folderBit.Count == 0;
         var say = copies.Count > 0
             ? Counted(copies.Count, "file") + " to copy (" + Ui.FormatSize(copies.Sum(file => file.Size)) +
               $"): {copied:N0} new, {replaced:N0} changed." +
@@ -166,8 +166,8 @@ internal sealed class SyncDialog : Form
             skipped.Add($"{left:N0}" + " not copied (see the list)");
         _summary.Text = say +
             (skipped.Count > 0 ? "\r\n" + string.Join(",  ", skipped) + "." : "") +
-            (queue ? "" : "   Nothing is removed.");
-        _go.Enabled = !queue;
+            (nothingToDo ? "" : "   Nothing is removed.");
+        _go.Enabled = !nothingToDo;
     }
 
     /// <summary>

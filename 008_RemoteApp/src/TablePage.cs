@@ -74,7 +74,7 @@ internal sealed partial class TablePage : DatabasePage
   private int _rowsAPage = Sizes[0];
 
   // Every count is stamped, so that only the latest one is taken.
-  private int _reading;
+  private int _countStamp;
 
   // The rows under the filter, counted apart from the read; null until the count comes back.
   private long? _total;
@@ -452,7 +452,7 @@ internal sealed partial class TablePage : DatabasePage
   {
     // Each count takes a new stamp. A count that finishes after a newer one has started is thrown
     // away, so a slow count under an old filter cannot set the total.
-    int reading = ++_reading;
+    int stamp = ++_countStamp;
     string where = _where;
     // This is set before the await, so that a read starting meanwhile sees the count already
     // running.
@@ -464,7 +464,7 @@ internal sealed partial class TablePage : DatabasePage
 
       // The count's first cell may come back as any numeric type, or as NULL. A NULL leaves the
       // total as it was.
-      if (reading == _reading && totals is { Count: >= 1 } && totals[0] is { Length: >= 1 } one && one[0] is not null)
+      if (stamp == _countStamp && totals is { Count: >= 1 } && totals[0] is { Length: >= 1 } one && one[0] is not null)
       {
         _total = Convert.ToInt64(one[0], CultureInfo.InvariantCulture);
         Tell();
@@ -478,7 +478,7 @@ internal sealed partial class TablePage : DatabasePage
     {
       // Only the latest count clears the mark. An older one finishing late must not clear the mark
       // of a count that is still running.
-      if (reading == _reading)
+      if (stamp == _countStamp)
         _counting = null;
     }
   }

@@ -70,16 +70,16 @@ internal sealed partial class TablePage
   private static void Side(Panel panel, DataGridView grid, string apply, Action applies, string clear, Action clears)
   {
     Panel row = new() { Dock = DockStyle.Right, Width = Ui.Px(140) };
-    Button accept = ToolRow.Make(apply, ToolIcon.Apply);
-    Button cancel = ToolRow.Make(clear, ToolIcon.Clear);
-    accept.Bounds = new Rectangle(Ui.Px(8), Ui.Px(6), Ui.Px(124), Ui.Px(28));
-    cancel.Bounds = new Rectangle(Ui.Px(8), Ui.Px(38), Ui.Px(124), Ui.Px(28));
+    Button applyButton = ToolRow.Make(apply, ToolIcon.Apply);
+    Button clearButton = ToolRow.Make(clear, ToolIcon.Clear);
+    applyButton.Bounds = new Rectangle(Ui.Px(8), Ui.Px(6), Ui.Px(124), Ui.Px(28));
+    clearButton.Bounds = new Rectangle(Ui.Px(8), Ui.Px(38), Ui.Px(124), Ui.Px(28));
 
     // An edit still in a cell is taken before the settings are applied.
-    accept.Click += (_, _) => { grid.EndEdit(); applies(); };
-    cancel.Click += (_, _) => clears();
+    applyButton.Click += (_, _) => { grid.EndEdit(); applies(); };
+    clearButton.Click += (_, _) => clears();
 
-    row.Controls.AddRange(new Control[] { accept, cancel });
+    row.Controls.AddRange(new Control[] { applyButton, clearButton });
     panel.Padding = new Padding(0, 0, 0, 1);
     panel.BackColor = Ui.Border;
     row.BackColor = SystemColors.Control;

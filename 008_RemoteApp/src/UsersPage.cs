@@ -40,9 +40,9 @@ internal sealed class UsersPage : DatabasePage
         tabs.Controls.AddRange([showGrid, showSql]);
         holder.Controls.AddRange([grid, preview]);
 
-        System.Windows.Forms.Panel list = new() { Dock = System.Windows.Forms.DockStyle.Fill, Padding = new System.Windows.Forms.Padding(Ui.Px(4)) };
-        list.Controls.Add(this.list);
-        split.Panel1.Controls.Add(list);
+        System.Windows.Forms.Panel listPanel = new() { Dock = System.Windows.Forms.DockStyle.Fill, Padding = new System.Windows.Forms.Padding(Ui.Px(4)) };
+        listPanel.Controls.Add(this.list);
+        split.Panel1.Controls.Add(listPanel);
         split.Panel2.Controls.Add(holder);
         split.Panel2.Controls.Add(tabs);
 
@@ -205,7 +205,7 @@ internal sealed class UsersPage : DatabasePage
     /// <summary>
     /// The items of the list's menu, by their text.
     /// </summary>
-    public IReadOnlyList<string> Offers => [.. ((System.Windows.Forms.ContextMenuStrip)list.ContextMenuStrip!).Items.OfType<System.Windows.Forms.ToolStripMenuItem>().Select(item => item.Text ?? "")];
+    public IReadOnlyList<string> Offers => [.. list.ContextMenuStrip!.Items.OfType<System.Windows.Forms.ToolStripMenuItem>().Select(item => item.Text ?? "")];
 
     /// <summary>
     /// How long the privileges grid took to draw.

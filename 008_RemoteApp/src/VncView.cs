@@ -172,7 +172,7 @@ internal sealed class VncView : SessionView
             foreach (bool down in new[] { true, false })
             {
                 // The order of the array is the press order; the release pass walks it backwards.
-                uint[] order = { 0xFFE3u, 0xFFE9u, 0xFFFFu };
+                uint[] order = { VncKeys.ControlL, VncKeys.AltL, VncKeys.Delete };
                 foreach (uint key in down ? (IEnumerable<uint>)order : Enumerable.Reverse(order))
                 {
                     await client.SendKeyAsync(key, down);
