@@ -113,7 +113,7 @@ public static class Passwords
             + (Has(c => c < 128 && !char.IsAsciiLetterOrDigit(c)) ? 33 : 0)
             + (Has(c => c >= 128) ? 100 : 0);
         var pool_bits = pool > 0 ? Math.Log2(pool) : 0;
-        double known_share = 0;
+        double unknown_share = 0;
         var repeats = 0;
         var in_a_row = 0;
         for (var at = 0; at < password.Length; at++)
@@ -128,11 +128,11 @@ public static class Passwords
             in_a_row += steps == 2 ? 1 : 0;
             //A character that repeats the one before, or follows it along a row, counts for a
             //quarter only.
-            known_share += steps > 0 ? 0.25 : 1;
+            unknown_share += steps > 0 ? 0.25 : 1;
         }
         // Ten different lowercase letters in no order come to 10 × log2(26) ≈ 47 bits, which is
         // Fair.
-        var bits = known_share * pool_bits + cost;
+        var bits = unknown_share * pool_bits + cost;
         var level = bits < 28 ? PasswordStrength.Weak
             : bits < 40 ? PasswordStrength.Poor
             : bits < 60 ? PasswordStrength.Fair

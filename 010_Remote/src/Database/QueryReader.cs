@@ -41,8 +41,7 @@ namespace Remote.Database
 			try
 			{
 				problem                                    = null;
-				var read                                   = new Reading( sql, kind );
-				return [.. read.Sources.Select( source => source.Names )];
+				return [.. new Reading( sql, kind ).Sources.Select( source => source.Names )];
 			}
 			catch ( Unreadable unreadable )
 			{
@@ -69,8 +68,7 @@ namespace Remote.Database
 			try
 			{
 				problem                   = null;
-				var read                  = new Reading( sql, kind );
-				return read.Design( home, table );
+				return new Reading( sql, kind ).Design( home, table );
 			}
 			catch ( Unreadable unreadable )
 			{
@@ -513,7 +511,7 @@ namespace Remote.Database
 			/// <summary>The items of a clause, told apart by the commas outside any bracket.</summary>
 			private List<(int, int)> Items( int from, int to, string clause )
 			{
-				List<(int, int)> clauses = [];
+				List<(int, int)> items = [];
 				var start = from;
 
 				// The loop runs one past the last piece so the final item is closed at to without
@@ -528,11 +526,11 @@ namespace Remote.Database
 					if ( i == start )
 						throw new Unreadable( clause + " has a comma with nothing " + ( i == to ? "after" : "before" ) + " it." );
 
-					clauses.Add( ( start, i ) );
+					items.Add( ( start, i ) );
 					start = i + 1;
 				}
 
-				return clauses;
+				return items;
 			}
 
 			/// <summary>The words and dots from i on, when that is all a name is.</summary>
@@ -805,7 +803,7 @@ namespace Remote.Database
 			/// <summary>The conditions of a list, each with whether it is joined by OR (instead of AND) - told apart by where they stand.</summary>
 			private List<(int, int, bool)> Split( int from, int to )
 			{
-				List<(int, int, bool)> clauses = [];
+				List<(int, int, bool)> parts = [];
 				var start = from;
 				var or    = false;
 				var within = 0;
@@ -833,13 +831,13 @@ namespace Remote.Database
 						throw new Unreadable( i == to ? "A condition is missing after " + ( start > from ? Lit( start - 1 ).ToUpperInvariant() : "the clause's first word" ) + "." :
 							"A condition is missing before " + Lit( i ).ToUpperInvariant() + "." );
 
-					clauses.Add( ( start, i, or ) );
+					parts.Add( ( start, i, or ) );
 					// Each part is marked by the word before it, so the first part is never OR.
 					or    = i < to && Word( i, "OR" );
 					start = i + 1;
 				}
 
-				return clauses;
+				return parts;
 			}
 
 			/// <summary>A list of conditions by its pieces, each kept in full when the sheet's simplified form cannot say it as is.</summary>

@@ -116,8 +116,8 @@ public sealed class SchemaDesign
         // The references made to it follow.
         foreach (var link in Tables.SelectMany(Links).Where(link => link.To == table).ToList())
         {
-            var was = link.From; 
-            was.Now = was.Now with
+            var from = link.From; 
+            from.Now = from.Now with
             {
                 ForeignKeys = link.From.Now.ForeignKeys.Select(key => ReferenceEquals(key, link.Key) ? key with
                     {
@@ -491,8 +491,7 @@ public sealed class SchemaDesign
         // All tables are ordered: a new table may refer to a field or index that the alter of a
         // table that exists adds, so it waits on that table. New tables come first otherwise, so
         // in a cycle a new table is made before a table that exists refers to it.
-        var ordered = Ordered(Tables.OrderBy(table => !table.IsNew));
-        foreach (var table in ordered)
+        foreach (var table in Ordered(Tables.OrderBy(table => !table.IsNew)))
         {
             // Same compares names and homes without regard to case, so "Orders" and "orders" in
             // one schema stop the plan here, before any statement for either is made.

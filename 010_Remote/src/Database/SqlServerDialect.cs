@@ -212,7 +212,7 @@ internal sealed class SqlServerDialect : SqlDialect
     protected override string Bytes(byte[] bytes) => "0x" + Convert.ToHexString(bytes);
 
     /// <summary>Returns the timespan turned into a literal, but no farther than seven decimal places.</summary>
-    protected override string Time(TimeSpan time) => base.Time(time).Split('.')[0] + Fraction(Math.Abs(time.Ticks % 10_000_000L), 7);
+    protected override string Time(TimeSpan time) => base.Time(time).Split('.')[0] + Fraction(Math.Abs(time.Ticks % TimeSpan.TicksPerSecond), 7);
 
     /// <summary>Returns the moment turned into a literal, its precision taken from the column it lands in.</summary>
     protected override string Moment(DateTime moment, ColumnDefinition? column)
@@ -222,7 +222,7 @@ internal sealed class SqlServerDialect : SqlDialect
         var prefix = moment.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
         // The remainder is the part of a second, from 0 to 9,999,999 ticks. For example,
         // 12:00:00.1234567 leaves 1,234,567.
-        var ticks = moment.Ticks % 10_000_000L;
+        var ticks = moment.Ticks % TimeSpan.TicksPerSecond;
         // The number of digits follows the target column: 3 for datetime, 0 for smalldatetime, and
         // 7 for anything else, including when there is no column.
         return prefix + Fraction(ticks, column?.NativeType.ToLowerInvariant() switch

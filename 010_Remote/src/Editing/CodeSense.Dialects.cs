@@ -261,9 +261,9 @@ public static partial class CodeSense
         if (!Wanted(place, word)) return null;
         var done = new Offer(place, word);
         done.Add(Captured(PhpDefined(), place.Text), "in this file", "A function or a class of this file.");
-        done.Add(PhpWordCatalog.Value, quote: true);
-        done.Add(PhpFunctionCatalog.Value, quote: true);
-        done.Add(place.Language.Words, "PHP", "A word of PHP.", quote: true);
+        done.Add(PhpWordCatalog.Value, ignoreCase: true);
+        done.Add(PhpFunctionCatalog.Value, ignoreCase: true);
+        done.Add(place.Language.Words, "PHP", "A word of PHP.", ignoreCase: true);
         // Words of the file are offered unasked only once three characters are typed.
         if (place.Asked || place.Caret - word >= 3) done.Add(FileWords(place, word), "in this file", "A word of this file.");
         return done.Done();
@@ -317,7 +317,7 @@ public static partial class CodeSense
         if (inTag && word == lt + 1)
         {
             var offer = new Offer(place, word);
-            offer.Add(HtmlTagCatalog.Value, quote: true);
+            offer.Add(HtmlTagCatalog.Value, ignoreCase: true);
             return offer.Done();
         }
 
@@ -339,7 +339,7 @@ public static partial class CodeSense
                 var entry = HtmlAttributeCatalog.Value.Find(attribute);
                 offer.Add(attribute, Attribute(attribute), entry?.Form ?? attribute + "=\"...\"", entry?.Says ?? "An attribute of <" + found.Word + ">.", true);
             }
-            offer.Add(HtmlAttributeCatalog.Value, entry => Attribute(entry.Word), quote: true);
+            offer.Add(HtmlAttributeCatalog.Value, entry => Attribute(entry.Word), ignoreCase: true);
             return offer.Done();
         }
 

@@ -118,27 +118,27 @@ public static partial class CodeSense
     }
 
     /// <summary>What is offered from one place: gathered from catalogues and word lists, the ones the typed word starts
-    /// each found once. With <c>quote</c> the typed word is matched whatever its case.</summary>
+    /// each found once. With <c>ignoreCase</c> the typed word is matched whatever its case.</summary>
     private sealed class Offer(Place place, int start)
     {
-        private readonly List<(Completion Item, bool Quote)> _items = [];
+        private readonly List<(Completion Item, bool IgnoreCase)> _items = [];
 
         /// <summary>What is typed of the word.</summary>
         public string Typed => place.Text[start..place.Caret];
 
-        public void Add(Catalog catalog, Func<Entry, string>? insert = null, bool quote = false)
+        public void Add(Catalog catalog, Func<Entry, string>? insert = null, bool ignoreCase = false)
         {
             foreach (Entry entry in catalog.All)
-                Add(entry.Word, insert?.Invoke(entry) ?? entry.Word, entry.Form.Length > 0 ? entry.Form : catalog.Kind, entry.Says, quote);
+                Add(entry.Word, insert?.Invoke(entry) ?? entry.Word, entry.Form.Length > 0 ? entry.Form : catalog.Kind, entry.Says, ignoreCase);
         }
 
-        public void Add(IEnumerable<string> words, string form, string says, bool quote = false)
+        public void Add(IEnumerable<string> words, string form, string says, bool ignoreCase = false)
         {
-            foreach (string word in words) Add(word, word, form, says, quote);
+            foreach (string word in words) Add(word, word, form, says, ignoreCase);
         }
 
-        public void Add(string label, string insert, string form, string says, bool quote) =>
-            _items.Add((new Completion(label, insert, form, says), quote));
+        public void Add(string label, string insert, string form, string says, bool ignoreCase) =>
+            _items.Add((new Completion(label, insert, form, says), ignoreCase));
 
         /// <summary>The offer, or null when nothing fits.</summary>
         public Completions? Done()
@@ -146,7 +146,7 @@ public static partial class CodeSense
             string typed = Typed;
             HashSet<string> seen = new(StringComparer.Ordinal);
             List<Completion> fitting = [.. _items
-                .Where(item => item.Item.Label.StartsWith(typed, item.Quote ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+                .Where(item => item.Item.Label.StartsWith(typed, item.IgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                 .Select(item => item.Item)
                 .Where(item => item.Label.Length > 0 && seen.Add(item.Label))];
             return fitting.Count == 0 ? null : new Completions(start, place.Caret - start, fitting);

@@ -33,8 +33,7 @@ public static partial class CodeSense
 
             // Section offers get the closing bracket in the inserted text but keep the bare name
             // as the label, so "[Serv" becomes "[Service]".
-            Completions closed = list with { Items = [.. list.Items.Select(item => item with { Insert = item.Label + "]" })] };
-            return closed;
+            return list with { Items = [.. list.Items.Select(item => item with { Insert = item.Label + "]" })] };
         }
         // The first '=' or ':' splits key from value, whichever comes first, so ini and
         // colon-separated settings share this path.
@@ -328,8 +327,8 @@ public static partial class CodeSense
                     continue; // This bracket is already closed; the open one is further out.
                 }
 
-                (int named, int from) = WordAt(text, i, "");
-                return text[named..from].ToString() is { Length: > 0 } word ? word : null; // No word, no call: a parenthesised expression.
+                (int begins, int ends) = WordAt(text, i, "");
+                return text[begins..ends].ToString() is { Length: > 0 } word ? word : null; // No word, no call: a parenthesised expression.
             }
         }
         return null; // The call was started on another line.
@@ -370,7 +369,7 @@ public static partial class CodeSense
                 }
             }
             return (ShellKeywordCatalog.Value.Find(word) ?? ShellCommandCatalog.Value.Find(word)) is { } name ? Told(name)
-                : CommandOf(text[start..begins]) is { } command && ShellCommandCatalog.Value.Find(command) is { } word2 ? Told(word2) : "";
+                : CommandOf(text[start..begins]) is { } command && ShellCommandCatalog.Value.Find(command) is { } program ? Told(program) : "";
         }
         if (language == CodeLanguage.Dockerfile)
         {

@@ -104,11 +104,11 @@ internal sealed class CodeScanner : Scanner
                 sink.Add(i, delimiter < 0 ? end : delimiter, TokenKind.Comment);
                 return delimiter >= 0 ? delimiter : end;
             }
-            if (BlockComment(s, i, end) is { Open: var open, Close: var close1 })
+            if (BlockComment(s, i, end) is { Open: var open, Close: var close })
             {
-                int j = Find(s, close1, i + open.Length, end);
-                if (j < 0) { sink.Add(i, end, TokenKind.Comment); _block = close1; return end; }
-                sink.Add(i, j + close1.Length, TokenKind.Comment); i = j + close1.Length; continue;
+                int j = Find(s, close, i + open.Length, end);
+                if (j < 0) { sink.Add(i, end, TokenKind.Comment); _block = close; return end; }
+                sink.Add(i, j + close.Length, TokenKind.Comment); i = j + close.Length; continue;
             }
             if (Quoted(s, i, end) is { } q)
             {
@@ -442,11 +442,11 @@ internal sealed class MarkupScanner(bool html) : Scanner
             {
                 int j = i + 1;
                 _closing = j < end && s[j] == '/'; if (_closing) j++;
-                int name0 = j;
+                int nameStart = j;
                 while (j < end && (char.IsLetterOrDigit(s[j]) || s[j] is '-' or '.' or ':' or '_')) j++;
                 // A "<" with no name after it, as in "a < b", is plain text.
-                if (j == name0) { i++; continue; }
-                _name = s.Substring(name0, j - name0).ToLowerInvariant();
+                if (j == nameStart) { i++; continue; }
+                _name = s.Substring(nameStart, j - nameStart).ToLowerInvariant();
                 sink.Add(i, j, TokenKind.Keyword); _tag = true; _value = false; i = j;
                 continue;
             }

@@ -130,8 +130,7 @@ public static class FileSync
                     {
                         var points = await from.TargetAsync(item, cancellationToken).ConfigureAwait(false);
 
-                        var ask = link(item with { LinkTarget = points }, points, cancellationToken).ConfigureAwait(false);
-                        var decided = await ask;
+                        var decided = await link(item with { LinkTarget = points }, points, cancellationToken).ConfigureAwait(false);
                         // Skipped links are counted and nothing is written for them, nor are they
                         // gone into.
                         if (decided == LinkChoice.Skip) { plan.LinksSkipped++; continue; }
@@ -152,8 +151,7 @@ public static class FileSync
                         }
 
                         {
-                            var docket = from.FollowAsync(item, cancellationToken).ConfigureAwait(false);
-                            var resolved = await docket;
+                            var resolved = await from.FollowAsync(item, cancellationToken).ConfigureAwait(false);
                             if (resolved is null) { plan.Problems.Add(name + ": the link leads nowhere (" + points + ")"); continue; }
                             // From here on the link is treated as the file or folder it leads to,
                             // with its own name and path kept.
@@ -162,8 +160,7 @@ public static class FileSync
 
                         if (item.IsDirectory)
                         {
-                            var got = RealAsync(item.FullPath).ConfigureAwait(false);
-                            var at = await got;
+                            var at = await RealAsync(item.FullPath).ConfigureAwait(false);
                             // A followed folder is not gone into when it holds the folder being
                             // walked, or any folder a link was followed out of above, since that
                             // would list the same tree again.
@@ -185,8 +182,7 @@ public static class FileSync
                     // as missing.
                     if (existing is not null && existing.IsLink)
                     {
-                        var odd = to.FollowAsync(existing, cancellationToken).ConfigureAwait(false);
-                        existing = await odd;
+                        existing = await to.FollowAsync(existing, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex) when (Unreadable(ex))

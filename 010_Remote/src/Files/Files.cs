@@ -35,8 +35,7 @@ public sealed class ShellFiles(SshConnection connection, Func<string, Cancellati
 		// LC_ALL=C fixes the English month names and the column layout ParseLine and ParseDate
 		// expect.
 		string text = await RunAsync("cd -- " + RemotePath.Quote(path) + " && TZ=UTC LC_ALL=C ls -la", cancellationToken).ConfigureAwait(false);
-		IReadOnlyList<FileItem> items = [.. text.Split('\n').Select(line => Remote.Files.ShellFiles.ParseLine(line.TrimEnd('\r'), path)).OfType<FileItem>().Where(item => item.Name is not "." and not "..")];
-		return items;
+		return [.. text.Split('\n').Select(line => Remote.Files.ShellFiles.ParseLine(line.TrimEnd('\r'), path)).OfType<FileItem>().Where(item => item.Name is not "." and not "..")];
 	}
 
 	public async Task<FileItem> StatAsync(string path, CancellationToken cancellationToken)

@@ -109,7 +109,7 @@ public sealed class RemoteShell
                     var taken = newline >= 0 ? errorPending[..newline] : errorPending;
                     errorPending = newline >= 0 ? errorPending[(newline + 1)..] : "";
                     // The prompt sudo prints for the password is left out.
-                    var text = taken.Replace("WELRADEX-REMOTE-SUDO-PASSWORD:", "").TrimEnd('\r');
+                    var text = taken.Replace(SudoCommand.Prompt, "").TrimEnd('\r');
                     // Lines that were only the sudo prompt, or only blanks, are not reported.
                     if (text.Trim().Length > 0)
                         error(text);

@@ -78,10 +78,10 @@ public static class RemoteTree
                     // shape, or a mode the parser rejects, is skipped and not counted.
                     if (fields.Length != 5 || !int.TryParse(fields[0], out var entries) ||
                         !long.TryParse(fields[1], out var size) ||
-                        RemotePath.ParseModeText(fields[2]) is not { } owner) continue;
+                        RemotePath.ParseModeText(fields[2]) is not { } mode) continue;
                     // The first character of the mode is 'd' for folders, so directory entries are
                     // told apart from files. Only regular files added size in the awk script.
-                    summary.Add(owner, fields[3], fields[4], fields[2][0] is 'd', size, entries);
+                    summary.Add(mode, fields[3], fields[4], fields[2][0] is 'd', size, entries);
                 }
                 progress?.Report(summary.Count);
                 return summary;
@@ -437,14 +437,14 @@ public static class RemoteTree
         var listing = new RemoteListing(root);
 
         // The trailing slash makes find enter the root even when the root is a link to a folder.
-        var rest = RemotePath.Quote(root.TrimEnd('/') + "/");
+        var quoted = RemotePath.Quote(root.TrimEnd('/') + "/");
         if (shell is not null)
         {
             try
             {
                 // Each record is a header, a path and a link target, each ended by
                 // a NUL. Nothing needs escaping.
-                var command = "LC_ALL=C find " + rest + " -mindepth 1 " +
+                var command = "LC_ALL=C find " + quoted + " -mindepth 1 " +
                     "-printf '%y %Y %s %T@ %m %u %g\\0%P\\0%l\\0' 2>/dev/null";
                 var output = new StringBuilder();
                 var nuls = 0;

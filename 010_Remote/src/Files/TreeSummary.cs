@@ -10,7 +10,7 @@ public sealed class TreeSummary
     public long Size { get; private set; }
 
     /// <summary>The bits every entry has on: 511 when there are none.</summary>
-    public uint All { get; private set; } = 511;
+    public uint All { get; private set; } = Possible;
 
     /// <summary>The permission bits any entry has on.</summary>
     public uint Any { get; private set; }

@@ -1,11 +1,11 @@
 namespace Remote.Monitoring;
 
-/// <summary>Completes a fact or sample from its single answer to one remote command (SPEC-MON-004).</summary>
+/// <summary>Completes a fact or sample from its single answer to one remote command.</summary>
 public static class ServerReading
 {
     private const string Mark = "##remote ";
 
-    /// <summary>Asks what stays the same for the rest of a session. One round trip (SPEC-MON-006).</summary>
+    /// <summary>Asks what stays the same for the rest of a session. One round trip.</summary>
     public const string FactsCommand =
         "echo '##remote linux'; test -r /proc/stat && echo yes; " +
         "echo '##remote os'; cat /etc/os-release 2>/dev/null; " +
@@ -20,7 +20,7 @@ public static class ServerReading
         "echo '##remote addresses'; hostname -I 2>/dev/null; " +
         "echo '##remote end'";
 
-    /// <summary>Asks what moves. Keep it cheap — it runs every refresh (SPEC-MON-004).</summary>
+    /// <summary>Asks what moves. Keep it cheap — it runs every refresh.</summary>
     public const string LookCommand =
         "echo '##remote uptime'; cat /proc/uptime; " +
         "echo '##remote load'; cat /proc/loadavg; " +
@@ -34,7 +34,7 @@ public static class ServerReading
         "echo '##remote units'; grep -sE '^(0::|[0-9]+:name=systemd:)' /proc/[0-9]*/cgroup; " +
         "echo '##remote who'; who 2>/dev/null; echo '##remote end'";
 
-    /// <summary>Asks what named units there are. Kept apart from <see cref="LookCommand"/> — the answer is an order of magnitude larger than the rest together (SPEC-MON-004).</summary>
+    /// <summary>Asks what named units there are. Kept apart from <see cref="LookCommand"/> — the answer is an order of magnitude larger than the rest together.</summary>
     public const string ServicesCommand =
         "echo '##remote list'; systemctl list-units --type=service --all --no-legend --no-pager --plain 2>/dev/null; " +
         "echo '##remote files'; systemctl list-unit-files --type=service --no-legend --no-pager 2>/dev/null; " +
@@ -152,7 +152,7 @@ public static class ServerReading
     /// <summary>Counts only traffic that goes somewhere — the summary otherwise counts every virtual network.</summary>
     private static bool Carries(string card) => card.Length > 0 && !new[] { "lo", "veth", "docker", "br-", "virbr", "cni", "flannel", "cali", "tun", "tap", "wg", "dummy", "kube" }.Any(prefix => card.StartsWith(prefix, StringComparison.Ordinal));
 
-    /// <summary>What is really on disk — no temporary file, no image of a program, no folder that is someone else's to clear (SPEC-MON-005).</summary>
+    /// <summary>What is really on disk — no temporary file, no image of a program, no folder that is someone else's to clear.</summary>
     public static IReadOnlyList<ServerDisk> Disks(IEnumerable<string> lines)
     {
         var disks = new List<ServerDisk>();
@@ -244,7 +244,7 @@ public static class ServerReading
             var kept = line[(open + 1)..close];
             var command = commands.GetValueOrDefault(id, "");
             // The kernel's own tasks have no command line; left unflagged they outnumber
-            // the rest (SPEC-MON-005).
+            // the rest.
             var kernel = (Number(fields[6]) & 0x200000) != 0 // PF_KTHREAD
                 || (command.Length == 0 && Number(fields[1]) is 0 or 2 && id != 1);  // kthreadd, kworkers, ksoftirqd...
             var owner = owners.GetValueOrDefault(id, -1);
@@ -264,7 +264,7 @@ public static class ServerReading
                 User = owner < 0 ? "" : facts.Users.TryGetValue(owner, out var user) ? user : owner.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Memory = resident.GetValueOrDefault((id, "VmRSS")),
                 // VmRSS counts libraries and mapped files too; RssAnon is what this process
-                // holds for itself (SPEC-MON-005).
+                // holds for itself.
                 Own = resident.TryGetValue((id, "RssAnon"), out var private_) ? private_ : -1,
                 Shared = resident.GetValueOrDefault((id, "RssFile")) + resident.GetValueOrDefault((id, "RssShmem")),
                 Threads = (int)Number(fields[17]),
@@ -293,7 +293,7 @@ public static class ServerReading
         return runs.Length > kept.Length && runs.StartsWith(kept, StringComparison.Ordinal) ? runs : kept;
     }
 
-    /// <summary>The first .service or .scope component of a cgroup path; empty when there is none (SPEC-MON-005).</summary>
+    /// <summary>The first .service or .scope component of a cgroup path; empty when there is none.</summary>
     public static string Unit(string group) => group.Split('/', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(part => part.EndsWith(".service", StringComparison.Ordinal) || part.EndsWith(".scope", StringComparison.Ordinal)) ?? "";
 
     /// <summary>Names a terminal by the device number /proc/&lt;id&gt;/stat keeps for it; empty when it is no terminal.</summary>
@@ -308,7 +308,7 @@ public static class ServerReading
         return major switch { 136 or 137 or 138 or 139 or 140 or 141 or 142 or 143 => "pts/" + (((major - 136) << 20) + minor), 4 => minor < 64 ? "tty" + minor : "ttyS" + (minor - 64), _ => "" };
     }
 
-    /// <summary>Who is logged in: the users <c>who</c> lists, with what runs in front on their terminal, and the sessions sshd holds without a terminal (SPEC-MON-005, SPEC-MON-015).</summary>
+    /// <summary>Who is logged in: the users <c>who</c> lists, with what runs in front on their terminal, and the sessions sshd holds without a terminal.</summary>
     private static List<ServerLogin> Logins(IEnumerable<string> who, List<ServerProcess> processes)
     {
         var logins = new List<ServerLogin>();
@@ -334,17 +334,17 @@ public static class ServerReading
         foreach (var process in processes.Where(process => process.Name is "sshd" or "sshd-session"))
         {
             // sshd names a session without a terminal "sshd: user@notty".
-            var declared = process.Command.IndexOf("@notty", StringComparison.Ordinal);
-            var opened = process.Command.IndexOf(": ", StringComparison.Ordinal);
+            var notty = process.Command.IndexOf("@notty", StringComparison.Ordinal);
+            var colon = process.Command.IndexOf(": ", StringComparison.Ordinal);
             // Needs "user" between ": " and "@notty". Without ": ", or with nothing between the
             // two, the process is skipped.
-            if (declared > opened + 2 && opened > 0)
-                logins.Add(new ServerLogin(process.Command[(opened + 2)..declared], "", PlainWords.Ago(process.Running), "", ""));
+            if (notty > colon + 2 && colon > 0)
+                logins.Add(new ServerLogin(process.Command[(colon + 2)..notty], "", PlainWords.Ago(process.Running), "", ""));
         }
         return logins;
     }
 
-    /// <summary>Reads the answer to <see cref="ServicesCommand"/>: the units systemd lists, the unit files it knows and what it shows of each, measured against the server's uptime (SPEC-MON-011).</summary>
+    /// <summary>Reads the answer to <see cref="ServicesCommand"/>: the units systemd lists, the unit files it knows and what it shows of each, measured against the server's uptime.</summary>
     public static IReadOnlyList<ServerService> Services(string answer, TimeSpan up)
     {
         var parts = Parts(answer);

@@ -204,9 +204,9 @@ public sealed class ScriptRunner {
       // A user given on the command wins; without one the "user" variable is used, and the "@host"
       // part is shown only when there is a user.
       var who=user ?? (Variables.TryGetValue("user",out var owner) ? owner : "");
-      var host=Variables.TryGetValue("host",out var where) && where.Length>0 ? "@"+where : "";
+      var atHost=Variables.TryGetValue("host",out var where) && where.Length>0 ? "@"+where : "";
       // Only the user root gets "#", as a shell shows it.
-      return who+(who.Length>0 ? host : "")+(who=="root" ? "#" : "$");
+      return who+(who.Length>0 ? atHost : "")+(who=="root" ? "#" : "$");
    }
 
    private async Task<CommandResult> ExecuteAsync(
@@ -327,10 +327,9 @@ public sealed class ScriptRunner {
             await host.UploadAsync(local,destination,cancellationToken).ConfigureAwait(false);
             log(new(LogKind.Status,$"sent, {ConsoleText.Took(clock.Elapsed)}","ok"));
          } else {
-            var remote=to;
             // The download destination is local, so environment variables are expanded the Windows
             // way.
-            var local=Environment.ExpandEnvironmentVariables(remote);
+            var local=Environment.ExpandEnvironmentVariables(to);
             local=Path.GetFullPath(
                local.EndsWith('\\') || local.EndsWith('/') || Directory.Exists(local)
                   ? Path.Combine(local,RemotePath.Name(from))

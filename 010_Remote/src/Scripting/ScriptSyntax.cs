@@ -234,11 +234,11 @@ public static class ScriptSyntax
                 Fill(kinds, rest, name, Script.IsName(line[rest..name])
                     ? TokenKind.Name
                     : TokenKind.Error);
-                var inn = Skip(line, name);
-                var inEnd = WordEnd(line, inn);
-                // A for with only a name stops here; inEnd equals inn then, so nothing is painted.
-                if (inn >= line.Length) break;
-                Fill(kinds, inn, inEnd, line[inn..inEnd].Equals("in", StringComparison.OrdinalIgnoreCase)
+                var inStart = Skip(line, name);
+                var inEnd = WordEnd(line, inStart);
+                // A for with only a name stops here; inEnd equals inStart then, so nothing is painted.
+                if (inStart >= line.Length) break;
+                Fill(kinds, inStart, inEnd, line[inStart..inEnd].Equals("in", StringComparison.OrdinalIgnoreCase)
                     ? TokenKind.Keyword
                     : TokenKind.Error);
                 Quoted(line, inEnd, kinds);
@@ -400,17 +400,17 @@ public static class ScriptSyntax
                 at = end;
                 continue;
             }
-            var word = at;
-            while (word < line.Length && !char.IsWhiteSpace(line[word])
-                && !"|&;<>()".Contains(line[word])
-                && (line[word] != '"' && line[word] != '\'' && (line[word] != '$' || word <= at)))
-                word++;
+            var wordEnd = at;
+            while (wordEnd < line.Length && !char.IsWhiteSpace(line[wordEnd])
+                && !"|&;<>()".Contains(line[wordEnd])
+                && (line[wordEnd] != '"' && line[wordEnd] != '\'' && (line[wordEnd] != '$' || wordEnd <= at)))
+                wordEnd++;
             // At least one character is always taken, so the walk moves on even at a character no
             // rule above takes, such as a lone $ that starts no variable.
-            word = Math.Max(word, at + 1);
-            var text = line[at..word];
+            wordEnd = Math.Max(wordEnd, at + 1);
+            var text = line[at..wordEnd];
             if (text[0] == '-' && text.Length > 1)
-                Fill(kinds, at, word, TokenKind.Option);
+                Fill(kinds, at, wordEnd, TokenKind.Option);
             else if (readsArguments)
             {
                 var equals = text.IndexOf('=');
@@ -423,7 +423,7 @@ public static class ScriptSyntax
                 }
                 else
                 {
-                    Fill(kinds, at, word, TokenKind.Program);
+                    Fill(kinds, at, wordEnd, TokenKind.Program);
                     // These words run the word after them as a program, so the next word is
                     // painted as one too; after any other program the words are arguments.
                     readsArguments = text is "sudo" or "time" or "nice" or "exec" or "then"
@@ -431,8 +431,8 @@ public static class ScriptSyntax
                 }
             }
             else if (text.All(char.IsAsciiDigit))
-                Fill(kinds, at, word, TokenKind.Number);
-            at = word;
+                Fill(kinds, at, wordEnd, TokenKind.Number);
+            at = wordEnd;
         }
     }
 
@@ -610,8 +610,8 @@ public static class ScriptSyntax
         // A trailing \r from a \r\n line end is dropped so it does not count as part of the line.
         var line = text[start..(stop < 0 ? text.Length : stop)].TrimEnd('\r');
         var inLine = caret - start;
-        var words = line.TrimStart();
-        if (words.Length == 0 || words[0] == '#')
+        var trimmed = line.TrimStart();
+        if (trimmed.Length == 0 || trimmed[0] == '#')
             return "";
         // A {{NAME}} under the caret is explained on any line.
         var brace = line.IndexOf("{{", StringComparison.Ordinal);
@@ -636,21 +636,21 @@ public static class ScriptSyntax
             }
             brace = line.IndexOf("{{", brace + 2, StringComparison.Ordinal);
         }
-        var word = words.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
-        var statement = Statement(word[0]);
+        var words = trimmed.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
+        var statement = Statement(words[0]);
         if (statement is null)
         {
-            var others = Statements.Where(s => s.Word.StartsWith(word[0], StringComparison.OrdinalIgnoreCase))
+            var others = Statements.Where(s => s.Word.StartsWith(words[0], StringComparison.OrdinalIgnoreCase))
                 .Select(s => s.Word).ToList();
             // A first word that begins one or more statements and is still being typed lists them;
             // once a blank or more words follow it is an error.
-            return word.Length == 1 && !char.IsWhiteSpace(line[^1]) && others.Count > 0
+            return words.Length == 1 && !char.IsWhiteSpace(line[^1]) && others.Count > 0
                 ? "Statements that start so: " + string.Join(", ", others)
-                : "\"" + word[0] + "\" is not a statement. A command for the server starts with run, sudo or as.";
+                : "\"" + words[0] + "\" is not a statement. A command for the server starts with run, sudo or as.";
         }
         // For try the hint shows the statement it wraps, since try alone says little.
-        return statement.Word == "try" && word.Length > 1 && IsCommand(word[1])
-            ? $"try {Statement(word[1])!.Form}  -  {Statement(word[1])!.Says} Its failure is noted and passed over."
+        return statement.Word == "try" && words.Length > 1 && IsCommand(words[1])
+            ? $"try {Statement(words[1])!.Form}  -  {Statement(words[1])!.Says} Its failure is noted and passed over."
             : statement.Form + "  -  " + statement.Says;
     }
 }

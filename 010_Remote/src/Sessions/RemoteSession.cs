@@ -399,8 +399,7 @@ public sealed class RemoteSession : IAsyncDisposable
             string? given = null;
             var opened = await SudoCommand.OpenAsync(connection, user, command, async (retry, token) =>
             {
-                var password = await SudoPasswordAsync(retry, user, token).ConfigureAwait(false);
-                return given = password;
+                return given = await SudoPasswordAsync(retry, user, token).ConfigureAwait(false);
             }, cancellationToken).ConfigureAwait(false);
             // The password given is kept only if sudo asked for one; otherwise the earlier one
             // stays.
@@ -550,15 +549,15 @@ public sealed class RemoteSession : IAsyncDisposable
 
     async Task ShellEndedAsync(Terminal terminal, string why)
     {
-        bool alone;
+        bool endsAlone;
         lock (_terminals)
         {
             // More than one terminal over one connection, so ending one ends its
             // channel and not the connection and the others with it.
-            alone = _terminals.Count > 1 && _terminals.Contains(terminal);
-            if (alone) _terminals.Remove(terminal);
+            endsAlone = _terminals.Count > 1 && _terminals.Contains(terminal);
+            if (endsAlone) _terminals.Remove(terminal);
         }
-        if (alone)
+        if (endsAlone)
         {
             terminal.Drop();
             _log($"{Profile.Target}: terminal {terminal.Number}: {why}");
@@ -585,7 +584,7 @@ public sealed class RemoteSession : IAsyncDisposable
 
         readonly RemoteSession _session;
         SshChannel? _shell;
-        SshConnection? _on;
+        SshConnection? _startedOn;
         FileStream? _outputLog;
         DateTime _sudoWatchUntil;
 
@@ -636,7 +635,7 @@ public sealed class RemoteSession : IAsyncDisposable
             // Only the first call with a given connection starts the terminal; a second call for
             // the same connection, as when ConnectCoreAsync starts every terminal right after
             // OpenAsync began one, returns at once.
-            if (Interlocked.Exchange(ref _on, connection) == connection) return;
+            if (Interlocked.Exchange(ref _startedOn, connection) == connection) return;
             var profile = _session.Profile;
             Interlocked.Exchange(ref _lastOutput, 0);
             // A switch is asked for first; when the server refuses to run it, a plain shell is
@@ -832,7 +831,7 @@ public sealed class RemoteSession : IAsyncDisposable
         async Task WatchSudoAsync(SshChannel shell, ReadOnlyMemory<byte> data)
         {
             var profile = _session.Profile;
-            string typed;
+            string output;
             // Whether the output showed the switched mark, and whether it showed the returned one.
             var switched = false;
             var returned = false;
@@ -851,7 +850,7 @@ public sealed class RemoteSession : IAsyncDisposable
                     _sudoTail.Clear();
                 }
                 else if (_sudoTail.Length > 600) _sudoTail.Remove(0, _sudoTail.Length - 300);
-                typed = _sudoTail.ToString();
+                output = _sudoTail.ToString();
             }
             if (switched)
             {
@@ -867,11 +866,11 @@ public sealed class RemoteSession : IAsyncDisposable
             }
             if (_sudoWatchUntil <= DateTime.UtcNow) return;
             // sudo's prompt, with the user name it filled in, at the end of the output so far.
-            var at = typed.LastIndexOf(SudoPromptStart, StringComparison.Ordinal);
+            var at = output.LastIndexOf(SudoPromptStart, StringComparison.Ordinal);
             // The prompt counts only when the output ends with it, so a prompt printed earlier and
             // already answered is not answered again.
-            if (at < 0 || !typed.EndsWith(SudoPromptEnd, StringComparison.Ordinal)) return;
-            var named = typed[(at + SudoPromptStart.Length)..^SudoPromptEnd.Length];
+            if (at < 0 || !output.EndsWith(SudoPromptEnd, StringComparison.Ordinal)) return;
+            var named = output[(at + SudoPromptStart.Length)..^SudoPromptEnd.Length];
             // An empty name, a '%' (a placeholder sudo did not fill in) or whitespace means this
             // text is not a real prompt, so no password is sent.
             if (named.Length == 0 || named.Contains('%') || named.Any(char.IsWhiteSpace)) return;

@@ -219,7 +219,7 @@ public sealed partial record SessionProfile
         SessionProtocol.SqlServer => 1433,
         SessionProtocol.Sqlite => 0,
         SessionProtocol.Editor => 0,
-        SessionProtocol.Link => 5631,
+        SessionProtocol.Link => Remote.Link.Transport.GatewayAddress.DefaultPort,
         _ => 22,
     };
 

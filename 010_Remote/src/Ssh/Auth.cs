@@ -185,7 +185,7 @@ public sealed class SshConnection : IAsyncDisposable
 	}
 
 	static SshWriter Request(string user, string method) =>
-		new SshWriter(256).Byte((byte)SshMessage.UserauthRequest).String(user).String(Service).String(method);
+		new SshWriter(256).Byte(SshMessage.UserauthRequest).String(user).String(Service).String(method);
 
 	async Task<SshAuthResult> AuthenticateAsync(SshWriter request,
 		Func<byte, byte[], Task<SshAuthResult>>? methodMessage, CancellationToken cancellationToken)
@@ -250,8 +250,8 @@ public sealed class SshConnection : IAsyncDisposable
 			channel = new(this, _nextChannel++);
 			_channels.Add(channel.LocalId, channel);
 		}
-		var w = new SshWriter(256).Byte((byte)SshMessage.ChannelOpen).String(type).UInt32(channel.LocalId)
-			.UInt32(2097152u).UInt32(32768u);
+		var w = new SshWriter(256).Byte(SshMessage.ChannelOpen).String(type).UInt32(channel.LocalId)
+			.UInt32(SshChannel.InitialWindow).UInt32(SshChannel.MaximumPacket);
 		arguments(w);
 		try
 		{
@@ -284,7 +284,7 @@ public sealed class SshConnection : IAsyncDisposable
 				_globalReplies.Enqueue(reply);
 			}
 			await _transport.SendAsync(
-				new SshWriter(256).Byte((byte)SshMessage.GlobalRequest)
+				new SshWriter(256).Byte(SshMessage.GlobalRequest)
 					.String("keepalive@openssh.com").Boolean(true).Memory,
 				cancellationToken).ConfigureAwait(false);
 		}
@@ -448,8 +448,7 @@ public sealed class SshConnection : IAsyncDisposable
 			break;
 		case SshMessage.ChannelSuccess:
 		case SshMessage.ChannelFailure:
-			var r = Find(ref reader);
-			r?.OnReply(packet[0] == SshMessage.ChannelSuccess);
+			Find(ref reader)?.OnReply(packet[0] == SshMessage.ChannelSuccess);
 			break;
 		case SshMessage.ChannelRequest:
 		{

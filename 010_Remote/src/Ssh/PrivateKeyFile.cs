@@ -340,7 +340,7 @@ public static class PrivateKeyFile
           reader.ReadEncodedValue();
       }
 
-      var (parameters, size) = curve switch
+      var (namedCurve, size) = curve switch
       {
         "1.2.840.10045.3.1.7" => (ECCurve.NamedCurves.nistP256, 32),
         "1.3.132.0.34" => (ECCurve.NamedCurves.nistP384, 48),
@@ -350,21 +350,21 @@ public static class PrivateKeyFile
 
       if (size == 0 || key.Length == 0 || key.Length > size) return null;
 
-      var parameters2 = new ECParameters { Curve = parameters, D = new byte[size] };
+      var parameters = new ECParameters { Curve = namedCurve, D = new byte[size] };
       // SEC1 may drop leading zero bytes from the scalar, so it is right-aligned into a zeroed
       // curve-sized buffer. For example, a 31-byte P-256 key goes to offset 1 of 32.
-      key.CopyTo(parameters2.D, size - key.Length);
+      key.CopyTo(parameters.D, size - key.Length);
       CryptographicOperations.ZeroMemory(key);
 
       // Only an uncompressed point (0x04, X, Y) is used. Anything else leaves Q unset for
       // ImportParameters to derive from D.
       if (point is not null && point.Length == 1 + (2 * size) && point[0] == 4)
-        parameters2.Q = new ECPoint { X = point[1..(1 + size)], Y = point[(1 + size)..] };
+        parameters.Q = new ECPoint { X = point[1..(1 + size)], Y = point[(1 + size)..] };
 
       var ecdsa = BouncyEcdsa.Create();
       try
       {
-        ecdsa.ImportParameters(parameters2);
+        ecdsa.ImportParameters(parameters);
         return ecdsa;
       }
       catch (CryptographicException)
@@ -374,7 +374,7 @@ public static class PrivateKeyFile
       }
       finally
       {
-        CryptographicOperations.ZeroMemory(parameters2.D);
+        CryptographicOperations.ZeroMemory(parameters.D);
       }
     }
     catch (Exception ex) when (ex is AsnContentException or CryptographicException)

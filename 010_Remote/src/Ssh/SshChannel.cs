@@ -105,7 +105,7 @@ public sealed class SshChannel : IAsyncDisposable
 
 	private async Task<bool> RequestAsync(string type, Action<SshWriter> arguments, bool wantReply, CancellationToken cancellationToken)
 	{
-		var writer = new SshWriter(256).Byte((byte)SshMessage.ChannelRequest).UInt32(RemoteId).String(type).Boolean(wantReply);
+		var writer = new SshWriter(256).Byte(SshMessage.ChannelRequest).UInt32(RemoteId).String(type).Boolean(wantReply);
 		arguments(writer);
 		TaskCompletionSource<bool>? reply = null;
 		await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -198,7 +198,7 @@ public sealed class SshChannel : IAsyncDisposable
 				// wakes and ThrowIfClosed reports the close.
 				if (count == 0) { await windowOpened.WaitAsync(cancellationToken).ConfigureAwait(false); continue; }
 
-				var writer = new SshWriter(count + 16).Byte((byte)SshMessage.ChannelData).UInt32(RemoteId).Binary(data.Span[..count]);
+				var writer = new SshWriter(count + 16).Byte(SshMessage.ChannelData).UInt32(RemoteId).Binary(data.Span[..count]);
 				await _connection.SendAsync(writer.Memory, cancellationToken).ConfigureAwait(false);
 				data = data[count..];
 			}
@@ -215,7 +215,7 @@ public sealed class SshChannel : IAsyncDisposable
 			// End-of-input is sent at most once, and not after the channel is closing.
 			if (_eofSent || _closeSent || IsClosed) { return; }
 			_eofSent = true;
-			await _connection.SendAsync(new SshWriter(256).Byte((byte)SshMessage.ChannelEof).UInt32(RemoteId).Memory, cancellationToken).ConfigureAwait(false);
+			await _connection.SendAsync(new SshWriter(256).Byte(SshMessage.ChannelEof).UInt32(RemoteId).Memory, cancellationToken).ConfigureAwait(false);
 		}
 		finally { _writeGate.Release(); }
 	}
@@ -230,7 +230,7 @@ public sealed class SshChannel : IAsyncDisposable
 		using (_gate.EnterScope()) { send = !_closeSent && !IsClosed && _opened.Task.IsCompletedSuccessfully; _closeSent = true; }
 		if (send)
 		{
-			try { await _connection.SendAsync(new SshWriter(256).Byte((byte)SshMessage.ChannelClose).UInt32(RemoteId).Memory, CancellationToken.None).ConfigureAwait(false); }
+			try { await _connection.SendAsync(new SshWriter(256).Byte(SshMessage.ChannelClose).UInt32(RemoteId).Memory, CancellationToken.None).ConfigureAwait(false); }
 			catch (SshException) { /* The connection dropped anyway. */ }
 		}
 		Finish(null);
@@ -251,7 +251,7 @@ public sealed class SshChannel : IAsyncDisposable
 			// one adjust of at least 1,048,576 bytes. Nothing is sent once the channel is closing.
 			if (_consumed >= InitialWindow / 2 && !IsClosed && !_closeSent) { adjust = _consumed; _consumed = 0; }
 		}
-		if (adjust > 0) { _connection.Post(new SshWriter(256).Byte((byte)SshMessage.ChannelWindowAdjust).UInt32(RemoteId).UInt32(adjust).ToArray()); }
+		if (adjust > 0) { _connection.Post(new SshWriter(256).Byte(SshMessage.ChannelWindowAdjust).UInt32(RemoteId).UInt32(adjust).ToArray()); }
 	}
 
 	private void ThrowIfClosed()

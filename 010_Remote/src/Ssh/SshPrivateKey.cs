@@ -27,7 +27,7 @@ public sealed class SshPrivateKey : ISshSigner, IDisposable
     /// <summary>A key from an Ed25519 seed, the 32 bytes that are the private key.</summary>
     public static SshPrivateKey FromEd25519Seed(ReadOnlySpan<byte> seed, string comment = "")
     {
-        if (seed.Length != 32)
+        if (seed.Length != Ed25519.SeedSize)
         {
             throw new SshKeyException("An Ed25519 private key is 32 bytes.");
         }

@@ -68,7 +68,7 @@ public sealed class SshPublicKey : IEquatable<SshPublicKey>
             case "ssh-ed25519":
             {
                 var key = reader.ReadBinary();
-                if (key.Length != 32)
+                if (key.Length != Ed25519.PublicKeySize)
                 {
                     throw new SshProtocolException("An Ed25519 key of the wrong length.");
                 }

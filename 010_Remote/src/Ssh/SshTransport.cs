@@ -252,7 +252,7 @@ internal sealed class SshTransport
             {
                 await WriteAsync(new SshWriter(256)
                     .Byte(SshMessage.Disconnect)
-                    .UInt32(11).String(reason).String("")
+                    .UInt32(SshDisconnect.ByApplication).String(reason).String("")
                     .Memory).WaitAsync(timeout.Token).ConfigureAwait(false);
             }
             finally { _writeLock.Release(); }

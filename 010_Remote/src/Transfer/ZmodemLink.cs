@@ -805,13 +805,13 @@ public sealed class ZmodemLink
                         await SendHexAsync(new Header(ZFIN, 0, 0, 0, 0), cancellationToken).ConfigureAwait(false);
                         // A byte that is not "O" is kept for the terminal, as is a second byte
                         // that is not "O".
-                        var third = await ByteAsync(1500, cancellationToken).ConfigureAwait(false);
-                        if (third == 'O')
+                        var first = await ByteAsync(1500, cancellationToken).ConfigureAwait(false);
+                        if (first == 'O')
                         {
-                            var fourth = await ByteAsync(500, cancellationToken).ConfigureAwait(false);
-                            if (fourth >= 0 && fourth != 'O') Unread();
+                            var second = await ByteAsync(500, cancellationToken).ConfigureAwait(false);
+                            if (second >= 0 && second != 'O') Unread();
                         }
-                        else if (third >= 0) Unread();
+                        else if (first >= 0) Unread();
                         return received;
 
 

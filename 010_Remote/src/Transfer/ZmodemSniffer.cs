@@ -26,14 +26,12 @@ public sealed class ZmodemSniffer
 
         // The held tail goes first so a signature split across two calls is found whole.
         var held  = _held;
-        var datum = data;
-        var both  = new byte[held.Length + datum.Length];
+        var bytes = new byte[held.Length + data.Length];
         var seen  = 0;
-        held.CopyTo(both, seen);
+        held.CopyTo(bytes, seen);
         seen += held.Length;
-        datum.CopyTo(both.AsSpan(seen));
-        seen += datum.Length;
-        var bytes = both;
+        data.CopyTo(bytes.AsSpan(seen));
+        seen += data.Length;
 
         _held = [];
         var searched = 0;

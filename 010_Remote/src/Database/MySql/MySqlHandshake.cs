@@ -63,13 +63,13 @@ internal sealed record MySqlHandshake(
 
             // The total length of the scramble, read here because the byte comes before the ten
             // reserved bytes.
-            int plugins = reader.ReadByte();
+            int scrambleLength = reader.ReadByte();
             reader.Skip(10);
 
             if ((capabilities & SecureConnection) != 0)
             {
                 // The rest of the scramble: the length counts the first eight bytes and the closing zero, and at least 13 bytes follow.
-                extension = reader.Take(Math.Min(reader.Remaining, Math.Max(13, plugins - 8))).ToArray();
+                extension = reader.Take(Math.Min(reader.Remaining, Math.Max(13, scrambleLength - 8))).ToArray();
             }
 
             if ((capabilities & PluginAuthentication) != 0)

@@ -275,12 +275,12 @@ public sealed class PostgreSqlConnection : IDatabaseConnection
                     if (mechanism is null or { Length: 0 }) break;
                     offered.Add(mechanism);
                 }
-                if (!offered.Contains("SCRAM-SHA-256"))
-                    throw new DatabaseException(offered.Contains("SCRAM-SHA-256-PLUS")
+                if (!offered.Contains(PostgreSqlScram.Mechanism))
+                    throw new DatabaseException(offered.Contains(PostgreSqlScram.MechanismWithChannelBinding)
                         ? "The server only offers SCRAM-SHA-256-PLUS, the sign-in that is bound to the TLS channel, which this program does not have. It can sign in with SCRAM-SHA-256, MD5 or a plain password."
                         : "The server only offers ways of signing in that this program does not have: " + string.Join(", ", offered) + ".");
                 scram = new PostgreSqlScram("", PasswordAskedFor());   // the server has its own user name here
-                return PostgreSqlMessage.SaslInitialResponse("SCRAM-SHA-256", Encoding.UTF8.GetBytes(scram.ClientFirst));
+                return PostgreSqlMessage.SaslInitialResponse(PostgreSqlScram.Mechanism, Encoding.UTF8.GetBytes(scram.ClientFirst));
 
             case 11:  // SASLContinue
                 if (scram is null) throw Unexpected((byte)'R');

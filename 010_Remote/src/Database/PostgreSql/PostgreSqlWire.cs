@@ -213,12 +213,12 @@ internal static class PostgreSqlValues
 				// returned as a `decimal`, and any other as its text.
 				if (text.Length > 40) break;
 				if (!decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
-					CultureInfo.InvariantCulture, out decimal whole2)) break;
+					CultureInfo.InvariantCulture, out decimal number)) break;
 				// Comparing with the text printed back refuses values a decimal would round or
 				// reshape, such as trailing zeros beyond its scale or more than 28 digits.
-				if (!text.SequenceEqual(Encoding.ASCII.GetBytes(whole2.ToString(CultureInfo.InvariantCulture))))
+				if (!text.SequenceEqual(Encoding.ASCII.GetBytes(number.ToString(CultureInfo.InvariantCulture))))
 					break;
-				return whole2;
+				return number;
 
 			case Bytea:
 				if (ParseBytea(text) is not { } binary) break;

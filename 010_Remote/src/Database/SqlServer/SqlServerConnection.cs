@@ -175,7 +175,7 @@ public sealed class SqlServerConnection : IDatabaseConnection, IAsyncDisposable
 			else if (encryption is EncryptOff)
 				throw new DatabaseException("The server offers to encrypt the sign-in only, which this program does not do. " +
 					"Connect without encryption, or have the server encrypt its connections.");
-			else if (target.Tls is not 0)
+			else if (target.Tls is not DatabaseTls.Prefer)
 				throw new DatabaseException("The server does not encrypt its connections, and this one is to be encrypted.");
 		}
 		else if (encryption is EncryptOn or EncryptRequired)

@@ -622,10 +622,10 @@ internal static class TdsValues
         var days = BinaryPrimitives.ReadInt32LittleEndian(value);
         // Rounds three-hundredths to the nearest millisecond: 1 unit gives 11 / 3 = 3 ms, 2 units
         // give 21 / 3 = 7 ms, and 300 units give 3001 / 3 = 1000 ms.
-        var seconds = (BinaryPrimitives.ReadUInt32LittleEndian(value[4..]) * 10L + 1) / 3;
+        var milliseconds = (BinaryPrimitives.ReadUInt32LittleEndian(value[4..]) * 10L + 1) / 3;
 
         // The day count is signed, so negative values give dates before 1900-01-01.
-        return new DateTime(Year1900 + days * TimeSpan.TicksPerDay + seconds * 10_000, DateTimeKind.Unspecified);
+        return new DateTime(Year1900 + days * TimeSpan.TicksPerDay + milliseconds * TimeSpan.TicksPerMillisecond, DateTimeKind.Unspecified);
     }
 
     /// <summary>A smalldatetime's two words: days since 1900-01-01 and minutes since midnight.</summary>

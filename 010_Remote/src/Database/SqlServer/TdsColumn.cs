@@ -25,8 +25,7 @@ internal sealed class TdsColumn
     {
         get
         {
-            byte t = Type;
-            return t switch
+            return Type switch
             {
                 TdsKind.Tiny => "tinyint",
                 TdsKind.Short => "smallint",
@@ -261,7 +260,6 @@ internal sealed class TdsColumn
     private async ValueTask<object?> ReadPiecesAsync(
         TdsTransport line, bool keep, CancellationToken cancellationToken)
     {
-        const int unproven = Unproven;
         // The eight-byte total comes before the pieces. It is read even when the value is skipped,
         // so the stream stays in step.
         ulong announced = await line.ReadUInt64Async(cancellationToken).ConfigureAwait(false);
@@ -270,7 +268,7 @@ internal sealed class TdsColumn
         // Only memory for a kept value with an announced length is taken ahead, and never more
         // than Unproven. A 100 MB announcement takes 16 MiB now and grows later; an unknown length
         // or a skipped value starts from an empty array.
-        byte[] value = keep && announced != PiecesUnknown ? new byte[System.Math.Min(announced, unproven)] : [];
+        byte[] value = keep && announced != PiecesUnknown ? new byte[System.Math.Min(announced, Unproven)] : [];
         int count = 0;
 
         while (true)

@@ -139,8 +139,7 @@ public sealed partial class SqliteConnection : IDatabaseConnection
     /// <summary>Reads a C string the library allocated, which belonged to it.</summary>
     private static string Text(nint utf8)
     {
-        var text = Marshal.PtrToStringUTF8(utf8);
-        return text ?? "";
+        return Marshal.PtrToStringUTF8(utf8) ?? "";
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ internal static class Ed25519
 
         // Either encoding may fail to decode, when y is not below P or no x exists; both cases
         // reject rather than throw.
-        if (Decode(publicKey) is not { } sides || Decode(signature[..32]) is not { } commitment)
+        if (Decode(publicKey) is not { } publicPoint || Decode(signature[..32]) is not { } commitment)
         {
             return false;
         }
@@ -110,7 +110,7 @@ internal static class Ed25519
         BigInteger challenge = HashToScalar(signature[..32], publicKey, message);
 
         // The defining equation [s]B = R + [k]A, compared as projective points.
-        return Same(Multiply(Base, response), Add(commitment, Multiply(sides, challenge)));
+        return Same(Multiply(Base, response), Add(commitment, Multiply(publicPoint, challenge)));
     }
 
     private static BigInteger HashToScalar(ReadOnlySpan<byte> first, ReadOnlySpan<byte> second, ReadOnlySpan<byte> third)
