@@ -44,8 +44,7 @@ internal sealed class RfbReader(Stream stream)
         // buffered; a zero-byte read throws rather than spinning.
         while (this.end - this.start < count)
         {
-            var end = this.end;
-            this.end = end + await this.ReadSomeAsync(this.buffer.AsMemory(this.end), cancellationToken).ConfigureAwait(false);
+            this.end = this.end + await this.ReadSomeAsync(this.buffer.AsMemory(this.end), cancellationToken).ConfigureAwait(false);
         }
     }
 

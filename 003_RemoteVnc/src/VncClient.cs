@@ -1021,7 +1021,7 @@ public sealed class VncClient : IAsyncDisposable
             uint type = _reader.TakeUInt32();
             if (type == 0)
                 throw Refused(await this.ReadReasonAsync(token).ConfigureAwait(false));
-            if (type is not (1 or 2))
+            if (type is not (SecurityNone or SecurityVncAuthentication))
                 throw Unsupported([(int)Math.Min(type, int.MaxValue)]);
 
             security = (int)type;

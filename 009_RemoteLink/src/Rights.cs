@@ -55,12 +55,12 @@ public static class Rights
     /// </summary>
     public static string? For(byte channel) => channel switch
     {
-        1 => View,
-        2 => Control,
-        3 => Clipboard,
-        4 => Files,
-        5 => Manage,
-        6 => Shell,
+        Channels.Screen => View,
+        Channels.Input => Control,
+        Channels.Clipboard => Clipboard,
+        Channels.Files => Files,
+        Channels.Manage => Manage,
+        Channels.Shell => Shell,
         _ => null,
     };
 

@@ -521,8 +521,7 @@ public sealed partial class TerminalEmulator
                 while (i < data.Length && (uint)(data[i] - 0x20) < 0x5F) i++;
                 if (i > runStart)
                 {
-                    int start = runStart;
-                    PrintAscii(data[start..i]);
+                    PrintAscii(data[runStart..i]);
                     continue;
                 }
             }

@@ -63,7 +63,7 @@ public abstract class LinkSession : IAsyncDisposable
         {
             // Anything other than channel 0 as the first message ends the loop, which fails the
             // pending first-message wait.
-            if (message.Channel != 0)
+            if (message.Channel != Channels.Session)
                 throw new LinkProtocolException("unexpected", "The first message of a session is not on channel 0.");
 
             _first.TrySetResult(message.Json());

@@ -30,18 +30,18 @@ public sealed class TileDecoder {
         byte[] bytes;
         using (var pipe = new MemoryStream(deflated.ToArray()))
         using (var inflate = new DeflateStream(pipe, CompressionMode.Decompress))
-        using (var out_ = new MemoryStream()) {
+        using (var inflated = new MemoryStream()) {
             // A frame of every tile as raw pixels, plus its headers, is the most there ever is to inflate; past
             // that the frame is a bomb rather than a big screen.
             var cap = (long)Width * Height * 3 + 524288 + 64;
             var block = new byte[65536];
             int count;
             while ((count = inflate.Read(block)) > 0) {
-                out_.Write(block, 0, count);
-                if (out_.Length > cap)
+                inflated.Write(block, 0, count);
+                if (inflated.Length > cap)
                     throw new LinkProtocolException("too_large", "A tile frame inflates to more than its picture can hold.");
             }
-            bytes = out_.ToArray();
+            bytes = inflated.ToArray();
         }
         var reader = new LinkReader(bytes);
         // The count is not checked against the tile total; the loop simply reads that many tiles.

@@ -180,14 +180,14 @@ public sealed class TileEncoder {
         var rowBytes = (w + 1) / 2;
         for (var row = 0; row < h; row++) {
             var pixels = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, int>(picture.Slice((y + row) * stride + x * 4, w * 4));
-            var out_ = tiles.Reserve(rowBytes);
+            var packed = tiles.Reserve(rowBytes);
             // Reserved bytes are cleared first because nibbles are set with OR.
-            out_.Clear();
+            packed.Clear();
             for (var i = 0; i < w; i++) {
                 // Every pixel's colour was gathered by Palette, so the index is always found.
                 var index = (byte)palette.IndexOf(pixels[i] & 0xFFFFFF);
-                ref var byte_ = ref out_[i / 2];
-                byte_ |= (byte)(i % 2 == 0 ? index << 4 : index);
+                ref var packedByte = ref packed[i / 2];
+                packedByte |= (byte)(i % 2 == 0 ? index << 4 : index);
             }
         }
     }

@@ -55,7 +55,7 @@ public static class Argon2id
         // Lane length is rounded down to a multiple of the four sync points, so unused memory is
         // dropped. For example m=19456, p=1 gives 19456 blocks, while m=1001, p=1 gives 250*4 =
         // 1000.
-        var laneLength = parameters.MemoryKiB / (4 * lanes) * SyncPoints;
+        var laneLength = parameters.MemoryKiB / (SyncPoints * lanes) * SyncPoints;
         var blocks = laneLength * lanes;
         var memory = new ulong[blocks * BlockWords];
         Span<byte> seed = stackalloc byte[72];
@@ -216,11 +216,11 @@ public static class Argon2id
         var memory = instance.Memory;
         // Password-independent addressing (Argon2i) for the first half pass, so the
         // traffic cannot be used to recover the password; Argon2d for everything else.
-        var data = pass == 0 && slice < SyncPoints / 2;
+        var dataIndependent = pass == 0 && slice < SyncPoints / 2;
         var addressBlock = new ulong[BlockWords];
         var inputBlock = new ulong[BlockWords];
         var zeroBlock = new ulong[BlockWords];
-        if (data)
+        if (dataIndependent)
         {
             inputBlock[0] = (ulong)pass;
             inputBlock[1] = (ulong)lane;
@@ -234,7 +234,7 @@ public static class Argon2id
         if (pass == 0 && slice == 0)
         {
             startIndex = 2;
-            if (data)
+            if (dataIndependent)
             {
                 NextAddresses(addressBlock, inputBlock, zeroBlock);
             }
@@ -255,7 +255,7 @@ public static class Argon2id
             }
 
             ulong pseudoRandom;
-            if (data)
+            if (dataIndependent)
             {
                 // Each address block yields 128 pseudo-random values, so a fresh one is generated
                 // every 128 blocks.
@@ -281,8 +281,8 @@ public static class Argon2id
                 referenceLane = lane;
             }
 
-            var e = IndexAlpha(instance, pass, slice, startIndex, (uint)pseudoRandom, referenceLane == lane);
-            var reference = instance.LaneLength * referenceLane + e;
+            var position = IndexAlpha(instance, pass, slice, startIndex, (uint)pseudoRandom, referenceLane == lane);
+            var reference = instance.LaneLength * referenceLane + position;
             FillBlock(
                 memory.AsSpan(previous * BlockWords, BlockWords),
                 memory.AsSpan(reference * BlockWords, BlockWords),

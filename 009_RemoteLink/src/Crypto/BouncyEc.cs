@@ -187,7 +187,7 @@ internal sealed class BouncyEcKey
         var generator = new ECKeyPairGenerator();
         generator.Init(new ECKeyGenerationParameters(Domain(curve), new SecureRandom()));
         var pair = generator.GenerateKeyPair();
-        return Import((AsymmetricKeyParameter)pair.Private);
+        return Import(pair.Private);
     }
 
     /// <summary>Takes the parameters as .NET's import does: the point must lie on the curve, and without one it is

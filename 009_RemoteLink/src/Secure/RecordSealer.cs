@@ -40,7 +40,7 @@ public sealed class RecordSealer : IDisposable
         if (_sequence >= Limit)
             throw new LinkProtocolException("exhausted", "This direction has sealed as many records as it may.");
         var record = new byte[Overhead + payload.Length];
-        record[0] = 16;
+        record[0] = Handshake.SealedType;
         BinaryPrimitives.WriteUInt64BigEndian(record.AsSpan(1, 8), _sequence);
         Span<byte> nonce = stackalloc byte[12];
         Nonce(nonce, _sequence);
@@ -53,7 +53,7 @@ public sealed class RecordSealer : IDisposable
 
     public byte[] Open(ReadOnlySpan<byte> record)
     {
-        if (record.Length < Overhead || record[0] != 16)
+        if (record.Length < Overhead || record[0] != Handshake.SealedType)
             throw new LinkProtocolException("unexpected", "A record after the handshake is not a sealed one.");
         var sequence = BinaryPrimitives.ReadUInt64BigEndian(record.Slice(1, 8));
         // Any replayed, dropped or reordered record fails here, before decryption is tried.

@@ -152,7 +152,7 @@ public sealed class SecureChannel : IAsyncDisposable
     public bool SendJson(byte channel, byte kind, JsonNode json) =>
         Send(channel, kind, Encoding.UTF8.GetBytes(json.ToJsonString()));
 
-    public bool SendSession(JsonObject json) => SendJson(0, 1, json);
+    public bool SendSession(JsonObject json) => SendJson(Channels.Session, Channels.SessionJson, json);
 
     /// <summary>
     /// Queues a bulk message. Unlike <see cref="Send"/> it waits for room in a

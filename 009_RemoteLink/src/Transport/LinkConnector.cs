@@ -20,9 +20,9 @@ public sealed record GatewayAddress(Uri Base)
     {
         text = text.Trim();
         if (text.Length == 0) throw new FormatException("The Gateway's address is empty.");
-        var bare = text.Contains("://", StringComparison.Ordinal);
+        var hasScheme = text.Contains("://", StringComparison.Ordinal);
         // Text without "://" is read as https, so a plain host parses as an absolute URI.
-        if (!bare) text = "https://" + text;
+        if (!hasScheme) text = "https://" + text;
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri) ||
             uri.Scheme is not ("https" or "http" or "wss" or "ws") ||
             uri.Host.Length == 0) throw new FormatException($"\"{text}\" is not an address of a Gateway.");
@@ -36,7 +36,7 @@ public sealed record GatewayAddress(Uri Base)
         };
         // A bare host gets the Gateway's default port; a URL without a port
         // keeps its scheme's own.
-        if (!bare && uri.IsDefaultPort) builder.Port = DefaultPort;
+        if (!hasScheme && uri.IsDefaultPort) builder.Port = DefaultPort;
         else if (uri.IsDefaultPort) builder.Port = -1;
         // Relative paths resolve against the last segment. With a base path of "/gw", "api"
         // becomes "/api"; with "/gw/" it becomes "/gw/api".
