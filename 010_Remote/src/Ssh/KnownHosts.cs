@@ -101,24 +101,19 @@ public sealed class KnownHosts
     {
         // Only our own database is rewritten. A key for this host in a read-only database still
         // counts in Check afterwards. Revoked lines naming this host are kept.
-        using Lock.Scope _ = _gate.EnterScope();
-        string name = Name(host, port);
-        string[] revoked = File.Exists(Path)
-            ? File.ReadLines(Path).Where(line => Parse(line) is { Marker: "@revoked" } e && Matches(e.Patterns, name)).ToArray()
-            : [];
-        Remove(host, port);
-        if (revoked.Length > 0) File.AppendAllLines(Path, revoked);
+        Remove(host, port, keepRevoked: true);
         Add(host, port, key);
     }
 
     /// <summary>
-    /// Forgets a host: every line of our own database that names it goes.
+    /// Forgets a host: every line of our own database that names it goes, its @revoked lines
+    /// too unless <paramref name="keepRevoked"/> is set.
     /// </summary>
     /// <remarks>
     /// Every line this reader could not interpret is kept. Losing lines one does not understand is
     /// not OK for a file the user also edits by hand.
     /// </remarks>
-    public bool Remove(string host, int port)
+    public bool Remove(string host, int port, bool keepRevoked = false)
     {
         using Lock.Scope _ = _gate.EnterScope();
         if (!File.Exists(Path)) return false;
@@ -128,8 +123,9 @@ public sealed class KnownHosts
         {
             Entry? entry = Parse(line);
             // A line is dropped whole if any pattern names the host. So a line listing several
-            // hosts goes, and so do wildcard, hashed and marked lines such as @revoked.
-            return entry is null || !Matches(entry.Patterns, name);
+            // hosts goes, and so do wildcard, hashed and marked lines such as @revoked, unless
+            // keepRevoked keeps those.
+            return entry is null || !Matches(entry.Patterns, name) || keepRevoked && entry.Marker == "@revoked";
         }).ToArray();
         // When nothing matched, the file is left as it was and not rewritten.
         if (kept.Length == lines.Length) return false;
