@@ -2,6 +2,7 @@ using System.Text;
 using Reg.Backups;
 using Reg.Changes;
 using Reg.Explaining;
+using Reg.Exporting;
 using Reg.Native;
 using Reg.Scripts;
 using Reg.Searching;
@@ -111,6 +112,11 @@ public class RegistryTests
         AssertSame(before, Snapshots.Take(key));
         using var again = RegKey.Open(key)!;
         Assert.Equal(6, again.GetValue("Unterminated")!.Data.Length);
+
+        // A script's renames that change only the letter case, as the .reg file the Script page exports.
+        StandIn.Run(Exporter.ToRegFile([new RenameValue(-1, key, "Odd", "ODD"), new RenameKey(-1, key.Child("Child"), "CHILD")]));
+        Assert.Contains("ODD", again.Values().Select(value => value.Name));
+        Assert.True(RegKey.Exists(key.Child("CHILD").Child("Grandchild")));
     }
 
     private static void AssertSame(KeySnapshot expected, KeySnapshot actual)

@@ -171,9 +171,9 @@ public static class Exporter
     }
 
     /// <summary>
-    /// The operations as a .reg script. <see cref="RenameKey"/> writes the key's whole tree
-    /// under its new name, then deletes the old key; a renamed value is written under its new
-    /// name and the old one deleted.
+    /// The operations as a .reg script. <see cref="RenameKey"/> deletes the old key, then
+    /// writes its whole tree under the new name; a renamed value is deleted, then written under
+    /// its new name.
     /// </summary>
     public static string ToRegFile(IEnumerable<Operation> operations)
     {
@@ -225,11 +225,11 @@ public static class Exporter
                     Open(rename.Key);
                     using (RegKey? key = RegKey.TryOpen(rename.Key))
                     {
-                        // The new name is written before the old one is deleted, so a rename onto
-                        // the same name would delete what it just wrote.
+                        // The old name is deleted before the new one is written, since names
+                        // ignore case: a rename that changes only the case keeps the value.
+                        RegFile.WriteDeletedValue(writer, rename.Name);
                         if (key?.GetValue(rename.Name) is { } value)
                             RegFile.WriteValue(writer, value with { Name = rename.NewName });
-                        RegFile.WriteDeletedValue(writer, rename.Name);
                     }
                     break;
                 case RenameKey rename:
@@ -241,6 +241,11 @@ public static class Exporter
                             writer.Write("\r\n");
                         // The moved tree writes its own headers, so nothing remains open after it.
                         open = null;
+                        // The old key is deleted before the copy is written, because importing the
+                        // script applies it from top to bottom and a name that differs only in
+                        // letter case is the same key.
+                        RegFile.WriteKey(writer, rename.Key, delete: true);
+                        writer.Write("\r\n");
                         if (RegKey.Exists(rename.Key))
                         {
                             // The subtree as it is now, moved to where the renamed key will live:
@@ -259,10 +264,6 @@ public static class Exporter
                                     ? target + line[source.Length..]
                                     : line) + "\r\n");
                         }
-                        // The old key is deleted after the copy is written, because importing the
-                        // script applies it from top to bottom.
-                        RegFile.WriteKey(writer, rename.Key, delete: true);
-                        writer.Write("\r\n");
                     }
                     break;
             }

@@ -53,7 +53,7 @@ sealed class NegotiatedGroupExchange : GroupExchange
         // The size bounds are the same values this side sent in its request; g must lie strictly
         // between 1 and p - 1, since g = p - 1 only yields the values 1 and p - 1.
         if (bits is < Minimum or > Maximum || p.IsEven || g <= 1 || g >= p - 1 ||
-            !DhGroups.IsProbablePrime(p, rounds: 2))
+            !DhGroups.IsProbablePrime(p))
             throw new SshProtocolException("The server proposed a Diffie-Hellman group that is not usable.");
 
         return (p, g);
