@@ -237,15 +237,11 @@ public static class Exporter
                     // A hive has no parent and cannot be renamed, so the operation writes nothing.
                     if (parent is not null)
                     {
-                        if (open is not null)
-                            writer.Write("\r\n");
-                        // The moved tree writes its own headers, so nothing remains open after it.
-                        open = null;
                         // The old key is deleted before the copy is written, because importing the
                         // script applies it from top to bottom and a name that differs only in
-                        // letter case is the same key.
-                        RegFile.WriteKey(writer, rename.Key, delete: true);
-                        writer.Write("\r\n");
+                        // letter case is the same key. The delete leaves no block open, and the
+                        // moved tree writes its own headers.
+                        Open(rename.Key, delete: true);
                         if (RegKey.Exists(rename.Key))
                         {
                             // The subtree as it is now, moved to where the renamed key will live:
